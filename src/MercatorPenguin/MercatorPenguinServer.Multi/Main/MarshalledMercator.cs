@@ -1,0 +1,529 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Text;
+using MercatorApi;
+using MercatorExtensions;
+using MercatorUi;
+using MercatorUi.Interfaces;
+using MercatorUi.Reporting;
+using MercatorPenguin;
+using MercatorUi.Engine.Gescom;
+using MercatorUi.Engine.Gescom.IFM;
+using MercatorUi.Misc.WinForms;
+using MercatorUi.Engine.Gescom.Documents;
+using MercatorUi.Engine.Gescom.Billing;
+using PenguinServerMercatorInstance;
+
+namespace MercatorPenguinServer.MultiMain;
+
+public partial class MarshalledMercator : IDisposable
+{
+    private string? updateAmountRecu(BillingEngine billingEngine, Dictionary<string,object> data)
+    {
+        string? piece_liee = null;
+        bool supportsDoublePaiements = Globals.MercatorOptions.Contains("$");
+        for (int ind = 1; ind <= 9; ind++)
+            supportsDoublePaiements = supportsDoublePaiements 
+                && billingEngine.PIEDS.Table.Columns.Contains("dev_paiem" + ind)
+                && billingEngine.PIEDS.Table.Columns.Contains("crs_paiem" + ind);
+        if (!supportsDoublePaiements
+            && !data.Keys.Where(k=>k.StartsWith("TYP_PAIEM")).Any()
+            && !data.Keys.Where(k=>k.StartsWith("TOT_PAIEM")).Any())
+            return null;
+
+        if (supportsDoublePaiements
+            && !data.Keys.Where(k=>k.StartsWith("TYP_PAIEM")).Any()
+            && !data.Keys.Where(k=>k.StartsWith("TOT_PAIEM")).Any()
+            && !data.Keys.Where(k=>k.StartsWith("CRS_PAIEM")).Any()) 
+            return null;
+
+        if (Globals.MercatorVersion < 1040) 
+            throw new ApplicationException("Updating receipts requires Mercator 10.4 or greater!");
+
+        int nDecDevise = Convert.ToInt32(billingEngine.PIEDS["n_dec"]);
+        double totReceiptEur = 0;
+        for (int ind = 1; ind <= 9; ind++)
+        {
+            string sFin = ind.ToString();
+            if (Convert.ToInt32(billingEngine.PIEDS["typ_paiem" + sFin]) == 0 && !billingEngine.ReadOnly)
+                Api.SmartReplace(billingEngine.PIEDS, "tot_paiem" + sFin, 0d, 5);
+
+            if (!supportsDoublePaiements)
+                totReceiptEur += Convert.ToDouble(billingEngine.PIEDS["tot_paiem" + sFin]);
+            else
+                totReceiptEur += Math.Round(Convert.ToDouble(billingEngine.PIEDS["tot_paiem" + sFin])
+                                            * Convert.ToDouble(billingEngine.PIEDS["crs_paiem" + sFin])
+                                            / billingEngine.Conversion, nDecDevise);
+        }
+
+        billingEngine.PIEDS["net_dv"] = Math.Round(totReceiptEur, nDecDevise);
+        billingEngine.PIEDS["net_fb"] = Math.Round(Convert.ToDouble(billingEngine.PIEDS["net_dv"]) * billingEngine.Conversion, Globals.DEC_DEV_B);
+        if (billingEngine.PIEDS.Table.Columns.Contains("recu_dv") 
+            && billingEngine.PIEDS.Table.Columns.Contains("recu_fb") 
+            && data.ContainsKey("PIECE_LIEE")
+            && ((piece_liee = data["PIECE_LIEE"] as string) != null))
+        {
+            billingEngine.PIEDS["piece_liee"] = piece_liee;
+            billingEngine.PIEDS["n_liees"] = string.IsNullOrWhiteSpace(piece_liee) ? 0 : 1;
+            if (piece_liee.Length > 16)
+            {
+                string journalLink = piece_liee.Substring(1,5);
+                string pieceLink   = piece_liee.Substring(6,10);
+                var sqlq = "if exists(select * from PIEDS_V where (pieds_v.type=3) and (id_cli=@id_cli) and (niveau_bo=0) and (journal=@journal) and (piece=@piece)) \r\n" +
+                           "    select cast(1 as bit) \r\n" +
+                           "else \r\n" +
+                           "    select cast(0 as bit)";
+                var tst = Api.ZselectDirect(Globals.RepData, sqlq,
+                    new MercatorSqlParam("@id_cli", billingEngine.PIEDS["id_cli"], SqlDbType.Char),
+                    new MercatorSqlParam("@journal", journalLink, SqlDbType.Char),
+                    new MercatorSqlParam("@piece", Api.ValSafeInt64(pieceLink)));
+
+                if (tst is null) 
+                    return "Checking link to order : " + Api.LastError;
+
+                if (!Convert.ToBoolean(tst))
+                    return Api.Iif_langue(Globals.Langue, "The currently linked order is not found!", 
+                        "De huidige verbonden bestelling niet gevonden!", 
+                        "Impossible de trouver la commande actuellement liée !");
+            }
+        }
+        return null;
+    }
+
+    public void BillingCloseAllEnginesOpenOnThisDevice(string deviceId)
+    {
+        BillingCloseAllEnginesOpenOnThisDevice(deviceId, null);
+    }
+
+    private void BillingCloseAllEnginesOpenOnThisDevice(string deviceId, BillingEngine? notThisBillingEngine)
+    {
+        // compute the corresponding unique id for BillingEngine
+        deviceId = "BillingEngineWithLines_" + Api.Left(deviceId, 36); // 36 chars into id_pda in pied_att_gen !
+
+        // close BillingEngine if any and not in use with lines
+        foreach (BillingEngine billingEngine in Globals.EnginesUsedByExtApp
+                    .Values
+                    .OfType<BillingEngine>()
+                    .Where(b=>b != notThisBillingEngine && !string.IsNullOrEmpty(b.TagString) && b.TagString.StartsWith(deviceId))
+                    .ToArray())
+        {
+            log($"Closing BillingEngine {billingEngine.Journal} {billingEngine.Piece} because apparently no more in use on this device...");
+            BillingClose(billingEngine.UniqueIdForExtApp);
+        }
+
+    }
+
+    public string BillingClose(string uniqueIdForExtApp)
+    {        
+        string ret = "OK";
+
+        string? duplicateJournal = null;
+        bool duplicate = false;
+        if (uniqueIdForExtApp.Contains("_duplicateto_"))
+        {
+            duplicate = true;
+            int ixDuplicate = uniqueIdForExtApp.IndexOf("_duplicateto_");
+            duplicateJournal = uniqueIdForExtApp.Substring(ixDuplicate + "_duplicateto_".Length);
+            uniqueIdForExtApp = uniqueIdForExtApp.Substring(0, ixDuplicate);
+            if (string.IsNullOrEmpty(duplicateJournal))
+                return "Journal for duplication is empty !";
+        }
+
+        BillingEngine? billingEngine;
+        if (Globals.EnginesUsedByExtApp.TryGetValue(uniqueIdForExtApp, out IEngine? iEngine))
+        {
+            billingEngine = (BillingEngine)iEngine;
+            if (duplicate)
+            {
+                using var newBillingEngine = billingEngine.Duplicate(duplicateJournal);
+                if (newBillingEngine == null)
+                    return billingEngine.LastError;
+                if (!newBillingEngine.Save())
+                    return newBillingEngine.LastError;
+                ret = $"OK{newBillingEngine.Journal} {newBillingEngine.Piece} {_Divers.Iif_langue(Globals.Langue,"created", "gecrëerd", "créé")} !";
+            }
+            lock (billingEngine)
+            {
+                billingEngine.Dispose();
+            }
+        }
+        else
+        {
+            if (duplicate)
+                ret = _Divers.Iif_langue(Globals.Langue, "Document not found !", "Document niet gevonden !", "Document non trouvé !");
+        }
+
+        return ret;
+    }
+
+    public BillingDocResponseFromMarshalledMercator BillingDoc(BillingDocRequestForMarshalledMercator billingDocRequest)
+    {
+        string? error = null;
+        string? uniqueIdForExtApp = null;
+
+        bool cached = false;
+        BillingEngine? billingEngineCached = null;
+        if (Globals.EnginesUsedByExtApp.TryGetValue(billingDocRequest.uniqueIdForExtAppIn, out IEngine? iEngine))
+        {
+            billingEngineCached = (BillingEngine)iEngine;
+        }
+        else
+        {
+            var typeVA = (TypeVAEnum)Enum.Parse(typeof(TypeVAEnum), billingDocRequest.billingTypeVA);
+            var billingEngine1 = string.IsNullOrEmpty(billingDocRequest.billingId)
+                ? BillingEngine.InitNew(typeVA, billingDocRequest.billingType, billingDocRequest.billingJournal)
+                : BillingEngine.InitExisting(typeVA, billingDocRequest.billingType, billingDocRequest.billingId,
+                    billingDocRequest.billingJournal, billingDocRequest.billingPiece);
+
+            if (billingEngine1.DataSet == null)
+            {
+                log($"BillingDoc : BillingEngine {billingDocRequest.billingJournal} {billingDocRequest.billingPiece} cannot be open : " +
+                    billingEngine1.LastError);
+                error = Api.Iif_langue(Globals.Langue,
+                    "Dieses Dokument wird nicht mehr bearbeitet!",
+                    "This document is no longer being edited!",
+                    "Dit document wordt niet meer bewerkt!",
+                    "Ce document n'est plus en cours d'édition !");
+                billingEngine1.Dispose();
+                return new BillingDocResponseFromMarshalledMercator { error = error };
+            }
+            if (billingEngine1.ReadOnly)
+            {
+                log(
+                    $"BillingDoc : BillingEngine {billingDocRequest.billingJournal} {billingDocRequest.billingPiece} cannot be open : readonly");
+                error = Api.Iif_langue(Globals.Langue,
+                    "Dieses Dokument wird nicht mehr bearbeitet!",
+                    "This document is no longer being edited!",
+                    "Dit document wordt niet meer bewerkt!",
+                    "Ce document n'est plus en cours d'édition !");
+                billingEngine1.Dispose();
+                return new BillingDocResponseFromMarshalledMercator { error = error };
+            }
+            billingEngineCached = billingEngine1;
+            cached = true;
+        }
+        var billingEngine = billingEngineCached!;
+        lock (billingEngine)
+        {
+            // cache the opened BillingEngine used for print
+
+            if (cached)
+            {
+                uniqueIdForExtApp = billingEngine.UniqueIdForExtApp;
+                billingEngine.Tag = new EngineCloser(billingEngine, billingDocRequest.autoCloseBillingEngine, log);
+            }
+
+            // target sequence ?
+
+            if (!string.IsNullOrEmpty(billingDocRequest.billingTargetSequence))
+            {
+                var er = billingEngine.Transform(billingDocRequest.billingTargetSequence);
+                if (!string.IsNullOrEmpty(er))
+                {
+                    log("BillingDoc :" + er);
+                    billingEngine.Dispose();
+                    return new BillingDocResponseFromMarshalledMercator { error = er };
+                }
+            }
+
+            // ok ....
+
+            billingEngine.TagDateTime = DateTime.Now;
+            var ood = new OutputDescriptorExport
+                            { Format = ExportReportEnum.pdf,
+                              OpenAfter = ExportOpenAfterEnum.Explorer,
+                              ExportToBytes = true};
+            var outputDescriptors = new List<OutputDescriptor> { ood };
+
+            DataSet dataSet = billingEngine.PrepareDataSetForPrint();
+            var parameters = billingEngine.PrepareParametersForPrint();
+
+            billingEngine.OnPrintPrevPrepared(dataSet, parameters, billingEngine.SEQUENC["MODELEX_1"].ToString());
+            Api.LastError = "";
+            ReportingStatic.Reporting.RunReport("TitleOfPreviewForm", billingEngine.SEQUENC["MODELEX_1"].ToString(),
+                dataSet, outputDescriptors, parameters);
+            if (!string.IsNullOrEmpty(Api.LastError))
+            {
+                return new BillingDocResponseFromMarshalledMercator { error = Api.LastError };
+            }
+            if (ood.FileContent == null)
+            {
+                return new BillingDocResponseFromMarshalledMercator { error = "OutputDescriptorExport.FileContent is null !" };
+            }
+            return new BillingDocResponseFromMarshalledMercator
+                        { bytes = ood.FileContent, error = error, uniqueIdForExtApp = uniqueIdForExtApp };
+        }
+    }
+
+    private string getKey(string nom_util, string nom_site)
+    {
+        using (var sha512 = System.Security.Cryptography.SHA512.Create())
+        {
+            string s1 = nom_site + "@" + nom_util + "<KEY_SALT>";
+            StringBuilder sb = new StringBuilder();
+            byte[] ret = sha512.ComputeHash(System.Text.Encoding.UTF8.GetBytes(s1), 0, System.Text.Encoding.UTF8.GetByteCount(s1));
+            foreach (byte n in ret)
+            {
+                if (n > 32 && n < 126)
+                {
+                    sb.Append((char)n);
+                    if (sb.Length == 24) break;
+                }
+            }
+            string ad = "$[]_*&|!/-+*";
+            int i = 0;
+            while (sb.Length < 24)
+            {
+                sb.Append(ad[i]);
+                i++;
+                if (i > ad.Length - 1) i = 0;
+            }
+            return sb.ToString();
+        }
+    }
+
+    public BillingCompareResponseFromMarshalledMercator BillingCompare(BillingCompareRequestForMarshalledMercator billingCompareRequest)
+    {
+        List<MercatorPenguin.BillingCompareDescriptor>? billingCompareDescriptors = null;
+        string? uniqueIdForExtApp = null;
+
+        string KEEP_COMP0 = MercatorUi.Globals.Params["KEEP_COMP0"];
+
+        string cle1Lib = _Divers.Iif_langue(Globals.Langue,
+            MercatorUi.Globals.Params["CLE1_S_D"],
+            MercatorUi.Globals.Params["CLE1_S_E"],
+            MercatorUi.Globals.Params["CLE1_S_N"],
+            MercatorUi.Globals.Params["CLE1_S_F"]);
+
+        hostName = billingCompareRequest.hostName;
+        string? ret = checkDeviceId(billingCompareRequest.deviceId, false);
+        if (ret != null)
+            return new BillingCompareResponseFromMarshalledMercator { ret = ret };
+
+        string? login = mercatorMain.LoginForMercatorPenguinServer(billingCompareRequest.idUser);
+        if (login != null)
+            return new BillingCompareResponseFromMarshalledMercator { ret = "ERROR:Login : " + login };
+
+        var billingTypeVA = (TypeVAEnum)Enum.Parse(typeof(TypeVAEnum), billingCompareRequest.billingTypeVA);
+        bool cached = false;
+        BillingEngine? billingEngine1 = null;
+        if (billingCompareRequest.uniqueIdForExtAppIn is not null
+            && Globals.EnginesUsedByExtApp.TryGetValue(billingCompareRequest.uniqueIdForExtAppIn, out IEngine? iEngine))
+        {
+            billingEngine1 = (BillingEngine?) iEngine;
+            cached = true;
+        }
+        if (billingEngine1 == null && billingCompareRequest.billingDocs?.Count > 0)
+            billingEngine1 = BillingEngine.InitExisting(billingTypeVA, billingCompareRequest.billingType,
+                billingCompareRequest.billingDocs[0].billingId!,
+                billingCompareRequest.billingDocs[0].billingJournal!, billingCompareRequest.billingDocs[0].billingPiece);
+        using BillingEngine? billingEngineClone = billingEngine1 ??
+                                                  (string.IsNullOrEmpty(billingCompareRequest.billingId)
+                                                      ? BillingEngine.InitNew(billingTypeVA,
+                                                          billingCompareRequest.billingType,
+                                                          billingCompareRequest.billingJournal)
+                                                      : BillingEngine.InitExisting(billingTypeVA,
+                                                          billingCompareRequest.billingType,
+                                                          billingCompareRequest.billingId,
+                                                          billingCompareRequest.billingJournal,
+                                                          billingCompareRequest.billingPiece));
+
+        BillingEngine? billingEngine = billingEngineClone;
+
+        lock (billingEngine)
+        {
+            if (billingEngine.DataSet == null)
+                return new BillingCompareResponseFromMarshalledMercator
+                                { ret = "ERROR:Init : " + billingEngine.LastError };
+            if (billingEngine.ReadOnly)
+                return new BillingCompareResponseFromMarshalledMercator
+                                { ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Record currently unmodifiable!",
+                                                        "Record momenteel niet wijzigbaar!",
+                                                        "Enregistrement temporairement non modifiable !") };
+
+            // target sequence ?
+
+            if (!string.IsNullOrEmpty(billingCompareRequest.billingTargetSequence)
+                && string.Compare(billingEngine.Journal, billingCompareRequest.billingTargetSequence, StringComparison.InvariantCultureIgnoreCase) != 0)
+            {
+                string? query = "select type from SEQUENC where (journal=@journal COLLATE SQL_Latin1_General_CP1_CS_AS) and (module=@module)";
+                if (Globals.MercatorOptions.Contains("PROD") && billingEngine.TypeVAP == TypeVAPEnum.Final)
+                    query += " and (prod=1)";
+                Api.LastError = "";
+                object? ret2 = Api.ZselectDirect(Globals.RepData, query,
+                                                    new MercatorSqlParam("@journal", billingCompareRequest.billingTargetSequence,SqlDbType.Char),
+                                                    new MercatorSqlParam("@module", billingEngine.TypeVA == TypeVAEnum.Sale ? 1 : 2));
+                if (ret2 == null && !string.IsNullOrEmpty(Api.LastError))
+                    return new BillingCompareResponseFromMarshalledMercator { ret = "ERROR:Select TargetSequence : " + Api.LastError };
+                if (ret2 == null)
+                    return new BillingCompareResponseFromMarshalledMercator
+                                { ret = "ERROR:" + Api.Iif_langue(Globals.Langue,
+                                    "Sequenz", "Sequence", "Sequentie", "Séquence") + " : \"" + billingCompareRequest.billingTargetSequence + "\" : "
+                                    + Api.Iif_langue(Globals.Langue, IifLangueEnum.lib39)};
+                int targetType = Convert.ToInt32(ret2);
+                if (targetType < billingCompareRequest.billingType && !billingEngine.TransformUp(billingCompareRequest.billingTargetSequence)
+                    || targetType == billingCompareRequest.billingType && !billingEngine.TransformEqual(billingCompareRequest.billingTargetSequence)
+                    || targetType > billingCompareRequest.billingType && !billingEngine.TransformDown(billingCompareRequest.billingTargetSequence))
+                    return new BillingCompareResponseFromMarshalledMercator
+                                { ret = "ERROR:" + Api.Iif_langue(Globals.Langue, 
+                                    "Sequenz", "Sequence", "Sequentie", "Séquence") + " : \"" + billingCompareRequest.billingTargetSequence + "\" : " + billingEngine.LastError};
+
+                // Check if TargetSignature is found...no need do search if one document...
+                if (!cached && billingCompareRequest.billingDocs.Count > 1)
+                {
+                    List<BillingDoc> toCheck = new List<BillingDoc>();
+                    toCheck.AddRange(billingCompareRequest.billingDocs);
+                    toCheck.Remove(toCheck[0]); // document to be compared to status : not used (for compare request)
+                    var ret3 = transformToExistingBilling(billingEngine, billingCompareRequest.billingType, toCheck);
+                    if (!string.IsNullOrWhiteSpace(ret3))
+                    {
+                        log("TargetSigSearch : " + ret3);
+                        return new BillingCompareResponseFromMarshalledMercator { ret = "ERROR:" + ret3 };
+                    }
+                }
+
+                ((BillingEngine)billingEngine).DataSet.AcceptChanges();
+            }
+
+            // cache the opened BillingEngine used for print
+
+            uniqueIdForExtApp = billingEngine.UniqueIdForExtApp;
+            billingEngine.TagDateTime = DateTime.Now;
+            billingEngine.BeforeDisposing += BillingEngine_BeforeDisposing_if_withLines;
+            if (billingEngine.Tag == null)
+                billingEngine.Tag = new EngineCloser(billingEngine, billingCompareRequest.autoCloseBillingEngine, log);
+
+            // ok ....
+
+
+            var ret4 = PlaceValuesInPied(billingEngine, billingCompareRequest.data, true);
+            if (!string.IsNullOrWhiteSpace(ret4))
+            {
+                ((BillingEngine)billingEngine).DataSet.RejectChanges();
+                return new BillingCompareResponseFromMarshalledMercator { ret = ret4};
+            }
+
+            if (((BillingEngine)billingEngine).DataSet.Tables.Contains(((BillingEngine)billingEngine).PIEDS.Table.TableName + "_COMPARE"))
+                ((BillingEngine)billingEngine).DataSet.Tables.Remove(((BillingEngine)billingEngine).PIEDS.Table.TableName + "_COMPARE");
+            var dt = ((BillingEngine)billingEngine).PIEDS.Table.Copy();
+            dt.TableName = ((BillingEngine)billingEngine).PIEDS.Table.TableName + "_COMPARE";
+            ((BillingEngine)billingEngine).DataSet.Tables.Add(dt);
+
+            ((BillingEngine)billingEngine).CompareIgnorer = new BillingEngine.CompareIgnorerDescriptor(
+                                                                billingCompareRequest.ignoreLot,
+                                                                billingCompareRequest.ignoreMplace);
+            var ldt2save = ((BillingEngine)billingEngine).LIGNES.Copy();
+            ((BillingEngine)billingEngine).LIGNES.Clear();
+            if (Globals.MercatorOptions.Contains("MPLACE"))
+            {
+                ((BillingEngine)billingEngine).Disposed += BillingEngine_Disposed_ifMplace;
+                ((BillingEngine)billingEngine).AfterInsertItem += BillingEngine_AfterInsertItem_Mplace;
+            }
+            foreach (var lio in new[] { billingCompareRequest.xmlLinesCompare, billingCompareRequest.xmlLinesBase }) // IMPORTANT : BEFORE smallketch ORDER !
+            {
+                var dsli = Api.DataSetFromXmlString(lio);
+                if (dsli == null || dsli.Tables.Count == 0)
+                {
+                    ((BillingEngine)billingEngine).DataSet.RejectChanges();
+                    if (ldt2save != null)
+                        ((BillingEngine)billingEngine).LIGNES.Merge(ldt2save);
+                    ((BillingEngine)billingEngine).LIGNES.AcceptChanges();
+                    return new BillingCompareResponseFromMarshalledMercator
+                        { ret = "ERROR:Invalid added lines table!" };
+                }
+
+                foreach (DataRow dr2 in dsli.Tables[0].Rows)
+                {
+                    int newIx = ((BillingEngine)billingEngine).AppendLine();
+                    Api.DataRowMerge(((BillingEngine)billingEngine).LIGNES.Rows[newIx], dr2,
+                        true, new[] { "ID_ARTICLE", ((BillingEngine)billingEngine).VarQ },
+                        false, true);
+                    if (dr2["ID_ARTICLE"].ToString() != "")
+                    {
+                        var drsl = ((BillingEngine)billingEngine).LIGNES.Select("ID_ARTICLE = '" + dr2["ID_ARTICLE"].ToString()!.Replace("'", "''") + "'");
+                        if (drsl.Length > 0)
+                        {
+                            if (!((BillingEngine)billingEngine).InsertItem(drsl[0],
+                                ((BillingEngine)billingEngine).LIGNES.Rows[newIx], 
+                                Convert.ToDouble(dr2[((BillingEngine)billingEngine).VarQ]),
+                                true, true, true, true, true, true))
+                            {
+                                ((BillingEngine)billingEngine).DataSet.RejectChanges();
+                                if (ldt2save != null)
+                                    ((BillingEngine)billingEngine).LIGNES.Merge(ldt2save);
+                                ((BillingEngine)billingEngine).LIGNES.AcceptChanges();
+                                return new BillingCompareResponseFromMarshalledMercator
+                                    { ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Add Line", "Lijn Bijvoegen", "Ajouter Ligne") + " = " + dr2["ID_ARTICLE"].ToString()
+                                                                    + " : " + ((BillingEngine)billingEngine).LastError };
+                            }
+                        }
+                        else
+                        {
+                            if (!((BillingEngine)billingEngine).InsertItem(dr2["ID_ARTICLE"].ToString(),
+                                ((BillingEngine)billingEngine).LIGNES.Rows[newIx], Convert.ToDouble(dr2[((BillingEngine)billingEngine).VarQ]),
+                                true, true, true, true, true, true))
+                            {
+                                ((BillingEngine)billingEngine).DataSet.RejectChanges();
+                                if (ldt2save != null)
+                                    ((BillingEngine)billingEngine).LIGNES.Merge(ldt2save);
+                                ((BillingEngine)billingEngine).LIGNES.AcceptChanges();
+                                return new BillingCompareResponseFromMarshalledMercator
+                                    { ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Add Line", "Lijn Bijvoegen", "Ajouter Ligne") + " = " + dr2["ID_ARTICLE"].ToString()
+                                                                    + " : " + ((BillingEngine)billingEngine).LastError };
+                            }
+                        }
+                    }
+                    Api.DataRowMerge(((BillingEngine)billingEngine).LIGNES.Rows[newIx], dr2, true, new[] { "ID_ARTICLE" },
+                        false, true);
+                }
+                if (((BillingEngine)billingEngine).LIGNES.Columns.Contains("liaison")
+                    && !((BillingEngine)billingEngine).LIGNES.Columns.Contains("dl_id_lie2"))
+                {
+                    foreach (DataRow dr in ((BillingEngine)billingEngine).LIGNES.Rows)
+                        dr["liaison"] = ((BillingEngine)billingEngine).LIGNES.RowsEnumerable()
+                            .Any(p => p["dl_id_lien"].Equals(dr["dl_id"]));
+                }
+                else if (((BillingEngine)billingEngine).LIGNES.Columns.Contains("liaison")
+                    &&       ((BillingEngine)billingEngine).LIGNES.Columns.Contains("dl_id_lie2"))
+                {
+                    foreach (DataRow dr in ((BillingEngine)billingEngine).LIGNES.Rows)
+                        dr["liaison"] = ((BillingEngine)billingEngine).LIGNES.RowsEnumerable()
+                            .Any(p => p["dl_id_lien"].Equals(dr["dl_id"]) || p["dl_id_lie2"].Equals(dr["dl_id"]));
+                }
+
+                if (lio == billingCompareRequest.xmlLinesCompare)
+                {
+                    if (((BillingEngine)billingEngine).DataSet.Tables.Contains(((BillingEngine)billingEngine).LIGNES.TableName + "_COMPARE"))
+                        ((BillingEngine)billingEngine).DataSet.Tables.Remove(((BillingEngine)billingEngine).LIGNES.TableName + "_COMPARE");
+                    var dtLIGNES = ((BillingEngine)billingEngine).LIGNES.Clone();
+                    ((BillingEngine)billingEngine).LIGNES.TableName += "_COMPARE";
+                    ((BillingEngine)billingEngine).DataSet.Tables.Add(dtLIGNES);
+                }
+            }
+
+            if (!((BillingEngine)billingEngine).Compare(out List<MercatorPenguin.BillingCompareDescriptor> bcd))
+            {
+                ((BillingEngine)billingEngine).DataSet.RejectChanges();
+                if (ldt2save != null)
+                    ((BillingEngine)billingEngine).LIGNES.Merge(ldt2save);
+                ((BillingEngine)billingEngine).LIGNES.AcceptChanges();
+                return new BillingCompareResponseFromMarshalledMercator
+                    { ret = "ERROR:" + ((BillingEngine)billingEngine).LastError };
+            }
+            ((BillingEngine)billingEngine).DataSet.RejectChanges();
+            if (ldt2save != null)
+                ((BillingEngine)billingEngine).LIGNES.Merge(ldt2save);
+            ((BillingEngine)billingEngine).LIGNES.AcceptChanges();
+            billingCompareDescriptors = bcd;
+        }                    
+        return new BillingCompareResponseFromMarshalledMercator {
+            compareDescriptors = billingCompareDescriptors, 
+            cle1Lib = cle1Lib, 
+            KEEP_COMP0 = KEEP_COMP0,
+            uniqueIdForExtApp = uniqueIdForExtApp };
+    }
+
+}

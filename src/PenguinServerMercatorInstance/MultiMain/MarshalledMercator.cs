@@ -1,0 +1,633 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Data;
+using System.Linq;
+using MercatorUi;
+using MercatorExtensions;
+using MercatorApi;
+using MercatorUi.Engine.Gescom.Tools;
+using MercatorUi.Engine.Gescom.Billing;
+using MercatorUi.Engine.Gescom;
+using MercatorUi.Interfaces;
+using MercatorUi.ICustomizers;
+
+
+namespace MercatorPenguinServer.MultiMain
+{
+	public partial class MarshalledMercator : IDisposable
+	{
+		public MarshalledMercator.PickingInitResponseFromMarshalledMercator PickingInit(MarshalledMercator.PickingInitRequestForMarshalledMercator PickingInitRequest)
+		{
+			string text = null;
+			string text2 = null;
+			string text3 = null;
+			bool flag = false;
+			string text4 = "Q";
+			this.hostName = PickingInitRequest.hostName;
+			string text5 = this.checkDeviceId(PickingInitRequest.deviceId, true);
+			if (text5 != null)
+			{
+				return new MarshalledMercator.PickingInitResponseFromMarshalledMercator
+				{
+					ret = text5
+				};
+			}
+			string text6 = this.mercatorMain.LoginForMercatorPenguinServer(PickingInitRequest.idUser);
+			if (text6 != null)
+			{
+				return new MarshalledMercator.PickingInitResponseFromMarshalledMercator
+				{
+					ret = "ERROR:Login : " + text6
+				};
+			}
+			TypeVAEnum typeVAEnum = (TypeVAEnum)Enum.Parse(typeof(TypeVAEnum), PickingInitRequest.billingTypeVA);
+			using (BillingEngine billingEngine = BillingEngine.InitExisting(typeVAEnum, PickingInitRequest.billingType, PickingInitRequest.billingDocs[0].billingId, PickingInitRequest.billingDocs[0].billingJournal, PickingInitRequest.billingDocs[0].billingPiece))
+			{
+				this.BillingCloseAllEnginesOpenOnThisDevice(PickingInitRequest.deviceId, billingEngine);
+				lock (billingEngine)
+				{
+					if (billingEngine.DataSet == null)
+					{
+						return new MarshalledMercator.PickingInitResponseFromMarshalledMercator
+						{
+							ret = "ERROR:Init : " + billingEngine.LastError
+						};
+					}
+					if (billingEngine.ReadOnly && !billingEngine.ReadOnlyButTransformUpAllowed)
+					{
+						return new MarshalledMercator.PickingInitResponseFromMarshalledMercator
+						{
+							ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Record currently unmodifiable!", "Record momenteel niet wijzigbaar!", "Enregistrement temporairement non modifiable !")
+						};
+					}
+					if (billingEngine.ReadOnlyButTransformUpAllowed && string.IsNullOrWhiteSpace(PickingInitRequest.billingTargetSequence))
+					{
+						return new MarshalledMercator.PickingInitResponseFromMarshalledMercator
+						{
+							ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Record currently unmodifiable!", "Record momenteel niet wijzigbaar!", "Enregistrement temporairement non modifiable(2) !")
+						};
+					}
+					if (!string.IsNullOrEmpty(PickingInitRequest.billingTargetSequence))
+					{
+						if (PickingInitRequest.billingTargetSequence.Equals(billingEngine.Journal, StringComparison.InvariantCultureIgnoreCase))
+						{
+							this.log("PickingInit : BillingTargetSequence \"" + PickingInitRequest.billingTargetSequence + "\" should not be equal to source sequence!");
+							return new MarshalledMercator.PickingInitResponseFromMarshalledMercator
+							{
+								ret = "PickingInit : BillingTargetSequence \"" + PickingInitRequest.billingTargetSequence + "\" should not be equal to source sequence!"
+							};
+						}
+						string text7 = billingEngine.Transform(PickingInitRequest.billingTargetSequence);
+						if (!string.IsNullOrEmpty(text7))
+						{
+							this.log("PickingInit :" + text7);
+							return new MarshalledMercator.PickingInitResponseFromMarshalledMercator
+							{
+								ret = text7
+							};
+						}
+						if (PickingInitRequest.billingDocs.Count > 1)
+						{
+							List<MarshalledMercator.BillingDoc> list = new List<MarshalledMercator.BillingDoc>();
+							list.AddRange(PickingInitRequest.billingDocs);
+							list.Remove(list[0]);
+							string text8 = this.transformToExistingBilling(billingEngine, PickingInitRequest.billingType, list);
+							if (!string.IsNullOrWhiteSpace(text8))
+							{
+								this.log("PickingInit :" + text8);
+								return new MarshalledMercator.PickingInitResponseFromMarshalledMercator
+								{
+									ret = text8
+								};
+							}
+						}
+						this.CompleteSerialsWithoutAsk(billingEngine);
+					}
+					DataSet dataSet = new DataSet();
+					dataSet.Tables.Add(billingEngine.PIEDS.Table.Copy());
+					text3 = billingEngine.Hash;
+					text4 = billingEngine.VarQ;
+					dataSet.Tables.Add(billingEngine.LIGNES.Copy());
+					this.prepareDataTableLignesPicking(dataSet.Tables[1], PickingInitRequest.reqSql2ExtraColumns, !string.IsNullOrEmpty(PickingInitRequest.billingTargetSequence) && billingEngine.PIEDS2 != null && Globals.Params["REF_TRAN_" + billingEngine.TypeVA.ToString()].Contains(billingEngine.PIEDS2[0]["type"].ToString()));
+					this.addLineColumnsToPied(dataSet);
+					this.fixNullImages(dataSet.Tables[0]);
+					this.addLibTargetSig(dataSet.Tables[0], PickingInitRequest.targetSigs);
+					if (billingEngine.Customizer is IXmlDocumentUpdaterWithContextInfo && this.xmlDoc != null)
+					{
+						((IXmlDocumentUpdaterWithContextInfo)billingEngine.Customizer).XmlDocumentUpdateWithContextInfo(this.xmlDoc, new MercatorUi.Engine.Gescom.Tools.BillingDocDescriptor(typeVAEnum, PickingInitRequest.billingType, billingEngine.Id, billingEngine.Journal, billingEngine.Piece, PickingInitRequest.defaultValues));
+						text = this.xmlDoc.OuterXml;
+					}
+					billingEngine.TagString = "BillingEngineWithLines_" + PickingInitRequest.deviceId;
+					billingEngine.TagDateTime = new DateTime?(DateTime.Now);
+					billingEngine.BeforeDisposing += new CancelEventHandler(this.BillingEngine_BeforeDisposing_if_withLines);
+					text2 = billingEngine.UniqueIdForExtApp;
+					if (billingEngine.Tag == null)
+					{
+						billingEngine.Tag = new EngineCloser(billingEngine, PickingInitRequest.autoCloseBillingEngine, new EngineCloser.GenericDelegateVoid1String(this.log));
+					}
+					return new MarshalledMercator.PickingInitResponseFromMarshalledMercator
+					{
+						ret = MercatorApi.Api.DataSetToXmlString(dataSet),
+						hash = text3,
+						isReadOnly = flag,
+						uniqueIdForExtApp = text2,
+						varQ = text4,
+						xamlChanged = text
+					};
+				}
+			}
+		}
+
+		private void CompleteSerialsWithoutAsk(BillingEngine billingEngine)
+		{
+			if (billingEngine.SerialSubEngine != null && billingEngine.SerialsRequired)
+			{
+				SerialSubEngine.CompleteEventHandler completeEventHandler = null;
+				try
+				{
+					completeEventHandler = delegate(object s, SerialSubEngine.CompleteEventArgs e)
+					{
+						e.Cancel = true;
+					};
+					billingEngine.SerialSubEngine.DuringComplete += completeEventHandler;
+					billingEngine.SerialSubEngine.Complete();
+				}
+				finally
+				{
+					billingEngine.SerialSubEngine.DuringComplete -= completeEventHandler;
+				}
+			}
+		}
+
+		private static string filterLiteral(object value)
+		{
+			return Convert.ToString(value).Replace("'", "''");
+		}
+
+		public MarshalledMercator.PickingSaveResponseFromMarshalledMercator PickingSave(MarshalledMercator.PickingSaveRequestForMarshalledMercator PickingSaveRequest)
+		{
+			string text = null;
+			string text2 = null;
+			this.hostName = PickingSaveRequest.hostName;
+			string text3 = this.checkDeviceId(PickingSaveRequest.deviceId, false);
+			if (text3 != null)
+			{
+				return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+				{
+					ret = text3
+				};
+			}
+			string text4 = this.mercatorMain.LoginForMercatorPenguinServer(PickingSaveRequest.idUser);
+			if (text4 != null)
+			{
+				return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+				{
+					ret = "ERROR:Login : " + text4
+				};
+			}
+			TypeVAEnum typeVAEnum = (TypeVAEnum)Enum.Parse(typeof(TypeVAEnum), PickingSaveRequest.billingTypeVA);
+			BillingEngine billingEngine = null;
+			if (PickingSaveRequest.uniqueIdForExtAppIn != null)
+			{
+				IEngine engine;
+				if (Globals.EnginesUsedByExtApp.TryGetValue(PickingSaveRequest.uniqueIdForExtAppIn, out engine))
+				{
+					billingEngine = (BillingEngine)engine;
+				}
+			}
+			MarshalledMercator.PickingSaveResponseFromMarshalledMercator result;
+			using (BillingEngine billingEngine2 = billingEngine ?? BillingEngine.InitExisting(typeVAEnum, PickingSaveRequest.billingType, PickingSaveRequest.billingDocs[0].billingId, PickingSaveRequest.billingDocs[0].billingJournal, PickingSaveRequest.billingDocs[0].billingPiece))
+			{
+				lock (billingEngine2)
+				{
+					if (billingEngine2.DataSet == null)
+					{
+						return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+						{
+							ret = "ERROR:Init : " + billingEngine2.LastError
+						};
+					}
+					if (billingEngine2.ReadOnly && !billingEngine2.ReadOnlyButTransformUpAllowed)
+					{
+						return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+						{
+							ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Record currently unmodifiable!", "Record momenteel niet wijzigbaar!", "Enregistrement temporairement non modifiable !")
+						};
+					}
+					if (!string.IsNullOrEmpty(billingEngine2.Hash) && !string.IsNullOrEmpty(PickingSaveRequest.hashFromPenguin) && billingEngine2.Hash != PickingSaveRequest.hashFromPenguin)
+					{
+						return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+						{
+							ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Dieses Dokument wurde während Ihrer Änderungen geändert und kann daher nicht gespeichert werden!", "This document was modified during your modifications and therefore cannot be saved!", "Dit document wordt tijdens uw wijzigingen gewijzigd en kan daarom niet worden opgeslagen!", "Ce document a été modifié pendant vos modifications et ne peut donc être sauvegardé !")
+						};
+					}
+					if (!string.IsNullOrEmpty(PickingSaveRequest.targetSequence))
+					{
+						string text5 = billingEngine2.Transform(PickingSaveRequest.targetSequence);
+						if (!string.IsNullOrEmpty(text5))
+						{
+							this.log("PickingSave :" + text5);
+							return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+							{
+								ret = text5
+							};
+						}
+						if (billingEngine == null && PickingSaveRequest.billingDocs.Count > 1)
+						{
+							string text6 = this.transformToExistingBilling(billingEngine2, PickingSaveRequest.billingType, PickingSaveRequest.billingDocs);
+							if (!string.IsNullOrWhiteSpace(text6))
+							{
+								this.log("PickingSave :" + text6);
+								return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+								{
+									ret = text6
+								};
+							}
+						}
+					}
+					if (PickingSaveRequest.transformInInit && !billingEngine2.IsModified)
+					{
+						billingEngine2.PIEDS["REFERENCE"] = billingEngine2.PIEDS["REFERENCE"];
+					}
+					string text7;
+					this.transformVarbinaryFromData(billingEngine2.PIEDS.Table, PickingSaveRequest.data, out text7, null);
+					if (!string.IsNullOrWhiteSpace(text7))
+					{
+						billingEngine2.DataSet.RejectChanges();
+						result = new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+						{
+							ret = "ERROR:" + text7
+						};
+					}
+					else
+					{
+						BillingEngine.PenguinServerBeforeValidateDataEventArgs penguinServerBeforeValidateDataEventArgs = new BillingEngine.PenguinServerBeforeValidateDataEventArgs(billingEngine2.TypeVA, billingEngine2.Id, billingEngine2.Journal, billingEngine2.Piece, PickingSaveRequest.idUser, PickingSaveRequest.data, PickingSaveRequest.deletedLines);
+						billingEngine2.OnPenguinServerBeforeValidateData(penguinServerBeforeValidateDataEventArgs);
+						if (!string.IsNullOrWhiteSpace(penguinServerBeforeValidateDataEventArgs.BlockingMessage))
+						{
+							billingEngine2.DataSet.RejectChanges();
+							result = new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+							{
+								ret = "ERROR:" + penguinServerBeforeValidateDataEventArgs.BlockingMessage
+							};
+						}
+						else
+						{
+							string text8 = this.validateData(PickingSaveRequest.data, "." + billingEngine2.TypeVA.ToString() + billingEngine2.Journal);
+							if (text8 != null)
+							{
+								billingEngine2.DataSet.RejectChanges();
+								result = new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+								{
+									ret = "ERROR:" + text8
+								};
+							}
+							else
+							{
+								string text9 = this.PlaceValuesInPied(billingEngine2, PickingSaveRequest.data, true);
+								if (!string.IsNullOrWhiteSpace(text9))
+								{
+									billingEngine2.DataSet.RejectChanges();
+									result = new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+									{
+										ret = text9
+									};
+								}
+								else
+								{
+									DataTable dataTable = null;
+									foreach (string text10 in PickingSaveRequest.deletedLines)
+									{
+										if (dataTable == null)
+										{
+											dataTable = billingEngine2.LIGNES.Copy();
+										}
+										DataRow dataRow = billingEngine2.LIGNES.RowsEnumerable((DataRow dr) => dr["DL_ID"].Equals(text10)).FirstOrDefault<DataRow>();
+										if (dataRow != null)
+										{
+											billingEngine2.LIGNES.Rows.Remove(dataRow);
+										}
+									}
+									if (Globals.MercatorOptions.Contains("MPLACE"))
+									{
+										billingEngine2.Disposed += new EventHandler(this.BillingEngine_Disposed_ifMplace);
+										billingEngine2.AfterInsertItem += new BillingEngine.AfterInsertItemEventHandler(this.BillingEngine_AfterInsertItem_Mplace);
+									}
+									DataSet dataSet = MercatorApi.Api.DataSetFromXmlString(PickingSaveRequest.xmlAddedLines);
+									if (dataSet == null || dataSet.Tables.Count == 0)
+									{
+										billingEngine2.DataSet.RejectChanges();
+										if (dataTable != null)
+										{
+											billingEngine2.LIGNES.Merge(dataTable);
+										}
+										billingEngine2.LIGNES.AcceptChanges();
+										result = new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+										{
+											ret = "ERROR:Invalid added lines table!"
+										};
+									}
+									else
+									{
+										foreach (object obj in dataSet.Tables[0].Rows)
+										{
+											DataRow dataRow2 = (DataRow)obj;
+											int num = billingEngine2.AppendLine();
+											Api.DataRowMerge(billingEngine2.LIGNES.Rows[num], dataRow2, true, new string[]
+											{
+												"ID_ARTICLE",
+												billingEngine2.VarQ,
+												"DL_ID"
+											}, false, true);
+											if (dataRow2["ID_ARTICLE"].ToString() != "" && !billingEngine2.InsertItem(dataRow2["ID_ARTICLE"].ToString(), billingEngine2.LIGNES.Rows[num], Convert.ToDouble(dataRow2[billingEngine2.VarQ]), true, true, true, true, true, true))
+											{
+												billingEngine2.DataSet.RejectChanges();
+												if (dataTable != null)
+												{
+													billingEngine2.LIGNES.Merge(dataTable);
+												}
+												billingEngine2.LIGNES.AcceptChanges();
+												return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+												{
+													ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Add Line", "Lijn Bijvoegen", "Ajouter Ligne") + " = " + dataRow2["ID_ARTICLE"].ToString() + " : " + billingEngine2.LastError
+												};
+											}
+											Api.DataRowMerge(billingEngine2.LIGNES.Rows[num], dataRow2, true, new string[]
+											{
+												"ID_ARTICLE",
+												"ID_MPLACE",
+												"DL_ID"
+											}, false, true);
+										}
+										if (PickingSaveRequest.data.ContainsKey("LOTMPLACE"))
+										{
+											DataSet dataSet2 = MercatorApi.Api.DataSetFromXmlString(PickingSaveRequest.data["LOTMPLACE"].ToString());
+											if (dataSet2 == null || dataSet2.Tables.Count == 0)
+											{
+												billingEngine2.DataSet.RejectChanges();
+												if (dataTable != null)
+												{
+													billingEngine2.LIGNES.Merge(dataTable);
+												}
+												billingEngine2.LIGNES.AcceptChanges();
+												return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+												{
+													ret = "ERROR:Invalid lot-mplace lines table!"
+												};
+											}
+											else
+											{
+												List<string> dl_idUse = new List<string>();
+												List<string> list = new List<string>();
+												if (Globals.MercatorOptions.Contains("LOT") && dataSet2.Tables[0].Columns.Contains("ID_LOT"))
+												{
+													list.Add("id_lot<>''");
+												}
+												if (Globals.MercatorOptions.Contains("MPLACE") && dataSet2.Tables[0].Columns.Contains("ID_MPLACE"))
+												{
+													list.Add("id_mplace<>''");
+												}
+												if (list.Count > 0)
+												{
+													foreach (DataRow dataRow3 in dataSet2.Tables[0].Select(string.Format("({0}) and {1}<>0", string.Join(" or ", list), billingEngine2.VarQ)))
+													{
+														DataRow[] source = (from r in billingEngine2.LIGNES.Select(string.Format("id_article='{0}' and {1}<>0", MarshalledMercator.filterLiteral(dataRow3["id_article"]), billingEngine2.VarQ)).AsEnumerable()
+														where !dl_idUse.Contains(r["dl_id"].ToString())
+														select r).ToArray();
+														if (source.Count<DataRow>() == 0)
+														{
+															billingEngine2.DataSet.RejectChanges();
+															if (dataTable != null)
+															{
+																billingEngine2.LIGNES.Merge(dataTable);
+															}
+															billingEngine2.LIGNES.AcceptChanges();
+															return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+															{
+																ret = "ERROR:Invalid lot-mplace lines table, original line not found!"
+															};
+														}
+														double num2 = Convert.ToDouble(dataRow3[billingEngine2.VarQ]);
+														for (;;)
+														{
+															foreach (DataRow dataRow4 in source)
+															{
+																if (Convert.ToDouble(dataRow4[billingEngine2.VarQ]).CompareTo(num2, Globals.N_DEC_Q) <= 0)
+																{
+																	num2 -= Convert.ToDouble(dataRow4[billingEngine2.VarQ]);
+																	if (Globals.MercatorOptions.Contains("LOT") && dataSet2.Tables[0].Columns.Contains("ID_LOT"))
+																	{
+																		dataRow4["ID_LOT"] = dataRow3["ID_LOT"].ToString();
+																	}
+																	if (Globals.MercatorOptions.Contains("MPLACE") && dataSet2.Tables[0].Columns.Contains("ID_MPLACE"))
+																	{
+																		dataRow4["ID_MPLACE"] = dataRow3["ID_MPLACE"].ToString();
+																	}
+																	dl_idUse.Add(dataRow4["dl_id"].ToString());
+																}
+																else if (Convert.ToDouble(dataRow4[billingEngine2.VarQ]).CompareTo(num2, Globals.N_DEC_Q) > 0)
+																{
+																	int num3 = billingEngine2.AppendLineAt(billingEngine2.LIGNES.Rows.IndexOf(dataRow4));
+																	Api.DataRowMerge(billingEngine2.LIGNES.Rows[num3], dataRow4, false, new string[]
+																	{
+																		"DL_ID"
+																	}, false);
+																	dataRow4[billingEngine2.VarQ] = num2;
+																	billingEngine2.LIGNES.Rows[num3][billingEngine2.VarQ] = Convert.ToDouble(billingEngine2.LIGNES.Rows[num3][billingEngine2.VarQ]) - num2;
+																	billingEngine2.UpdateAmounts();
+																	num2 = 0.0;
+																	if (Globals.MercatorOptions.Contains("LOT") && dataSet2.Tables[0].Columns.Contains("ID_LOT"))
+																	{
+																		dataRow4["ID_LOT"] = dataRow3["ID_LOT"].ToString();
+																	}
+																	if (Globals.MercatorOptions.Contains("MPLACE") && dataSet2.Tables[0].Columns.Contains("ID_MPLACE"))
+																	{
+																		dataRow4["ID_MPLACE"] = dataRow3["ID_MPLACE"].ToString();
+																	}
+																	dl_idUse.Add(dataRow4["dl_id"].ToString());
+																}
+																if (num2.CompareTo(0.0, Globals.N_DEC_Q) == 0)
+																{
+																	break;
+																}
+															}
+															if (num2.CompareTo(0.0, Globals.N_DEC_Q) == 0)
+															{
+																break;
+															}
+														}
+													}
+												}
+											}
+										}
+										if (billingEngine2.PIEDS.Table.Columns.Contains("SSCCPICKING") && !string.IsNullOrWhiteSpace(billingEngine2.PIEDS["SSCCPICKING"].ToString()))
+										{
+											DataSet dataSet3 = MercatorApi.Api.DataSetFromXmlString(billingEngine2.PIEDS["SSCCPICKING"].ToString());
+											if (dataSet3 == null || dataSet3.Tables.Count == 0)
+											{
+												billingEngine2.DataSet.RejectChanges();
+												if (dataTable != null)
+												{
+													billingEngine2.LIGNES.Merge(dataTable);
+												}
+												billingEngine2.LIGNES.AcceptChanges();
+												return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+												{
+													ret = "ERROR:Invalid sscc lines table!"
+												};
+											}
+											else
+											{
+												List<string> dl_idUse = new List<string>();
+												foreach (DataRow dataRow5 in dataSet3.Tables[0].Select("sscc<>'' and " + billingEngine2.VarQ + "<>0"))
+												{
+													DataTable lignes = billingEngine2.LIGNES;
+													string filterExpression = string.Concat(new object[]
+													{
+														"id_article='",
+														MarshalledMercator.filterLiteral(dataRow5["id_article"]),
+														"' and ",
+														billingEngine2.VarQ,
+														"<>0 and num_serie='",
+														MarshalledMercator.filterLiteral(dataRow5["num_serie"]),
+														"'",
+														MercatorUi.Globals.MercatorOptions.Contains("LOT") && dataSet3.Tables[0].Columns.Contains("id_lot") ? (" and isnull(id_lot,'')='" + MarshalledMercator.filterLiteral((dataRow5["id_lot"] == DBNull.Value) ? "" : dataRow5["id_lot"]) + "'") : "",
+														MercatorUi.Globals.MercatorOptions.Contains("MPLACE") && dataSet3.Tables[0].Columns.Contains("id_mplace") ? (" and isnull(id_mplace,'')='" + MarshalledMercator.filterLiteral((dataRow5["id_mplace"] == DBNull.Value) ? "" : dataRow5["id_mplace"]) + "'") : ""
+													});
+													DataRow[] source = (from r in lignes.Select(filterExpression).AsEnumerable()
+													where !dl_idUse.Contains(r["dl_id"].ToString())
+													select r).ToArray();
+													if (source.Count<DataRow>() == 0)
+													{
+														billingEngine2.DataSet.RejectChanges();
+														if (dataTable != null)
+														{
+															billingEngine2.LIGNES.Merge(dataTable);
+														}
+														billingEngine2.LIGNES.AcceptChanges();
+														return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+														{
+															ret = "ERROR:Invalid sscc lines table, original line not found!"
+														};
+													}
+													double num4 = Convert.ToDouble(dataRow5[billingEngine2.VarQ]);
+													for (;;)
+													{
+														foreach (DataRow dataRow6 in source)
+														{
+															if (Convert.ToDouble(dataRow6[billingEngine2.VarQ]).CompareTo(num4, Globals.N_DEC_Q) <= 0)
+															{
+																num4 -= Convert.ToDouble(dataRow6[billingEngine2.VarQ]);
+																dataRow6["SSCC"] = dataRow5["SSCC"].ToString();
+																dl_idUse.Add(dataRow6["dl_id"].ToString());
+															}
+															else if (Convert.ToDouble(dataRow6[billingEngine2.VarQ]).CompareTo(num4, Globals.N_DEC_Q) > 0)
+															{
+																int num5 = billingEngine2.AppendLineAt(billingEngine2.LIGNES.Rows.IndexOf(dataRow6));
+																Api.DataRowMerge(billingEngine2.LIGNES.Rows[num5], dataRow6, false, new string[]
+																{
+																	"DL_ID"
+																}, false);
+																dataRow6[billingEngine2.VarQ] = num4;
+																billingEngine2.LIGNES.Rows[num5][billingEngine2.VarQ] = Convert.ToDouble(billingEngine2.LIGNES.Rows[num5][billingEngine2.VarQ]) - num4;
+																billingEngine2.UpdateAmounts();
+																num4 = 0.0;
+																dataRow6["SSCC"] = dataRow5["SSCC"].ToString();
+																dl_idUse.Add(dataRow6["dl_id"].ToString());
+															}
+															if (num4.CompareTo(0.0, Globals.N_DEC_Q) == 0)
+															{
+																break;
+															}
+														}
+														if (num4.CompareTo(0.0, Globals.N_DEC_Q) == 0)
+														{
+															break;
+														}
+													}
+												}
+											}
+										}
+										if (billingEngine2.PIEDS.Table.Columns.Contains("PENGUIN_PICKING_TEMP") && !string.IsNullOrWhiteSpace(billingEngine2.PIEDS["PENGUIN_PICKING_TEMP"].ToString()))
+										{
+											billingEngine2.PIEDS["PENGUIN_PICKING_TEMP"] = "";
+										}
+										if (billingEngine2.PIEDS.Table.Columns.Contains("PENGUIN_PICKING_TEMP") && billingEngine2.PIEDS2.Count > 0 && !string.IsNullOrWhiteSpace(billingEngine2.PIEDS2[0]["PENGUIN_PICKING_TEMP"].ToString()))
+										{
+											billingEngine2.PIEDS2[0]["PENGUIN_PICKING_TEMP"] = "";
+										}
+										billingEngine2.DataSet.ExtendedProperties.AddOrUpdate("PenguinBeforeSaveAnswers", PickingSaveRequest.beforeSaveAnswers);
+										if (!billingEngine2.Save())
+										{
+											billingEngine2.DataSet.RejectChanges();
+											if (dataTable != null)
+											{
+												billingEngine2.LIGNES.Merge(dataTable);
+											}
+											billingEngine2.LIGNES.AcceptChanges();
+											result = new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+											{
+												ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Saving", "Opslaan", "Sauvegarde") + " : " + billingEngine2.LastError
+											};
+										}
+										else
+										{
+											result = new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+											{
+												hashForSaveOnly = text2,
+												savedId = billingEngine2.Id,
+												savedJournal = billingEngine2.Journal,
+												savedPiece = billingEngine2.Piece,
+												uniqueIdForExtApp = text
+											};
+										}
+									}
+								}
+							}
+						}
+					}
+				}
+			}
+			return result;
+		}
+
+		private void prepareDataTableLignesPicking(DataTable dt_lignes, string reqSql2ExtraColumns, bool removeFirstLine = false)
+		{
+			if (removeFirstLine && string.IsNullOrWhiteSpace(dt_lignes.Rows[0].Value<string>("ID_ARTICLE")))
+			{
+				dt_lignes.Rows.RemoveAt(0);
+			}
+			(from c in dt_lignes.ColumnsEnumerable()
+			select c).ToList<DataColumn>().ForEach(delegate(DataColumn c)
+			{
+				c.ReadOnly = false;
+			});
+			dt_lignes.Constraints.Clear();
+			dt_lignes.Columns.Remove("ID");
+			dt_lignes.Columns.Remove("JOURNAL");
+			dt_lignes.Columns.Remove("PIECE");
+			if (dt_lignes.Columns.Contains("ID_DEPOT"))
+			{
+				dt_lignes.Columns.Remove("ID_DEPOT");
+			}
+			dt_lignes.Columns.Remove("SERIE");
+			dt_lignes.Columns.Remove("RECNO");
+			dt_lignes.Columns.Remove("SEL");
+			if (dt_lignes.Columns.Contains("LIAISON"))
+			{
+				dt_lignes.Columns.Remove("LIAISON");
+			}
+			bool? flag = ((dt_lignes.DataSet != null) ? dt_lignes.DataSet.Tables[0].Columns.Contains("COMPICKING") : null);
+			if (flag.GetValueOrDefault())
+			{
+				dt_lignes.Columns.Add("COMPICKING");
+			}
+			if (Globals.MercatorOptions.Contains("LOT"))
+			{
+				this.addLibLot(dt_lignes);
+			}
+			this.addSavedAndReqSql2ExtraColumns(dt_lignes, reqSql2ExtraColumns, "ID_ARTICLE");
+		}
+	}
+}
