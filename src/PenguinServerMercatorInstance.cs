@@ -73,13 +73,13 @@ namespace MercatorPenguinServer
                         if (matSig.FieldList.ContainsKey(matSig.Letter1 + "_CREATION") && !sigSaveRequest.data.ContainsKey(matSig.Letter1 + "_CREATION"))
                             sigSaveRequest.data.Add(matSig.Letter1 + "_CREATION", DateTime.Now.Date);
 
-                        if (moduleSig == MercatorUi.Sig._SigEnum.sArticles && Globals.MercatorOptions.Contains("FAC") && sigSaveRequest.data.ContainsKey("S_DISPO"))
+                        if (moduleSig == MercatorUi.Sig._SigEnum.STOCK && Globals.MercatorOptions.Contains("FAC") && sigSaveRequest.data.ContainsKey("S_DISPO"))
                             sigSaveRequest.data["S_DISPO"] = false;
 
                         string strRef;
-                        if (moduleSig == MercatorUi.Sig._SigEnum.sArticles && sigSaveRequest.data.ContainsKey("S_MODELE"))
+                        if (moduleSig == MercatorUi.Sig._SigEnum.STOCK && sigSaveRequest.data.ContainsKey("S_MODELE"))
                             strRef = sigSaveRequest.data["S_MODELE"].ToString();
-                        else if (moduleSig != MercatorUi.Sig._SigEnum.sArticles && sigSaveRequest.data.ContainsKey(matSig.Letter1 + "_NOM"))
+                        else if (moduleSig != MercatorUi.Sig._SigEnum.STOCK && sigSaveRequest.data.ContainsKey(matSig.Letter1 + "_NOM"))
                             strRef = sigSaveRequest.data[matSig.Letter1 + "_NOM"].ToString();
                         else
                             strRef = Api.Ident();
@@ -95,7 +95,7 @@ namespace MercatorPenguinServer
                             return new SigSaveResponseFromMarshalledMercator(){ret = "ERROR:NewId : " + ex.Message};
                         }
 
-                        if (moduleSig == MercatorUi.Sig._SigEnum.sClients || moduleSig == MercatorUi.Sig._SigEnum.sFournisseurs)
+                        if (moduleSig == MercatorUi.Sig._SigEnum.CLI || moduleSig == MercatorUi.Sig._SigEnum.FOU)
                         {
                             // recherche compte
                             string zn_compta = sigSaveRequest.data.ContainsKey(matSig.Letter1 + "_IDCOMPTA") ? sigSaveRequest.data[matSig.Letter1 + "_IDCOMPTA"].ToString().Trim() : "";
@@ -145,7 +145,7 @@ namespace MercatorPenguinServer
                         if (ds == null)
                             return new SigSaveResponseFromMarshalledMercator(){ret = "ERROR:Select existing row : " + Api.GetLastError()};
                         if (ds.Tables[0].Rows.Count == 0)
-                            return new SigSaveResponseFromMarshalledMercator(){ret = "ERROR:" + Api.Iif_langue(Globals.Langue, MercatorApi.IifLangueEnum.Not_found_this)};
+                            return new SigSaveResponseFromMarshalledMercator(){ret = "ERROR:" + Api.Iif_langue(Globals.Langue, MercatorApi.IifLangueEnum.ObjetInexistant)};
                         Api.TrimEndDataTable(ds.Tables[0]);
                         dr = ds.Tables[0].Rows[0];
                         idSig = dr[matSig.Letter1 + "_id"].ToString();
@@ -172,7 +172,7 @@ namespace MercatorPenguinServer
                     }
 
                     // Calcul 
-                    if (moduleSig == MercatorUi.Sig._SigEnum.sArticles && Globals.Params.ContainsKey("PRX_VAL") && Globals.Params["PRX_VAL"] == "OUI" && matSig.FieldList.ContainsKey(matSig.Letter1 + "_CALCUL"))
+                    if (moduleSig == MercatorUi.Sig._SigEnum.STOCK && Globals.Params.ContainsKey("PRX_VAL") && Globals.Params["PRX_VAL"] == "OUI" && matSig.FieldList.ContainsKey(matSig.Letter1 + "_CALCUL"))
                     {
                         string retScript = MercatorUi.Forms.Sig.SigObjects.ScriptCalculator.ExecScript(matSig, dr);
                         if (retScript != null)

@@ -133,7 +133,7 @@ namespace MercatorPenguinServer.MultiMain {
 						return new InventorySaveResponseFromMarshalledMercator() { ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Dieses Inventar wurde während Ihrer Änderungen geändert und kann daher nicht gespeichert werden!", "This inventory was modified during your modifications and therefore cannot be saved!", "Deze inventaris wordt tijdens uw wijzigingen gewijzigd en kan daarom niet worden opgeslagen!", "Cet inventaire a été modifié pendant vos modifications et ne peut donc être sauvegardé !") };
 				}
 
-				transformVarbinaryFromData(inventoryEngine.PIEDS_D.Table, inventorySaveRequest.data, out var varbinParseError, filterColumns: null);
+				transformVarbinaryFromData(inventoryEngine.PIEDS_D.Table, inventorySaveRequest.data, out var varbinParseError, ignoreKey: null);
 				if(!string.IsNullOrWhiteSpace(varbinParseError))
 					return new InventorySaveResponseFromMarshalledMercator() { ret = "ERROR:" + varbinParseError };
 

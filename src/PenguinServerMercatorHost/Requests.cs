@@ -1420,4 +1420,38 @@ namespace MercatorPenguinServer
       get => string.IsNullOrWhiteSpace(Api.Right(Id, Id.Length - 36)) ? "&nbsp;" : Api.Right(Id, Id.Length - 36);
     }
   }
+
+  [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
+  public class DoInMercatorInstanceDescriptor
+  {
+    public string Assembly
+    {
+      get; set;
+    }
+    public string ClassName
+    {
+      get; set;
+    }
+    public string MethodName
+    {
+      get; set;
+    }
+    public string Parameter
+    {
+      get; set;
+    }
+  }
+
+  [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
+  public class DoInMercatorInstanceResult
+  {
+    public string Error
+    {
+      get; set;
+    }
+    public string Result
+    {
+      get; set;
+    }
+  }
 }

@@ -7,7 +7,6 @@ using System.Threading;
 using ThreadState = System.Threading.ThreadState;
 using MercatorPenguinServer.MultiMain;
 using System.Reflection;
-using PenguinServer;
 using System.Linq;
 using System.Text.Json;
 using MercatorUi;

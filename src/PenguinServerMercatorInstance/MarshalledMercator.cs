@@ -1,6 +1,6 @@
-using MercatorTunnel;
 using System;
 using MercatorUi;
+using ICustomizers = MercatorUi.ICustomizers;
 using MercatorApi;
 using System.Data;
 using MercatorController;
@@ -55,7 +55,7 @@ namespace MercatorPenguinServer.MultiMain
             }
 
 
-            if (billingEngine.TypeVA == TypeVAEnum.VENTE)
+            if (billingEngine.TypeVA == TypeVAEnum.V)
                 addedLinesV = new Dictionary<string, BillingEngine.PricingInfosV>();
             else
                 addedLinesA = new Dictionary<string, BillingEngine.PricingInfosA>();
@@ -72,7 +72,7 @@ namespace MercatorPenguinServer.MultiMain
                 BillingEngine.AfterInsertItemEventHandler eh; billingEngine.AfterInsertItem += eh =
                     (object sender, BillingEngine.AfterInsertItemEventArgs e) =>
                     {
-                        if (billingEngine.TypeVA == TypeVAEnum.VENTE)
+                        if (billingEngine.TypeVA == TypeVAEnum.V)
                             addedLinesV.Add(billingEngine.LIGNES.Rows[nLigne]["dl_id"].ToString(), (BillingEngine.PricingInfosV)e.PricingInfosV);
                         else
                             addedLinesA.Add(billingEngine.LIGNES.Rows[nLigne]["dl_id"].ToString(), (BillingEngine.PricingInfosA)e.PricingInfosA);
@@ -117,7 +117,7 @@ namespace MercatorPenguinServer.MultiMain
                 if(billingEngine.LIGNES2!=null && !(Convert.ToInt16(billingEngine.PIEDS2[0]["type"])>(Globals.Params["WARN_QV3"]=="OUI"?3:2)) )
                     qTotInSavedTemp = billingEngine.LIGNES2.RowsEnumerable(p => p["id_article"].Equals(drStock["s_id"].ToString().TrimEnd())).Sum(p => Convert.ToDouble(p["q"]));
 
-                if (billingEngine.TypeVA == TypeVAEnum.VENTE)
+                if (billingEngine.TypeVA == TypeVAEnum.V)
                     dispo += qTotInSavedTemp;
                 else
                     dispo -= qTotInSavedTemp;
@@ -135,7 +135,7 @@ namespace MercatorPenguinServer.MultiMain
             billingEngine.UpdateAmounts();
             ds.Tables.RemoveAt(1);//on vide pour ne pas avoir de trucs inattendus qui si balades plus tard..
 
-            if (billingEngine.TypeVA == TypeVAEnum.VENTE)
+            if (billingEngine.TypeVA == TypeVAEnum.V)
             {
                 foreach (var kvp in addedLinesV)
                 {

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Reflection.Emit;
 using System.ComponentModel.DataAnnotations;
 using System.IO.MemoryMappedFiles;
-using MercatorTunnel;
 
 class Program
 {

@@ -7,6 +7,7 @@ using MercatorPenguin;
 using MercatorExtensions;
 using MercatorPenguinServer.FileView;
 using MercatorUi.Engine.Gescom;
+using Billing = MercatorUi.Engine.Gescom.Billing;
 using Microsoft.Data.SqlClient;
 using System.Text;
 using static MercatorUi.Reporting.ReportingStatic;
@@ -95,7 +96,7 @@ namespace MercatorPenguinServer.MultiMain
                     }
                     // Suivant le type de bille, il peut être nécessaire de modifier le tier, le mode de règlement ou autre chose lorsqu'on modifie le tier du pied.
                     // Le pied existant est donc éventuellement modifié et le check doit être fait après seulement.
-                    if ((billingEngine.Type == 5 || billingSaveRequest.withLines) && billingEngine.TypeVA == Billing.TypeVAEnum.Sales && billingSaveRequest.data.ContainsKey("ID_CLI") && (idCli = billingSaveRequest.data["ID_CLI"] as string) != null && billingEngine.PIEDS["ID_CLI"].ToString() != idCli)
+                    if ((billingEngine.Type == 5 || billingSaveRequest.withLines) && billingEngine.TypeVA == Billing.TypeVAEnum.V && billingSaveRequest.data.ContainsKey("ID_CLI") && (idCli = billingSaveRequest.data["ID_CLI"] as string) != null && billingEngine.PIEDS["ID_CLI"].ToString() != idCli)
                     {
                         if (string.IsNullOrWhiteSpace(idCli))
                         {
@@ -108,7 +109,7 @@ namespace MercatorPenguinServer.MultiMain
                             return new BillingSaveResponseFromMarshalledMercator() { ret = "ERROR:" + MercatorUi._Divers.Iif_langue(MercatorUi.Globals.Langue, "Fehler bei der Kundenauswahl!", "Customer selection error!", "Fout in klantkeuze!", "Erreur sélection client !") + (string.IsNullOrEmpty(billingEngine.LastError) ? "" : "\r\n" + billingEngine.LastError) };
                         }
                     }
-                    else if (billingSaveRequest.withLines && billingEngine.TypeVA == Billing.TypeVAEnum.Purchase && billingSaveRequest.data.ContainsKey("ID_FOU") && (idFou = billingSaveRequest.data["ID_FOU"] as string) != null && billingEngine.PIEDS["ID_FOU"].ToString() != idFou)
+                    else if (billingSaveRequest.withLines && billingEngine.TypeVA == Billing.TypeVAEnum.A && billingSaveRequest.data.ContainsKey("ID_FOU") && (idFou = billingSaveRequest.data["ID_FOU"] as string) != null && billingEngine.PIEDS["ID_FOU"].ToString() != idFou)
                     {
                         if (string.IsNullOrWhiteSpace(idFou))
                         {
@@ -243,7 +244,7 @@ namespace MercatorPenguinServer.MultiMain
                             }
                         }
                     }
-                    if (billingEngine.Type == 5 && billingEngine.TypeVA == Billing.TypeVAEnum.Sales)
+                    if (billingEngine.Type == 5 && billingEngine.TypeVA == Billing.TypeVAEnum.V)
                     {
                         var errorAmountRecu = updateAmountRecu(billingEngine, billingSaveRequest.data);
                         if (errorAmountRecu != null)
@@ -328,7 +329,7 @@ namespace MercatorPenguinServer.MultiMain
                             destRepPdf = "<" + MercatorApi.Api.SqlFilePathRoots.Nom.ToString() + @"\Pdf\";
                         if (destRepPdf != null && MercatorApi.Api.IsPathForSqlFileView(destRepPdf))
                         {
-                            var outputDescriptorExport = new MercatorUi.Reporting.OutputDescriptorExport() { Format = MercatorUi.Reporting.ExportReportEnum.PDF, OpenAfter = MercatorUi.Reporting.ExportOpenAfterEnum.No, ExportToBytes = true };
+                            var outputDescriptorExport = new MercatorUi.Reporting.OutputDescriptorExport() { Format = MercatorUi.Reporting.ExportReportEnum.Pdf, OpenAfter = MercatorUi.Reporting.ExportOpenAfterEnum.No, ExportToBytes = true };
                             var outputDescriptors = new List<MercatorUi.Reporting.OutputDescriptor>() { outputDescriptorExport };
                             var dataSetForPreview = billingEngine.PrepareDataSetForPrint();
                             var parametersForPreview = billingEngine.PrepareParametersForPrint();

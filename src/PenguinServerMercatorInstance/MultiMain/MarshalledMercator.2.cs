@@ -3,25 +3,16 @@ using MercatorExtensions;
 using MercatorUi;
 using MercatorUi.Engine;
 using MercatorUi.Engine.Gescom;
-using MercatorUi.GeddDoc;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using MercatorUi.Engine.Divers;
-using MercatorApi.Source;
-using MercatorUi.Client;
-using MercatorApi.Connect;
-using System.Data.SqlClient;
 using MercatorUi.Interfaces;
-using static MercatorUi.GeddDoc.GeneralArchiverWinForms;
 using System.Text.Json;
 using MercatorUi.Engine.Gescom.Billing;
-using static MercatorUi.Livreurs.DeliveryManager;
 using static MercatorUi.Engine.Gescom.TransferEngine;
 using MercatorPenguinServer;
 using System.Text.Json.Serialization.Metadata;
-using PenguinServer;
 
 namespace MercatorPenguinServer.MultiMain
 {

@@ -1,11 +1,9 @@
 using MercatorUi.Engine.Gescom;
-using MercatorAdapter;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Data;
-using MercatorApi.Interfaces;
 using MercatorApi;
 using MercatorUi.Engine;
 using MercatorUi;
@@ -55,7 +53,7 @@ namespace MercatorPenguinServer.MultiMain
 			Api.LastError = "";
 			object o = Api.ZselectDirect(Globals.RepData, sql,
 				new MercatorApi.MercatorSqlParam("@journal", billingTargetSequence, SqlDbType.Char),
-				new MercatorApi.MercatorSqlParam("@module", billingEngine.TypeVA == MercatorUi.Engine.Gescom.Billing.TypeVAEnum.Client ? 1 : 2));
+				new MercatorApi.MercatorSqlParam("@module", billingEngine.TypeVA == MercatorUi.Engine.Gescom.Billing.TypeVAEnum.V ? 1 : 2));
 			if (o == null && !string.IsNullOrEmpty(Api.LastError))
 				return "ERROR:Select TargetSequence : " + Api.LastError;
 			if (o == null)

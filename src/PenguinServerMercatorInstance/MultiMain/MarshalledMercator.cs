@@ -17,7 +17,7 @@ namespace MercatorPenguinServer.MultiMain
 {
 	public partial class MarshalledMercator : IDisposable
 	{
-		public MarshalledMercator.PickingInitResponseFromMarshalledMercator PickingInit(MarshalledMercator.PickingInitRequestForMarshalledMercator PickingInitRequest)
+		public PickingInitResponseFromMarshalledMercator PickingInit(PickingInitRequestForMarshalledMercator PickingInitRequest)
 		{
 			string text = null;
 			string text2 = null;
@@ -28,7 +28,7 @@ namespace MercatorPenguinServer.MultiMain
 			string text5 = this.checkDeviceId(PickingInitRequest.deviceId, true);
 			if (text5 != null)
 			{
-				return new MarshalledMercator.PickingInitResponseFromMarshalledMercator
+				return new PickingInitResponseFromMarshalledMercator
 				{
 					ret = text5
 				};
@@ -36,7 +36,7 @@ namespace MercatorPenguinServer.MultiMain
 			string text6 = this.mercatorMain.LoginForMercatorPenguinServer(PickingInitRequest.idUser);
 			if (text6 != null)
 			{
-				return new MarshalledMercator.PickingInitResponseFromMarshalledMercator
+				return new PickingInitResponseFromMarshalledMercator
 				{
 					ret = "ERROR:Login : " + text6
 				};
@@ -49,21 +49,21 @@ namespace MercatorPenguinServer.MultiMain
 				{
 					if (billingEngine.DataSet == null)
 					{
-						return new MarshalledMercator.PickingInitResponseFromMarshalledMercator
+						return new PickingInitResponseFromMarshalledMercator
 						{
 							ret = "ERROR:Init : " + billingEngine.LastError
 						};
 					}
 					if (billingEngine.ReadOnly && !billingEngine.ReadOnlyButTransformUpAllowed)
 					{
-						return new MarshalledMercator.PickingInitResponseFromMarshalledMercator
+						return new PickingInitResponseFromMarshalledMercator
 						{
 							ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Record currently unmodifiable!", "Record momenteel niet wijzigbaar!", "Enregistrement temporairement non modifiable !")
 						};
 					}
 					if (billingEngine.ReadOnlyButTransformUpAllowed && string.IsNullOrWhiteSpace(PickingInitRequest.billingTargetSequence))
 					{
-						return new MarshalledMercator.PickingInitResponseFromMarshalledMercator
+						return new PickingInitResponseFromMarshalledMercator
 						{
 							ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Record currently unmodifiable!", "Record momenteel niet wijzigbaar!", "Enregistrement temporairement non modifiable(2) !")
 						};
@@ -73,7 +73,7 @@ namespace MercatorPenguinServer.MultiMain
 						if (PickingInitRequest.billingTargetSequence.Equals(billingEngine.Journal, StringComparison.InvariantCultureIgnoreCase))
 						{
 							this.log("PickingInit : BillingTargetSequence \"" + PickingInitRequest.billingTargetSequence + "\" should not be equal to source sequence!");
-							return new MarshalledMercator.PickingInitResponseFromMarshalledMercator
+							return new PickingInitResponseFromMarshalledMercator
 							{
 								ret = "PickingInit : BillingTargetSequence \"" + PickingInitRequest.billingTargetSequence + "\" should not be equal to source sequence!"
 							};
@@ -82,21 +82,21 @@ namespace MercatorPenguinServer.MultiMain
 						if (!string.IsNullOrEmpty(text7))
 						{
 							this.log("PickingInit :" + text7);
-							return new MarshalledMercator.PickingInitResponseFromMarshalledMercator
+							return new PickingInitResponseFromMarshalledMercator
 							{
 								ret = text7
 							};
 						}
 						if (PickingInitRequest.billingDocs.Count > 1)
 						{
-							List<MarshalledMercator.BillingDoc> list = new List<MarshalledMercator.BillingDoc>();
+							List<BillingDoc> list = new List<BillingDoc>();
 							list.AddRange(PickingInitRequest.billingDocs);
 							list.Remove(list[0]);
 							string text8 = this.transformToExistingBilling(billingEngine, PickingInitRequest.billingType, list);
 							if (!string.IsNullOrWhiteSpace(text8))
 							{
 								this.log("PickingInit :" + text8);
-								return new MarshalledMercator.PickingInitResponseFromMarshalledMercator
+								return new PickingInitResponseFromMarshalledMercator
 								{
 									ret = text8
 								};
@@ -119,14 +119,14 @@ namespace MercatorPenguinServer.MultiMain
 						text = this.xmlDoc.OuterXml;
 					}
 					billingEngine.TagString = "BillingEngineWithLines_" + PickingInitRequest.deviceId;
-					billingEngine.TagDateTime = new DateTime?(DateTime.Now);
+					billingEngine.TagDateTime = DateTime.Now;
 					billingEngine.BeforeDisposing += new CancelEventHandler(this.BillingEngine_BeforeDisposing_if_withLines);
 					text2 = billingEngine.UniqueIdForExtApp;
 					if (billingEngine.Tag == null)
 					{
 						billingEngine.Tag = new EngineCloser(billingEngine, PickingInitRequest.autoCloseBillingEngine, new EngineCloser.GenericDelegateVoid1String(this.log));
 					}
-					return new MarshalledMercator.PickingInitResponseFromMarshalledMercator
+					return new PickingInitResponseFromMarshalledMercator
 					{
 						ret = MercatorApi.Api.DataSetToXmlString(dataSet),
 						hash = text3,
@@ -165,7 +165,7 @@ namespace MercatorPenguinServer.MultiMain
 			return Convert.ToString(value).Replace("'", "''");
 		}
 
-		public MarshalledMercator.PickingSaveResponseFromMarshalledMercator PickingSave(MarshalledMercator.PickingSaveRequestForMarshalledMercator PickingSaveRequest)
+		public PickingSaveResponseFromMarshalledMercator PickingSave(PickingSaveRequestForMarshalledMercator PickingSaveRequest)
 		{
 			string text = null;
 			string text2 = null;
@@ -173,7 +173,7 @@ namespace MercatorPenguinServer.MultiMain
 			string text3 = this.checkDeviceId(PickingSaveRequest.deviceId, false);
 			if (text3 != null)
 			{
-				return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+				return new PickingSaveResponseFromMarshalledMercator
 				{
 					ret = text3
 				};
@@ -181,7 +181,7 @@ namespace MercatorPenguinServer.MultiMain
 			string text4 = this.mercatorMain.LoginForMercatorPenguinServer(PickingSaveRequest.idUser);
 			if (text4 != null)
 			{
-				return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+				return new PickingSaveResponseFromMarshalledMercator
 				{
 					ret = "ERROR:Login : " + text4
 				};
@@ -196,28 +196,28 @@ namespace MercatorPenguinServer.MultiMain
 					billingEngine = (BillingEngine)engine;
 				}
 			}
-			MarshalledMercator.PickingSaveResponseFromMarshalledMercator result;
+			PickingSaveResponseFromMarshalledMercator result;
 			using (BillingEngine billingEngine2 = billingEngine ?? BillingEngine.InitExisting(typeVAEnum, PickingSaveRequest.billingType, PickingSaveRequest.billingDocs[0].billingId, PickingSaveRequest.billingDocs[0].billingJournal, PickingSaveRequest.billingDocs[0].billingPiece))
 			{
 				lock (billingEngine2)
 				{
 					if (billingEngine2.DataSet == null)
 					{
-						return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+						return new PickingSaveResponseFromMarshalledMercator
 						{
 							ret = "ERROR:Init : " + billingEngine2.LastError
 						};
 					}
 					if (billingEngine2.ReadOnly && !billingEngine2.ReadOnlyButTransformUpAllowed)
 					{
-						return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+						return new PickingSaveResponseFromMarshalledMercator
 						{
 							ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Record currently unmodifiable!", "Record momenteel niet wijzigbaar!", "Enregistrement temporairement non modifiable !")
 						};
 					}
 					if (!string.IsNullOrEmpty(billingEngine2.Hash) && !string.IsNullOrEmpty(PickingSaveRequest.hashFromPenguin) && billingEngine2.Hash != PickingSaveRequest.hashFromPenguin)
 					{
-						return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+						return new PickingSaveResponseFromMarshalledMercator
 						{
 							ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Dieses Dokument wurde während Ihrer Änderungen geändert und kann daher nicht gespeichert werden!", "This document was modified during your modifications and therefore cannot be saved!", "Dit document wordt tijdens uw wijzigingen gewijzigd en kan daarom niet worden opgeslagen!", "Ce document a été modifié pendant vos modifications et ne peut donc être sauvegardé !")
 						};
@@ -228,7 +228,7 @@ namespace MercatorPenguinServer.MultiMain
 						if (!string.IsNullOrEmpty(text5))
 						{
 							this.log("PickingSave :" + text5);
-							return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+							return new PickingSaveResponseFromMarshalledMercator
 							{
 								ret = text5
 							};
@@ -239,7 +239,7 @@ namespace MercatorPenguinServer.MultiMain
 							if (!string.IsNullOrWhiteSpace(text6))
 							{
 								this.log("PickingSave :" + text6);
-								return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+								return new PickingSaveResponseFromMarshalledMercator
 								{
 									ret = text6
 								};
@@ -255,7 +255,7 @@ namespace MercatorPenguinServer.MultiMain
 					if (!string.IsNullOrWhiteSpace(text7))
 					{
 						billingEngine2.DataSet.RejectChanges();
-						result = new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+						result = new PickingSaveResponseFromMarshalledMercator
 						{
 							ret = "ERROR:" + text7
 						};
@@ -267,7 +267,7 @@ namespace MercatorPenguinServer.MultiMain
 						if (!string.IsNullOrWhiteSpace(penguinServerBeforeValidateDataEventArgs.BlockingMessage))
 						{
 							billingEngine2.DataSet.RejectChanges();
-							result = new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+							result = new PickingSaveResponseFromMarshalledMercator
 							{
 								ret = "ERROR:" + penguinServerBeforeValidateDataEventArgs.BlockingMessage
 							};
@@ -278,7 +278,7 @@ namespace MercatorPenguinServer.MultiMain
 							if (text8 != null)
 							{
 								billingEngine2.DataSet.RejectChanges();
-								result = new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+								result = new PickingSaveResponseFromMarshalledMercator
 								{
 									ret = "ERROR:" + text8
 								};
@@ -289,7 +289,7 @@ namespace MercatorPenguinServer.MultiMain
 								if (!string.IsNullOrWhiteSpace(text9))
 								{
 									billingEngine2.DataSet.RejectChanges();
-									result = new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+									result = new PickingSaveResponseFromMarshalledMercator
 									{
 										ret = text9
 									};
@@ -323,7 +323,7 @@ namespace MercatorPenguinServer.MultiMain
 											billingEngine2.LIGNES.Merge(dataTable);
 										}
 										billingEngine2.LIGNES.AcceptChanges();
-										result = new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+										result = new PickingSaveResponseFromMarshalledMercator
 										{
 											ret = "ERROR:Invalid added lines table!"
 										};
@@ -348,7 +348,7 @@ namespace MercatorPenguinServer.MultiMain
 													billingEngine2.LIGNES.Merge(dataTable);
 												}
 												billingEngine2.LIGNES.AcceptChanges();
-												return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+												return new PickingSaveResponseFromMarshalledMercator
 												{
 													ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Add Line", "Lijn Bijvoegen", "Ajouter Ligne") + " = " + dataRow2["ID_ARTICLE"].ToString() + " : " + billingEngine2.LastError
 												};
@@ -371,7 +371,7 @@ namespace MercatorPenguinServer.MultiMain
 													billingEngine2.LIGNES.Merge(dataTable);
 												}
 												billingEngine2.LIGNES.AcceptChanges();
-												return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+												return new PickingSaveResponseFromMarshalledMercator
 												{
 													ret = "ERROR:Invalid lot-mplace lines table!"
 												};
@@ -403,7 +403,7 @@ namespace MercatorPenguinServer.MultiMain
 																billingEngine2.LIGNES.Merge(dataTable);
 															}
 															billingEngine2.LIGNES.AcceptChanges();
-															return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+															return new PickingSaveResponseFromMarshalledMercator
 															{
 																ret = "ERROR:Invalid lot-mplace lines table, original line not found!"
 															};
@@ -472,7 +472,7 @@ namespace MercatorPenguinServer.MultiMain
 													billingEngine2.LIGNES.Merge(dataTable);
 												}
 												billingEngine2.LIGNES.AcceptChanges();
-												return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+												return new PickingSaveResponseFromMarshalledMercator
 												{
 													ret = "ERROR:Invalid sscc lines table!"
 												};
@@ -506,7 +506,7 @@ namespace MercatorPenguinServer.MultiMain
 															billingEngine2.LIGNES.Merge(dataTable);
 														}
 														billingEngine2.LIGNES.AcceptChanges();
-														return new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+														return new PickingSaveResponseFromMarshalledMercator
 														{
 															ret = "ERROR:Invalid sscc lines table, original line not found!"
 														};
@@ -566,14 +566,14 @@ namespace MercatorPenguinServer.MultiMain
 												billingEngine2.LIGNES.Merge(dataTable);
 											}
 											billingEngine2.LIGNES.AcceptChanges();
-											result = new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+											result = new PickingSaveResponseFromMarshalledMercator
 											{
 												ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Saving", "Opslaan", "Sauvegarde") + " : " + billingEngine2.LastError
 											};
 										}
 										else
 										{
-											result = new MarshalledMercator.PickingSaveResponseFromMarshalledMercator
+											result = new PickingSaveResponseFromMarshalledMercator
 											{
 												hashForSaveOnly = text2,
 												savedId = billingEngine2.Id,

@@ -11,7 +11,7 @@ using MercatorUi.Sig;
 using MercatorExtensions;
 using MercatorUi.Interfaces;
 using MercatorUi.Engine.Gescom;
-using MercatorTunnel.Utilities;
+using Billing = MercatorUi.Engine.Gescom.Billing;
 using MercatorPenguinServer.MultiMain;
 
 namespace MercatorPenguinServer.MultiMain
@@ -155,12 +155,12 @@ namespace MercatorPenguinServer.MultiMain
                 if (targetSigSearchRequest.params2?.ContainsKey("@context")==true) targetSigSearchRequest.params2.Remove("@context");
 
 
-                if (sigEnum == _SigEnum.E_Article)
+                if (sigEnum == _SigEnum.STOCK)
                 {
                     if (targetSigSearchRequest.reqSql2?.StartsWith("InventoryInsertItem")==true && Globals.Params["CHECK_SER"] != "3")
                         targetSigSearchRequest.complWhere = targetSigSearchRequest.complWhere.Replace("and (S_SERIE=0)", "");
 
-                    var sigStock = (SigStock)_SigsStatic.SigByModule(_SigEnum.E_Article);
+                    var sigStock = (SigStock)_SigsStatic.SigByModule(_SigEnum.STOCK);
 
                     // Cas ou le paramètre Utilisateur OUVRE_DEPT est utilisé
                     var w = string.IsNullOrEmpty(targetSigSearchRequest.complWhere) ? "" : $" and ({targetSigSearchRequest.complWhere})";
@@ -214,7 +214,7 @@ namespace MercatorPenguinServer.MultiMain
 
                 var plusValues = new Dictionary<string, object>();
 
-                if (be != null && sigEnum == _SigEnum.E_Article)
+                if (be != null && sigEnum == _SigEnum.STOCK)
                 {
                     be.TagDateTime = DateTime.Now;
 
@@ -234,7 +234,7 @@ namespace MercatorPenguinServer.MultiMain
 
                     if ((targetSigSearchRequest.paramsForBillingEngine?.ContainsKey("ID_TIERS") == true) &&
                         (targetSigSearchRequest.paramsForBillingEngine["ID_TIERS"] != be.PIEDS[
-                            be.TypeVA == Billing.TypeVAEnum.Client ? "ID_CLI" : "ID_FOU"]))
+                            be.TypeVA == Billing.TypeVAEnum.V ? "ID_CLI" : "ID_FOU"]))
                     {
                         be.ApplyCustomerSupplier(targetSigSearchRequest.paramsForBillingEngine["ID_TIERS"].ToString());
                     }
@@ -632,7 +632,7 @@ group by id_article
 
                             if (lotsRequired && idLot == null) withSpecificLot = true; else if (lotsRequired && idLot != null) targetSigSearchRequest.reqSql2 = targetSigSearchRequest.reqSql2.Replace("%id_lot%", Api.UnquoteSql(idLot));
 
-                            if (!serialsRequired || !_SigsStatic.SigByModule(_SigEnum.E_Article).FieldList.ContainsKey("S_SERIE"))
+                            if (!serialsRequired || !_SigsStatic.SigByModule(_SigEnum.STOCK).FieldList.ContainsKey("S_SERIE"))
                                 targetSigSearchRequest.reqSql2 = targetSigSearchRequest.reqSql2.Replace("%reqSql2ExtraColumns%", ",cast(0 as bit) as serie__ %reqSql2ExtraColumns%");
                             else
                                 targetSigSearchRequest.reqSql2 = targetSigSearchRequest.reqSql2.Replace("%reqSql2ExtraColumns%", ",stock.s_serie as serie__ %reqSql2ExtraColumns%");
@@ -652,7 +652,7 @@ group by id_article
                             if (Globals.MercatorOptions.Contains("MPLACE"))
                                 targetSigSearchRequest.reqSql2 = targetSigSearchRequest.reqSql2.Replace("%reqSql2ExtraColumns%", ",stock.s_mplace %reqSql2ExtraColumns%");
 
-                            if (_SigsStatic.SigByModule(_SigEnum.E_Article).FieldList.ContainsKey("S_SERIE") && Convert.ToBoolean(targetSigSearchRequest.params2["SerialsRequired"]))
+                            if (_SigsStatic.SigByModule(_SigEnum.STOCK).FieldList.ContainsKey("S_SERIE") && Convert.ToBoolean(targetSigSearchRequest.params2["SerialsRequired"]))
                                 targetSigSearchRequest.reqSql2 = targetSigSearchRequest.reqSql2.Replace("%reqSql2ExtraColumns%", ",stock.s_serie as serie__ %reqSql2ExtraColumns%");
                             else
                                 targetSigSearchRequest.reqSql2 = targetSigSearchRequest.reqSql2.Replace("%reqSql2ExtraColumns%", ",cast(0 as bit) as serie__ %reqSql2ExtraColumns%");
@@ -671,7 +671,7 @@ group by id_article
                         }
 
                         if (!string.IsNullOrEmpty(targetSigSearchRequest.reqSql2)) targetSigSearchRequest.reqSql2 = targetSigSearchRequest.reqSql2.Replace("dbo.XDESIGN_X",
-                            "dbo.XDESIGN_" + MercatorController.Globals.Langue.ToString());
+                            "dbo.XDESIGN_" + MercatorUi.Globals.Langue.ToString());
 
                         var hasWarning = sig.FieldList.ContainsKey(sig.Letter1 + "_WARNING") && ((MercatorUi._BaseClasses.FieldDescriptor)sig.FieldList[sig.Letter1 + "_WARNING"]).IsString;
                         string sx = $@"select rtrim(t.{sig.Letter1}_id) as id,isnull(dbo.LIBTARGETSIG_{targetSigSearchRequest.smodule}(t.{sig.Letter1}_id,'{Globals.Langue}'),'?') as lib{
@@ -704,19 +704,19 @@ group by id_article
 
                             var ds = Api.Zselect(connection.Connection, command);
 
-                            if (ds != null && targetSigSearchRequest.uniqueIdForExtAppIn != null && sig.Module == _SigEnum.E_Article)
+                            if (ds != null && targetSigSearchRequest.uniqueIdForExtAppIn != null && sig.Module == _SigEnum.STOCK)
                             {
                                 // Pour pouvoir renvoyer CP.Libel (N° Billing, N° Serie ou N° Lot), ici pour le E_Article
                                 addBillingLinesInfo(ds, be, targetSigSearchRequest.paramsForBillingEngine, plusValues, out error, command);
                                 if (!string.IsNullOrEmpty(error)) return new TargetSigSearchResponseFromMarshalledMercator { error = error };
                             }
-                            else if (ds != null && (serialsSearch || inventorySearch || ptSearch) && sig.Module == _SigEnum.E_Article)
+                            else if (ds != null && (serialsSearch || inventorySearch || ptSearch) && sig.Module == _SigEnum.STOCK)
                             {
                                 addExtraInfo(ds.Tables[1], plusValues);
                             }
                             else if (ds != null && targetSigSearchRequest.uniqueIdForExtAppIn != null &&
-                                     ((be.TypeVA == Billing.TypeVAEnum.Client && sig.Module == _SigEnum.E_Client) ||
-                                      (be.TypeVA == Billing.TypeVAEnum.Fournisseur && sig.Module == _SigEnum.E_Fournisseur)))
+                                     ((be.TypeVA == Billing.TypeVAEnum.V && sig.Module == _SigEnum.CLI) ||
+                                      (be.TypeVA == Billing.TypeVAEnum.A && sig.Module == _SigEnum.FOU)))
                             {
                                 addBillingPiedInfo(ds, be, targetSigSearchRequest.paramsForBillingEngine, plusValues, out error);
                             }

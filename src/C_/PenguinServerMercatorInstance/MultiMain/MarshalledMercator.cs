@@ -10,12 +10,9 @@ using MercatorUi.Sig;
 using MercatorUi.Engine.Gescom;
 using MercatorUi.Engine.Crm;
 using MercatorUi.MovableControls;
-using MercatorUi.Tools;
 using MercatorUi.Entrepots;
 using MercatorUi.Validators;
 using System.Xml;
-using MercatorPenguin.Controls.Edit;
-using MercatorUi.View;
 using System.IO;
 using System.Reflection;
 using MercatorExtensions;
@@ -81,7 +78,7 @@ namespace MercatorPenguinServer.MultiMain
                 }
             }
 
-            _SigEnum sigModuleEnum = _SigEnum.Unknown;
+            _SigEnum sigModuleEnum = _SigEnum.Undefined;
             if ( module.StartsWith("Sig") )
                 sigModuleEnum = (_SigEnum) Enum.Parse(typeof(_SigEnum), module.Substring(3));
 
@@ -507,7 +504,7 @@ namespace MercatorPenguinServer.MultiMain
             }
 
             // TRAITER LES CATÉGORIES
-            if (sigModuleEnum != _SigEnum.Unknown)
+            if (sigModuleEnum != _SigEnum.Undefined)
             {
                 if ( Globals.MercatorVersion >= 1080 )
                 {
@@ -534,7 +531,7 @@ namespace MercatorPenguinServer.MultiMain
                             }
                             else if (catMultiIdx > 1 && catMultiIdx <= sig.MaxCatTypeWithParent)
                             {
-                                string t = sig.Module == _SigEnum.Stock ? "STCK" : sig.Module.ToString();
+                                string t = sig.Module == _SigEnum.STOCK ? "STCK" : sig.Module.ToString();
 
                                 StringBuilder parentNames = new StringBuilder(); // Ex: "rtrim(cat_parents1.nom)+' / '+rtrim(cat_parents2.nom)"
                                 for (int i = catMultiIdx - 1; i >= 1; i--)

@@ -11,9 +11,6 @@ using MercatorUi.Interfaces;
 using MercatorUi.Reporting;
 using MercatorPenguin;
 using MercatorUi.Engine.Gescom;
-using MercatorUi.Engine.Gescom.IFM;
-using MercatorUi.Misc.WinForms;
-using MercatorUi.Engine.Gescom.Documents;
 using MercatorUi.Engine.Gescom.Billing;
 using PenguinServerMercatorInstance;
 
@@ -233,7 +230,7 @@ public partial class MarshalledMercator : IDisposable
 
             billingEngine.TagDateTime = DateTime.Now;
             var ood = new OutputDescriptorExport
-                            { Format = ExportReportEnum.pdf,
+                            { Format = ExportReportEnum.Pdf,
                               OpenAfter = ExportOpenAfterEnum.Explorer,
                               ExportToBytes = true};
             var outputDescriptors = new List<OutputDescriptor> { ood };
@@ -350,19 +347,19 @@ public partial class MarshalledMercator : IDisposable
                 && string.Compare(billingEngine.Journal, billingCompareRequest.billingTargetSequence, StringComparison.InvariantCultureIgnoreCase) != 0)
             {
                 string? query = "select type from SEQUENC where (journal=@journal COLLATE SQL_Latin1_General_CP1_CS_AS) and (module=@module)";
-                if (Globals.MercatorOptions.Contains("PROD") && billingEngine.TypeVAP == TypeVAPEnum.Final)
+                if (Globals.MercatorOptions.Contains("PROD") && billingEngine.TypeVAP == TypeVAPEnum.BonLivraison_Prod)
                     query += " and (prod=1)";
                 Api.LastError = "";
                 object? ret2 = Api.ZselectDirect(Globals.RepData, query,
                                                     new MercatorSqlParam("@journal", billingCompareRequest.billingTargetSequence,SqlDbType.Char),
-                                                    new MercatorSqlParam("@module", billingEngine.TypeVA == TypeVAEnum.Sale ? 1 : 2));
+                                                    new MercatorSqlParam("@module", billingEngine.TypeVA == TypeVAEnum.V ? 1 : 2));
                 if (ret2 == null && !string.IsNullOrEmpty(Api.LastError))
                     return new BillingCompareResponseFromMarshalledMercator { ret = "ERROR:Select TargetSequence : " + Api.LastError };
                 if (ret2 == null)
                     return new BillingCompareResponseFromMarshalledMercator
                                 { ret = "ERROR:" + Api.Iif_langue(Globals.Langue,
                                     "Sequenz", "Sequence", "Sequentie", "Séquence") + " : \"" + billingCompareRequest.billingTargetSequence + "\" : "
-                                    + Api.Iif_langue(Globals.Langue, IifLangueEnum.lib39)};
+                                    + Api.Iif_langue(Globals.Langue, IifLangueEnum.WontFindKey)};
                 int targetType = Convert.ToInt32(ret2);
                 if (targetType < billingCompareRequest.billingType && !billingEngine.TransformUp(billingCompareRequest.billingTargetSequence)
                     || targetType == billingCompareRequest.billingType && !billingEngine.TransformEqual(billingCompareRequest.billingTargetSequence)

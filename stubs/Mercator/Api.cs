@@ -1,0 +1,498 @@
+// Stand-in for MercatorApi (Mercator ERP's data and helper library), written from this project's calls.
+// Every statement, and the text and parameters of every SqlCommand handed to it, runs on the SQLite database
+// "mercator.db" of the Mercator data folder, created from the embedded mercator.sql when missing.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml.Serialization;
+using Microsoft.Data.SqlClient;
+using Microsoft.Data.Sqlite;
+using Newtonsoft.Json;
+
+namespace MercatorApi
+{
+    public enum IifLangueEnum { WontFindKey, ObjetInexistant }
+
+    public class OneDriveIdDescriptor
+    {
+        public string IdDrive { get; set; }
+    }
+
+    public class MercatorSqlParam
+    {
+        public MercatorSqlParam() { }
+        public MercatorSqlParam(string name, object value, SqlDbType sqlDbType = SqlDbType.Variant)
+        {
+            Name = name;
+            Value = value;
+            SqlDbType = sqlDbType;
+        }
+        public string Name { get; set; }
+        public object Value { get; set; }
+        public SqlDbType SqlDbType { get; set; }
+    }
+
+    /// <summary>Only a SQL Server opens a SqlConnection: here Connection stays null and LastError tells why.</summary>
+    public class MercatorSqlConnection : IDisposable
+    {
+        public MercatorSqlConnection(string repData, bool pooled = true)
+        {
+            LastError = Api.LastError = "No SQL Server reachable for " + repData + " (the Mercator stand-in runs on SQLite)";
+        }
+        public SqlConnection Connection { get; }
+        public string LastError { get; }
+        public void Dispose() { }
+    }
+
+    public static class Api
+    {
+        public enum SqlFilePathRoots { Nom }
+        public static bool IsWeb { get; set; }
+        public static string LastError { get; set; } = "";
+        public static OneDriveIdDescriptor OneDriveIdDescriptor { get; set; }
+        public static string GetLastError() => LastError;
+        public static void SetLastError(string error) => LastError = error;
+
+        #region SQLite
+        private static readonly object createLock = new object();
+        [ThreadStatic] private static SqliteConnection ambientConnection;
+        [ThreadStatic] private static SqliteTransaction ambientTransaction;
+
+        public static string DatabasePath(string repData) => Path.Combine(repData.TrimEnd('\\', '/'), "mercator.db");
+
+        private static SqliteConnection open(string repData)
+        {
+            string path = DatabasePath(repData ?? MercatorUi.Globals.RepData);
+            lock (createLock)
+            {
+                bool create = !File.Exists(path);
+                var connection = new SqliteConnection("Data Source=" + path);
+                connection.Open();
+                connection.CreateFunction("getdate", () => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture));
+                connection.CreateCollation("SQL_Latin1_General_CP1_CS_AS", string.CompareOrdinal);
+                if (create)
+                    using (var stream = typeof(Api).Assembly.GetManifestResourceStream("mercator.sql"))
+                    using (var command = connection.CreateCommand())
+                    {
+                        command.CommandText = new StreamReader(stream).ReadToEnd();
+                        command.ExecuteNonQuery();
+                    }
+                return connection;
+            }
+        }
+
+        /// <summary>Runs work on the ambient connection of a save in progress on this thread, else on a new one.</summary>
+        private static T run<T>(string repData, Func<SqliteConnection, SqliteTransaction, T> work)
+        {
+            if (ambientConnection != null)
+                return work(ambientConnection, ambientTransaction);
+            using (var connection = open(repData))
+                return work(connection, null);
+        }
+
+        /// <summary>Runs a save in one SQLite transaction that every Api call of this thread joins; false rolls it back.</summary>
+        internal static bool InTransaction(string repData, Func<bool> work)
+        {
+            using (var connection = open(repData))
+            using (var transaction = connection.BeginTransaction())
+            {
+                ambientConnection = connection;
+                ambientTransaction = transaction;
+                try
+                {
+                    bool ok = work();
+                    if (ok) transaction.Commit(); else transaction.Rollback();
+                    return ok;
+                }
+                catch (Exception ex)
+                {
+                    LastError = ex.Message;
+                    transaction.Rollback();
+                    return false;
+                }
+                finally
+                {
+                    ambientConnection = null;
+                    ambientTransaction = null;
+                }
+            }
+        }
+
+        private static readonly Regex noLock = new Regex(@"\s*(with\s*)?\(\s*nolock\s*\)", RegexOptions.IgnoreCase);
+        private static readonly Regex isNull = new Regex(@"\bisnull\s*\(", RegexOptions.IgnoreCase);
+
+        private static SqliteCommand command(SqliteConnection connection, SqliteTransaction transaction, string sql, IEnumerable<KeyValuePair<string, object>> parameters)
+        {
+            var cmd = connection.CreateCommand();
+            cmd.Transaction = transaction;
+            cmd.CommandText = isNull.Replace(noLock.Replace(sql, ""), "ifnull(");
+            foreach (var p in parameters ?? Enumerable.Empty<KeyValuePair<string, object>>())
+            {
+                string name = p.Key.StartsWith("@") ? p.Key : "@" + p.Key;
+                if (!cmd.Parameters.Contains(name))
+                    cmd.Parameters.AddWithValue(name, toSqlite(p.Value));
+            }
+            return cmd;
+        }
+
+        private static object toSqlite(object value) => value switch
+        {
+            null => DBNull.Value,
+            Guid g => g.ToString(),
+            DateTime d => d.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture),
+            bool b => b ? 1 : 0,
+            char c => c.ToString(),
+            _ => value
+        };
+
+        private static IEnumerable<KeyValuePair<string, object>> pairs(MercatorSqlParam[] parameters) =>
+            (parameters ?? new MercatorSqlParam[0]).Select(p => new KeyValuePair<string, object>(p.Name, p.Value));
+
+        private static IEnumerable<KeyValuePair<string, object>> pairs(SqlCommand cmd) =>
+            cmd.Parameters.Cast<SqlParameter>().Select(p => new KeyValuePair<string, object>(p.ParameterName, p.Value));
+
+        /// <summary>The .NET type that SQL Server gives a column of this declared type.</summary>
+        internal static Type TypeOfDeclared(string declared)
+        {
+            string t = Regex.Replace((declared ?? "").ToLowerInvariant(), @"\(.*", "").Trim();
+            switch (t)
+            {
+                case "bit": return typeof(bool);
+                case "int": return typeof(int);
+                case "smallint": return typeof(short);
+                case "tinyint": return typeof(byte);
+                case "bigint": return typeof(long);
+                case "float": case "real": return typeof(double);
+                case "numeric": case "decimal": case "money": return typeof(decimal);
+                case "datetime": case "date": case "smalldatetime": return typeof(DateTime);
+                case "char": case "varchar": case "nchar": case "nvarchar": case "text": case "ntext": return typeof(string);
+                case "varbinary": case "binary": case "image": return typeof(byte[]);
+                case "uniqueidentifier": return typeof(Guid);
+                default: return null;
+            }
+        }
+
+        internal static object FromSqlite(object value, Type type)
+        {
+            if (value == null || value is DBNull) return DBNull.Value;
+            if (type == typeof(Guid)) return value is byte[] bytes ? new Guid(bytes) : Guid.Parse(value.ToString());
+            if (type == typeof(DateTime)) return value is string s ? DateTime.Parse(s, CultureInfo.InvariantCulture) : Convert.ToDateTime(value);
+            if (type == typeof(byte[])) return value is byte[] ? value : Encoding.UTF8.GetBytes(value.ToString());
+            if (type == typeof(string)) return Convert.ToString(value, CultureInfo.InvariantCulture);
+            return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+        }
+
+        private static DataTable read(SqliteDataReader reader, int index)
+        {
+            var rows = new List<object[]>();
+            while (reader.Read())
+            {
+                var values = new object[reader.FieldCount];
+                reader.GetValues(values);
+                rows.Add(values);
+            }
+            var dt = new DataTable(index == 0 ? "Table" : "Table" + index);
+            for (int i = 0; i < reader.FieldCount; i++)
+            {
+                Type type = TypeOfDeclared(reader.GetDataTypeName(i));
+                if (type == null)
+                {
+                    object first = rows.Select(r => r[i]).FirstOrDefault(v => !(v is DBNull));
+                    type = first == null ? typeof(string) : first.GetType();
+                }
+                string name = reader.GetName(i);
+                dt.Columns.Add(dt.Columns.Contains(name) || name == "" ? "Column" + (i + 1) : name, type);
+            }
+            foreach (var values in rows)
+                dt.Rows.Add(values.Select((v, i) => FromSqlite(v, dt.Columns[i].DataType)).ToArray());
+            dt.AcceptChanges();
+            return dt;
+        }
+
+        private static DataSet select(string repData, string sql, IEnumerable<KeyValuePair<string, object>> parameters)
+        {
+            try
+            {
+                return run(repData, (connection, transaction) =>
+                {
+                    using (var cmd = command(connection, transaction, sql, parameters))
+                    using (var reader = cmd.ExecuteReader())
+                    {
+                        var ds = new DataSet();
+                        int index = 0;
+                        do
+                        {
+                            if (reader.FieldCount > 0)
+                                ds.Tables.Add(read(reader, index++));
+                        } while (reader.NextResult());
+                        return ds;
+                    }
+                });
+            }
+            catch (Exception ex)
+            {
+                LastError = ex.Message;
+                return null;
+            }
+        }
+
+        private static bool exec(string repData, string sql, IEnumerable<KeyValuePair<string, object>> parameters)
+        {
+            try
+            {
+                return run(repData, (connection, transaction) =>
+                {
+                    using (var cmd = command(connection, transaction, sql, parameters))
+                        cmd.ExecuteNonQuery();
+                    return true;
+                });
+            }
+            catch (Exception ex)
+            {
+                LastError = ex.Message;
+                return false;
+            }
+        }
+
+        public static DataSet Zselect(string repData, string sql, params MercatorSqlParam[] parameters) => select(repData, sql, pairs(parameters));
+        public static DataSet Zselect(MercatorSqlConnection connection, string sql, params MercatorSqlParam[] parameters) => select(null, sql, pairs(parameters));
+        public static DataSet Zselect(SqlConnection connection, SqlCommand cmd) => select(null, cmd.CommandText, pairs(cmd));
+
+        public static object ZselectDirect(string repData, string sql, params MercatorSqlParam[] parameters)
+        {
+            DataSet ds = Zselect(repData, sql, parameters);
+            if (ds == null || ds.Tables.Count == 0 || ds.Tables[0].Rows.Count == 0) return null;
+            return ds.Tables[0].Rows[0][0];
+        }
+
+        public static List<T> Zselect<T>(string repData, string sql) where T : new()
+        {
+            DataSet ds = Zselect(repData, sql);
+            if (ds == null) return null;
+            var properties = typeof(T).GetProperties().Where(p => p.CanWrite).ToList();
+            var list = new List<T>();
+            foreach (DataRow dr in ds.Tables[0].Rows)
+            {
+                var item = new T();
+                foreach (DataColumn dc in ds.Tables[0].Columns)
+                {
+                    var property = properties.FirstOrDefault(p => p.Name.Equals(dc.ColumnName, StringComparison.InvariantCultureIgnoreCase));
+                    if (property != null && dr[dc] != DBNull.Value)
+                        property.SetValue(item, FromSqlite(dr[dc], Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType));
+                }
+                list.Add(item);
+            }
+            return list;
+        }
+
+        public static bool SqlExec(string repData, string sql) => exec(repData, sql, null);
+        public static bool SqlExec(string repData, SqlCommand cmd) => exec(repData, cmd.CommandText, pairs(cmd));
+        public static bool SqlExec(SqlCommand cmd) => exec(null, cmd.CommandText, pairs(cmd));
+
+        public static bool ZfieldExists(string table, string field)
+        {
+            DataSet ds = Zselect(MercatorUi.Globals.RepData, "select name from pragma_table_info(@table) where name=@field collate nocase",
+                new MercatorSqlParam("@table", table), new MercatorSqlParam("@field", field));
+            return ds != null && ds.Tables[0].Rows.Count > 0;
+        }
+
+        /// <summary>Bulk copy needs an open SqlConnection, which only a SQL Server gives.</summary>
+        public static bool BulkDataTable(DataTable dt, string tableName, SqlConnection connection, SqlTransaction transaction, string module)
+        {
+            LastError = "Bulk copy needs a SQL Server connection";
+            return false;
+        }
+
+        public static void SafeRollback(SqlTransaction transaction)
+        {
+            try { transaction?.Rollback(); } catch { }
+        }
+
+        public static void SafeCommit(SqlTransaction transaction)
+        {
+            try { transaction?.Commit(); } catch { }
+        }
+
+        /// <summary>Mercator's update of a dossier's main folder: nothing to update on this stand-in.</summary>
+        public static void MainDirUpdate(string mercatorPath, string dossier, string repData, Action<string> log) { }
+        #endregion
+
+        #region Json and Xml
+        public static string JsonConvertSerializeObject(object value, bool ignoreNullValues = false) =>
+            JsonConvert.SerializeObject(value, new JsonSerializerSettings { NullValueHandling = ignoreNullValues ? NullValueHandling.Ignore : NullValueHandling.Include });
+        public static object JsonConvertDeserializeObject(string json, Type type) => JsonConvert.DeserializeObject(json, type);
+        public static T JsonConvertDeserializeObject<T>(string json) => JsonConvert.DeserializeObject<T>(json);
+
+        public static string DataSetToXmlString(this DataSet ds)
+        {
+            using (var sw = new StringWriter())
+            {
+                ds.WriteXml(sw, XmlWriteMode.WriteSchema);
+                return sw.ToString();
+            }
+        }
+
+        public static string DataTableToXmlString(DataTable dt)
+        {
+            using (var sw = new StringWriter())
+            {
+                dt.WriteXml(sw, XmlWriteMode.WriteSchema);
+                return sw.ToString();
+            }
+        }
+
+        public static DataSet DataSetFromXmlString(string xml)
+        {
+            if (string.IsNullOrWhiteSpace(xml)) return null;
+            try
+            {
+                var ds = new DataSet();
+                using (var sr = new StringReader(xml))
+                    ds.ReadXml(sr);
+                return ds;
+            }
+            catch (Exception ex)
+            {
+                LastError = ex.Message;
+                return null;
+            }
+        }
+        #endregion
+
+        #region DataTable and DataRow
+        public static void TrimEndDataTable(this DataTable dt)
+        {
+            foreach (DataColumn dc in dt.Columns.Cast<DataColumn>().Where(c => c.DataType == typeof(string)))
+                foreach (DataRow dr in dt.Rows)
+                    if (dr.RowState != DataRowState.Deleted && dr[dc] is string s && s != s.TrimEnd())
+                        dr[dc] = s.TrimEnd();
+        }
+
+        public static void TrimEndDataSet(DataSet ds)
+        {
+            foreach (DataTable dt in ds.Tables) TrimEndDataTable(dt);
+        }
+
+        public static object EmptyValue(Type type)
+        {
+            if (type == typeof(string)) return "";
+            if (type == typeof(bool)) return false;
+            if (type == typeof(DateTime)) return new DateTime(1900, 1, 1);
+            if (type == typeof(Guid)) return Guid.Empty;
+            if (type == typeof(byte[])) return DBNull.Value;
+            if (TypeIsNumeric(type)) return Convert.ChangeType(0, type);
+            return DBNull.Value;
+        }
+
+        public static void DataRowResetContent(DataRow dr, bool evenReadOnly = false)
+        {
+            foreach (DataColumn dc in dr.Table.Columns)
+            {
+                if (dc.ReadOnly && !evenReadOnly) continue;
+                bool readOnly = dc.ReadOnly;
+                dc.ReadOnly = false;
+                dr[dc] = EmptyValue(dc.DataType);
+                dc.ReadOnly = readOnly;
+            }
+        }
+
+        /// <summary>Copies the source's values into the destination's columns of the same name, but the columns listed.</summary>
+        public static void DataRowMerge(this DataRow destination, DataRow source, bool mergeSchema, string[] exceptColumns, bool skipNullValues, bool ignoreErrors = false)
+        {
+            foreach (DataColumn dc in source.Table.Columns)
+            {
+                if (!destination.Table.Columns.Contains(dc.ColumnName)
+                    || exceptColumns?.Any(c => c.Equals(dc.ColumnName, StringComparison.InvariantCultureIgnoreCase)) == true
+                    || skipNullValues && source[dc] == DBNull.Value)
+                    continue;
+                try { destination[dc.ColumnName] = source[dc]; }
+                catch when (ignoreErrors) { }
+            }
+        }
+
+        public static void DataRowMerge(this DataRow destination, DataRow source, bool mergeSchema = false, params string[] exceptColumns) =>
+            DataRowMerge(destination, source, mergeSchema, exceptColumns, false);
+
+        public static int DataRowIndexInDataTable(DataRow dr) => dr.Table.Rows.IndexOf(dr);
+
+        public static bool TypeIsNumeric(Type type) =>
+            new[] { typeof(byte), typeof(short), typeof(int), typeof(long), typeof(float), typeof(double), typeof(decimal) }.Contains(type);
+
+        public static void SmartReplace(DataRow dr, string column, double value, int decimals)
+        {
+            if (Math.Round(Convert.ToDouble(dr[column]), decimals) != Math.Round(value, decimals))
+                dr[column] = Math.Round(value, decimals);
+        }
+        #endregion
+
+        #region Strings
+        public static string AddBS(string path) =>
+            string.IsNullOrEmpty(path) || path.EndsWith("\\") || path.EndsWith("/") ? path : path + "\\";
+
+        public static string Left(string s, int length) => s == null ? "" : s.Substring(0, Math.Max(0, Math.Min(length, s.Length)));
+        public static string Right(string s, int length) => s == null ? "" : s.Substring(s.Length - Math.Max(0, Math.Min(length, s.Length)));
+
+        /// <summary>The text between the occurrence-th begin and the end that follows it, "" when there is none.</summary>
+        public static string StrExtract(string s, string begin, string end, int occurrence = 1)
+        {
+            int start = -begin.Length;
+            for (int i = 0; i < occurrence; i++)
+            {
+                start = s.IndexOf(begin, start + begin.Length, StringComparison.Ordinal);
+                if (start < 0) return "";
+            }
+            start += begin.Length;
+            int stop = s.IndexOf(end, start, StringComparison.Ordinal);
+            return stop < 0 ? "" : s.Substring(start, stop - start);
+        }
+
+        public static string UnquoteSql(this string s) => (s ?? "").Replace("'", "''");
+        public static int ValSafeInt(string s) => int.TryParse((s ?? "").Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out int i) ? i : 0;
+        public static long ValSafeInt64(string s) => long.TryParse((s ?? "").Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out long l) ? l : 0;
+        public static double ValSafeDouble(this string s) => double.TryParse((s ?? "").Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out double d) ? d : 0;
+        public static string EncodeTo64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
+        public static string DecodeFrom64(string s) => Encoding.UTF8.GetString(Convert.FromBase64String(s));
+        public static string JustFName(string path) => path == null ? "" : path.Substring(path.LastIndexOfAny(new[] { '\\', '/' }) + 1);
+        public static string Ident() => Guid.NewGuid().ToString("N").Substring(0, 10).ToUpperInvariant();
+        public static string CleanRep(string fileName) => string.Concat(fileName.Select(c => Path.GetInvalidFileNameChars().Contains(c) || c == '\\' ? '_' : c));
+        public static bool IsPathForSqlFileView(string path) => path.StartsWith("<");
+        public static StringBuilder ReqSqlForDirectories(string path) => new StringBuilder();
+
+        public static string Iif_langue(char langue, string e, string n, string f) => Iif_langue(langue, e, e, n, f);
+        public static string Iif_langue(char langue, string d, string e, string n, string f) =>
+            langue == 'D' ? d : langue == 'N' ? n : langue == 'F' ? f : e;
+
+        public static string Iif_langue(char langue, IifLangueEnum text) => text == IifLangueEnum.WontFindKey
+            ? Iif_langue(langue, "Schlüssel nicht gefunden!", "Key not found!", "Sleutel niet gevonden!", "Clé introuvable !")
+            : Iif_langue(langue, "Dieses Objekt existiert nicht!", "This object does not exist!", "Dit object bestaat niet!", "Cet objet n'existe pas !");
+        #endregion
+
+        #region Assemblies
+        public class AssemblySmartLoadedEventArgs : EventArgs
+        {
+            public string AssemblySqlFullPath { get; set; }
+            public bool WithPdb { get; set; }
+        }
+        public delegate void AssemblySmartLoadedEventHandler(AssemblySmartLoadedEventArgs e);
+        public static event AssemblySmartLoadedEventHandler AssemblySmartLoaded;
+
+        /// <summary>Loads the named assembly (a path, or a file of the main folder) from its bytes, with its pdb when one stands beside it.</summary>
+        public static Assembly AssemblySmartLoad(string assembly)
+        {
+            string path = File.Exists(assembly) ? Path.GetFullPath(assembly) : Path.Combine(MercatorUi.Globals.MainDir ?? "", assembly);
+            if (!File.Exists(path) && File.Exists(path + ".dll")) path += ".dll";
+            string pdb = Path.ChangeExtension(path, ".pdb");
+            bool withPdb = File.Exists(pdb);
+            Assembly loaded = withPdb ? Assembly.Load(File.ReadAllBytes(path), File.ReadAllBytes(pdb)) : Assembly.Load(File.ReadAllBytes(path));
+            AssemblySmartLoaded?.Invoke(new AssemblySmartLoadedEventArgs { AssemblySqlFullPath = path, WithPdb = withPdb });
+            return loaded;
+        }
+        #endregion
+    }
+}
