@@ -13,10 +13,10 @@ namespace MercatorPenguinServer.MultiMain{
         public PtInitResponseFromMarshalledMercator PtInit(PtInitRequestForMarshalledMercator ptInitRequest){
 
             string xamlChanged=null;
-            string lib=Api.Iif_langue(MercatorUi.Globals.Langue,"Neu","New","Nieuw","Nouveau"); 
             string LoginError=mercatorMain.LoginForMercatorPenguinServer(ptInitRequest.idUser);
             if(LoginError!=null)
                 return new PtInitResponseFromMarshalledMercator(){ret="ERROR:Login : "+LoginError};
+            string lib=Api.Iif_langue(MercatorUi.Globals.Langue,"Neu","New","Nieuw","Nouveau"); 
 
             // Get ret=ds from database
             System.Data.DataSet ds;
