@@ -88,20 +88,9 @@ namespace MercatorUi.Engine.Crm.Tools
 {
     public class FieldDescriptor : MercatorUi._BaseClasses.FieldDescriptor { }
 
+    /// <summary>What a customizer is told of the action whose page it updates; no customizer here reads it.</summary>
     public class ActionDescriptor
     {
-        public ActionDescriptor(string actionId, _SigEnum module, string idSig, string templ, Tuple<string, string>[] defaultValues)
-        {
-            ActionId = actionId;
-            Module = module;
-            IdSig = idSig;
-            Templ = templ;
-            DefaultValues = defaultValues;
-        }
-        public string ActionId { get; }
-        public _SigEnum Module { get; }
-        public string IdSig { get; }
-        public string Templ { get; }
-        public Tuple<string, string>[] DefaultValues { get; }
+        public ActionDescriptor(string actionId, _SigEnum module, string idSig, string templ, Tuple<string, string>[] defaultValues) { }
     }
 }
