@@ -185,6 +185,7 @@ namespace MercatorApi
             if (type == typeof(DateTime)) return value is string s ? DateTime.Parse(s, CultureInfo.InvariantCulture) : Convert.ToDateTime(value);
             if (type == typeof(byte[])) return value is byte[] ? value : Encoding.UTF8.GetBytes(value.ToString());
             if (type == typeof(string)) return Convert.ToString(value, CultureInfo.InvariantCulture);
+            if (type == typeof(bool) && value is string b) return long.TryParse(b, out long n) ? n != 0 : bool.Parse(b);
             return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
         }
 
