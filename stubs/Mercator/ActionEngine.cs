@@ -17,8 +17,7 @@ namespace MercatorUi.Engine.Crm
     {
         public class PenguinServerBeforeValidateDataEventArgs : EventArgs
         {
-            public PenguinServerBeforeValidateDataEventArgs(string actionId, _SigEnum module, string idSig, string templ, string idUser, Dictionary<string, object> data) => Data = data;
-            public Dictionary<string, object> Data { get; }
+            public PenguinServerBeforeValidateDataEventArgs(string actionId, _SigEnum module, string idSig, string templ, string idUser, Dictionary<string, object> data) { }
             public string BlockingMessage { get; set; }
         }
         public event EventHandler<PenguinServerBeforeValidateDataEventArgs> PenguinServerBeforeValidateData;

@@ -18,8 +18,7 @@ namespace MercatorUi.Engine.Gescom
     {
         public class PenguinServerBeforeValidateDataEventArgs : EventArgs
         {
-            public PenguinServerBeforeValidateDataEventArgs(string id, long piece, int type, string idUser, Dictionary<string, object> data, List<string> deletedLines) => Data = data;
-            public Dictionary<string, object> Data { get; }
+            public PenguinServerBeforeValidateDataEventArgs(string id, long piece, int type, string idUser, Dictionary<string, object> data, List<string> deletedLines) { }
             public string BlockingMessage { get; set; }
         }
         public event EventHandler<PenguinServerBeforeValidateDataEventArgs> PenguinServerBeforeValidateData;
@@ -139,33 +138,16 @@ namespace MercatorUi.Engine.Gescom.Tools
 
     public class InventoryDocDescriptor
     {
-        public InventoryDocDescriptor(int type, string id, long piece, Tuple<string, string>[] defaultValues)
-        {
-            Type = type;
-            Id = id;
-            Piece = piece;
-            DefaultValues = defaultValues;
-        }
-        public int Type { get; }
-        public string Id { get; }
-        public long Piece { get; }
-        public Tuple<string, string>[] DefaultValues { get; }
+        public InventoryDocDescriptor(int type, string id, long piece, Tuple<string, string>[] defaultValues) { }
     }
 
-    public class TransferDocDescriptor : InventoryDocDescriptor
+    public class TransferDocDescriptor
     {
-        public TransferDocDescriptor(int type, string id, long piece, Tuple<string, string>[] defaultValues) : base(type, id, piece, defaultValues) { }
+        public TransferDocDescriptor(int type, string id, long piece, Tuple<string, string>[] defaultValues) { }
     }
 
-    public class BillingDocDescriptor : InventoryDocDescriptor
+    public class BillingDocDescriptor
     {
-        public BillingDocDescriptor(Billing.TypeVAEnum typeVA, int type, string id, string journal, long piece, Tuple<string, string>[] defaultValues)
-            : base(type, id, piece, defaultValues)
-        {
-            TypeVA = typeVA;
-            Journal = journal;
-        }
-        public Billing.TypeVAEnum TypeVA { get; }
-        public string Journal { get; }
+        public BillingDocDescriptor(Billing.TypeVAEnum typeVA, int type, string id, string journal, long piece, Tuple<string, string>[] defaultValues) { }
     }
 }

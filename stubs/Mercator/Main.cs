@@ -15,7 +15,7 @@ using MercatorUi.Interfaces;
 
 namespace MercatorUi
 {
-    public enum MercatorAppl { Vente, Achat, Full }
+    public enum MercatorAppl { Achat, Full }
 
     public static class _Divers
     {

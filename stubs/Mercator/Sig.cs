@@ -86,29 +86,13 @@ namespace MercatorUi.Sig
 
         public class PenguinServerBeforeValidateDataEventArgs : EventArgs
         {
-            public PenguinServerBeforeValidateDataEventArgs(string idSig, string idUser, Dictionary<string, object> data)
-            {
-                IdSig = idSig;
-                IdUser = idUser;
-                Data = data;
-            }
-            public string IdSig { get; }
-            public string IdUser { get; }
-            public Dictionary<string, object> Data { get; }
+            public PenguinServerBeforeValidateDataEventArgs(string idSig, string idUser, Dictionary<string, object> data) { }
             public string BlockingMessage { get; set; }
         }
 
         public class PenguinServerAfterSaveEventArgs : EventArgs
         {
-            public PenguinServerAfterSaveEventArgs(string newIdSig, string idUser, Dictionary<string, object> data)
-            {
-                NewIdSig = newIdSig;
-                IdUser = idUser;
-                Data = data;
-            }
-            public string NewIdSig { get; }
-            public string IdUser { get; }
-            public Dictionary<string, object> Data { get; }
+            public PenguinServerAfterSaveEventArgs(string newIdSig, string idUser, Dictionary<string, object> data) { }
         }
 
         public event EventHandler<PenguinServerBeforeValidateDataEventArgs> PenguinServerBeforeValidateData;
@@ -124,15 +108,7 @@ namespace MercatorUi.Sig.Tools
 
     public class SigRecordDescriptor
     {
-        public SigRecordDescriptor(_SigEnum module, string idSig, Tuple<string, string>[] defaultValues = null)
-        {
-            Module = module;
-            IdSig = idSig;
-            DefaultValues = defaultValues;
-        }
-        public _SigEnum Module { get; }
-        public string IdSig { get; }
-        public Tuple<string, string>[] DefaultValues { get; }
+        public SigRecordDescriptor(_SigEnum module, string idSig, Tuple<string, string>[] defaultValues = null) { }
     }
 }
 

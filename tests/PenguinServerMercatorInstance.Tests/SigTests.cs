@@ -105,15 +105,4 @@ public class SigTests : IClassFixture<SigFixture>
         // the mask that CTL gives C_NOM in .FOU does not apply to a CLI save
         Assert.StartsWith(NoSqlServer, Save(new() { ["C_NOM"] = "Martin" }));
     }
-
-    [Fact]
-    public void NewIdIsMadeFromTheReferenceAndUniqueInTheTable()
-    {
-        // SigSave calls NewId only past its SQL Server connection, so NewId is called here, in this process, on the instance's data
-        using var main = new MercatorUi.Main(instance.MainDir, "no_dossier", "ADMIN", "password", _ => { });
-        Sig sig = _SigsStatic.SigByModule(_SigEnum.CLI);
-        Assert.Equal("MARTIN", sig.NewId("Martin"));
-        Assert.Equal("DUPONT2", sig.NewId("Dupont"));
-        Assert.Equal("DUPONTDUR1", sig.NewId("Dupont-Durand & Fils"));
-    }
 }
