@@ -216,7 +216,7 @@ namespace MercatorUi.Engine.Gescom
         public Dictionary<string, object> PrepareParametersForPrint() =>
             new Dictionary<string, object> { ["TypeVA"] = TypeVA.ToString(), ["Journal"] = Journal, ["Piece"] = Piece };
 
-        /// <summary>Sets the customer (sales) or supplier (purchases) of the header, with the fields of its CLI/FOU row (C_NOM into NOM…).</summary>
+        /// <summary>Sets the customer (sales) or supplier (purchases) of the header, with the fields of its CLI/FOU row (C_NOM into NOM…; its id, the first column, into ID_CLI/ID_FOU only).</summary>
         public bool ApplyCustomerSupplier(string id)
         {
             string table = TypeVA == TypeVAEnum.V ? "CLI" : "FOU";
@@ -228,7 +228,7 @@ namespace MercatorUi.Engine.Gescom
                 return false;
             }
             foreach (DataColumn dc in dt.Columns)
-                if (PIEDS.Table.Columns.Contains(dc.ColumnName.Substring(2)) && dc.ColumnName.Length > 2)
+                if (dc.Ordinal > 0 && dc.ColumnName.Length > 2 && PIEDS.Table.Columns.Contains(dc.ColumnName.Substring(2)))
                     PIEDS[dc.ColumnName.Substring(2)] = dt.Rows[0][dc];
             PIEDS["id_" + table] = dt.Rows[0][0];
             return true;
