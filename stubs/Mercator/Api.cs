@@ -64,7 +64,7 @@ namespace MercatorApi
         [ThreadStatic] private static SqliteConnection ambientConnection;
         [ThreadStatic] private static SqliteTransaction ambientTransaction;
 
-        public static string DatabasePath(string repData) => Path.Combine(repData.TrimEnd('\\', '/'), "mercator.db");
+        private static string DatabasePath(string repData) => Path.Combine(repData.TrimEnd('\\', '/'), "mercator.db");
 
         private static SqliteConnection open(string repData)
         {
@@ -380,7 +380,7 @@ namespace MercatorApi
             foreach (DataTable dt in ds.Tables) TrimEndDataTable(dt);
         }
 
-        public static object EmptyValue(Type type)
+        internal static object EmptyValue(Type type)
         {
             if (type == typeof(string)) return "";
             if (type == typeof(bool)) return false;

@@ -56,7 +56,7 @@ namespace MercatorUi.Reporting
         }
 
         /// <summary>A one-page PDF of text lines (those that fit on the page).</summary>
-        public static byte[] Pdf(IEnumerable<string> lines)
+        private static byte[] Pdf(IEnumerable<string> lines)
         {
             var text = new StringBuilder("BT /F1 9 Tf 40 800 Td 11 TL\n");
             foreach (string line in lines.Take(70))
@@ -106,27 +106,14 @@ namespace MercatorUi.BarcodeTerm
 
         public class BeforeSaveEventArgs : EventArgs
         {
-            public BeforeSaveEventArgs(bool forSaveOnly, DataTable dataTable)
-            {
-                ForSaveOnly = forSaveOnly;
-                DataTable = dataTable;
-            }
-            public bool ForSaveOnly { get; }
+            public BeforeSaveEventArgs(bool forSaveOnly, DataTable dataTable) => DataTable = dataTable;
             public DataTable DataTable { get; }
             public bool CancelSave { get; set; }
         }
 
         public object Customizer => null;
-        public string LastError { get; private set; }
-        public event Action<DataTable> DataTableCreated;
-        public event Action<BeforeSaveEventArgs, Dictionary<int, object>> BeforeSave;
-        public void OnDataTableCreated(DataTable dt) => DataTableCreated?.Invoke(dt);
-
-        /// <summary>Raises BeforeSave; true when a handler is there to have updated the table.</summary>
-        public bool OnBeforeSave(BeforeSaveEventArgs e, Dictionary<int, object> beforeSaveAnswers)
-        {
-            BeforeSave?.Invoke(e, beforeSaveAnswers);
-            return BeforeSave != null;
-        }
+        public string LastError => null;
+        public void OnDataTableCreated(DataTable dt) { }
+        public bool OnBeforeSave(BeforeSaveEventArgs e, Dictionary<int, object> beforeSaveAnswers) => false;
     }
 }
