@@ -36,22 +36,16 @@ public sealed class Instance : IDisposable
         listener.Stop();
     }
 
-    public void Exec(string sql)
-    {
-        using var connection = new SqliteConnection("Data Source=" + DataDir + "mercator.db;Pooling=False");
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        command.ExecuteNonQuery();
-    }
+    public void Exec(string sql) => run(sql, command => command.ExecuteNonQuery());
+    public object Scalar(string sql) => run(sql, command => command.ExecuteScalar());
 
-    public object Scalar(string sql)
+    private T run<T>(string sql, Func<SqliteCommand, T> work)
     {
         using var connection = new SqliteConnection("Data Source=" + DataDir + "mercator.db;Pooling=False");
         connection.Open();
         using var command = connection.CreateCommand();
         command.CommandText = sql;
-        return command.ExecuteScalar();
+        return work(command);
     }
 
     /// <summary>Starts the program; true once it prints its OK line, false when it ends before.</summary>
