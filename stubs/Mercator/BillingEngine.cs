@@ -58,13 +58,7 @@ namespace MercatorUi.Engine.Gescom
 
         public class CompareIgnorerDescriptor
         {
-            public CompareIgnorerDescriptor(bool ignoreLot, bool ignoreMplace)
-            {
-                IgnoreLot = ignoreLot;
-                IgnoreMplace = ignoreMplace;
-            }
-            public bool IgnoreLot { get; }
-            public bool IgnoreMplace { get; }
+            public CompareIgnorerDescriptor(bool ignoreLot, bool ignoreMplace) { }
         }
         public CompareIgnorerDescriptor CompareIgnorer { get; set; }
 
