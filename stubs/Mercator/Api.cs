@@ -1,6 +1,7 @@
 // Stand-in for MercatorApi (Mercator ERP's data and helper library), written from this project's calls.
 // Every statement, and the text and parameters of every SqlCommand handed to it, runs on the SQLite database
-// "mercator.db" of the Mercator data folder, created from the embedded mercator.sql when missing.
+// "mercator.db" of the Mercator data folder, created from the embedded mercator.sql when missing: on the connection
+// (and its transaction) handed to the call or held by the command, else on a connection of its own.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -38,16 +39,17 @@ namespace MercatorApi
         public SqlDbType SqlDbType { get; set; }
     }
 
-    /// <summary>Only a SQL Server opens a SqlConnection: here Connection stays null and LastError tells why.</summary>
+    /// <summary>A connection open on the data folder's database; Connection is null, and LastError tells why, when it cannot be opened.</summary>
     public class MercatorSqlConnection : IDisposable
     {
         public MercatorSqlConnection(string repData, bool pooled = true)
         {
-            LastError = Api.LastError = "No SQL Server reachable for " + repData + " (the Mercator stand-in runs on SQLite)";
+            try { Connection = new SqlConnection(Api.Open(repData)); }
+            catch (Exception ex) { LastError = Api.LastError = ex.Message; }
         }
         public SqlConnection Connection { get; }
         public string LastError { get; }
-        public void Dispose() { }
+        public void Dispose() => Connection?.Dispose();
     }
 
     public static class Api
@@ -61,12 +63,11 @@ namespace MercatorApi
 
         #region SQLite
         private static readonly object createLock = new object();
-        [ThreadStatic] private static SqliteConnection ambientConnection;
-        [ThreadStatic] private static SqliteTransaction ambientTransaction;
+        [ThreadStatic] private static SqlConnection ambient;
 
         private static string DatabasePath(string repData) => Path.Combine(repData.TrimEnd('\\', '/'), "mercator.db");
 
-        private static SqliteConnection open(string repData)
+        internal static SqliteConnection Open(string repData)
         {
             string path = DatabasePath(repData ?? MercatorUi.Globals.RepData);
             lock (createLock)
@@ -87,51 +88,74 @@ namespace MercatorApi
             }
         }
 
-        /// <summary>Runs work on the ambient connection of a save in progress on this thread, else on a new one.</summary>
-        private static T run<T>(string repData, Func<SqliteConnection, SqliteTransaction, T> work)
+        /// <summary>Runs work on the connection given, else on the ambient one of a save in progress on this thread, else on a new one;
+        /// on a given or ambient connection, in its pending transaction.</summary>
+        private static T run<T>(string repData, SqlConnection connection, Func<SqliteConnection, SqliteTransaction, T> work)
         {
-            if (ambientConnection != null)
-                return work(ambientConnection, ambientTransaction);
-            using (var connection = open(repData))
-                return work(connection, null);
+            connection ??= ambient;
+            if (connection != null)
+                return work(connection.Sqlite, connection.Transaction?.Sqlite);
+            using (var sqlite = Open(repData))
+                return work(sqlite, null);
         }
 
-        /// <summary>Runs a save in one SQLite transaction that every Api call of this thread joins; false rolls it back.</summary>
-        internal static bool InTransaction(string repData, Func<bool> work)
+        /// <summary>Runs a save in one transaction that every Api call of this thread joins; false rolls it back.
+        /// On a connection handed in, the save joins its transaction, which its owner ends.</summary>
+        internal static bool InTransaction(string repData, Func<bool> work, SqlConnection connection = null)
         {
-            using (var connection = open(repData))
-            using (var transaction = connection.BeginTransaction())
+            using (var own = connection == null ? new SqlConnection(Open(repData)) : null)
+            using (var transaction = own?.BeginTransaction())
             {
-                ambientConnection = connection;
-                ambientTransaction = transaction;
+                ambient = connection ?? own;
                 try
                 {
                     bool ok = work();
-                    if (ok) transaction.Commit(); else transaction.Rollback();
+                    if (ok) transaction?.Commit(); else transaction?.Rollback();
                     return ok;
                 }
                 catch (Exception ex)
                 {
                     LastError = ex.Message;
-                    transaction.Rollback();
+                    transaction?.Rollback();
                     return false;
                 }
                 finally
                 {
-                    ambientConnection = null;
-                    ambientTransaction = null;
+                    ambient = null;
                 }
             }
         }
 
         private static readonly Regex noLock = new Regex(@"\s*(with\s*)?\(\s*nolock\s*\)", RegexOptions.IgnoreCase);
         private static readonly Regex isNull = new Regex(@"\bisnull\s*\(", RegexOptions.IgnoreCase);
+        private static readonly Regex statementStart = new Regex(@"^\s*(select|insert|update|delete|drop)\b", RegexOptions.IgnoreCase);
+
+        /// <summary>T-SQL needs no ";" between statements: a line that begins one, outside brackets and quotes, ends the one before.</summary>
+        private static string splitBatch(string sql)
+        {
+            var sb = new StringBuilder();
+            int depth = 0;
+            bool quoted = false;
+            foreach (string line in sql.Split('\n'))
+            {
+                if (sb.Length > 0)
+                    sb.Append(depth == 0 && !quoted && statementStart.IsMatch(line) ? ";\n" : "\n");
+                foreach (char c in line)
+                {
+                    if (c == '\'') quoted = !quoted;
+                    else if (!quoted && c == '(') depth++;
+                    else if (!quoted && c == ')') depth--;
+                }
+                sb.Append(line);
+            }
+            return sb.ToString();
+        }
 
         private static SqliteCommand command(SqliteConnection connection, SqliteTransaction transaction, string sql, IEnumerable<KeyValuePair<string, object>> parameters)
         {
             var cmd = connection.CreateCommand();
             cmd.Transaction = transaction;
-            cmd.CommandText = isNull.Replace(noLock.Replace(sql, ""), "ifnull(");
+            cmd.CommandText = splitBatch(isNull.Replace(noLock.Replace(sql, ""), "ifnull("));
             foreach (var p in parameters ?? Enumerable.Empty<KeyValuePair<string, object>>())
             {
                 string name = p.Key.StartsWith("@") ? p.Key : "@" + p.Key;
@@ -216,11 +240,11 @@ namespace MercatorApi
             return dt;
         }
 
-        private static DataSet select(string repData, string sql, IEnumerable<KeyValuePair<string, object>> parameters)
+        private static DataSet select(string repData, SqlConnection on, string sql, IEnumerable<KeyValuePair<string, object>> parameters)
         {
             try
             {
-                return run(repData, (connection, transaction) =>
+                return run(repData, on, (connection, transaction) =>
                 {
                     using (var cmd = command(connection, transaction, sql, parameters))
                     using (var reader = cmd.ExecuteReader())
@@ -243,11 +267,11 @@ namespace MercatorApi
             }
         }
 
-        private static bool exec(string repData, string sql, IEnumerable<KeyValuePair<string, object>> parameters)
+        private static bool exec(string repData, SqlConnection on, string sql, IEnumerable<KeyValuePair<string, object>> parameters)
         {
             try
             {
-                return run(repData, (connection, transaction) =>
+                return run(repData, on, (connection, transaction) =>
                 {
                     using (var cmd = command(connection, transaction, sql, parameters))
                         cmd.ExecuteNonQuery();
@@ -261,9 +285,9 @@ namespace MercatorApi
             }
         }
 
-        public static DataSet Zselect(string repData, string sql, params MercatorSqlParam[] parameters) => select(repData, sql, pairs(parameters));
-        public static DataSet Zselect(MercatorSqlConnection connection, string sql, params MercatorSqlParam[] parameters) => select(null, sql, pairs(parameters));
-        public static DataSet Zselect(SqlConnection connection, SqlCommand cmd) => select(null, cmd.CommandText, pairs(cmd));
+        public static DataSet Zselect(string repData, string sql, params MercatorSqlParam[] parameters) => select(repData, null, sql, pairs(parameters));
+        public static DataSet Zselect(MercatorSqlConnection connection, string sql, params MercatorSqlParam[] parameters) => select(null, connection.Connection, sql, pairs(parameters));
+        public static DataSet Zselect(SqlConnection connection, SqlCommand cmd) => select(null, connection ?? cmd.Connection, cmd.CommandText, pairs(cmd));
 
         public static object ZselectDirect(string repData, string sql, params MercatorSqlParam[] parameters)
         {
@@ -292,9 +316,9 @@ namespace MercatorApi
             return list;
         }
 
-        public static bool SqlExec(string repData, string sql) => exec(repData, sql, null);
-        public static bool SqlExec(string repData, SqlCommand cmd) => exec(repData, cmd.CommandText, pairs(cmd));
-        public static bool SqlExec(SqlCommand cmd) => exec(null, cmd.CommandText, pairs(cmd));
+        public static bool SqlExec(string repData, string sql) => exec(repData, null, sql, null);
+        public static bool SqlExec(string repData, SqlCommand cmd) => exec(repData, cmd.Connection, cmd.CommandText, pairs(cmd));
+        public static bool SqlExec(SqlCommand cmd) => exec(null, cmd.Connection, cmd.CommandText, pairs(cmd));
 
         public static bool ZfieldExists(string table, string field)
         {
@@ -303,11 +327,31 @@ namespace MercatorApi
             return ds != null && ds.Tables[0].Rows.Count > 0;
         }
 
-        /// <summary>Bulk copy needs an open SqlConnection, which only a SQL Server gives.</summary>
+        /// <summary>Copies the rows of dt into tableName on the connection and its transaction; a "#" name, a T-SQL temporary table,
+        /// is first created as a temporary table of dt's columns.</summary>
         public static bool BulkDataTable(DataTable dt, string tableName, SqlConnection connection, SqlTransaction transaction, string module)
         {
-            LastError = "Bulk copy needs a SQL Server connection";
-            return false;
+            var columns = dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList();
+            string table = "\"" + tableName + "\"", list = string.Join(",", columns);
+            try
+            {
+                return run(null, connection, (sqlite, tr) =>
+                {
+                    if (tableName.StartsWith("#"))
+                        using (var create = command(sqlite, tr, $"create temp table {table} ({list})", null))
+                            create.ExecuteNonQuery();
+                    foreach (DataRow dr in dt.Rows)
+                        using (var insert = command(sqlite, tr, $"insert into {table} ({list}) values ({string.Join(",", columns.Select(c => "@" + c))})",
+                            columns.Select(c => new KeyValuePair<string, object>(c, dr[c]))))
+                            insert.ExecuteNonQuery();
+                    return true;
+                });
+            }
+            catch (Exception ex)
+            {
+                LastError = ex.Message;
+                return false;
+            }
         }
 
         public static void SafeRollback(SqlTransaction transaction)

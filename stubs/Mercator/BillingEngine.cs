@@ -181,9 +181,11 @@ namespace MercatorUi.Engine.Gescom
             return copy;
         }
 
-        public bool Save(MercatorSqlConnection connection, SqlTransaction transaction) => Save();
+        public bool Save(MercatorSqlConnection connection, SqlTransaction transaction) => save(connection.Connection);
 
-        public bool Save() => SaveInTransaction(() =>
+        public bool Save() => save(null);
+
+        private bool save(SqlConnection connection) => SaveInTransaction(() =>
         {
             if (IsNew) PIEDS["id"] = Api.Ident();
             if (IsNew || storedJournal != Journal)
@@ -197,7 +199,7 @@ namespace MercatorUi.Engine.Gescom
                 line["recno"] = ++recno;
             }
             return SaveRow(PIEDS, "PIEDS" + suffix, "ID", IsNew, out var cmd) && SaveLines(LIGNES, "LIGNES" + suffix, "ID", PIEDS["id"]) ? cmd : null;
-        }) && (storedJournal = Journal) != null && (Hash = HashOf(PIEDS)) != null;
+        }, connection) && (storedJournal = Journal) != null && (Hash = HashOf(PIEDS)) != null;
 
         public DataSet PrepareDataSetForPrint()
         {

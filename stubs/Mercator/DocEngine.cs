@@ -135,8 +135,9 @@ namespace MercatorUi.Engine
             return true;
         }
 
-        /// <summary>Runs the save's statements and the DuringSave event in one transaction; a cancelled save is rolled back.</summary>
-        protected bool SaveInTransaction(Func<SqlCommand> save)
+        /// <summary>Runs the save's statements and the DuringSave event in one transaction, or in that of the connection handed in;
+        /// a cancelled save is rolled back.</summary>
+        protected bool SaveInTransaction(Func<SqlCommand> save, SqlConnection connection = null)
         {
             bool ok = Api.InTransaction(Globals.RepData, () =>
             {
@@ -145,7 +146,7 @@ namespace MercatorUi.Engine
                 var e = new DuringSaveEventArgs { SqlCommand = cmd };
                 DuringSave?.Invoke(this, e);
                 return !e.CancelSave;
-            });
+            }, connection);
             if (!ok && string.IsNullOrEmpty(LastError)) LastError = Api.LastError;
             if (ok)
             {
