@@ -132,7 +132,7 @@ public class BillingTests : IClassFixture<BillingFixture>
     [Fact]
     public void JobsWithLinesAreRefusedByTheDeviceLicenceCheck()
     {
-        const string refused = "ERROR:Getting licencing information : SQLite Error 1: 'near \"select\": syntax error'.";
+        const string refused = "ERROR:Getting disabled devices from Mercator RestApi  : The Mercator licence service refuses the request (https://restapi.example/api/PenguinListDisabledDevices)";
         var init = InitRequest("OFF");
         (init.withLines, init.deviceId) = (true, Device);
         Assert.Equal(refused, instance.Request<BillingInitResponseFromMarshalledMercator>(init).ret);

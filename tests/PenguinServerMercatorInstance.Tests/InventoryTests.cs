@@ -89,7 +89,7 @@ public class InventoryTests : IClassFixture<InventoryFixture>
     {
         var refused = instance.Request<TransferInitResponseFromMarshalledMercator>(new TransferInitRequestForMarshalledMercator
             { transferType = 1, idUser = "ADM", deviceId = "device-1", hostName = "host", targetSigs = new Dictionary<string, string>() });
-        Assert.StartsWith("ERROR:Getting licencing information : SQLite Error", refused.ret);
+        Assert.StartsWith("ERROR:Getting disabled devices from Mercator RestApi  : The Mercator licence service refuses", refused.ret);
 
         var noDevice = instance.Request<TransferInitResponseFromMarshalledMercator>(new TransferInitRequestForMarshalledMercator
             { transferType = 1, idUser = "ADM", hostName = "host", targetSigs = new Dictionary<string, string>() });
@@ -104,7 +104,7 @@ public class InventoryTests : IClassFixture<InventoryFixture>
             transferType = 1, targetType = 1, idUser = "ADM", deviceId = "device-1", hostName = "host", data = new Dictionary<string, object>(),
             deletedLines = new List<string>(), xmlAddedLines = Lines(("ART1", 1))
         });
-        Assert.StartsWith("ERROR:Getting licencing information : SQLite Error", refused.ret);
+        Assert.StartsWith("ERROR:Getting disabled devices from Mercator RestApi  : The Mercator licence service refuses", refused.ret);
         Assert.Null(refused.savedId);
         Assert.Equal(0L, instance.Scalar("select count(*) from PIEDS_D where NATURE='T'"));
     }

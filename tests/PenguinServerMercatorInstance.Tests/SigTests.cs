@@ -22,7 +22,6 @@ public sealed class SigFixture : IDisposable
 public class SigTests : IClassFixture<SigFixture>
 {
     private const string Xaml = "<StackLayout><Entry Source=\"C_NOM\" /><Entry Source=\"C_VILLE\" /><Entry Source=\"C_PAYS\" /></StackLayout>";
-    private const string NoSqlServer = "ERROR:MercatorSqlConnection : No SQL Server reachable";
     private readonly Instance instance;
 
     public SigTests(SigFixture fixture) => instance = fixture.Instance;
@@ -31,9 +30,9 @@ public class SigTests : IClassFixture<SigFixture>
         instance.Request<SigInitResponseFromMarshalledMercator>(new SigInitRequestForMarshalledMercator
         { smodule = "CLI", idSig = idSig, idUser = idUser, xaml = xaml, targetSigs = new() }).ret;
 
-    private string Save(Dictionary<string, object> data, string idUser = "ADM") =>
+    private string Save(Dictionary<string, object> data, string idUser = "ADM", string idSig = "", string smodule = "CLI") =>
         instance.Request<SigSaveResponseFromMarshalledMercator>(new SigSaveRequestForMarshalledMercator
-        { smodule = "CLI", idSig = "", idUser = idUser, data = data }).ret;
+        { smodule = smodule, idSig = idSig, idUser = idUser, data = data }).ret;
 
     private TargetSigSearchResponseFromMarshalledMercator Search(string key, string complWhere = null, string smodule = "CLI") =>
         instance.Request<TargetSigSearchResponseFromMarshalledMercator>(new TargetSigSearchRequestForMarshalledMercator
@@ -56,12 +55,21 @@ public class SigTests : IClassFixture<SigFixture>
     }
 
     [Fact]
-    public void SigSaveRunsThroughRightsAndValidationUpToTheSqlConnection()
+    public void SigSaveInsertsANewRowUnderAFreeIdAndUpdatesAnExistingOne()
     {
-        var data = new Dictionary<string, object> { ["C_NOM"] = "Martin", ["C_VILLE"] = "Mons" };
+        var data = new Dictionary<string, object> { ["C_NOM"] = "Lambert", ["C_VILLE"] = "Wavre" };
         Assert.Equal("ERROR:Insufficient rights!", Save(data, "BOB"));
-        Assert.StartsWith(NoSqlServer, Save(data));
-        Assert.Equal(0L, instance.Scalar("select count(*) from CLI where C_NOM='Martin'"));
+        Assert.Equal("IDSIG:LAMBERT", Save(data));
+        Assert.Equal("IDSIG:LAMBERT1", Save(data));
+        Assert.Equal("Lambert|Wavre|BE", instance.Scalar("select C_NOM||'|'||C_VILLE||'|'||C_PAYS from CLI where C_ID='LAMBERT1'"));
+        Assert.Equal("IDSIG:DUPUIS", Save(new() { ["C_VILLE"] = "Liege" }, idSig: "DUPUIS"));
+        Assert.Equal("Dupuis|Liege", instance.Scalar("select C_NOM||'|'||C_VILLE from CLI where C_ID='DUPUIS'"));
+        Assert.Equal("ERROR:This object does not exist!", Save(new() { ["C_VILLE"] = "Liege" }, idSig: "NOBODY"));
+        // STOCK takes its id from S_MODELE, FOU from its name
+        Assert.Equal("IDSIG:TABLE", Save(new() { ["S_MODELE"] = "Table", ["S_PRIX"] = 12.5 }, smodule: "STOCK"));
+        Assert.Equal(12.5, instance.Scalar("select S_PRIX from STOCK where S_ID='TABLE'"));
+        Assert.Equal("IDSIG:ACME", Save(new() { ["F_NOM"] = "Acme" }, smodule: "FOU"));
+        Assert.Equal(1L, instance.Scalar("select count(*) from FOU where F_ID='ACME' and F_NOM='Acme'"));
     }
 
     [Fact]
@@ -70,13 +78,13 @@ public class SigTests : IClassFixture<SigFixture>
         var none = Search("ZZZ");
         Assert.Null(none.error);
         Assert.Empty(Assert.Single(none.ds.Tables.Cast<DataTable>()).Rows);
-        // rows found by id, by name: the search goes on to the SQL Server connection
-        Assert.StartsWith("No SQL Server reachable", Search("DUP").error);
-        Assert.StartsWith("No SQL Server reachable", Search("zor").error);
+        // rows found by id, by name: copied into #targetSigTmp, then the final query is T-SQL only
+        Assert.StartsWith("Select after bulk : SQLite Error", Search("DUP").error);
+        Assert.StartsWith("Select after bulk : SQLite Error", Search("zor").error);
         // complWhere leaves none of the rows that the key matches
         Assert.Empty(Search("DUP", "c_ville='Paris'").ds.Tables[0].Rows);
         // STOCK: its own branch, over the columns of STOCK (bit columns with defaults)
-        Assert.StartsWith("No SQL Server reachable", Search("Chai", smodule: "STOCK").error);
+        Assert.StartsWith("Select after bulk : SQLite Error", Search("Chai", smodule: "STOCK").error);
     }
 
     [Fact]
@@ -103,6 +111,6 @@ public class SigTests : IClassFixture<SigFixture>
         Assert.Equal("ERROR:{[C_VILLE]}Invalid value \"Mons2\" (AAAAA)", Save(new() { ["C_NOM"] = "Martin", ["C_VILLE"] = "Mons2" }));
         Assert.Equal("ERROR:{[c_ville]}Invalid value \"Bruxelles\" (AAAAA)", Save(new() { ["c_ville"] = "Bruxelles" }));
         // the mask that CTL gives C_NOM in .FOU does not apply to a CLI save
-        Assert.StartsWith(NoSqlServer, Save(new() { ["C_NOM"] = "Martin" }));
+        Assert.Equal("IDSIG:MARTIN", Save(new() { ["C_NOM"] = "Martin" }));
     }
 }
