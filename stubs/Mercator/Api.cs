@@ -333,25 +333,10 @@ namespace MercatorApi
         {
             var columns = dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList();
             string table = "\"" + tableName + "\"", list = string.Join(",", columns);
-            try
-            {
-                return run(null, connection, (sqlite, tr) =>
-                {
-                    if (tableName.StartsWith("#"))
-                        using (var create = command(sqlite, tr, $"create temp table {table} ({list})", null))
-                            create.ExecuteNonQuery();
-                    foreach (DataRow dr in dt.Rows)
-                        using (var insert = command(sqlite, tr, $"insert into {table} ({list}) values ({string.Join(",", columns.Select(c => "@" + c))})",
-                            columns.Select(c => new KeyValuePair<string, object>(c, dr[c]))))
-                            insert.ExecuteNonQuery();
-                    return true;
-                });
-            }
-            catch (Exception ex)
-            {
-                LastError = ex.Message;
+            if (tableName.StartsWith("#") && !exec(null, connection, $"create temp table {table} ({list})", null))
                 return false;
-            }
+            string insert = $"insert into {table} ({list}) values ({string.Join(",", columns.Select(c => "@" + c))})";
+            return dt.Rows.Cast<DataRow>().All(dr => exec(null, connection, insert, columns.Select(c => new KeyValuePair<string, object>(c, dr[c]))));
         }
 
         public static void SafeRollback(SqlTransaction transaction)
