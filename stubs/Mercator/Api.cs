@@ -64,6 +64,8 @@ namespace MercatorApi
         #region SQLite
         private static readonly object createLock = new object();
         [ThreadStatic] private static SqlConnection ambient;
+        /// <summary>The transaction of the statement running on this thread, which the database's functions read in.</summary>
+        [ThreadStatic] private static SqliteTransaction executing;
 
         private static string DatabasePath(string repData) => Path.Combine(repData.TrimEnd('\\', '/'), "mercator.db");
 
@@ -77,6 +79,7 @@ namespace MercatorApi
                 connection.Open();
                 connection.CreateFunction("getdate", () => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture));
                 connection.CreateCollation("SQL_Latin1_General_CP1_CS_AS", string.CompareOrdinal);
+                createFunctions(connection);
                 if (create)
                     using (var stream = typeof(Api).Assembly.GetManifestResourceStream("mercator.sql"))
                     using (var command = connection.CreateCommand())
@@ -86,6 +89,34 @@ namespace MercatorApi
                     }
                 return connection;
             }
+        }
+
+        private static readonly Regex functionName = new Regex(@"^(dbo\.)?\[?(LIBTARGETSIG_(CLI|FOU|STOCK)|XDESIGN_[FNED])\]?$", RegexOptions.IgnoreCase);
+
+        /// <summary>The functions of the Mercator database: newid, the item's designation in each language (XDESIGN_F/N/E/D), the label of a
+        /// client, supplier or item (LIBTARGETSIG_CLI/FOU/STOCK, as the start-up's CREATE FUNCTION bodies compute it), and object_id and
+        /// OBJECTPROPERTY, which find these.</summary>
+        private static void createFunctions(SqliteConnection connection)
+        {
+            string lookup(string sql, string id)
+            {
+                using (var cmd = connection.CreateCommand())
+                {
+                    cmd.Transaction = executing;
+                    cmd.CommandText = sql;
+                    cmd.Parameters.AddWithValue("@id", (object)id ?? DBNull.Value);
+                    return (cmd.ExecuteScalar() as string)?.TrimEnd();
+                }
+            }
+            string designation(string id) => lookup("select s_modele from STOCK where s_id=@id", id);
+            connection.CreateFunction("newid", () => Guid.NewGuid().ToString());
+            foreach (char langue in "FNED")
+                connection.CreateFunction("XDESIGN_" + langue, (string id) => designation(id));
+            connection.CreateFunction("LIBTARGETSIG_CLI", (string id, string langue) => lookup("select rtrim(c_nom)||' ('||rtrim(c_ville)||')' from CLI where c_id=@id", id) ?? "");
+            connection.CreateFunction("LIBTARGETSIG_FOU", (string id, string langue) => lookup("select rtrim(f_nom)||' ('||rtrim(f_ville)||')' from FOU where f_id=@id", id) ?? "");
+            connection.CreateFunction("LIBTARGETSIG_STOCK", (string id, string langue) => langue?.Length == 1 && "FNED".Contains(langue) ? designation(id) : "?");
+            connection.CreateFunction("object_id", (string name) => functionName.IsMatch(name ?? "") ? 1 : (long?)null);
+            connection.CreateFunction("OBJECTPROPERTY", (long? id, string property) => id);
         }
 
         /// <summary>Runs work on the connection given, else on the ambient one of a save in progress on this thread, else on a new one;
@@ -128,41 +159,82 @@ namespace MercatorApi
 
         private static readonly Regex noLock = new Regex(@"\s*(with\s*)?\(\s*nolock\s*\)", RegexOptions.IgnoreCase);
         private static readonly Regex isNull = new Regex(@"\bisnull\s*\(", RegexOptions.IgnoreCase);
-        private static readonly Regex statementStart = new Regex(@"^\s*(select|insert|update|delete|drop)\b", RegexOptions.IgnoreCase);
+        private static readonly Regex dbo = new Regex(@"\bdbo\.\[?(\w+)\]?\s*\(", RegexOptions.IgnoreCase);
+        private static readonly Regex tempName = new Regex(@"(?<![\w""])#(\w+)");
+        private static readonly Regex statementStart = new Regex(@"^\s*(select|insert|update|delete|drop|declare|set|if|else|begin|end)\b", RegexOptions.IgnoreCase);
+
+        /// <summary>The T-SQL forms that the project sends, in SQLite's dialect, string literals left as they are.</summary>
+        private static string rewrite(string sql) => concatenation(string.Concat(Regex.Split(sql, "('(?:[^']|'')*')").Select((part, i) => i % 2 == 1 ? part
+            : tempName.Replace(dbo.Replace(isNull.Replace(noLock.Replace(part, ""), "ifnull("), "$1("), "\"#$1\""))));
+
+        /// <summary>T-SQL's + joins strings where a string literal, rtrim(…), ltrim(…) or isnull(…,'…') stands beside it: || in SQLite.</summary>
+        private static string concatenation(string sql)
+        {
+            var sb = new StringBuilder();
+            bool quoted = false;
+            for (int i = 0; i < sql.Length; i++)
+            {
+                if (sql[i] == '\'') quoted = !quoted;
+                sb.Append(!quoted && sql[i] == '+' && (stringOperand(sql, i, -1) || stringOperand(sql, i, 1)) ? "||" : sql[i].ToString());
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>Whether the operand before (step -1) or after (step 1) the + at index i is a string.</summary>
+        private static bool stringOperand(string sql, int i, int step)
+        {
+            int j = i + step;
+            while (j >= 0 && j < sql.Length && char.IsWhiteSpace(sql[j])) j += step;
+            if (j < 0 || j >= sql.Length) return false;
+            if (sql[j] == '\'') return true;
+            int open = j, close = j;
+            if (step < 0 && sql[j] == ')') open = matching(sql, j, -1);
+            else if (step > 0 && Regex.Match(sql.Substring(j), @"^\w+\s*\(") is var call && call.Success) close = matching(sql, open = j + call.Length - 1, 1);
+            else return false;
+            string name = Regex.Match(sql.Substring(0, Math.Max(open, 0)), @"(\w+)\s*$").Groups[1].Value.ToLowerInvariant();
+            return name == "rtrim" || name == "ltrim" || name == "ifnull" && close > open && sql.Substring(open, close - open).TrimEnd().EndsWith("'");
+        }
+
+        /// <summary>The index of the bracket that matches the one at index i, looking in the direction of step.</summary>
+        private static int matching(string sql, int i, int step)
+        {
+            bool quoted = false;
+            for (int depth = 0; i >= 0 && i < sql.Length; i += step)
+            {
+                if (sql[i] == '\'') quoted = !quoted;
+                else if (!quoted && (sql[i] == '(' || sql[i] == ')'))
+                {
+                    depth += (sql[i] == '(') == (step > 0) ? 1 : -1;
+                    if (depth == 0) return i;
+                }
+            }
+            return -1;
+        }
 
         /// <summary>T-SQL needs no ";" between statements: a line that begins one, outside brackets and quotes, ends the one before.</summary>
-        private static string splitBatch(string sql)
+        private static Queue<string> split(string sql)
         {
+            var statements = new Queue<string>();
             var sb = new StringBuilder();
             int depth = 0;
             bool quoted = false;
             foreach (string line in sql.Split('\n'))
             {
-                if (sb.Length > 0)
-                    sb.Append(depth == 0 && !quoted && statementStart.IsMatch(line) ? ";\n" : "\n");
+                if (depth == 0 && !quoted && statementStart.IsMatch(line) && sb.ToString().Trim() != "")
+                {
+                    statements.Enqueue(sb.ToString());
+                    sb.Clear();
+                }
                 foreach (char c in line)
                 {
                     if (c == '\'') quoted = !quoted;
                     else if (!quoted && c == '(') depth++;
                     else if (!quoted && c == ')') depth--;
                 }
-                sb.Append(line);
+                sb.Append(line).Append('\n');
             }
-            return sb.ToString();
-        }
-
-        private static SqliteCommand command(SqliteConnection connection, SqliteTransaction transaction, string sql, IEnumerable<KeyValuePair<string, object>> parameters)
-        {
-            var cmd = connection.CreateCommand();
-            cmd.Transaction = transaction;
-            cmd.CommandText = splitBatch(isNull.Replace(noLock.Replace(sql, ""), "ifnull("));
-            foreach (var p in parameters ?? Enumerable.Empty<KeyValuePair<string, object>>())
-            {
-                string name = p.Key.StartsWith("@") ? p.Key : "@" + p.Key;
-                if (!cmd.Parameters.Contains(name))
-                    cmd.Parameters.AddWithValue(name, toSqlite(p.Value));
-            }
-            return cmd;
+            if (sb.ToString().Trim() != "") statements.Enqueue(sb.ToString());
+            return statements;
         }
 
         private static object toSqlite(object value) => value switch
@@ -244,21 +316,7 @@ namespace MercatorApi
         {
             try
             {
-                return run(repData, on, (connection, transaction) =>
-                {
-                    using (var cmd = command(connection, transaction, sql, parameters))
-                    using (var reader = cmd.ExecuteReader())
-                    {
-                        var ds = new DataSet();
-                        int index = 0;
-                        do
-                        {
-                            if (reader.FieldCount > 0)
-                                ds.Tables.Add(read(reader, index++));
-                        } while (reader.NextResult());
-                        return ds;
-                    }
-                });
+                return run(repData, on, (connection, transaction) => new Batch(connection, transaction, sql, parameters).Run());
             }
             catch (Exception ex)
             {
@@ -267,21 +325,127 @@ namespace MercatorApi
             }
         }
 
-        private static bool exec(string repData, SqlConnection on, string sql, IEnumerable<KeyValuePair<string, object>> parameters)
+        private static bool exec(string repData, SqlConnection on, string sql, IEnumerable<KeyValuePair<string, object>> parameters) =>
+            select(repData, on, sql, parameters) != null;
+
+        /// <summary>A T-SQL batch, run statement by statement on one connection and transaction. The caller's parameters and the batch's
+        /// variables are one set, whose current values each statement is given; each select that assigns no variable is one table.</summary>
+        private class Batch
         {
-            try
+            private static readonly Regex assignment = new Regex(@"^\s*select\s+(@\w+)\s*=\s*(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            private static readonly Regex setting = new Regex(@"^\s*set\s+(@\w+)\s*=\s*(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            private static readonly Regex variablesOnly = new Regex(@"^\s*select\s+@\w+(\s*,\s*@\w+)*\s*$", RegexOptions.IgnoreCase);
+            private static readonly Regex selectInto = new Regex(@"^\s*select\s+(.*?)\s+into\s+(""#\w+"")\s+from\b", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            private static readonly Regex selectTop = new Regex(@"^\s*select\s+top\s+(\d+)\s+(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            private readonly SqliteConnection connection;
+            private readonly SqliteTransaction transaction;
+            private readonly Queue<string> statements;
+            private readonly Dictionary<string, (object Value, Type Type)> variables = new Dictionary<string, (object, Type)>(StringComparer.OrdinalIgnoreCase);
+            private readonly DataSet ds = new DataSet();
+
+            internal Batch(SqliteConnection connection, SqliteTransaction transaction, string sql, IEnumerable<KeyValuePair<string, object>> parameters)
             {
-                return run(repData, on, (connection, transaction) =>
-                {
-                    using (var cmd = command(connection, transaction, sql, parameters))
-                        cmd.ExecuteNonQuery();
-                    return true;
-                });
+                this.connection = connection;
+                this.transaction = transaction;
+                statements = split(rewrite(sql.Replace("\r", "")));
+                foreach (var p in parameters ?? Enumerable.Empty<KeyValuePair<string, object>>())
+                    variables.TryAdd(p.Key.StartsWith("@") ? p.Key : "@" + p.Key, (p.Value, p.Value is null or DBNull ? null : p.Value.GetType()));
             }
-            catch (Exception ex)
+
+            internal DataSet Run()
             {
-                LastError = ex.Message;
-                return false;
+                while (statements.Count > 0) next(true);
+                return ds;
+            }
+
+            private static string head(string statement) => Regex.Match(statement, @"^\s*(\w*)").Groups[1].Value.ToLowerInvariant();
+
+            /// <summary>Takes the next statement, or begin … end block, or if … [else …], and runs it when run is true.</summary>
+            private void next(bool run)
+            {
+                string statement = statements.Dequeue();
+                switch (head(statement))
+                {
+                    case "begin":
+                        while (statements.Count > 0 && head(statements.Peek()) != "end") next(run);
+                        if (statements.Count > 0) statements.Dequeue();
+                        break;
+                    case "if":
+                        bool holds = run && Convert.ToBoolean(query($"select case when {statement.Trim().Substring(2)} then 1 else 0 end").Tables[0].Rows[0][0]);
+                        if (statements.Count > 0) next(holds);
+                        if (statements.Count > 0 && head(statements.Peek()) == "else")
+                        {
+                            statements.Dequeue();
+                            next(run && !holds);
+                        }
+                        break;
+                    case "declare":
+                        if (run)
+                            foreach (Match m in Regex.Matches(statement, @"(@\w+)\s+(?:as\s+)?(\w+)", RegexOptions.IgnoreCase))
+                                variables[m.Groups[1].Value] = (null, TypeOfDeclared(m.Groups[2].Value));
+                        break;
+                    case "set":
+                        Match set = setting.Match(statement);
+                        if (run) assign(set.Groups[1].Value, query("select " + set.Groups[2].Value).Tables[0].Rows[0][0]);
+                        break;
+                    default:
+                        if (run) execute(statement);
+                        break;
+                }
+            }
+
+            private void execute(string statement)
+            {
+                Match m = assignment.Match(statement);
+                if (m.Success)
+                {
+                    // select @v=… : no table; when no row comes back the variable keeps its value
+                    DataTable dt = query("select " + m.Groups[2].Value).Tables[0];
+                    if (dt.Rows.Count > 0) assign(m.Groups[1].Value, dt.Rows[dt.Rows.Count - 1][0]);
+                }
+                else if (variablesOnly.IsMatch(statement))
+                {
+                    var names = Regex.Matches(statement, @"@\w+").Select(v => v.Value).ToList();
+                    DataTable dt = ds.Tables.Add(ds.Tables.Count == 0 ? "Table" : "Table" + ds.Tables.Count);
+                    names.ForEach(v => dt.Columns.Add("Column" + (dt.Columns.Count + 1), variables[v].Type ?? typeof(object)));
+                    dt.Rows.Add(names.Select(v => variables[v].Value ?? DBNull.Value).ToArray());
+                    dt.AcceptChanges();
+                }
+                else
+                    foreach (DataTable dt in query(selectTop.Replace(selectInto.Replace(statement, "create temp table $2 as select $1 from"), "select $2 limit $1")).Tables.Cast<DataTable>().ToList())
+                    {
+                        dt.DataSet.Tables.Remove(dt);
+                        dt.TableName = ds.Tables.Count == 0 ? "Table" : "Table" + ds.Tables.Count;
+                        ds.Tables.Add(dt);
+                    }
+            }
+
+            private void assign(string name, object value)
+            {
+                Type type = variables[name].Type;
+                variables[name] = (type == null ? value : FromSqlite(value, type), type);
+            }
+
+            /// <summary>Runs sql with the current values of the parameters and variables: a table for each result that has columns.</summary>
+            private DataSet query(string sql)
+            {
+                using (var cmd = connection.CreateCommand())
+                {
+                    cmd.Transaction = executing = transaction;
+                    cmd.CommandText = sql;
+                    foreach (var v in variables)
+                        cmd.Parameters.AddWithValue(v.Key, toSqlite(v.Value.Value));
+                    using (var reader = cmd.ExecuteReader())
+                    {
+                        var result = new DataSet();
+                        do
+                        {
+                            if (reader.FieldCount > 0)
+                                result.Tables.Add(read(reader, result.Tables.Count));
+                        } while (reader.NextResult());
+                        return result;
+                    }
+                }
             }
         }
 

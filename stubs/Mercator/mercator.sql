@@ -9,7 +9,12 @@ create table FILES (ID uniqueidentifier, FILEPATH varchar(254) not null, FILENAM
 create table CLI (C_ID char(10) primary key, C_NOM char(40) not null default '', C_VILLE char(30) not null default '', C_MODIF datetime);
 create table FOU (F_ID char(10) primary key, F_NOM char(40) not null default '', F_VILLE char(30) not null default '', F_MODIF datetime);
 create table STOCK (S_ID char(10) primary key, S_MODELE char(40) not null default '', S_PRIX float not null default 0,
-  S_SERIE bit not null default 0, S_SOMMEIL bit not null default 0, S_MPLACE bit not null default 0, S_MODIF datetime);
+  S_SERIE bit not null default 0, S_SOMMEIL bit not null default 0, S_MPLACE bit not null default 0, S_DPA float not null default 0, S_PMPA float not null default 0,
+  S_PRIX_REV float not null default 0, S_MODIF datetime);
+create table DISPO (ID_STOCK char(10) not null, ID_MAGASIN char(10) not null, DISPO float not null default 0, QV_3 float not null default 0, primary key (ID_STOCK, ID_MAGASIN));
+create table ARTLIENS (ID_ART char(10) not null, ID_LIEN char(10) not null, Q float not null default 0, PR float not null default 0, SUITE int not null default 0,
+  VEN bit not null default 0, VEN2 bit not null default 0, VEN3 bit not null default 0, ACH bit not null default 0, ACH2 bit not null default 0, ACH3 bit not null default 0,
+  PROD bit not null default 0, PROD2 bit not null default 0, PROD3 bit not null default 0);
 create table MAGASINS (ID char(10) primary key, NOM char(40) not null default '');
 create table RAYONS (ID char(10) primary key, NOM char(40) not null default '', ORDRE int not null default 0);
 create table FAMILLES (ID char(10) primary key, NOM char(40) not null default '', ID_RAYON char(10) not null default '', ORDRE int not null default 0);
@@ -38,6 +43,7 @@ create table LIGNES_D (ID char(36) primary key, ID_DOC char(10) not null, PIECE 
 create table ACTTEMPL (ID char(10) primary key, LIB char(40) not null default '', OBJET varchar(100) not null default '');
 create table ACTIONS (ID char(10) primary key, MODULE char(10) not null default '', ID_SIG char(10) not null default '', ID_TEMPL char(10) not null default '',
   OBJET varchar(100) not null default '', DATE datetime, DATE_DONE datetime, ID_USER char(10) not null default '', USERS varchar(100) not null default '', ID_DROITSP varchar(100) not null default '');
+create table SESSIONS (NOM char(40) not null);
 create table PENGUIN_PT (ID uniqueidentifier primary key, TYPE char(10) not null, NUM int not null default 0, LIB char(40) not null default '', XML text);
 insert into VOUCHER (OPTIONS) values ('');
 insert into PARAMS (ID, VALEUR) values ('CHECK_SER', '1'), ('SEARCH_SER', 'NON'), ('SEARCH_LOT', 'NON'), ('N_BARCODE', '0'), ('RECH_S_ID', 'OUI'),

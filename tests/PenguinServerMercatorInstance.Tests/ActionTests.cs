@@ -146,10 +146,15 @@ public class ActionTests : IClassFixture<ActionTests.Running>
         Assert.Equal(0L, instance.Scalar("select count(*) from FILES where filename='a.txt'"));
         Assert.Equal(1L, instance.Scalar("select count(*) from ACTIONS where objet='With files'"));
 
-        // a new file is inserted by a T-SQL batch, which SQLite refuses: the action's save is rolled back
+        // a new file: its folder row is inserted when missing, then the file row
         string added = "[{\"Guid\":\"22222222-1111-1111-1111-111111111111\",\"IsNew\":true,\"FilePath\":\"ACT\\\\\",\"FileName\":\"b.txt\"}]";
-        Assert.Equal("ERROR:Saving : ERROR:Insert/Delete EditFileViews : SQLite Error 1: 'near \"if\": syntax error'.",
-            Save(null, new() { ["OBJET"] = "With new file", ["EditFileViews__"] = added }));
-        Assert.Equal(0L, instance.Scalar("select count(*) from ACTIONS where objet='With new file'"));
+        Assert.StartsWith("ACTIONIDENT:", Save(null, new() { ["OBJET"] = "With new file", ["EditFileViews__"] = added }));
+        Assert.Equal("ACT\\|null|,ACT\\|b.txt|22222222-1111-1111-1111-111111111111", instance.Scalar(
+            "select group_concat(filepath||'|'||ifnull(filename,'null')||'|'||ifnull(id,'')) from (select * from FILES where filepath='ACT\\' order by filename)"));
+        // a new file without a path cannot be stored: the action's save is rolled back
+        Assert.StartsWith("ERROR:Saving : ERROR:Insert/Delete EditFileViews : SQLite Error 19: 'NOT NULL constraint failed: FILES.FILEPATH'",
+            Save(null, new() { ["OBJET"] = "With bad file", ["EditFileViews__"] = "[{\"Guid\":\"33333333-1111-1111-1111-111111111111\",\"IsNew\":true,\"FileName\":\"c.txt\"}]" }));
+        Assert.Equal(1L, instance.Scalar("select count(*) from ACTIONS where objet='With new file'"));
+        Assert.Equal(0L, instance.Scalar("select count(*) from ACTIONS where objet='With bad file'"));
     }
 }

@@ -3,14 +3,15 @@ using System.Text;
 
 namespace PenguinServerMercatorInstance.Tests;
 
-/// <summary>One instance for the billing jobs: sales journals OFF (type 1), CDE and CDE2 (3), FAC (6), TIC (5); purchases ACH.</summary>
+/// <summary>One instance for the billing jobs: sales journals OFF (type 1), CDE and CDE2 (3), FAC (6), TIC (5); purchases ACH; items P1 (in stock in D1) and P2.</summary>
 public sealed class BillingFixture : IDisposable
 {
     public const string Seed = "insert into USERS (ID,NOM,LANGUE) values ('FRA','FRANCAIS','F');"
         + "insert into SEQUENC (JOURNAL,MODULE,TYPE,LIB,MODELEX_1) values ('OFF',1,1,'Offres','OFFRE'),('CDE',1,3,'Commandes','COMMANDE'),"
         + "('CDE2',1,3,'Commandes 2','COMMANDE'),('FAC',1,6,'Factures','FACTURE'),('TIC',1,5,'Tickets','TICKET'),('ACH',2,3,'Achats','ACHAT');"
         + "insert into CTL (MODULE,SOURCE,INPUTMASK) values ('.VOFF','REFERENCE','999');"
-        + "insert into CLI (C_ID,C_NOM,C_VILLE) values ('C1','Dupont','Namur');";
+        + "insert into CLI (C_ID,C_NOM,C_VILLE) values ('C1','Dupont','Namur');"
+        + "insert into STOCK (S_ID,S_MODELE) values ('P1','Pen'),('P2','Pencil'); insert into DISPO (ID_STOCK,ID_MAGASIN,DISPO,QV_3) values ('P1','D1',4,1);";
     public Instance Instance { get; } = new Instance(Seed);
     public BillingFixture() => Assert.True(Instance.Start(), Instance.Output);
     public void Dispose() => Instance.Dispose();
@@ -186,6 +187,28 @@ public class BillingTests : IClassFixture<BillingFixture>
         Assert.Equal("C1 Dupont Namur", instance.Scalar($"select ID_CLI||' '||NOM||' '||VILLE from PIEDS_V where ID='{id}'"));
         Assert.Equal("ERROR:Customer is empty !", Save("TIC", new() { ["ID_CLI"] = "" }, id).ret);
         Assert.Equal("ERROR:Customer selection error!\r\nCLI \"ZZ\" : Key not found!", Save("TIC", new() { ["ID_CLI"] = "ZZ" }, id).ret);
+    }
+
+    [Fact]
+    public void TargetSigSearchInABillingContextGivesTheItemsStockAndLinksAndBillingInitTheLabelsOfTargetSigs()
+    {
+        var found = instance.Request<TargetSigSearchResponseFromMarshalledMercator>(new TargetSigSearchRequestForMarshalledMercator
+        {
+            smodule = "STOCK", key = "P", idUser = "ADM", maxRows = 10, uniqueIdForExtAppIn = "", billingTypeVA = "V", billingJournal = "OFF",
+            paramsForBillingEngine = new() { ["ID_DEPOT"] = "D1" }
+        });
+        Assert.Null(found.error);
+        Assert.Equal(new[] { "P1|Pen", "P2|Pencil" }, found.ds.Tables[0].Rows.Cast<DataRow>().Select(r => r["id"] + "|" + r["lib"]));
+        // the stock in the document's warehouse, less what is reserved; none known without a DISPO row
+        Assert.Equal(new[] { 3.0, 9999999999.0 }, found.ds.Tables["InfosLignes"]!.Rows.Cast<DataRow>().Select(r => Convert.ToDouble(r["dispo__"])));
+        Assert.Empty(found.ds.Tables["ARTLIENS"]!.Rows);
+        Assert.Equal("OK", instance.Send("BillingClose|" + found.uniqueIdForExtApp));
+
+        var request = InitRequest("OFF", Saved("OFF", "7"));
+        instance.Exec($"update PIEDS_V set ID_CLI='C1' where ID='{request.billingId}'");
+        request.targetSigs = new() { ["ID_CLI"] = "CLI" };
+        Assert.Equal("Dupont (Namur)", Pieds(instance.Request<BillingInitResponseFromMarshalledMercator>(request).ret)["LibTargetSig_ID_CLI"]);
+        Assert.DoesNotContain("Checking functions LIBTARGETSIG", instance.Log);
     }
 }
 

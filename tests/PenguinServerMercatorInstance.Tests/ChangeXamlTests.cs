@@ -60,11 +60,12 @@ public class ChangeXamlTests : IClassFixture<ChangeXamlTests.Running>
     public void SerializeDirectoryGivesLevelsAndVisibility()
     {
         instance.Exec(@"insert into FILES (ID,FILEPATH,FILENAME) values
-            ('6b1f2b8e-0000-4000-8000-000000000001','<Root\',null), ('6b1f2b8e-0000-4000-8000-000000000002','<Root\Sub\',null),
+            ('6b1f2b8e-0000-4000-8000-000000000002','<Root\Sub\',null), ('6b1f2b8e-0000-4000-8000-000000000001','<Root\',null),
             ('6b1f2b8e-0000-4000-8000-000000000003','<Root\','a.txt'), ('6b1f2b8e-0000-4000-8000-000000000004','<Root\Sub\','b.txt')");
         var items = JsonConvert.DeserializeObject<List<ItemDescriptor>>(ItemDescriptor.SerializeDirectory(instance.DataDir, "<Root"));
-        Assert.Equal(new[] { ("", 0, true, true), ("Sub", 1, true, false), ("a.txt", 1, true, false), ("b.txt", 2, false, false) },
-            items.Select(i => (i.Text, i.Level, i.IsVisible, i.IsExpanded)).OrderBy(t => t.Level).ThenBy(t => t.Text, StringComparer.Ordinal).ToArray());
+        // ordered by path and name joined: the root comes first, whatever the order in which the rows were stored
+        Assert.Equal(new[] { ("", 0, true, true), ("Sub", 1, true, false), ("b.txt", 2, false, false), ("a.txt", 1, true, false) },
+            items.Select(i => (i.Text, i.Level, i.IsVisible, i.IsExpanded)).ToArray());
 
         var empty = JsonConvert.DeserializeObject<List<ItemDescriptor>>(ItemDescriptor.SerializeDirectory(instance.DataDir, "<Nothing"));
         Assert.Equal("<Nothing", Assert.Single(empty).FilePath);

@@ -159,4 +159,28 @@ public class InventoryTests : IClassFixture<InventoryFixture>
         Assert.Equal("ERROR:This inventory was modified during your modifications and therefore cannot be saved!", stale.ret);
         Assert.Equal(2, StoredLines(first.savedId).Count);
     }
+
+    [Fact]
+    public void TargetSigSearchForAnInventoryLineGivesTheItemsDesignationAndStockOnTheDate()
+    {
+        DateTime delivered = DateTime.Today.AddDays(-5);
+        instance.Exec("insert into DISPO (ID_STOCK,ID_MAGASIN,DISPO) values ('ART1','M2',10);" +
+            $"insert into PIEDS_V (ID,JOURNAL,PIECE,TYPE,DATE,ID_DEPOT) values ('LIV1','LIV',1,2,'{delivered:yyyy-MM-dd} 00:00:00.000','M2');" +
+            "insert into LIGNES_V (ID,JOURNAL,PIECE,DL_ID,ID_ARTICLE,Q) values ('LIV1','LIV',1,'L1','ART1',3);");
+        DataRow Line(DateTime date)
+        {
+            var response = instance.Request<TargetSigSearchResponseFromMarshalledMercator>(new TargetSigSearchRequestForMarshalledMercator
+            {
+                smodule = "STOCK", key = "ART1", complWhere = "(s_sommeil=0) and (S_SERIE=0)", reqSql2 = "InventoryInsertItem", idUser = "ADM", maxRows = 10,
+                params2 = new() { ["@id_depot"] = "M2", ["@date"] = date }
+            });
+            Assert.Null(response.error);
+            Assert.Equal("ART1|Blue pen", response.ds.Tables[0].Rows[0]["id"] + "|" + response.ds.Tables[0].Rows[0]["lib"]);
+            return Assert.Single(response.ds.Tables[1].Rows.Cast<DataRow>());
+        }
+        // today: the stock of DISPO; on an earlier date, the quantities delivered since then are added back
+        Assert.Equal(("Blue pen", 10.0), ((string)Line(DateTime.Today)["designatio"], Convert.ToDouble(Line(DateTime.Today)["dispo"])));
+        Assert.Equal(13.0, Convert.ToDouble(Line(delivered.AddDays(-4))["dispo"]));
+        Assert.Equal(10.0, Convert.ToDouble(Line(delivered)["dispo"]));
+    }
 }

@@ -121,21 +121,28 @@ public class PtTests : IClassFixture<PtFixture>
     }
 
     [Fact]
-    public void PtSaveAddsIdUserThenItsTSqlBatchIsRefused()
+    public void PtSaveInsertsANewPtThenUpdatesItAndPtInitReadsItBack()
     {
         string xml = "<PtDs><Pt><ID_ART>A1</ID_ART><Q>2</Q></Pt></PtDs>";
         Assert.Equal(0L, instance.Scalar("select count(*) from pragma_table_info('PENGUIN_PT') where name='ID_USER'"));
-        long rows = (long)instance.Scalar("select count(*) from PENGUIN_PT");
-        var response = instance.Request<PtSaveResponseFromMarshalledMercator>(new PtSaveRequestForMarshalledMercator
-            { ptType = "Items", ptNum = 1, idUser = "ADM", lib = "Shelf 5", xml = xml });
-        Assert.Equal("ERROR:Save : SQLite Error 1: 'near \"declare\": syntax error'.", response.ret);
-        Assert.Equal(Guid.Empty, response.savedId);
-        Assert.Equal(1L, instance.Scalar("select count(*) from pragma_table_info('PENGUIN_PT') where name='ID_USER'"));
-        // an existing id takes the "if not exists" batch
-        response = instance.Request<PtSaveResponseFromMarshalledMercator>(new PtSaveRequestForMarshalledMercator
-            { ptId = Guid.NewGuid(), ptType = "Items", ptNum = 1, idUser = "ADM", lib = "Shelf 5", xml = xml });
-        Assert.Equal("ERROR:Save : SQLite Error 1: 'near \"if\": syntax error'.", response.ret);
-        Assert.Equal(rows, (long)instance.Scalar("select count(*) from PENGUIN_PT"));
+        PtSaveResponseFromMarshalledMercator Save(Guid id, string lib) => instance.Request<PtSaveResponseFromMarshalledMercator>(
+            new PtSaveRequestForMarshalledMercator { ptId = id, ptType = "Items", ptNum = 2, idUser = "ADM", lib = lib, xml = xml });
+        var saved = Save(Guid.Empty, "Palette 4");
+        Assert.Null(saved.ret);
+        Assert.NotEqual(Guid.Empty, saved.savedId);
+        Assert.Equal($"{saved.savedId}|Items|2|Palette 4|{xml}|ADM", instance.Scalar("select id||'|'||type||'|'||num||'|'||lib||'|'||xml||'|'||id_user from PENGUIN_PT where id_user='ADM'"));
+        // the saved id: the batch's else branch updates the row
+        Assert.Equal(saved.savedId, Save(saved.savedId, "Palette 5").savedId);
+        Assert.Equal("Palette 5", instance.Scalar("select group_concat(lib) from PENGUIN_PT where id_user='ADM'"));
+        var init = PtInit("Items", saved.savedId, 2);
+        Assert.Equal(new[] { "A1|2" }, Pt(init.ret).Rows.Cast<DataRow>().Select(r => r["ID_ART"] + "|" + r["Q"]));
+        Assert.Equal("Palette 5", init.lib);
+        // an id that is not stored: the row is inserted under a new id
+        var unknown = Guid.NewGuid();
+        var inserted = Save(unknown, "Palette 6").savedId;
+        Assert.NotEqual(unknown, inserted);
+        Assert.Equal("Palette 6", instance.Scalar($"select lib from PENGUIN_PT where id='{inserted}'"));
+        Assert.Equal(2L, instance.Scalar("select count(*) from PENGUIN_PT where id_user='ADM'"));
     }
 
     [Fact]

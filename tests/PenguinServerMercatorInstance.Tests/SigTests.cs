@@ -11,7 +11,8 @@ public sealed class SigFixture : IDisposable
         "alter table CLI add C_PAYS char(3) not null default 'BE';" +
         "insert into CLI (C_ID,C_NOM,C_VILLE) values ('DUPONT','Dupont SA   ','Liège  '),('DUPONT1','Dupont','Mons'),('DUPUIS','Dupuis','Namur')," +
         "('X1','Zorro','Paris'),('DUPONTDURA','Dupont-Durand','Gand');" +
-        "insert into STOCK (S_ID,S_MODELE) values ('CH1','Chaise');" +
+        "insert into STOCK (S_ID,S_MODELE) values ('CH1','Chaise'),('CH10','Chaise haute');" +
+        "insert into FOU (F_ID,F_NOM,F_VILLE) values ('OMEGA','Omega','Liège');" +
         "insert into CTL (MODULE,SOURCE,INPUTMASK) values ('.CLI','C_VILLE','AAAAA'),('.FOU','C_NOM','9');");
 
     public SigFixture() => Assert.True(Instance.Start(), Instance.Output);
@@ -72,19 +73,30 @@ public class SigTests : IClassFixture<SigFixture>
         Assert.Equal(1L, instance.Scalar("select count(*) from FOU where F_ID='ACME' and F_NOM='Acme'"));
     }
 
+    /// <summary>The id and label of each row found, in order; the search answers no error.</summary>
+    private IEnumerable<string> Found(string key, string smodule = "CLI")
+    {
+        var response = Search(key, smodule: smodule);
+        Assert.Null(response.error);
+        return response.ds.Tables[0].Rows.Cast<DataRow>().Select(r => r["id"] + "|" + r["lib"]);
+    }
+
     [Fact]
-    public void TargetSigSearchFindsIdsOrNamesBeginningWithTheKeyWithinComplWhere()
+    public void TargetSigSearchAnswersTheIdsAndLabelsOfTheRowsFound()
     {
         var none = Search("ZZZ");
         Assert.Null(none.error);
         Assert.Empty(Assert.Single(none.ds.Tables.Cast<DataTable>()).Rows);
-        // rows found by id, by name: copied into #targetSigTmp, then the final query is T-SQL only
-        Assert.StartsWith("Select after bulk : SQLite Error", Search("DUP").error);
-        Assert.StartsWith("Select after bulk : SQLite Error", Search("zor").error);
+        // by id or by name; the label is name (city) of LIBTARGETSIG_CLI, trimmed
+        Assert.Equal(new[] { "DUPONT|Dupont SA (Liège)", "DUPONT1|Dupont (Mons)", "DUPONTDURA|Dupont-Durand (Gand)" }, Found("DUPONT"));
+        Assert.Equal(new[] { "X1|Zorro (Paris)" }, Found("zor"));
+        Assert.Equal(new[] { "OMEGA|Omega (Liège)" }, Found("OM", "FOU"));
         // complWhere leaves none of the rows that the key matches
         Assert.Empty(Search("DUP", "c_ville='Paris'").ds.Tables[0].Rows);
-        // STOCK: its own branch, over the columns of STOCK (bit columns with defaults)
-        Assert.StartsWith("Select after bulk : SQLite Error", Search("Chai", smodule: "STOCK").error);
+        // STOCK: the label is the designation; a key that is an item's id gives that item only (RECH_S_ID's if exists … select top 1)
+        Assert.Equal(new[] { "CH1|Chaise", "CH10|Chaise haute" }, Found("Chai", "STOCK"));
+        Assert.Equal(new[] { "CH1|Chaise" }, Found("CH1", "STOCK"));
+        Assert.DoesNotContain("PreSelect RECH_S_ID", instance.Log);
     }
 
     [Fact]

@@ -5,9 +5,13 @@ public class StartStopTests
     [Fact]
     public void StartsThenDisposeAnswersOkAndEndsWithZero()
     {
-        using var instance = new Instance();
+        using var instance = new Instance("insert into SESSIONS (NOM) values ('ADM_1'),('ADM_2'),('ZED_1');");
         Assert.True(instance.Start(), instance.Output);
         Assert.Contains($"TCP socket is OK port on {instance.Port} !", instance.Log);
+        // the start deletes the sessions of its user (ADMIN has id ADM), and finds the database's functions
+        Assert.Equal("ZED_1", instance.Scalar("select group_concat(NOM) from SESSIONS"));
+        Assert.Contains("Previous record of SuperUser \"ADMIN\" in table SESSIONS has been deleted!", instance.Log);
+        Assert.DoesNotContain("Checking functions LIBTARGETSIG", instance.Log);
         Assert.Equal("OK", instance.Send("DISPOSE"));
         Assert.True(instance.Process.WaitForExit(10000));
         Assert.Equal(0, instance.Process.ExitCode);
