@@ -248,10 +248,13 @@ namespace MercatorApi
         };
 
         private static IEnumerable<KeyValuePair<string, object>> pairs(MercatorSqlParam[] parameters) =>
-            (parameters ?? new MercatorSqlParam[0]).Select(p => new KeyValuePair<string, object>(p.Name, p.Value));
+            (parameters ?? new MercatorSqlParam[0]).Select(p => new KeyValuePair<string, object>(p.Name, charValue(p.Value, p.SqlDbType)));
 
         private static IEnumerable<KeyValuePair<string, object>> pairs(SqlCommand cmd) =>
-            cmd.Parameters.Cast<SqlParameter>().Select(p => new KeyValuePair<string, object>(p.ParameterName, p.Value));
+            cmd.Parameters.Cast<SqlParameter>().Select(p => new KeyValuePair<string, object>(p.ParameterName, charValue(p.Value, p.SqlDbType)));
+
+        /// <summary>SQL Server compares char values with their trailing spaces ignored.</summary>
+        private static object charValue(object value, SqlDbType type) => type == SqlDbType.Char && value is string s ? s.TrimEnd() : value;
 
         /// <summary>The .NET type that SQL Server gives a column of this declared type.</summary>
         internal static Type TypeOfDeclared(string declared)

@@ -67,8 +67,10 @@ namespace MercatorUi
         {
             this.log = log;
             Globals.MainDir = mercatorPath;
-            var ini = new MercatorIni.IniFile(mercatorPath + "Mercator.majuro");
-            Globals.RepData = Api.AddBS(ini.IniReadValue("Mercator", "rep_data").Trim());
+            // the data folder: rep_data of Mercator.majuro, or of the dossier's DOSSIERS row in the main folder's database
+            Globals.RepData = Api.AddBS(string.IsNullOrEmpty(dossier)
+                ? new MercatorIni.IniFile(mercatorPath + "Mercator.majuro").IniReadValue("Mercator", "rep_data").Trim()
+                : Api.ZselectDirect(mercatorPath, "select rtrim(majuro_rep_data) from DOSSIERS where id=@dossier", new MercatorSqlParam("@dossier", dossier, SqlDbType.Char))?.ToString());
             DataSet users = Api.Zselect(Globals.RepData, "select id from USERS where nom=@nom", new MercatorSqlParam("@nom", user, SqlDbType.Char));
             if (users == null)
                 throw new ApplicationException("Opening the Mercator database : " + Api.LastError);

@@ -25,7 +25,13 @@ create table SEQUENC (JOURNAL char(5) not null, MODULE int not null, TYPE int no
   ARCHIV_PDF bit not null default 0, ARCHIVPDF_1 bit not null default 0, REP_PDF varchar(254) not null default '', PROD bit not null default 0, primary key (JOURNAL, MODULE));
 create table PIEDS_V (ID char(10) primary key, JOURNAL char(5) not null, PIECE int not null default 0, TYPE int not null default 0, DATE datetime, ID_CLI char(10) not null default '',
   NOM char(40) not null default '', VILLE char(30) not null default '', ID_DEPOT char(10) not null default '', REFERENCE char(40) not null default '', NET_DV float not null default 0,
-  NET_FB float not null default 0, N_DEC int not null default 2, PIECE_LIEE char(17) not null default '', N_LIEES int not null default 0, NIVEAU_BO int not null default 0);
+  NET_FB float not null default 0, N_DEC int not null default 2, PIECE_LIEE char(17) not null default '', N_LIEES int not null default 0, NIVEAU_BO int not null default 0,
+  ID_DEV char(3) not null default 'EUR', TYP_PAIEM1 int not null default 0, TYP_PAIEM2 int not null default 0, TYP_PAIEM3 int not null default 0, TYP_PAIEM4 int not null default 0, TYP_PAIEM5 int not null default 0,
+  TYP_PAIEM6 int not null default 0, TYP_PAIEM7 int not null default 0, TYP_PAIEM8 int not null default 0, TYP_PAIEM9 int not null default 0,
+  TOT_PAIEM1 float not null default 0, TOT_PAIEM2 float not null default 0, TOT_PAIEM3 float not null default 0, TOT_PAIEM4 float not null default 0, TOT_PAIEM5 float not null default 0,
+  TOT_PAIEM6 float not null default 0, TOT_PAIEM7 float not null default 0, TOT_PAIEM8 float not null default 0, TOT_PAIEM9 float not null default 0,
+  RECU_DV float not null default 0, RECU_FB float not null default 0);
+create table DEVISES (ID char(3) primary key);
 create table LIGNES_V (ID char(10) not null, JOURNAL char(5) not null, PIECE int not null, DL_ID char(36) primary key, ID_ARTICLE char(10) not null default '', S_ID char(10) not null default '',
   DESIGNATIO varchar(80) not null default '', Q float not null default 0, PU float not null default 0, SERIE char(20) not null default '', RECNO int not null default 0, SEL bit not null default 0);
 create table PIEDS_A (ID char(10) primary key, JOURNAL char(5) not null, PIECE int not null default 0, TYPE int not null default 0, DATE datetime, ID_FOU char(10) not null default '',
@@ -44,8 +50,10 @@ create table ACTTEMPL (ID char(10) primary key, LIB char(40) not null default ''
 create table ACTIONS (ID char(10) primary key, MODULE char(10) not null default '', ID_SIG char(10) not null default '', ID_TEMPL char(10) not null default '',
   OBJET varchar(100) not null default '', DATE datetime, DATE_DONE datetime, ID_USER char(10) not null default '', USERS varchar(100) not null default '', ID_DROITSP varchar(100) not null default '');
 create table SESSIONS (NOM char(40) not null);
+create table DOSSIERS (ID char(10) primary key, MAJURO_REP_DATA varchar(254) not null default '');
 create table PENGUIN_PT (ID uniqueidentifier primary key, TYPE char(10) not null, NUM int not null default 0, LIB char(40) not null default '', XML text);
 insert into VOUCHER (OPTIONS) values ('');
+insert into DEVISES (ID) values ('EUR');
 insert into PARAMS (ID, VALEUR) values ('CHECK_SER', '1'), ('SEARCH_SER', 'NON'), ('SEARCH_LOT', 'NON'), ('N_BARCODE', '0'), ('RECH_S_ID', 'OUI'),
   ('CHGE_LIENS', 'NON'), ('UTIL_LIENS', 'NON'), ('UTIL_LIEN2', 'NON'), ('WARN_QV3', 'NON'), ('KEEP_COMP0', 'NON'), ('REF_TRAN_V', ''), ('REF_TRAN_A', ''),
   ('FILTR_SEQA', ''), ('CLE1_S_D', 'Code'), ('CLE1_S_E', 'Code'), ('CLE1_S_N', 'Code'), ('CLE1_S_F', 'Code');

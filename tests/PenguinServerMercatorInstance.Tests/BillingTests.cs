@@ -190,6 +190,27 @@ public class BillingTests : IClassFixture<BillingFixture>
     }
 
     [Fact]
+    public void BillingSaveOfATicketStoresItsPaymentsAndChecksItsLinkToAnOrderThatThePickerOffers()
+    {
+        var ticket = Save("TIC", new() { ["ID_CLI"] = "C1", ["TYP_PAIEM1"] = 1, ["TOT_PAIEM1"] = 12.5, ["TYP_PAIEM2"] = 2, ["TOT_PAIEM2"] = 7.5 });
+        Assert.Null(ticket.ret);
+        Assert.Equal("1|12.5|2|7.5|20.0", instance.Scalar($"select TYP_PAIEM1||'|'||TOT_PAIEM1||'|'||TYP_PAIEM2||'|'||TOT_PAIEM2||'|'||NET_DV from PIEDS_V where ID='{ticket.savedId}'"));
+        // PIECE_LIEE: type, journal in 5 characters, piece in 10, of an order of the ticket's customer
+        var order = Save("CDE", new() { ["REFERENCE"] = "Order 1" });
+        instance.Exec($"update PIEDS_V set ID_CLI='C1' where ID='{order.savedId}'");
+        Dictionary<string, object> Linked(long piece) => new() { ["ID_CLI"] = "C1", ["TYP_PAIEM1"] = 1, ["TOT_PAIEM1"] = 5, ["PIECE_LIEE"] = $"3CDE  {piece:D10} " };
+        var linked = Save("TIC", Linked(order.savedPiece));
+        Assert.Null(linked.ret);
+        Assert.Equal(1L, instance.Scalar($"select N_LIEES from PIEDS_V where ID='{linked.savedId}'"));
+        Assert.Equal("ERROR:The currently linked order is not found!", Save("TIC", Linked(order.savedPiece + 1000)).ret);
+        // a screen with the order picker: BillingInit of the ticket offers the customer's orders
+        instance.Request<ChangeXamlResponseFromMarshalledMercator>(new ChangeXamlRequestForMarshalledMercator
+            { module = "BillingVTIC", xaml = "<StackLayout><m:EditLinkToOrderPicker Source=\"PIECE_LIEE\" /></StackLayout>", id_user = "ADM" });
+        Assert.Matches($"<m:ItemString Id=\"3CDE *{order.savedPiece}/\" Lib=\"CDE {order.savedPiece} [^\"]+ Order 1\" />", Init("TIC", ticket.savedId).xamlChanged);
+        Assert.DoesNotContain("PlacePickerPieceLiee", instance.Log);
+    }
+
+    [Fact]
     public void TargetSigSearchInABillingContextGivesTheItemsStockAndLinksAndBillingInitTheLabelsOfTargetSigs()
     {
         var found = instance.Request<TargetSigSearchResponseFromMarshalledMercator>(new TargetSigSearchRequestForMarshalledMercator

@@ -49,10 +49,10 @@ public sealed class Instance : IDisposable
     }
 
     /// <summary>Starts the program; true once it prints its OK line, false when it ends before.</summary>
-    public bool Start(string user = "ADMIN")
+    public bool Start(string user = "ADMIN", string dossier = "no_dossier")
     {
         var info = new ProcessStartInfo("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "PenguinServerMercatorInstance.dll"),
-            "test", Root, Port.ToString(), MainDir, "no_dossier", user, "password" }) { RedirectStandardOutput = true };
+            "test", Root, Port.ToString(), MainDir, dossier, user, "password" }) { RedirectStandardOutput = true };
         Process = Process.Start(info)!;
         for (string line; (line = Process.StandardOutput.ReadLine()) != null;)
         {

@@ -34,4 +34,26 @@ public class StartStopTests
         Assert.Equal(1, instance.Process.ExitCode);
         Assert.Contains("File not found: " + instance.MainDir + "Mercator.majuro", instance.Log);
     }
+
+    [Fact]
+    public void StartsOnADossierWhoseDataFolderTheMainFoldersDossiersNames()
+    {
+        using var instance = new Instance("insert into CLI (C_ID,C_NOM) values ('ONLY','Only there');", withMajuro: false);
+        File.WriteAllText(instance.MainDir + "Mercator.connection", "");
+        using (var main = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + instance.MainDir + "mercator.db;Pooling=False"))
+        {
+            main.Open();
+            using var command = main.CreateCommand();
+            command.CommandText = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "mercator.sql")) + $"insert into DOSSIERS values ('D1','{instance.DataDir}');";
+            command.ExecuteNonQuery();
+        }
+        Assert.False(instance.Start(dossier: "D9"));
+        Assert.Equal(1, instance.Process.ExitCode);
+        Assert.Contains("Getting rep_data from DOSSIERS: record not found", instance.Log);
+
+        Assert.True(instance.Start(dossier: "D1"), instance.Output);
+        var sig = instance.Request<SigInitResponseFromMarshalledMercator>(new SigInitRequestForMarshalledMercator
+            { smodule = "CLI", idSig = "ONLY", idUser = "ADM", xaml = "<StackLayout><Entry Source=\"C_NOM\" /></StackLayout>", targetSigs = new() });
+        Assert.Contains("<C_NOM>Only there</C_NOM>", sig.ret);
+    }
 }
