@@ -415,12 +415,7 @@ namespace MercatorApi
                     dt.AcceptChanges();
                 }
                 else
-                    foreach (DataTable dt in query(selectTop.Replace(selectInto.Replace(statement, "create temp table $2 as select $1 from"), "select $2 limit $1")).Tables.Cast<DataTable>().ToList())
-                    {
-                        dt.DataSet.Tables.Remove(dt);
-                        dt.TableName = ds.Tables.Count == 0 ? "Table" : "Table" + ds.Tables.Count;
-                        ds.Tables.Add(dt);
-                    }
+                    query(selectTop.Replace(selectInto.Replace(statement, "create temp table $2 as select $1 from"), "select $2 limit $1"), ds);
             }
 
             private void assign(string name, object value)
@@ -429,8 +424,9 @@ namespace MercatorApi
                 variables[name] = (type == null ? value : FromSqlite(value, type), type);
             }
 
-            /// <summary>Runs sql with the current values of the parameters and variables: a table for each result that has columns.</summary>
-            private DataSet query(string sql)
+            /// <summary>Runs sql with the current values of the parameters and variables: a table for each result that has columns,
+            /// added to the DataSet given, else to a new one.</summary>
+            private DataSet query(string sql, DataSet into = null)
             {
                 using (var cmd = connection.CreateCommand())
                 {
@@ -440,7 +436,7 @@ namespace MercatorApi
                         cmd.Parameters.AddWithValue(v.Key, toSqlite(v.Value.Value));
                     using (var reader = cmd.ExecuteReader())
                     {
-                        var result = new DataSet();
+                        var result = into ?? new DataSet();
                         do
                         {
                             if (reader.FieldCount > 0)
