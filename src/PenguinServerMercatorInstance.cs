@@ -33,7 +33,7 @@ namespace MercatorPenguinServer
                 
                 MercatorUi.Sig._SigEnum moduleSig;
                 moduleSig = (MercatorUi.Sig._SigEnum) Enum.Parse(typeof(MercatorUi.Sig._SigEnum), sigSaveRequest.smodule);
-                String moduleMod = sigSaveRequest.smodule + "_mod";
+                String moduleMod = moduleSig.ToString() + "_mod";
                 if (Globals.CurrentUser.Table.Columns.Contains(moduleMod) && !Convert.ToBoolean(Globals.CurrentUser[moduleMod]))
                     return new SigSaveResponseFromMarshalledMercator(){ret = "ERROR:" + MercatorUi._Divers.Iif_langue(Globals.Langue, "Insufficient rights!", "Onvoldoende rechten!", "Droits insuffisants !")};
                 
@@ -218,7 +218,7 @@ namespace MercatorPenguinServer
                             Api.SafeCommit(tr);
                         }
                     }
-                    MercatorUi.Sig.Sig.PenguinServerAfterSaveEventArgs afterSaveEvent = new MercatorUi.Sig.Sig.PenguinServerAfterSaveEventArgs(newIdSig, sigSaveRequest.idUser, sigSaveRequest.data);
+                    MercatorUi.Sig.Sig.PenguinServerAfterSaveEventArgs afterSaveEvent = new MercatorUi.Sig.Sig.PenguinServerAfterSaveEventArgs(idSig, sigSaveRequest.idUser, sigSaveRequest.data);
                     matSig.OnPenguinServerAfterSave(afterSaveEvent);
                     
                 }

@@ -214,7 +214,7 @@ namespace MercatorPenguinServer.MultiMain{
                 return new SigInitResponseFromMarshalledMercator(){ret="ERROR:Login : "+LoginError};
 
             MercatorUi.Sig._SigEnum smodule=(MercatorUi.Sig._SigEnum)Enum.Parse(typeof(MercatorUi.Sig._SigEnum), sigInitRequest.smodule);
-            string rightModule=sigInitRequest.smodule+"_mod";
+            string rightModule=smodule.ToString()+"_mod";
             if(MercatorUi.Globals.CurrentUser.Table.Columns.Contains(rightModule) && !Convert.ToBoolean(MercatorUi.Globals.CurrentUser[rightModule])) 
                 return new SigInitResponseFromMarshalledMercator(){ret="ERROR:"+MercatorUi._Divers.Iif_langue(Globals.Langue,"Insufficient rights!","Onvoldoende rechten!", "Droits insuffisants !")};
 

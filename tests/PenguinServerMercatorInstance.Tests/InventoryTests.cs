@@ -36,7 +36,7 @@ public class InventoryTests : IClassFixture<InventoryFixture>
         {
             inventoryId = id, inventoryType = type, idUser = "ADM", data = new Dictionary<string, object> { ["REFERENCE"] = "Shelf A" },
             deletedLines = new List<string>(), xmlAddedLines = xmlAddedLines, doGroup = doGroup, transformToFinalInventory = toFinal,
-            saveNoClose = saveNoClose, hashFromPenguin = hash
+            saveNoClose = saveNoClose, hashFromPenguin = hash, reqSql2ExtraColumns = "stock.s_prix"
         });
 
     private Dictionary<string, double> StoredLines(string id)
@@ -73,6 +73,7 @@ public class InventoryTests : IClassFixture<InventoryFixture>
         Assert.True(saved.savedPiece > 0);
         DataTable returned = Xml(saved.xmlLinesIfNoClose).Tables[0];
         Assert.Equal(new[] { "Blue pen", "Red pencil" }, returned.Rows.Cast<DataRow>().Select(r => r["DESIGNATIO"].ToString()));
+        Assert.True(returned.Columns.Contains("S_PRIX"));
         Assert.Equal("Shelf A", instance.Scalar($"select REFERENCE from PIEDS_D where ID_DOC='{saved.savedId}' and NATURE='I'"));
         Assert.Equal(5.0, instance.Scalar($"select TOT_Q from PIEDS_D where ID_DOC='{saved.savedId}'"));
 

@@ -27,9 +27,9 @@ public class SigTests : IClassFixture<SigFixture>
 
     public SigTests(SigFixture fixture) => instance = fixture.Instance;
 
-    private string Init(string idSig, string idUser = "ADM", string xaml = Xaml) =>
+    private string Init(string idSig, string idUser = "ADM", string xaml = Xaml, string smodule = "CLI") =>
         instance.Request<SigInitResponseFromMarshalledMercator>(new SigInitRequestForMarshalledMercator
-        { smodule = "CLI", idSig = idSig, idUser = idUser, xaml = xaml, targetSigs = new() }).ret;
+        { smodule = smodule, idSig = idSig, idUser = idUser, xaml = xaml, targetSigs = new() }).ret;
 
     private string Save(Dictionary<string, object> data, string idUser = "ADM", string idSig = "", string smodule = "CLI") =>
         instance.Request<SigSaveResponseFromMarshalledMercator>(new SigSaveRequestForMarshalledMercator
@@ -60,6 +60,7 @@ public class SigTests : IClassFixture<SigFixture>
     {
         var data = new Dictionary<string, object> { ["C_NOM"] = "Lambert", ["C_VILLE"] = "Wavre" };
         Assert.Equal("ERROR:Insufficient rights!", Save(data, "BOB"));
+        Assert.Equal("ERROR:Insufficient rights!", Save(data, "BOB", smodule: "CLI "));
         Assert.Equal("IDSIG:LAMBERT", Save(data));
         Assert.Equal("IDSIG:LAMBERT1", Save(data));
         Assert.Equal("Lambert|Wavre|BE", instance.Scalar("select C_NOM||'|'||C_VILLE||'|'||C_PAYS from CLI where C_ID='LAMBERT1'"));
@@ -114,6 +115,8 @@ public class SigTests : IClassFixture<SigFixture>
     {
         Assert.Equal("ERROR:no column of CLI found in the XAML definition!", Init("DUPONT", xaml: "<StackLayout><Entry Source=\"F_NOM\" /></StackLayout>"));
         Assert.Equal("ERROR:Insufficient rights!", Init("DUPONT", "BOB"));
+        // the module name as Enum.Parse reads it, padded, is still checked against the user's rights
+        Assert.Equal("ERROR:Insufficient rights!", Init("DUPONT", "BOB", smodule: " CLI"));
         Assert.Equal("ERROR:Login : User not found : \"NOBODY\"", Init("DUPONT", "NOBODY"));
     }
 

@@ -198,7 +198,7 @@ public partial class MarshalledMercator : IDisposable
 		string[] collection = (from dr in dt_lignes.RowsEnumerable(dr => !string.IsNullOrEmpty(dr["s_id"].ToString()) && !dr[id_art_col].ToString().Equals(Api.Iif_langue(Globals.Langue, "MATIERE PREMIERE", "FUTURE STOCK", "TOEKOMSTIG STOCK", " STOCK FUTUR")))
 																group dr by dr["s_id"].ToString() into grp
 																select grp.Key).ToArray();
-		string sql = "select s_id," + reqSql2ExtraColumns + " from STOCK (NOLOCK) where " + ((collection.Length != 0) ? string.Join(" or ", collection.Select((string s) => "s_id='" + Api.UnquoteSql(s) + "'")) : "1=0");
+		string sql = "select s_id," + string.Join(",", reqSql2ExtraColumns.Split(',').Select((string c) => string.Join(".", c.Trim().Split('.').Select((string p) => "[" + p.Replace("]", "]]") + "]")))) + " from STOCK (NOLOCK) where " + ((collection.Length != 0) ? string.Join(" or ", collection.Select((string s) => "s_id='" + Api.UnquoteSql(s) + "'")) : "1=0");
 		DataSet dataSet = Api.Zselect(Globals.RepData, sql);
 		if (dataSet == null)
 		{

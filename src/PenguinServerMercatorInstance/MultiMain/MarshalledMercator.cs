@@ -235,7 +235,7 @@ namespace MercatorPenguinServer.MultiMain
 						}
 						if (billingEngine == null && PickingSaveRequest.billingDocs.Count > 1)
 						{
-							string text6 = this.transformToExistingBilling(billingEngine2, PickingSaveRequest.billingType, PickingSaveRequest.billingDocs);
+							string text6 = this.transformToExistingBilling(billingEngine2, PickingSaveRequest.billingType, PickingSaveRequest.billingDocs.Skip(1).ToList());
 							if (!string.IsNullOrWhiteSpace(text6))
 							{
 								this.log("PickingSave :" + text6);
@@ -553,7 +553,7 @@ namespace MercatorPenguinServer.MultiMain
 										{
 											billingEngine2.PIEDS["PENGUIN_PICKING_TEMP"] = "";
 										}
-										if (billingEngine2.PIEDS.Table.Columns.Contains("PENGUIN_PICKING_TEMP") && billingEngine2.PIEDS2.Count > 0 && !string.IsNullOrWhiteSpace(billingEngine2.PIEDS2[0]["PENGUIN_PICKING_TEMP"].ToString()))
+										if (billingEngine2.PIEDS.Table.Columns.Contains("PENGUIN_PICKING_TEMP") && billingEngine2.PIEDS2 != null && billingEngine2.PIEDS2.Count > 0 && !string.IsNullOrWhiteSpace(billingEngine2.PIEDS2[0]["PENGUIN_PICKING_TEMP"].ToString()))
 										{
 											billingEngine2.PIEDS2[0]["PENGUIN_PICKING_TEMP"] = "";
 										}

@@ -748,6 +748,8 @@ namespace MercatorPenguinServer.MultiMain
                 using (DroitsStandAlone ds = new DroitsStandAlone())
                 {
                     ds.Tree.TagString = ds.AllUsersIdInConstructor;
+                    ds.CurrentUserId = id_user;
+                    ds.IdProprio = actionIdUser ?? Globals.UserId;
 
                     XmlAttribute xmlAttrJson64 = xmlDoc.CreateAttribute("Json64");
                     string json = Api.JsonConvertSerializeObject(ds.Tree, true).Replace(",\"Expanded\":false", "").Replace(",\"Visible\":true", "");

@@ -369,7 +369,7 @@ public partial class MarshalledMercator : IDisposable
                                     "Sequenz", "Sequence", "Sequentie", "Séquence") + " : \"" + billingCompareRequest.billingTargetSequence + "\" : " + billingEngine.LastError};
 
                 // Check if TargetSignature is found...no need do search if one document...
-                if (!cached && billingCompareRequest.billingDocs.Count > 1)
+                if (!cached && billingCompareRequest.billingDocs?.Count > 1)
                 {
                     List<BillingDoc> toCheck = new List<BillingDoc>();
                     toCheck.AddRange(billingCompareRequest.billingDocs);
