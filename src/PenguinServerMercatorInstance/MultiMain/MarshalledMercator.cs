@@ -413,7 +413,7 @@ namespace MercatorPenguinServer.MultiMain
 														{
 															foreach (DataRow dataRow4 in source)
 															{
-																if (Convert.ToDouble(dataRow4[billingEngine2.VarQ]).CompareTo(num2, Globals.N_DEC_Q) <= 0)
+																if (Math.Abs(Convert.ToDouble(dataRow4[billingEngine2.VarQ])).CompareTo(Math.Abs(num2), Globals.N_DEC_Q) <= 0)
 																{
 																	num2 -= Convert.ToDouble(dataRow4[billingEngine2.VarQ]);
 																	if (Globals.MercatorOptions.Contains("LOT") && dataSet2.Tables[0].Columns.Contains("ID_LOT"))
@@ -426,7 +426,7 @@ namespace MercatorPenguinServer.MultiMain
 																	}
 																	dl_idUse.Add(dataRow4["dl_id"].ToString());
 																}
-																else if (Convert.ToDouble(dataRow4[billingEngine2.VarQ]).CompareTo(num2, Globals.N_DEC_Q) > 0)
+																else if (Math.Abs(Convert.ToDouble(dataRow4[billingEngine2.VarQ])).CompareTo(Math.Abs(num2), Globals.N_DEC_Q) > 0)
 																{
 																	int num3 = billingEngine2.AppendLineAt(billingEngine2.LIGNES.Rows.IndexOf(dataRow4));
 																	Api.DataRowMerge(billingEngine2.LIGNES.Rows[num3], dataRow4, false, new string[]
@@ -516,13 +516,13 @@ namespace MercatorPenguinServer.MultiMain
 													{
 														foreach (DataRow dataRow6 in source)
 														{
-															if (Convert.ToDouble(dataRow6[billingEngine2.VarQ]).CompareTo(num4, Globals.N_DEC_Q) <= 0)
+															if (Math.Abs(Convert.ToDouble(dataRow6[billingEngine2.VarQ])).CompareTo(Math.Abs(num4), Globals.N_DEC_Q) <= 0)
 															{
 																num4 -= Convert.ToDouble(dataRow6[billingEngine2.VarQ]);
 																dataRow6["SSCC"] = dataRow5["SSCC"].ToString();
 																dl_idUse.Add(dataRow6["dl_id"].ToString());
 															}
-															else if (Convert.ToDouble(dataRow6[billingEngine2.VarQ]).CompareTo(num4, Globals.N_DEC_Q) > 0)
+															else if (Math.Abs(Convert.ToDouble(dataRow6[billingEngine2.VarQ])).CompareTo(Math.Abs(num4), Globals.N_DEC_Q) > 0)
 															{
 																int num5 = billingEngine2.AppendLineAt(billingEngine2.LIGNES.Rows.IndexOf(dataRow6));
 																Api.DataRowMerge(billingEngine2.LIGNES.Rows[num5], dataRow6, false, new string[]

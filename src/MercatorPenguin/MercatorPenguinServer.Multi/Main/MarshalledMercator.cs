@@ -419,7 +419,7 @@ public partial class MarshalledMercator : IDisposable
                 ((BillingEngine)billingEngine).Disposed += BillingEngine_Disposed_ifMplace;
                 ((BillingEngine)billingEngine).AfterInsertItem += BillingEngine_AfterInsertItem_Mplace;
             }
-            foreach (var lio in new[] { billingCompareRequest.xmlLinesCompare, billingCompareRequest.xmlLinesBase }) // IMPORTANT : BEFORE smallketch ORDER !
+            foreach (var (lio, isCompare) in new[] { (billingCompareRequest.xmlLinesCompare, true), (billingCompareRequest.xmlLinesBase, false) }) // IMPORTANT : BEFORE smallketch ORDER !
             {
                 var dsli = Api.DataSetFromXmlString(lio);
                 if (dsli == null || dsli.Tables.Count == 0)
@@ -491,7 +491,7 @@ public partial class MarshalledMercator : IDisposable
                             .Any(p => p["dl_id_lien"].Equals(dr["dl_id"]) || p["dl_id_lie2"].Equals(dr["dl_id"]));
                 }
 
-                if (lio == billingCompareRequest.xmlLinesCompare)
+                if (isCompare)
                 {
                     if (((BillingEngine)billingEngine).DataSet.Tables.Contains(((BillingEngine)billingEngine).LIGNES.TableName + "_COMPARE"))
                         ((BillingEngine)billingEngine).DataSet.Tables.Remove(((BillingEngine)billingEngine).LIGNES.TableName + "_COMPARE");
