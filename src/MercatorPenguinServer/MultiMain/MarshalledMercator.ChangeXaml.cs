@@ -38,19 +38,19 @@ namespace MercatorPenguinServer.MultiMain
             reqSql2ExtraColumns = null;
 
             // Champ du pavé numérique
-            string targetPadModuleName;
+            string targetPadFieldName;
             if (module.StartsWith("Billing") || module.StartsWith("Picking"))
-                targetPadModuleName = "LINE|ID_ARTICLE";
+                targetPadFieldName = "LINE|ID_ARTICLE";
             else if (module.StartsWith("Inventory") || module.StartsWith("Transfer"))
-                targetPadModuleName = "LINE|ID_ART";
+                targetPadFieldName = "LINE|ID_ART";
             else if (module == "PtItems" || module == "PtSerials")
-                targetPadModuleName = "ID_ART";
+                targetPadFieldName = "ID_ART";
             else
-                targetPadModuleName = null;
+                targetPadFieldName = null;
 
             // Achats ou ventes ?
-            string saField = null;
-            if (module.StartsWith("Billing") || module.StartsWith("Picking")) saField = module.Substring(7, 1);
+            string achatVente = null;
+            if (module.StartsWith("Billing") || module.StartsWith("Picking")) achatVente = module.Substring(7, 1);
 
             // Charger le XAML d'édition
             using (Stream st = GetType().GetTypeInfo().Assembly.GetManifestResourceStream("PenguinServerMercatorInstance.Resources.EditTemplate.xaml"))
@@ -92,7 +92,7 @@ namespace MercatorPenguinServer.MultiMain
 
                 string fieldName = xn.Attributes["Source"].Value.ToUpper();
                 // Colonnes supplémentaires de la requête du champ du pavé numérique
-                if (fieldName == targetPadModuleName
+                if (fieldName == targetPadFieldName
                         && xn.Attributes["ReqSql2ExtraColumns"]?.Value != null
                         && !string.IsNullOrWhiteSpace(xn.Attributes["ReqSql2ExtraColumns"].Value))
                     reqSql2ExtraColumns = xn.Attributes["ReqSql2ExtraColumns"].Value;
@@ -122,8 +122,8 @@ namespace MercatorPenguinServer.MultiMain
                 else if (module.StartsWith("Billing") || module.StartsWith("Picking"))
                 {
                     Dictionary<string, MercatorUi.Engine.Gescom.Tools.FieldDescriptor> dico = null;
-                    if (saField == "A" && Globals.EngineBillingA != null) dico = Globals.EngineBillingA.FieldListPieds;
-                    else if (saField == "V" && Globals.EngineBillingV != null) dico = Globals.EngineBillingV.FieldListPieds;
+                    if (achatVente == "A" && Globals.EngineBillingA != null) dico = Globals.EngineBillingA.FieldListPieds;
+                    else if (achatVente == "V" && Globals.EngineBillingV != null) dico = Globals.EngineBillingV.FieldListPieds;
                     if (dico != null && dico.ContainsKey(fieldName) && dico[fieldName].IsString && dico[fieldName].Length > 0)
                     {
                         XmlAttribute xa = xmlDoc.CreateAttribute("MaxLength");
@@ -248,8 +248,8 @@ namespace MercatorPenguinServer.MultiMain
                     else if (module.StartsWith("Billing") || module.StartsWith("Picking"))
                     {
                         Dictionary<string, MercatorUi.Engine.Gescom.Tools.FieldDescriptor> dico = null;
-                        if (saField == "A" && Globals.EngineBillingA != null) dico = Globals.EngineBillingA.FieldListPieds; 
-                        else if (saField == "V" && Globals.EngineBillingV != null) dico = Globals.EngineBillingV.FieldListPieds;
+                        if (achatVente == "A" && Globals.EngineBillingA != null) dico = Globals.EngineBillingA.FieldListPieds; 
+                        else if (achatVente == "V" && Globals.EngineBillingV != null) dico = Globals.EngineBillingV.FieldListPieds;
                         if (dico?.ContainsKey(fieldName) ?? false) isTypeNumeric = dico[fieldName].IsNumeric;
                     }
                     else if (module.StartsWith("Inventory") || module.StartsWith("Transfer"))
