@@ -265,9 +265,9 @@ namespace MercatorPenguinServer.MultiMain
 
                     if (parentFieldName != null)
                     {
-                        XmlAttribute xmlAttrPuPS = xmlDoc.CreateAttribute("ParentSource");
-                        xmlAttrPuPS.Value = parentFieldName;
-                        xn.Attributes.SetNamedItem(xmlAttrPuPS);
+                        XmlAttribute xmlAttrParentSource = xmlDoc.CreateAttribute("ParentSource");
+                        xmlAttrParentSource.Value = parentFieldName;
+                        xn.Attributes.SetNamedItem(xmlAttrParentSource);
                     }
                     else
                     {
@@ -339,23 +339,23 @@ namespace MercatorPenguinServer.MultiMain
                         xmlp.AppendChild(xmlxa);
 
                         // Ajouter le node des <m:ItemString> sous le <x:Array
-                        int num = 1;
-                        string s1 = Api.StrExtract(query, "<item1>", "</item1>", num);
-                        string s2 = Api.StrExtract(query, "<item2>", "</item2>", num);
-                        while (s1 != "")
+                        int occurrence = 1;
+                        string itemId = Api.StrExtract(query, "<item1>", "</item1>", occurrence);
+                        string itemLib = Api.StrExtract(query, "<item2>", "</item2>", occurrence);
+                        while (itemId != "")
                         {
                             XmlNode xmls = xmlDoc.CreateNode(XmlNodeType.Element, "m", "ItemString", "clr-namespace:MercatorPenguin.Controls.Edit;assembly=MercatorPenguin.dll");
                             XmlAttribute xar = xmlDoc.CreateAttribute("Id");
-                            xar.Value = s1;
+                            xar.Value = itemId;
                             xmls.Attributes.SetNamedItem(xar);
                             XmlAttribute xal = xmlDoc.CreateAttribute("Lib");
-                            xal.Value = s2;
+                            xal.Value = itemLib;
                             xmls.Attributes.SetNamedItem(xal);
                             xmlxa.AppendChild(xmls);
 
-                            num++;
-                            s1 = Api.StrExtract(query, "<item1>", "</item1>", num);
-                            s2 = Api.StrExtract(query, "<item2>", "</item2>", num);
+                            occurrence++;
+                            itemId = Api.StrExtract(query, "<item1>", "</item1>", occurrence);
+                            itemLib = Api.StrExtract(query, "<item2>", "</item2>", occurrence);
                         }
                     }
                     else if (query.StartsWith("select") || sqlQuery != null) // SQL query results
@@ -402,9 +402,9 @@ namespace MercatorPenguinServer.MultiMain
 
                             if (catType > 1) // La catégorie dépend de la catégorie de niveau inférieur
                             {
-                                XmlAttribute xmlPuPS = xmlDoc.CreateAttribute("ParentSource");
-                                xmlPuPS.Value = fieldName.Substring(0, 5) + (catType - 1).ToString();
-                                xn.Attributes.SetNamedItem(xmlPuPS);
+                                XmlAttribute xmlParentSource = xmlDoc.CreateAttribute("ParentSource");
+                                xmlParentSource.Value = fieldName.Substring(0, 5) + (catType - 1).ToString();
+                                xn.Attributes.SetNamedItem(xmlParentSource);
                             }
 
                             // Marquer le champ comme catégorie multi-niveaux
@@ -531,7 +531,7 @@ namespace MercatorPenguinServer.MultiMain
                             }
                             else if (catMultiIdx > 1 && catMultiIdx <= sig.MaxCatTypeWithParent)
                             {
-                                string t = sig.Module == _SigEnum.STOCK ? "STCK" : sig.Module.ToString();
+                                string catTableSuffix = sig.Module == _SigEnum.STOCK ? "STCK" : sig.Module.ToString();
 
                                 StringBuilder parentNames = new StringBuilder(); // Ex: "rtrim(cat_parents1.nom)+' / '+rtrim(cat_parents2.nom)"
                                 for (int i = catMultiIdx - 1; i >= 1; i--)
@@ -540,12 +540,12 @@ namespace MercatorPenguinServer.MultiMain
                                 }
 
                                 StringBuilder fromClause = new StringBuilder(); // Ex: "CAT_STCK cat_parents1
-                                fromClause.AppendFormat("CAT_{0} cat_parents1 (NOLOCK)", t);
+                                fromClause.AppendFormat("CAT_{0} cat_parents1 (NOLOCK)", catTableSuffix);
                                 for (int i = 2; i < catMultiIdx; i++)
                                 {
-                                    fromClause.AppendFormat(" left join CAT_{0} cat_parents{1} (NOLOCK) on (cat_parents{1}.id_parent=cat_parents{2}.id) and (cat_parents{2}.type=cat_parents{1}.type-1)", t, i, i - 1);
+                                    fromClause.AppendFormat(" left join CAT_{0} cat_parents{1} (NOLOCK) on (cat_parents{1}.id_parent=cat_parents{2}.id) and (cat_parents{2}.type=cat_parents{1}.type-1)", catTableSuffix, i, i - 1);
                                 }
-                                fromClause.AppendFormat(" left join CAT_{0} cat_enfants (NOLOCK) on (cat_enfants.id_parent=cat_parents{1}.id) and (cat_parents{1}.type=cat_enfants.type-1)", t, catMultiIdx - 1);
+                                fromClause.AppendFormat(" left join CAT_{0} cat_enfants (NOLOCK) on (cat_enfants.id_parent=cat_parents{1}.id) and (cat_parents{1}.type=cat_enfants.type-1)", catTableSuffix, catMultiIdx - 1);
 
                                 StringBuilder orderByClause = new StringBuilder(); // Ex: "cat_parents1.nom,cat_enfants.nom"
                                 for (int i = 1; i < catMultiIdx; i++)
