@@ -99,7 +99,7 @@ namespace MercatorPenguinServer.MultiMain
 
                 // Module cible du contrôle
                 _SigEnum targetSigModule = QuickValidator.TargetModuleByControl(fieldName);
-                if (targetSigModule != 0)
+                if (targetSigModule != _SigEnum.Undefined)
                 {
                     XmlAttribute xmlTargetSigModule = xmlDoc.CreateAttribute("TargetSig");
                     xmlTargetSigModule.Value = targetSigModule.ToString();
