@@ -40,8 +40,7 @@ namespace MercatorPenguinServer.FileView
             items.Where(i => i.IsFolder && i.Level <= 1).ToList().ForEach((i) => i.IsVisible = true);
             foreach (ItemDescriptor item in items.Where(i => !i.IsFolder))
             {
-                int pLevel = items.Where(i => i.IsFolder && i.FilePath == item.FilePath).First().Level;
-                item.Level = pLevel + 1;
+                item.Level = items.Where(i => i.IsFolder && i.FilePath == item.FilePath).First().Level + 1;
                 item.Text = Api.JustFName(item.FileName);
                 item.IsVisible = item.FilePath == folderRoot;
             }
