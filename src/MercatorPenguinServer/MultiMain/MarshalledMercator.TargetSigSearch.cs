@@ -45,13 +45,13 @@ namespace MercatorPenguinServer.MultiMain
                     be = (BillingEngine)engine;
                 else
                 {
-                    var tsva = (Billing.TypeVAEnum)Enum.Parse(typeof(Billing.TypeVAEnum), targetSigSearchRequest.billingTypeVA);
+                    var typeVA = (Billing.TypeVAEnum)Enum.Parse(typeof(Billing.TypeVAEnum), targetSigSearchRequest.billingTypeVA);
                     if (targetSigSearchRequest.billingDocs == null || targetSigSearchRequest.billingDocs.Count == 0)
                         be = string.IsNullOrEmpty(targetSigSearchRequest.billingId)
-                            ? BillingEngine.InitNew(tsva, targetSigSearchRequest.billingType, targetSigSearchRequest.billingJournal)
-                            : BillingEngine.InitExisting(tsva, targetSigSearchRequest.billingType, targetSigSearchRequest.billingId, targetSigSearchRequest.billingJournal, targetSigSearchRequest.billingPiece);
+                            ? BillingEngine.InitNew(typeVA, targetSigSearchRequest.billingType, targetSigSearchRequest.billingJournal)
+                            : BillingEngine.InitExisting(typeVA, targetSigSearchRequest.billingType, targetSigSearchRequest.billingId, targetSigSearchRequest.billingJournal, targetSigSearchRequest.billingPiece);
                     else
-                        be = BillingEngine.InitExisting(tsva, targetSigSearchRequest.billingType, targetSigSearchRequest.billingDocs[0].billingId, targetSigSearchRequest.billingDocs[0].billingJournal, targetSigSearchRequest.billingDocs[0].billingPiece);
+                        be = BillingEngine.InitExisting(typeVA, targetSigSearchRequest.billingType, targetSigSearchRequest.billingDocs[0].billingId, targetSigSearchRequest.billingDocs[0].billingJournal, targetSigSearchRequest.billingDocs[0].billingPiece);
 
                     if (be.DataSet == null)
                     {
@@ -97,12 +97,12 @@ namespace MercatorPenguinServer.MultiMain
                 if (be != null && !string.IsNullOrEmpty(targetSigSearchRequest.billingTargetSequence))
                 {
                     // On change la séquence, car elle peut être différente pour chaque document à transferer fusionner
-                    string s = be.Transform(targetSigSearchRequest.billingTargetSequence);
-                    if (!string.IsNullOrEmpty(s))
+                    string transformError = be.Transform(targetSigSearchRequest.billingTargetSequence);
+                    if (!string.IsNullOrEmpty(transformError))
                     {
-                        log("TargetSigSearch : " + s);
+                        log("TargetSigSearch : " + transformError);
                         be.Dispose();
-                        return new TargetSigSearchResponseFromMarshalledMercator { error = s };
+                        return new TargetSigSearchResponseFromMarshalledMercator { error = transformError };
                     }
 
                     // Puis on met les autres documents en attente qui vont fusionner
@@ -111,11 +111,11 @@ namespace MercatorPenguinServer.MultiMain
                         var otherDocs = new List<BillingDoc>();
                         otherDocs.AddRange(targetSigSearchRequest.billingDocs);
                         otherDocs.Remove(otherDocs[0]);
-                        string sb = transformToExistingBilling(be, targetSigSearchRequest.billingType, otherDocs);
-                        if (!string.IsNullOrWhiteSpace(sb))
+                        string mergeError = transformToExistingBilling(be, targetSigSearchRequest.billingType, otherDocs);
+                        if (!string.IsNullOrWhiteSpace(mergeError))
                         {
-                            log("TargetSigSearch : " + sb);
-                            return new TargetSigSearchResponseFromMarshalledMercator { error = sb };
+                            log("TargetSigSearch : " + mergeError);
+                            return new TargetSigSearchResponseFromMarshalledMercator { error = mergeError };
                         }
                     }
                 }
@@ -123,10 +123,10 @@ namespace MercatorPenguinServer.MultiMain
                 // Le @context contient Mmode_recherche et Mmodule (E_EncodagePrinc ou E_EncodageLignes)
                 string context = null;
                 string contextSigMode = null;
-                PenguinServerDecodingSearchKeyEventArgsForJson psdskejfj = null;
+                PenguinServerDecodingSearchKeyEventArgsForJson decodingSearchKeyArgs = null;
 
-                var m2 = sig.GetType().GetMethod("OnPenguinServerDecodingSearchKey2", BindingFlags.Instance | BindingFlags.Public);
-                if (m2 == null)
+                var decodingSearchKey2Method = sig.GetType().GetMethod("OnPenguinServerDecodingSearchKey2", BindingFlags.Instance | BindingFlags.Public);
+                if (decodingSearchKey2Method == null)
                     log("TargetSigSearch : method OnPenguinServerDecodingSearchKey2 not found in MercatorUi.Sig.Sig. Please update this Mercator!");
                 else
                 {
@@ -144,11 +144,11 @@ namespace MercatorPenguinServer.MultiMain
 
                     // Le paramètre sigMode me permet maintenant de rediriger mon "E_EncodagePrinc" vers un E_EncodageLignes_PorteOuvertureBillingEngine ou vers un E_EncodageLignes_EncodageGeneral(Sql)
                     // selon le choix de l'utilisateur dans son Settings
-                    var m2r = m2.Invoke(sig, [targetSigSearchRequest.key, contextSigMode, be, context, targetSigSearchRequest.defaultValues]);
-                    if (m2r != null)
+                    var decodingSearchKey2Json = decodingSearchKey2Method.Invoke(sig, [targetSigSearchRequest.key, contextSigMode, be, context, targetSigSearchRequest.defaultValues]);
+                    if (decodingSearchKey2Json != null)
                     {
-                        psdskejfj = Api.JsonConvertDeserializeObject<PenguinServerDecodingSearchKeyEventArgsForJson>(m2r.ToString());
-                        targetSigSearchRequest.key = psdskejfj.Key;
+                        decodingSearchKeyArgs = Api.JsonConvertDeserializeObject<PenguinServerDecodingSearchKeyEventArgsForJson>(decodingSearchKey2Json.ToString());
+                        targetSigSearchRequest.key = decodingSearchKeyArgs.Key;
                     }
                 }
 
@@ -163,14 +163,14 @@ namespace MercatorPenguinServer.MultiMain
                     var sigStock = (SigStock)_SigsStatic.SigByModule(_SigEnum.STOCK);
 
                     // Cas ou le paramètre Utilisateur OUVRE_DEPT est utilisé
-                    var w = string.IsNullOrEmpty(targetSigSearchRequest.complWhere) ? "" : $" and ({targetSigSearchRequest.complWhere})";
+                    var stockWhere = string.IsNullOrEmpty(targetSigSearchRequest.complWhere) ? "" : $" and ({targetSigSearchRequest.complWhere})";
                     if (Globals.CurrentUser["dept"].ToString() != "" && sigStock.FieldList.ContainsKey(sigStock.Letter1 + "_DEPT"))
-                        w += $" and (dbo.is_dept_visible('{Api.UnquoteSql(Globals.CurrentUser["dept"].ToString())}',{sigStock.Letter1.ToLower()}_dept)=1)";
+                        stockWhere += $" and (dbo.is_dept_visible('{Api.UnquoteSql(Globals.CurrentUser["dept"].ToString())}',{sigStock.Letter1.ToLower()}_dept)=1)";
 
                     // Cas ou il ne peut pas voir tous les articles à cause de son niveau
                     // Ne concerne que les articles, pas les autres sig
                     if (Convert.ToInt32(Globals.CurrentUser["niveau"]) < 99 && sigStock.FieldList.ContainsKey("S_NIVEAU"))
-                        w += $" and (s_niveau<={Globals.CurrentUser["niveau"].ToString()})";
+                        stockWhere += $" and (s_niveau<={Globals.CurrentUser["niveau"].ToString()})";
 
                     // Limiter aux articles autorisés dans le dépot courant
                     string idDepot = null;
@@ -179,19 +179,19 @@ namespace MercatorPenguinServer.MultiMain
                     else if (targetSigSearchRequest.params2?.ContainsKey("@id_depot")==true)
                         idDepot = targetSigSearchRequest.params2["@id_depot"].ToString();
                     if (!string.IsNullOrEmpty(idDepot) && sigStock.FieldList.ContainsKey(sigStock.Letter1+"_DEPOTS"))
-                        w += $" and ((s_depots='') or (charindex('{Api.UnquoteSql(idDepot)}',s_depots)>0))";
+                        stockWhere += $" and ((s_depots='') or (charindex('{Api.UnquoteSql(idDepot)}',s_depots)>0))";
 
                     // N_BARCODE=1/2/3 et non additif. On le fait en dernier et on n'exécute pas la recherche habituelle dans ce cas
                     if (Globals.Params["N_BARCODE"] == "1" || Globals.Params["N_BARCODE"] == "2" || Globals.Params["N_BARCODE"] == "3")
                     {
-                        var s2 = @$"if exists(select * from STOCK (NOLOCK) where (s_cle{Globals.Params["N_BARCODE"]}=@key) and (s_sommeil=0){w}) 
-    select top 1 s_id as id_art from STOCK (NOLOCK) where (s_cle{Globals.Params["N_BARCODE"]}=@key) and (s_sommeil=0){w}";
-                        var ds2 = Api.Zselect(Globals.RepData, s2, new MercatorApi.MercatorSqlParam("@key", targetSigSearchRequest.key, SqlDbType.Char));
-                        if (ds2 == null) log("PreSelect N_BARCODE : " + Api.LastError);
-                        if (ds2 != null && ds2.Tables.Count > 0)
+                        var preSelectSql = @$"if exists(select * from STOCK (NOLOCK) where (s_cle{Globals.Params["N_BARCODE"]}=@key) and (s_sommeil=0){stockWhere}) 
+    select top 1 s_id as id_art from STOCK (NOLOCK) where (s_cle{Globals.Params["N_BARCODE"]}=@key) and (s_sommeil=0){stockWhere}";
+                        var dsPreSelect = Api.Zselect(Globals.RepData, preSelectSql, new MercatorApi.MercatorSqlParam("@key", targetSigSearchRequest.key, SqlDbType.Char));
+                        if (dsPreSelect == null) log("PreSelect N_BARCODE : " + Api.LastError);
+                        if (dsPreSelect != null && dsPreSelect.Tables.Count > 0)
                         {
-                            if (string.IsNullOrEmpty(targetSigSearchRequest.complWhere)) targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(ds2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
-                            else targetSigSearchRequest.complWhere = "(" + targetSigSearchRequest.complWhere + ") and " + $"(s_id='{Api.UnquoteSql(ds2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                            if (string.IsNullOrEmpty(targetSigSearchRequest.complWhere)) targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsPreSelect.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                            else targetSigSearchRequest.complWhere = "(" + targetSigSearchRequest.complWhere + ") and " + $"(s_id='{Api.UnquoteSql(dsPreSelect.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             targetSigSearchRequest.key = "";
                         }
                     }
@@ -199,14 +199,14 @@ namespace MercatorPenguinServer.MultiMain
                     // RECH_S_ID
                     if (targetSigSearchRequest.key != "" && Globals.Params["RECH_S_ID"] != "NON")
                     {
-                        var s2 = $@"if exists(select * from STOCK (NOLOCK) where (s_id=@key) and (s_sommeil=0){w}) 
-    select top 1 s_id as id_art from STOCK (NOLOCK) where (s_id=@key) and (s_sommeil=0){w}";
-                        var ds2 = Api.Zselect(Globals.RepData, s2, new MercatorApi.MercatorSqlParam("@key", targetSigSearchRequest.key, SqlDbType.Char));
-                        if (ds2 == null) log("PreSelect RECH_S_ID : " + Api.LastError);
-                        if (ds2 != null && ds2.Tables.Count > 0)
+                        var preSelectSql = $@"if exists(select * from STOCK (NOLOCK) where (s_id=@key) and (s_sommeil=0){stockWhere}) 
+    select top 1 s_id as id_art from STOCK (NOLOCK) where (s_id=@key) and (s_sommeil=0){stockWhere}";
+                        var dsPreSelect = Api.Zselect(Globals.RepData, preSelectSql, new MercatorApi.MercatorSqlParam("@key", targetSigSearchRequest.key, SqlDbType.Char));
+                        if (dsPreSelect == null) log("PreSelect RECH_S_ID : " + Api.LastError);
+                        if (dsPreSelect != null && dsPreSelect.Tables.Count > 0)
                         {
-                            if (string.IsNullOrEmpty(targetSigSearchRequest.complWhere)) targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(ds2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
-                            else targetSigSearchRequest.complWhere = "(" + targetSigSearchRequest.complWhere + ") and " + $"(s_id='{Api.UnquoteSql(ds2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                            if (string.IsNullOrEmpty(targetSigSearchRequest.complWhere)) targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsPreSelect.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                            else targetSigSearchRequest.complWhere = "(" + targetSigSearchRequest.complWhere + ") and " + $"(s_id='{Api.UnquoteSql(dsPreSelect.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             targetSigSearchRequest.key = "";
                         }
                     }
@@ -244,31 +244,31 @@ namespace MercatorPenguinServer.MultiMain
                     // numéro de série directement choisi dans la recherche
                     if (Globals.Params["CHECK_SER"] == "3" && be.SerialsRequired && Globals.Params["SEARCH_SER"] == "OUI" && targetSigSearchRequest.key != "")
                     {
-                        string q2;
+                        string lookupSql;
                         if (!Globals.MercatorOptions.Contains("MPLACE"))
-                            q2 = $"select top 1 id_art,num_serie from numseries where (num_serie=@lib) and (id_depot=@depot) and (dl_id_out='')";
+                            lookupSql = $"select top 1 id_art,num_serie from numseries where (num_serie=@lib) and (id_depot=@depot) and (dl_id_out='')";
                         else
-                            q2 = "select top 1 numseries.id_art,numseries.num_serie,numseries.id_mplace from numseries left join mplace on (numseries.id_mplace=mplace.m_id) where (numseries.num_serie=@lib) and (numseries.id_depot=@depot) and (dl_id_out='')" +
+                            lookupSql = "select top 1 numseries.id_art,numseries.num_serie,numseries.id_mplace from numseries left join mplace on (numseries.id_mplace=mplace.m_id) where (numseries.num_serie=@lib) and (numseries.id_depot=@depot) and (dl_id_out='')" +
                                         (!string.IsNullOrEmpty(idMPlace) ? $" and (numseries.id_mplace='{Api.UnquoteSql(idMPlace)}')" : "");
 
-                        var dsl2 = Api.Zselect(Globals.RepData, q2,
+                        var dsLookup = Api.Zselect(Globals.RepData, lookupSql,
                             new MercatorApi.MercatorSqlParam("@depot", be.PIEDS["id_depot"], SqlDbType.Char),
                             new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char));
-                        if (dsl2?.Tables[0].Rows.Count > 0)
+                        if (dsLookup?.Tables[0].Rows.Count > 0)
                         {
-                            plusValues.Add("NUM_SERIE", dsl2.Tables[0].Rows[0]["num_serie"].ToString().TrimEnd());
+                            plusValues.Add("NUM_SERIE", dsLookup.Tables[0].Rows[0]["num_serie"].ToString().TrimEnd());
 
-                            if (Globals.MercatorOptions.Contains("MPLACE") && dsl2.Tables[0].Rows[0]["id_mplace"] != DBNull.Value &&
-                                !string.IsNullOrWhiteSpace(dsl2.Tables[0].Rows[0]["id_mplace"].ToString()))
+                            if (Globals.MercatorOptions.Contains("MPLACE") && dsLookup.Tables[0].Rows[0]["id_mplace"] != DBNull.Value &&
+                                !string.IsNullOrWhiteSpace(dsLookup.Tables[0].Rows[0]["id_mplace"].ToString()))
                             {
-                                plusValues.Add("ID_MPLACE", dsl2.Tables[0].Rows[0]["id_mplace"].ToString().TrimEnd());
+                                plusValues.Add("ID_MPLACE", dsLookup.Tables[0].Rows[0]["id_mplace"].ToString().TrimEnd());
                             }
 
                             if (string.IsNullOrEmpty(targetSigSearchRequest.complWhere))
-                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             else
                                 targetSigSearchRequest.complWhere = "(" + targetSigSearchRequest.complWhere + ") and " +
-                                                                    $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                                                    $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             targetSigSearchRequest.key = "";
                         }
                     }
@@ -276,41 +276,41 @@ namespace MercatorPenguinServer.MultiMain
                     // numero de lot directement choisi dans la recherche
                     if (be.LotsRequired && Globals.Params["SEARCH_LOT"] == "OUI" && targetSigSearchRequest.key != "")
                     {
-                        string q2;
+                        string lookupSql;
                         if (!Globals.MercatorOptions.Contains("MPLACE"))
-                            q2 = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot from artlot (NOLOCK) WHERE (lib=@lib) and (id_depot=@depot)";
+                            lookupSql = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot from artlot (NOLOCK) WHERE (lib=@lib) and (id_depot=@depot)";
                         else
-                            q2 = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot,id_mplace from artlot (NOLOCK) WHERE (lib=@lib) and (id_depot=@depot)" +
+                            lookupSql = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot,id_mplace from artlot (NOLOCK) WHERE (lib=@lib) and (id_depot=@depot)" +
                                             (!string.IsNullOrEmpty(idMPlace) ? $" and (id_mplace='{Api.UnquoteSql(idMPlace)}')" : "");
 
 
-                        var y = be.LotSubEngine.OnAskingLot(LotSubEngine.AskingLotMode.ApplyCritereOnlyIfFirstCritere);
-                        if (!string.IsNullOrWhiteSpace(y)) q2 = q2 + " and (" + y + ")";
+                        var lotCriteria = be.LotSubEngine.OnAskingLot(LotSubEngine.AskingLotMode.ApplyCritereOnlyIfFirstCritere);
+                        if (!string.IsNullOrWhiteSpace(lotCriteria)) lookupSql = lookupSql + " and (" + lotCriteria + ")";
 
-                        var dsl2 = Api.Zselect(Globals.RepData, q2,
+                        var dsLookup = Api.Zselect(Globals.RepData, lookupSql,
                             new MercatorApi.MercatorSqlParam("@depot", be.PIEDS["id_depot"], SqlDbType.Char),
                             new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char));
-                        if (dsl2?.Tables[0].Rows.Count > 0)
+                        if (dsLookup?.Tables[0].Rows.Count > 0)
                         {
-                            plusValues.Add("ID_LOT", dsl2.Tables[0].Rows[0]["id_lot"].ToString().TrimEnd());
-                            plusValues.Add("LIB_LOT", dsl2.Tables[0].Rows[0]["lib_lot"].ToString().TrimEnd());
+                            plusValues.Add("ID_LOT", dsLookup.Tables[0].Rows[0]["id_lot"].ToString().TrimEnd());
+                            plusValues.Add("LIB_LOT", dsLookup.Tables[0].Rows[0]["lib_lot"].ToString().TrimEnd());
 
-                            if (Globals.MercatorOptions.Contains("MPLACE") && dsl2.Tables[0].Rows[0]["id_mplace"] != DBNull.Value &&
-                                !string.IsNullOrWhiteSpace(dsl2.Tables[0].Rows[0]["id_mplace"].ToString()))
+                            if (Globals.MercatorOptions.Contains("MPLACE") && dsLookup.Tables[0].Rows[0]["id_mplace"] != DBNull.Value &&
+                                !string.IsNullOrWhiteSpace(dsLookup.Tables[0].Rows[0]["id_mplace"].ToString()))
                             {
-                                plusValues.Add("ID_MPLACE", dsl2.Tables[0].Rows[0]["id_mplace"].ToString().TrimEnd());
+                                plusValues.Add("ID_MPLACE", dsLookup.Tables[0].Rows[0]["id_mplace"].ToString().TrimEnd());
                             }
 
                             if (string.IsNullOrEmpty(targetSigSearchRequest.complWhere))
-                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             else
                                 targetSigSearchRequest.complWhere = "(" + targetSigSearchRequest.complWhere + ") and " +
-                                                                    $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                                                    $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             targetSigSearchRequest.key = "";
                         }
                     }
 
-                    string additionalFieldsToHadd = !string.IsNullOrWhiteSpace(targetSigSearchRequest.reqSql2) ? "," + targetSigSearchRequest.reqSql2 : "";
+                    string additionalFields = !string.IsNullOrWhiteSpace(targetSigSearchRequest.reqSql2) ? "," + targetSigSearchRequest.reqSql2 : "";
                     if (plusValues.ContainsKey("ID_LOT"))
                         targetSigSearchRequest.reqSql2 =
                             $"select {sig.FieldsListForSelectRtrimOptimBytes},isnull(artlot.dispo-artlot.q_comm_cli,9999999999) as dispo__ %reqSql2ExtraColumns% from STOCK (NOLOCK) inner join #targetSigTmp on (stock.s_id=#targetSigTmp.s_id) inner join ARTLOT (NOLOCK) on (artlot.id_art=#targetSigTmp.s_id) and (artlot.id_lot='{Api.UnquoteSql(plusValues["ID_LOT"].ToString())}') \r\n";
@@ -321,19 +321,19 @@ namespace MercatorPenguinServer.MultiMain
                         targetSigSearchRequest.reqSql2 =
                             $"select {sig.FieldsListForSelectRtrimOptimBytes},case when stock.s_mplace=1 then isnull(artmplace.dispo,9999999999) else isnull(dispo.dispo-dispo.qv_3,9999999999) end as dispo__ %reqSql2ExtraColumns% from STOCK (NOLOCK) inner join #targetSigTmp on (stock.s_id=#targetSigTmp.s_id) left join DISPO (NOLOCK) on (dispo.id_stock=#targetSigTmp.s_id) and (dispo.id_magasin='{Api.UnquoteSql(be.PIEDS["id_depot"].ToString())}') left join ARTMPLACE (NOLOCK) on (artmplace.id_art=#targetSigTmp.s_id) and (artmplace.id_mplace='{Api.UnquoteSql(idMPlace)}') \r\n";
 
-                    targetSigSearchRequest.reqSql2 = targetSigSearchRequest.reqSql2.Replace("%reqSql2ExtraColumns%", additionalFieldsToHadd);
+                    targetSigSearchRequest.reqSql2 = targetSigSearchRequest.reqSql2.Replace("%reqSql2ExtraColumns%", additionalFields);
 
-                    var psdsrse2j = new BillingEngine.PenguinServerHandlingReqSql2EventArgs(targetSigSearchRequest.smodule, targetSigSearchRequest.reqSql2, targetSigSearchRequest.params2);
-                    be.OnPenguinServerHandlingReqSql2(psdsrse2j);
-                    if (psdsrse2j.IsReqSql2Modified) targetSigSearchRequest.reqSql2 = psdsrse2j.ReqSql2;
+                    var handlingReqSql2Args = new BillingEngine.PenguinServerHandlingReqSql2EventArgs(targetSigSearchRequest.smodule, targetSigSearchRequest.reqSql2, targetSigSearchRequest.params2);
+                    be.OnPenguinServerHandlingReqSql2(handlingReqSql2Args);
+                    if (handlingReqSql2Args.IsReqSql2Modified) targetSigSearchRequest.reqSql2 = handlingReqSql2Args.ReqSql2;
 
                     if (contextSigMode?.Contains("<Picking") != true)
                     {
-                        if (!Globals.Params.TryGetValue(be.TypeVAP == Billing.TypeVAPEnum.Vente ? "UTIL_LIENS" : "UTIL_LIEN2", out var xutilLiens))
-                            xutilLiens = "NON";
+                        if (!Globals.Params.TryGetValue(be.TypeVAP == Billing.TypeVAPEnum.Vente ? "UTIL_LIENS" : "UTIL_LIEN2", out var utilLiens))
+                            utilLiens = "NON";
                         targetSigSearchRequest.reqSql2 += string.Format(@"declare @CHGE_LIENS bit 
 select @CHGE_LIENS=case when '{0}'='OUI' then 1 else 0 end 
-if '" + xutilLiens + @"'='OUI' 
+if '" + utilLiens + @"'='OUI' 
 	select rtrim(a.id_art) as id_art,rtrim(a.id_lien) as id_lien,a.q,a.pr,@CHGE_LIENS as chge_liens,case when a.{1}=1 then 1 when a.{1}2=1 then 2 else 3 end as behavior,case when a.{1}=1 then '' else isnull(dbo.LIBTARGETSIG_STOCK(a.id_lien,'{2}'),'?') end as lib from ARTLIENS a (NOLOCK) inner join #targetSigTmp on (a.id_art=#targetSigTmp.s_id) where (a.{1}=1) or (a.{1}2=1) or (a.{1}3=1) order by suite 
 else 
 	select id_art,id_lien,q,pr,@CHGE_LIENS as chge_liens,0 as behavior,'' as lib from ARTLIENS where 1=0 
@@ -353,16 +353,16 @@ else
                         Convert.ToBoolean(targetSigSearchRequest.params2["SerialsRequired"]) &&
                         Globals.Params["SEARCH_SER"] == "OUI" && targetSigSearchRequest.key != "")
                     {
-                        var q2 = $"select top 1 id_art,num_serie from numseries where (num_serie=@lib) and (dl_id_out='')";
-                        var dsl2 = Api.Zselect(Globals.RepData, q2, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char));
-                        if (dsl2?.Tables[0].Rows.Count > 0)
+                        var lookupSql = $"select top 1 id_art,num_serie from numseries where (num_serie=@lib) and (dl_id_out='')";
+                        var dsLookup = Api.Zselect(Globals.RepData, lookupSql, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char));
+                        if (dsLookup?.Tables[0].Rows.Count > 0)
                         {
-                            plusValues.Add("NUM_SERIE", dsl2.Tables[0].Rows[0]["num_serie"].ToString().TrimEnd());
+                            plusValues.Add("NUM_SERIE", dsLookup.Tables[0].Rows[0]["num_serie"].ToString().TrimEnd());
                             if (string.IsNullOrEmpty(targetSigSearchRequest.complWhere))
-                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             else
                                 targetSigSearchRequest.complWhere = "(" + targetSigSearchRequest.complWhere + ") and " +
-                                                                    $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                                                    $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             targetSigSearchRequest.key = "";
                         }
                     }
@@ -371,18 +371,18 @@ else
                     if (Convert.ToBoolean(targetSigSearchRequest.params2["LotsRequired"]) &&
                         Globals.Params["SEARCH_LOT"] == "OUI" && targetSigSearchRequest.key != "")
                     {
-                        var q2 = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot from artlot (NOLOCK) where (lib=@lib)";
-                        var dsl2 = Api.Zselect(Globals.RepData, q2, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char));
-                        if (dsl2?.Tables[0].Rows.Count > 0)
+                        var lookupSql = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot from artlot (NOLOCK) where (lib=@lib)";
+                        var dsLookup = Api.Zselect(Globals.RepData, lookupSql, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char));
+                        if (dsLookup?.Tables[0].Rows.Count > 0)
                         {
-                            plusValues.Add("ID_LOT", dsl2.Tables[0].Rows[0]["id_lot"].ToString().TrimEnd());
-                            plusValues.Add("LIB_LOT", dsl2.Tables[0].Rows[0]["lib_lot"].ToString().TrimEnd());
+                            plusValues.Add("ID_LOT", dsLookup.Tables[0].Rows[0]["id_lot"].ToString().TrimEnd());
+                            plusValues.Add("LIB_LOT", dsLookup.Tables[0].Rows[0]["lib_lot"].ToString().TrimEnd());
 
                             if (string.IsNullOrEmpty(targetSigSearchRequest.complWhere))
-                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             else
                                 targetSigSearchRequest.complWhere = "(" + targetSigSearchRequest.complWhere + ") and " +
-                                                                    $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                                                    $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             targetSigSearchRequest.key = "";
                         }
                     }
@@ -397,17 +397,17 @@ else
                     // numéro de série directement choisi dans la recherche
                     if (serialsRequired && Globals.Params["SEARCH_SER"] == "OUI" && targetSigSearchRequest.key != "")
                     {
-                        var q2 = $"select top 1 id_art,num_serie from numseries where (num_serie=@lib) and (id_depot=@depot) and (dl_id_out='')";
-                        var dsl2 = Api.Zselect(Globals.RepData, q2, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char),
+                        var lookupSql = $"select top 1 id_art,num_serie from numseries where (num_serie=@lib) and (id_depot=@depot) and (dl_id_out='')";
+                        var dsLookup = Api.Zselect(Globals.RepData, lookupSql, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char),
                             new MercatorApi.MercatorSqlParam("@depot", targetSigSearchRequest.params2["@id_depot"], SqlDbType.Char));
-                        if (dsl2?.Tables[0].Rows.Count > 0)
+                        if (dsLookup?.Tables[0].Rows.Count > 0)
                         {
-                            plusValues.Add("NUM_SERIE", dsl2.Tables[0].Rows[0]["num_serie"].ToString().TrimEnd());
+                            plusValues.Add("NUM_SERIE", dsLookup.Tables[0].Rows[0]["num_serie"].ToString().TrimEnd());
                             if (string.IsNullOrEmpty(targetSigSearchRequest.complWhere))
-                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             else
                                 targetSigSearchRequest.complWhere = "(" + targetSigSearchRequest.complWhere + ") and " +
-                                                                    $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                                                    $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             targetSigSearchRequest.key = "";
                         }
                     }
@@ -421,26 +421,26 @@ else
                     // numero de lot directement choisi dans la recherche
                     if (lotsRequired && Globals.Params["SEARCH_LOT"] == "OUI" && targetSigSearchRequest.key != "")
                     {
-                        string q2;
+                        string lookupSql;
                         if (!Globals.MercatorOptions.Contains("MPLACE"))
-                            q2 = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot from artlot (NOLOCK) WHERE (lib=@lib) and (id_depot=@depot)";
+                            lookupSql = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot from artlot (NOLOCK) WHERE (lib=@lib) and (id_depot=@depot)";
                         else
-                            q2 = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot,id_mplace from artlot (NOLOCK) WHERE (lib=@lib) and (id_depot=@depot)" +
+                            lookupSql = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot,id_mplace from artlot (NOLOCK) WHERE (lib=@lib) and (id_depot=@depot)" +
                                             (!string.IsNullOrEmpty(idMPlace) ? $" and (id_mplace='{Api.UnquoteSql(idMPlace)}')" : "");
 
 
-                        var dsl2 = Api.Zselect(Globals.RepData, q2, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char),
+                        var dsLookup = Api.Zselect(Globals.RepData, lookupSql, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char),
                            new MercatorApi.MercatorSqlParam("@depot", targetSigSearchRequest.params2["@id_depot"], SqlDbType.Char));
-                        if (dsl2?.Tables[0].Rows.Count > 0)
+                        if (dsLookup?.Tables[0].Rows.Count > 0)
                         {
-                            plusValues.Add("ID_LOT", dsl2.Tables[0].Rows[0]["id_lot"].ToString().TrimEnd());
-                            plusValues.Add("LIB_LOT", dsl2.Tables[0].Rows[0]["lib_lot"].ToString().TrimEnd());
+                            plusValues.Add("ID_LOT", dsLookup.Tables[0].Rows[0]["id_lot"].ToString().TrimEnd());
+                            plusValues.Add("LIB_LOT", dsLookup.Tables[0].Rows[0]["lib_lot"].ToString().TrimEnd());
 
                             if (string.IsNullOrEmpty(targetSigSearchRequest.complWhere))
-                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             else
                                 targetSigSearchRequest.complWhere = "(" + targetSigSearchRequest.complWhere + ") and " +
-                                                                    $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                                                    $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             targetSigSearchRequest.key = "";
                         }
                     }
@@ -452,16 +452,16 @@ else
                     // numéro de série directement choisi dans la recherche
                     if (Globals.Params["CHECK_SER"] == "3" && Globals.Params["SEARCH_SER"] == "OUI" && targetSigSearchRequest.key != "")
                     {
-                        var q2 = $"select top 1 id_art,num_serie from numseries where (num_serie=@lib) and (dl_id_out='')";
-                        var dsl2 = Api.Zselect(Globals.RepData, q2, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char));
-                        if (dsl2?.Tables[0].Rows.Count > 0)
+                        var lookupSql = $"select top 1 id_art,num_serie from numseries where (num_serie=@lib) and (dl_id_out='')";
+                        var dsLookup = Api.Zselect(Globals.RepData, lookupSql, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char));
+                        if (dsLookup?.Tables[0].Rows.Count > 0)
                         {
-                            plusValues.Add("NUM_SERIE", dsl2.Tables[0].Rows[0]["num_serie"].ToString().TrimEnd());
+                            plusValues.Add("NUM_SERIE", dsLookup.Tables[0].Rows[0]["num_serie"].ToString().TrimEnd());
                             if (string.IsNullOrEmpty(targetSigSearchRequest.complWhere))
-                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             else
                                 targetSigSearchRequest.complWhere = "(" + targetSigSearchRequest.complWhere + ") and " +
-                                                                    $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                                                    $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             targetSigSearchRequest.key = "";
                         }
                     }
@@ -469,18 +469,18 @@ else
                     if (Globals.MercatorOptions.Contains("LOT") &&
                         Globals.Params["SEARCH_LOT"] == "OUI" && targetSigSearchRequest.key != "")
                     {
-                        var q2 = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot from artlot (NOLOCK) where (lib=@lib)";
-                        var dsl2 = Api.Zselect(Globals.RepData, q2, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char));
-                        if (dsl2?.Tables[0].Rows.Count > 0)
+                        var lookupSql = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot from artlot (NOLOCK) where (lib=@lib)";
+                        var dsLookup = Api.Zselect(Globals.RepData, lookupSql, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char));
+                        if (dsLookup?.Tables[0].Rows.Count > 0)
                         {
-                            plusValues.Add("ID_LOT", dsl2.Tables[0].Rows[0]["id_lot"].ToString().TrimEnd());
-                            plusValues.Add("LIB_LOT", dsl2.Tables[0].Rows[0]["lib_lot"].ToString().TrimEnd());
+                            plusValues.Add("ID_LOT", dsLookup.Tables[0].Rows[0]["id_lot"].ToString().TrimEnd());
+                            plusValues.Add("LIB_LOT", dsLookup.Tables[0].Rows[0]["lib_lot"].ToString().TrimEnd());
 
                             if (string.IsNullOrEmpty(targetSigSearchRequest.complWhere))
-                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             else
                                 targetSigSearchRequest.complWhere = "(" + targetSigSearchRequest.complWhere + ") and " +
-                                                                    $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                                                    $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             targetSigSearchRequest.key = "";
                         }
                     }
@@ -495,9 +495,9 @@ else
                 }
                 if (dt == null || dt.Rows.Count == 0)
                 {
-                    var ds0 = new DataSet("ds");
-                    ds0.Tables.Add(new DataTable());
-                    return new TargetSigSearchResponseFromMarshalledMercator { ds = ds0, error = error, uniqueIdForExtApp = uniqueIdForExtApp };
+                    var emptyDs = new DataSet("ds");
+                    emptyDs.Tables.Add(new DataTable());
+                    return new TargetSigSearchResponseFromMarshalledMercator { ds = emptyDs, error = error, uniqueIdForExtApp = uniqueIdForExtApp };
                 }
 
                 if (dt.Columns.Count == 2) dt.Columns.RemoveAt(1);
@@ -529,10 +529,10 @@ else
                         {
                             string idLot = null;
                             if (plusValues.ContainsKey("ID_LOT") && !string.IsNullOrEmpty(plusValues["ID_LOT"].ToString())) idLot = plusValues["ID_LOT"].ToString();
-                            if (psdskejfj != null && psdskejfj.ExtraInfo.ContainsKey("ID_LOT")) idLot = psdskejfj.ExtraInfo["ID_LOT"].ToString();
+                            if (decodingSearchKeyArgs != null && decodingSearchKeyArgs.ExtraInfo.ContainsKey("ID_LOT")) idLot = decodingSearchKeyArgs.ExtraInfo["ID_LOT"].ToString();
 
-                            string x2 = targetSigSearchRequest.reqSql2.Substring(19);
-                            if (!string.IsNullOrWhiteSpace(x2)) x2 = "," + x2;
+                            string extraColumns = targetSigSearchRequest.reqSql2.Substring(19);
+                            if (!string.IsNullOrWhiteSpace(extraColumns)) extraColumns = "," + extraColumns;
                             var date = Convert.ToDateTime(targetSigSearchRequest.params2["@date"]).Date;
 
                             bool withMPlace = Globals.MercatorOptions.Contains("MPLACE") && targetSigSearchRequest.params2.ContainsKey("@id_mplace") &&
@@ -639,12 +639,12 @@ group by id_article
 
                             if (Globals.MercatorOptions.Contains("MPLACE"))
                                 targetSigSearchRequest.reqSql2 = targetSigSearchRequest.reqSql2.Replace("%reqSql2ExtraColumns%", ",stock.s_mplace %reqSql2ExtraColumns%");
-                            targetSigSearchRequest.reqSql2 = targetSigSearchRequest.reqSql2.Replace("%reqSql2ExtraColumns%", x2);
+                            targetSigSearchRequest.reqSql2 = targetSigSearchRequest.reqSql2.Replace("%reqSql2ExtraColumns%", extraColumns);
                         }
                         else if (targetSigSearchRequest.reqSql2?.StartsWith("TransferInsertItem")==true)
                         {
-                            string x2 = targetSigSearchRequest.reqSql2.Substring(18);
-                            if (!string.IsNullOrWhiteSpace(x2)) x2 = "," + x2;
+                            string extraColumns = targetSigSearchRequest.reqSql2.Substring(18);
+                            if (!string.IsNullOrWhiteSpace(extraColumns)) extraColumns = "," + extraColumns;
 
                             targetSigSearchRequest.reqSql2 = @$"select {sig.FieldsListForSelectRtrimOptimBytes},stock.s_id as id_art,dbo.XDESIGN_X(stock.s_id) as designatio,stock.s_pmpa as pu %reqSql2ExtraColumns% 
                                             from STOCK (NOLOCK) inner join #targetSigTmp on (stock.s_id=#targetSigTmp.s_id)".UnIndent(11);
@@ -657,48 +657,48 @@ group by id_article
                             else
                                 targetSigSearchRequest.reqSql2 = targetSigSearchRequest.reqSql2.Replace("%reqSql2ExtraColumns%", ",cast(0 as bit) as serie__ %reqSql2ExtraColumns%");
 
-                            targetSigSearchRequest.reqSql2 = targetSigSearchRequest.reqSql2.Replace("%reqSql2ExtraColumns%", x2);
+                            targetSigSearchRequest.reqSql2 = targetSigSearchRequest.reqSql2.Replace("%reqSql2ExtraColumns%", extraColumns);
                         }
                         else if (targetSigSearchRequest.reqSql2?.StartsWith("PtInsertItem")==true)
                         {
-                            string x2 = targetSigSearchRequest.reqSql2.Substring(12);
-                            if (!string.IsNullOrWhiteSpace(x2)) x2 = "," + x2;
+                            string extraColumns = targetSigSearchRequest.reqSql2.Substring(12);
+                            if (!string.IsNullOrWhiteSpace(extraColumns)) extraColumns = "," + extraColumns;
 
                             targetSigSearchRequest.reqSql2 = @$"select {sig.FieldsListForSelectRtrimOptimBytes},stock.s_id as id_art,dbo.XDESIGN_X(stock.s_id) as designatio %reqSql2ExtraColumns% 
                                             from STOCK (NOLOCK) inner join #targetSigTmp on (stock.s_id=#targetSigTmp.s_id)".UnIndent(11);
 
-                            targetSigSearchRequest.reqSql2 = targetSigSearchRequest.reqSql2.Replace("%reqSql2ExtraColumns%", x2);
+                            targetSigSearchRequest.reqSql2 = targetSigSearchRequest.reqSql2.Replace("%reqSql2ExtraColumns%", extraColumns);
                         }
 
                         if (!string.IsNullOrEmpty(targetSigSearchRequest.reqSql2)) targetSigSearchRequest.reqSql2 = targetSigSearchRequest.reqSql2.Replace("dbo.XDESIGN_X",
                             "dbo.XDESIGN_" + MercatorUi.Globals.Langue.ToString());
 
                         var hasWarning = sig.FieldList.ContainsKey(sig.Letter1 + "_WARNING") && ((MercatorUi._BaseClasses.FieldDescriptor)sig.FieldList[sig.Letter1 + "_WARNING"]).IsString;
-                        string sx = $@"select rtrim(t.{sig.Letter1}_id) as id,isnull(dbo.LIBTARGETSIG_{targetSigSearchRequest.smodule}(t.{sig.Letter1}_id,'{Globals.Langue}'),'?') as lib{
+                        string selectSql = $@"select rtrim(t.{sig.Letter1}_id) as id,isnull(dbo.LIBTARGETSIG_{targetSigSearchRequest.smodule}(t.{sig.Letter1}_id,'{Globals.Langue}'),'?') as lib{
                             (hasWarning ? $",{sig.Letter1.ToLower()}_warning as warning" : "")} from #targetSigTmp t{
                             (hasWarning ? $" inner join {targetSigSearchRequest.smodule} on (t.{sig.Letter1.ToLower()}_id={targetSigSearchRequest.smodule}.{sig.Letter1.ToLower()}_id)" : "")} order by t.recno 
 {(!string.IsNullOrEmpty(targetSigSearchRequest.reqSql2) ? "\r\n" + targetSigSearchRequest.reqSql2 + "\r\n\r\n" : "")}drop table #targetSigTmp";
 
-                        if (withSpecificLot) sx = @"delete #targetSigTmp from STOCK where (#targetSigTmp.s_id=stock.s_id) and (stock.s_lot=1) 
+                        if (withSpecificLot) selectSql = @"delete #targetSigTmp from STOCK where (#targetSigTmp.s_id=stock.s_id) and (stock.s_lot=1) 
 
-" + sx;
+" + selectSql;
 
-                        using (var command = new SqlCommand(sx, connection.Connection, transaction))
+                        using (var command = new SqlCommand(selectSql, connection.Connection, transaction))
                         {
                             if (targetSigSearchRequest.params2 != null)
                             {
-                                foreach (var xx in targetSigSearchRequest.params2)
+                                foreach (var param in targetSigSearchRequest.params2)
                                 {
-                                    if (xx.Value is string) command.Parameters.AddWithValue(xx.Key, xx.Value).SqlDbType = SqlDbType.Char;
-                                    else command.Parameters.AddWithValue(xx.Key, xx.Value);
+                                    if (param.Value is string) command.Parameters.AddWithValue(param.Key, param.Value).SqlDbType = SqlDbType.Char;
+                                    else command.Parameters.AddWithValue(param.Key, param.Value);
                                 }
                             }
-                            if (psdskejfj != null)
+                            if (decodingSearchKeyArgs != null)
                             {
-                                foreach (var xx in psdskejfj.ExtraInfo)
+                                foreach (var extraInfo in decodingSearchKeyArgs.ExtraInfo)
                                 {
-                                    var keyInner = xx.Key.ToUpper();
-                                    if ((plusValues.ContainsKey(keyInner))) plusValues[keyInner] = xx.Value; else plusValues.Add(keyInner, xx.Value);
+                                    var upperKey = extraInfo.Key.ToUpper();
+                                    if ((plusValues.ContainsKey(upperKey))) plusValues[upperKey] = extraInfo.Value; else plusValues.Add(upperKey, extraInfo.Value);
                                 }
                             }
 
