@@ -35,7 +35,7 @@ namespace MercatorPenguinServer.MultiMain
                 return new TargetSigSearchResponseFromMarshalledMercator { error = "Login: " + loginUserResult };
 
             var sigEnum = (_SigEnum)Enum.Parse(typeof(_SigEnum), targetSigSearchRequest.smodule);
-            var sig = (Sig)_SigsStatic.SigByModule(sigEnum);
+            var sig = _SigsStatic.SigByModule(sigEnum);
             bool fastInit = false;
 
             BillingEngine be = null;
@@ -673,7 +673,7 @@ group by id_article
                         if (!string.IsNullOrEmpty(targetSigSearchRequest.reqSql2)) targetSigSearchRequest.reqSql2 = targetSigSearchRequest.reqSql2.Replace("dbo.XDESIGN_X",
                             "dbo.XDESIGN_" + MercatorUi.Globals.Langue.ToString());
 
-                        var hasWarning = sig.FieldList.ContainsKey(sig.Letter1 + "_WARNING") && ((MercatorUi._BaseClasses.FieldDescriptor)sig.FieldList[sig.Letter1 + "_WARNING"]).IsString;
+                        var hasWarning = sig.FieldList.ContainsKey(sig.Letter1 + "_WARNING") && sig.FieldList[sig.Letter1 + "_WARNING"].IsString;
                         string selectSql = $@"select rtrim(t.{sig.Letter1}_id) as id,isnull(dbo.LIBTARGETSIG_{targetSigSearchRequest.smodule}(t.{sig.Letter1}_id,'{Globals.Langue}'),'?') as lib{
                             (hasWarning ? $",{sig.Letter1.ToLower()}_warning as warning" : "")} from #targetSigTmp t{
                             (hasWarning ? $" inner join {targetSigSearchRequest.smodule} on (t.{sig.Letter1.ToLower()}_id={targetSigSearchRequest.smodule}.{sig.Letter1.ToLower()}_id)" : "")} order by t.recno 
