@@ -63,21 +63,21 @@ namespace MercatorPenguinServer.MultiMain{
 
             // ******************* Penguin.NET terminal PT delegation *************************
             object customizer=null;
-            var bt1=Globals.BarcodeTerm as MercatorUi.BarcodeTerm.BarcodeTermPTPENGUIN;
-            var bt2=Globals.BarcodeTerm2 as MercatorUi.BarcodeTerm.BarcodeTermPTPENGUIN;
-            var bt3=Globals.BarcodeTerm3 as MercatorUi.BarcodeTerm.BarcodeTermPTPENGUIN;
-            if(ptInitRequest.ptNum==1 && bt1!=null)       {bt1.OnDataTableCreated(ds.Tables[0]);customizer=bt1.Customizer;}
-            else if(ptInitRequest.ptNum==2 && bt2!=null)  {bt2.OnDataTableCreated(ds.Tables[0]);customizer=bt2.Customizer;}
-            else if(ptInitRequest.ptNum==3 && bt3!=null)  {bt3.OnDataTableCreated(ds.Tables[0]);customizer=bt3.Customizer;}
+            var barcodeTerm1=Globals.BarcodeTerm as MercatorUi.BarcodeTerm.BarcodeTermPTPENGUIN;
+            var barcodeTerm2=Globals.BarcodeTerm2 as MercatorUi.BarcodeTerm.BarcodeTermPTPENGUIN;
+            var barcodeTerm3=Globals.BarcodeTerm3 as MercatorUi.BarcodeTerm.BarcodeTermPTPENGUIN;
+            if(ptInitRequest.ptNum==1 && barcodeTerm1!=null)       {barcodeTerm1.OnDataTableCreated(ds.Tables[0]);customizer=barcodeTerm1.Customizer;}
+            else if(ptInitRequest.ptNum==2 && barcodeTerm2!=null)  {barcodeTerm2.OnDataTableCreated(ds.Tables[0]);customizer=barcodeTerm2.Customizer;}
+            else if(ptInitRequest.ptNum==3 && barcodeTerm3!=null)  {barcodeTerm3.OnDataTableCreated(ds.Tables[0]);customizer=barcodeTerm3.Customizer;}
             // ******************* WEB Penguin.NET terminal PT delegation *************************
-            if(customizer is MercatorUi.ICustomizers.IXmlDocumentUpdaterWithContextInfo x && xmlDoc!=null){
+            if(customizer is MercatorUi.ICustomizers.IXmlDocumentUpdaterWithContextInfo xmlUpdater && xmlDoc!=null){
                 MercatorUi.BarcodeTerm.BarcodeTermPTPENGUIN.PtDescriptor ptDescriptor=new MercatorUi.BarcodeTerm.BarcodeTermPTPENGUIN.PtDescriptor(){
                             PtId=ptInitRequest.ptId,
                             PtNum=ptInitRequest.ptNum,
                             PtType=(MercatorUi.BarcodeTerm.BarcodeTerm.ImportDataFromTerminalEnum)Enum.Parse(typeof(MercatorUi.BarcodeTerm.BarcodeTerm.ImportDataFromTerminalEnum), ptInitRequest.ptType),
                             DefaultValues=ptInitRequest.defaultValues
                         };
-                x.XmlDocumentUpdateWithContextInfo(xmlDoc, ptDescriptor);
+                xmlUpdater.XmlDocumentUpdateWithContextInfo(xmlDoc, ptDescriptor);
 
                 xamlChanged=xmlDoc.OuterXml;
             }
@@ -103,20 +103,20 @@ namespace MercatorPenguinServer.MultiMain{
             // Call it on the delegate for Penguin WEB server to check and update the datatable or abort the Save!
             bool beforeSaveUpdatedTheDataTable=false;
             string beforeSaveMessage=null;
-            var bt1=Globals.BarcodeTerm as MercatorUi.BarcodeTerm.BarcodeTermPTPENGUIN;
-            var bt2=Globals.BarcodeTerm2 as MercatorUi.BarcodeTerm.BarcodeTermPTPENGUIN;
-            var bt3=Globals.BarcodeTerm3 as MercatorUi.BarcodeTerm.BarcodeTermPTPENGUIN;
-            if(ptSaveRequest.ptNum==1 && bt1!=null){
-                beforeSaveUpdatedTheDataTable=bt1.OnBeforeSave(beforeSaveEventArgs,ptSaveRequest.beforeSaveAnswers);
-                beforeSaveMessage=bt1.LastError;
+            var barcodeTerm1=Globals.BarcodeTerm as MercatorUi.BarcodeTerm.BarcodeTermPTPENGUIN;
+            var barcodeTerm2=Globals.BarcodeTerm2 as MercatorUi.BarcodeTerm.BarcodeTermPTPENGUIN;
+            var barcodeTerm3=Globals.BarcodeTerm3 as MercatorUi.BarcodeTerm.BarcodeTermPTPENGUIN;
+            if(ptSaveRequest.ptNum==1 && barcodeTerm1!=null){
+                beforeSaveUpdatedTheDataTable=barcodeTerm1.OnBeforeSave(beforeSaveEventArgs,ptSaveRequest.beforeSaveAnswers);
+                beforeSaveMessage=barcodeTerm1.LastError;
             }
-            else if(ptSaveRequest.ptNum==2 && bt2!=null){
-                beforeSaveUpdatedTheDataTable=bt2.OnBeforeSave(beforeSaveEventArgs,ptSaveRequest.beforeSaveAnswers);
-                beforeSaveMessage=bt2.LastError;
+            else if(ptSaveRequest.ptNum==2 && barcodeTerm2!=null){
+                beforeSaveUpdatedTheDataTable=barcodeTerm2.OnBeforeSave(beforeSaveEventArgs,ptSaveRequest.beforeSaveAnswers);
+                beforeSaveMessage=barcodeTerm2.LastError;
             }
-            else if(ptSaveRequest.ptNum==3 && bt3!=null){
-                beforeSaveUpdatedTheDataTable=bt3.OnBeforeSave(beforeSaveEventArgs,ptSaveRequest.beforeSaveAnswers);
-                beforeSaveMessage=bt3.LastError;
+            else if(ptSaveRequest.ptNum==3 && barcodeTerm3!=null){
+                beforeSaveUpdatedTheDataTable=barcodeTerm3.OnBeforeSave(beforeSaveEventArgs,ptSaveRequest.beforeSaveAnswers);
+                beforeSaveMessage=barcodeTerm3.LastError;
             }
             if (beforeSaveEventArgs.CancelSave) return new PtSaveResponseFromMarshalledMercator(){ret="ERROR:"+ MercatorUi._Divers.Iif_langue(Globals.Langue,"Saving","Opslaan", "Sauvegarde")+" : "+beforeSaveMessage};
             if(beforeSaveUpdatedTheDataTable) ptSaveRequest.xml=Api.DataTableToXmlString(beforeSaveEventArgs.DataTable); // if datatable changed, we save it!
@@ -232,10 +232,10 @@ namespace MercatorPenguinServer.MultiMain{
             // Check the module for changing the SQL Select statement: ICustomizers.IStringUpdater and
             // Call it if defined (there is two variants: one the calling conversion is different)
             //      should return the new SQL select statement!
-            if(sig.Customizer!=null && sig.Customizer is MercatorUi.ICustomizers.IStringUpdater isu)
-                sql=isu.StringUpdate(sql);
-            if(sig.Customizer!=null && sig.Customizer is MercatorUi.ICustomizers.IStringUpdaterWithContextInfo siu)
-                sql=siu.StringUpdate(sql, new MercatorUi.Sig.Tools.SigRecordDescriptor(sig.Module,sigInitRequest.idSig));
+            if(sig.Customizer!=null && sig.Customizer is MercatorUi.ICustomizers.IStringUpdater stringUpdater)
+                sql=stringUpdater.StringUpdate(sql);
+            if(sig.Customizer!=null && sig.Customizer is MercatorUi.ICustomizers.IStringUpdaterWithContextInfo stringUpdaterWithContext)
+                sql=stringUpdaterWithContext.StringUpdate(sql, new MercatorUi.Sig.Tools.SigRecordDescriptor(sig.Module,sigInitRequest.idSig));
 
             // Retrieve data
             System.Data.DataSet ds=Api.Zselect(Globals.RepData,sql,
@@ -267,8 +267,8 @@ namespace MercatorPenguinServer.MultiMain{
             addLibTargetSig(ds.Tables[0],sigInitRequest.targetSigs);
 
             // Updates defaults values if needed
-            if(sig.Customizer is MercatorUi.ICustomizers.IXmlDocumentUpdaterWithContextInfo x && xmlDoc!=null){
-                x.XmlDocumentUpdateWithContextInfo(xmlDoc, new MercatorUi.Sig.Tools.SigRecordDescriptor(sig.Module,sigInitRequest.idSig, sigInitRequest.defaultValues));
+            if(sig.Customizer is MercatorUi.ICustomizers.IXmlDocumentUpdaterWithContextInfo xmlUpdater && xmlDoc!=null){
+                xmlUpdater.XmlDocumentUpdateWithContextInfo(xmlDoc, new MercatorUi.Sig.Tools.SigRecordDescriptor(sig.Module,sigInitRequest.idSig, sigInitRequest.defaultValues));
                 resp.xamlChanged=xmlDoc.OuterXml;
             }
             xmlDoc=null;
