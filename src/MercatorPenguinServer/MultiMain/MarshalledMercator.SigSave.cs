@@ -108,12 +108,12 @@ namespace MercatorPenguinServer
 
                             if (zn_compta == "")
                             {
-                                sigSaveRequest.data.AddOrUpdate(matSig.Letter1 + "_IDCOMPTA", (object)newIdSig);                                    
+                                sigSaveRequest.data.AddOrUpdate(matSig.Letter1 + "_IDCOMPTA", newIdSig);                                    
                             }
                             else
                             {
                                 if (!(zn_tva.Length <= 2 | zn_nontva) || strKeepIDC == "NON")
-                                    sigSaveRequest.data.AddOrUpdate(matSig.Letter1 + "_IDCOMPTA", (object)newIdSig);
+                                    sigSaveRequest.data.AddOrUpdate(matSig.Letter1 + "_IDCOMPTA", newIdSig);
                             }
                         }
 
