@@ -30,9 +30,9 @@ namespace MercatorPenguinServer.MultiMain
 		{
 			string xamlToSend = null;
 
-			var login = mercatorMain.LoginForMercatorPenguinServer(actionInitRequest.idUser);
-			if (login != null)
-				return new ActionInitResponseFromMarshalledMercator { ret = $"ERROR:Login : " + login }; // on conserve le protocole "ERROR:"+libre pour ne pas changer le JS côté client
+			var loginError = mercatorMain.LoginForMercatorPenguinServer(actionInitRequest.idUser);
+			if (loginError != null)
+				return new ActionInitResponseFromMarshalledMercator { ret = $"ERROR:Login : " + loginError }; // on conserve le protocole "ERROR:"+libre pour ne pas changer le JS côté client
 
 			MercatorUi.Sig._SigEnum actionModuleAsEnum = _SigEnum.Undefined;
 			if (!string.IsNullOrEmpty(actionInitRequest.actionModule))
@@ -114,17 +114,17 @@ namespace MercatorPenguinServer.MultiMain
 				if (!string.IsNullOrWhiteSpace(strErr))
 					return new ActionSaveResponseFromMarshalledMercator { ret = $"ERROR:{strErr}" };
 
-				MercatorUi.Engine.Crm.ActionEngine.PenguinServerBeforeValidateDataEventArgs evp = new MercatorUi.Engine.Crm.ActionEngine.PenguinServerBeforeValidateDataEventArgs(actionSaveRequest.actionId, actionModuleAsEnum, actionSaveRequest.actionIdSig, actionSaveRequest.actionTempl, actionSaveRequest.idUser, actionSaveRequest.data);
-				engine.OnPenguinServerBeforeValidateData(evp);
+				MercatorUi.Engine.Crm.ActionEngine.PenguinServerBeforeValidateDataEventArgs beforeValidateEvent = new MercatorUi.Engine.Crm.ActionEngine.PenguinServerBeforeValidateDataEventArgs(actionSaveRequest.actionId, actionModuleAsEnum, actionSaveRequest.actionIdSig, actionSaveRequest.actionTempl, actionSaveRequest.idUser, actionSaveRequest.data);
+				engine.OnPenguinServerBeforeValidateData(beforeValidateEvent);
 
-				if (!string.IsNullOrWhiteSpace(evp.BlockingMessage))
-					return new ActionSaveResponseFromMarshalledMercator { ret = "ERROR:" + evp.BlockingMessage };
+				if (!string.IsNullOrWhiteSpace(beforeValidateEvent.BlockingMessage))
+					return new ActionSaveResponseFromMarshalledMercator { ret = "ERROR:" + beforeValidateEvent.BlockingMessage };
 
 				if ((error = validateData(actionSaveRequest.data, actionSaveRequest.actionTempl)) != null)
 					return new ActionSaveResponseFromMarshalledMercator { ret = $"ERROR:{error}" };
 
 
-				bool isChk = Convert.ToDateTime(engine.ACTIONS["date_done"]) > new DateTime(1900, 1, 1);
+				bool wasDone = Convert.ToDateTime(engine.ACTIONS["date_done"]) > new DateTime(1900, 1, 1);
 				foreach (var d in actionSaveRequest.data)
 				{
 					if (d.Key != "FAIT")
@@ -140,7 +140,7 @@ namespace MercatorPenguinServer.MultiMain
 					}
 					else
 					{
-						if (isChk != Convert.ToBoolean(d.Value))
+						if (wasDone != Convert.ToBoolean(d.Value))
 						{
 							engine.MarkAsDone(Convert.ToBoolean(d.Value));
 						}
