@@ -69,7 +69,7 @@ namespace MercatorPenguinServer.MultiMain
             foreach (DataRow drStock in ds.Tables[1].Rows)
             {
                 var nLigne = billingEngine.AppendLine();
-                BillingEngine.AfterInsertItemEventHandler eh; billingEngine.AfterInsertItem += eh =
+                BillingEngine.AfterInsertItemEventHandler afterInsertItemHandler; billingEngine.AfterInsertItem += afterInsertItemHandler =
                     (object sender, BillingEngine.AfterInsertItemEventArgs e) =>
                     {
                         if (billingEngine.TypeVA == TypeVAEnum.V)
@@ -77,14 +77,14 @@ namespace MercatorPenguinServer.MultiMain
                         else
                             addedLinesA.Add(billingEngine.LIGNES.Rows[nLigne]["dl_id"].ToString(), (BillingEngine.PricingInfosA)e.PricingInfosA);
                     };
-                BillingEngine.BeforeQYGratuitEventHandler eh2; billingEngine.BeforeQYGratuit += eh2 =
+                BillingEngine.BeforeQYGratuitEventHandler beforeQYGratuitHandler; billingEngine.BeforeQYGratuit += beforeQYGratuitHandler =
                     (object sender, BillingEngine.BeforeQYGratuitEventArgs e) =>
                     {
                         e.Cancel = true;//n'applique pas de Qy Gratuit sur les Tag par exemple car se n'aurait pas de sens, car ici, il n'y a pas d'appel de AppendLineForNextPricing, pas besoin de faire UpdateAmounts
                     };
                 var iRet = billingEngine.InsertItem(drStock, billingEngine.LIGNES.Rows[nLigne], q, true, true, true, true, false, true, true);
-                billingEngine.AfterInsertItem -= eh;
-                billingEngine.BeforeQYGratuit -= eh2;
+                billingEngine.AfterInsertItem -= afterInsertItemHandler;
+                billingEngine.BeforeQYGratuit -= beforeQYGratuitHandler;
 
                 if (!iRet)
                 {
@@ -100,15 +100,15 @@ namespace MercatorPenguinServer.MultiMain
                         "select s_id,1 as recno into #targetSigTmp from STOCK (NOLOCK) where (s_id=@replacedItemId)\r\n" + cmdSelectStock.CommandText
                         ,cmdSelectStock.Connection, cmdSelectStock.Transaction);
                     cmdReplacedItem.Parameters.AddWithValue("@replacedItemId", billingEngine.LIGNES.Rows[nLigne]["ID_ARTICLE"].ToString());
-                    var ds2 = Api.Zselect(cmdSelectStock.Connection, cmdReplacedItem);
-                    if (ds2 == null || ds2.Tables[0].Rows.Count != 1)
+                    var dsReplacedItem = Api.Zselect(cmdSelectStock.Connection, cmdReplacedItem);
+                    if (dsReplacedItem == null || dsReplacedItem.Tables[0].Rows.Count != 1)
                     {
                         error = "InsertItem " + "\"" + drStock["s_id"].ToString().TrimEnd() + "\", ReplaceItem \" " + billingEngine.LIGNES.Rows[nLigne]["ID_ARTICLE"].ToString().TrimEnd() + "\" : " + billingEngine.LastError;
                         billingEngine.LIGNES.RejectChanges();
                         return;
                     }
 
-                    var rows = ds.Tables[0].RowsEnumerable(dr => dr["id"].ToString().TrimEnd() == drStock["S_ID"].ToString().TrimEnd()); if (rows.Count() == 1) { rows.FirstOrDefault().DataRowMerge(ds2.Tables[0].Rows[0]); drStock.DataRowMerge(ds2.Tables[1].Rows[0]); }
+                    var rows = ds.Tables[0].RowsEnumerable(dr => dr["id"].ToString().TrimEnd() == drStock["S_ID"].ToString().TrimEnd()); if (rows.Count() == 1) { rows.FirstOrDefault().DataRowMerge(dsReplacedItem.Tables[0].Rows[0]); drStock.DataRowMerge(dsReplacedItem.Tables[1].Rows[0]); }
                 }
 
                 var dispo = Convert.ToDouble(drStock["dispo__"]);
@@ -142,10 +142,10 @@ namespace MercatorPenguinServer.MultiMain
                     dt_lignes.ImportRow(billingEngine.LIGNES.RowsEnumerable().First(l => l["dl_id"].Equals(kvp.Key)));
                     dt_lignes.Rows[dt_lignes.Rows.Count - 1]["dispo__"] = dicExtraLigneInfos[kvp.Key].Dispo;
                     dt_lignes.Rows[dt_lignes.Rows.Count - 1]["serie__"] = dicExtraLigneInfos[kvp.Key].Serie;
-                    foreach (var kvp2 in dicExtraLigneInfos[kvp.Key].ReqSql2ExtraColumnsValues)
+                    foreach (var extraColumn in dicExtraLigneInfos[kvp.Key].ReqSql2ExtraColumnsValues)
                     {
-                        if (!dt_lignes.Columns.Contains(kvp2.Key)) dt_lignes.Columns.Add(kvp2.Key, kvp2.Value.GetType());
-                        dt_lignes.Rows[dt_lignes.Rows.Count - 1][kvp2.Key] = dicExtraLigneInfos[kvp.Key].ReqSql2ExtraColumnsValues[kvp2.Key];
+                        if (!dt_lignes.Columns.Contains(extraColumn.Key)) dt_lignes.Columns.Add(extraColumn.Key, extraColumn.Value.GetType());
+                        dt_lignes.Rows[dt_lignes.Rows.Count - 1][extraColumn.Key] = dicExtraLigneInfos[kvp.Key].ReqSql2ExtraColumnsValues[extraColumn.Key];
                     }
                 }
             }
@@ -156,10 +156,10 @@ namespace MercatorPenguinServer.MultiMain
                     dt_lignes.ImportRow(billingEngine.LIGNES.RowsEnumerable().First(l => l["dl_id"].Equals(kvp.Key)));
                     dt_lignes.Rows[dt_lignes.Rows.Count - 1]["dispo__"] = dicExtraLigneInfos[kvp.Key].Dispo;
                     dt_lignes.Rows[dt_lignes.Rows.Count - 1]["serie__"] = dicExtraLigneInfos[kvp.Key].Serie;
-                    foreach (var kvp2 in dicExtraLigneInfos[kvp.Key].ReqSql2ExtraColumnsValues)
+                    foreach (var extraColumn in dicExtraLigneInfos[kvp.Key].ReqSql2ExtraColumnsValues)
                     {
-                        if (!dt_lignes.Columns.Contains(kvp2.Key)) dt_lignes.Columns.Add(kvp2.Key, kvp2.Value.GetType());
-                        dt_lignes.Rows[dt_lignes.Rows.Count - 1][kvp2.Key] = dicExtraLigneInfos[kvp.Key].ReqSql2ExtraColumnsValues[kvp2.Key];
+                        if (!dt_lignes.Columns.Contains(extraColumn.Key)) dt_lignes.Columns.Add(extraColumn.Key, extraColumn.Value.GetType());
+                        dt_lignes.Rows[dt_lignes.Rows.Count - 1][extraColumn.Key] = dicExtraLigneInfos[kvp.Key].ReqSql2ExtraColumnsValues[extraColumn.Key];
                     }
                 }
             }
@@ -201,8 +201,7 @@ namespace MercatorPenguinServer.MultiMain
 
             foreach (DataRow drClient in ds.Tables[0].Rows)
             {
-                var bApplyCustomerSupplier = billingEngine.ApplyCustomerSupplier(drClient["id"].ToString());
-                if (!bApplyCustomerSupplier)
+                if (!billingEngine.ApplyCustomerSupplier(drClient["id"].ToString()))
                 {
                     error = "ApplyCustomerSupplier " + "\"" + drClient["id"].ToString().TrimEnd() + "\" : " + billingEngine.LastError;
                     billingEngine.LIGNES.RejectChanges();
@@ -234,9 +233,9 @@ namespace MercatorPenguinServer.MultiMain
             if (error != null)
                 return new TransferInitResponseFromMarshalledMercator { ret = error };
 
-            var res = mercatorMain.LoginForMercatorPenguinServer(transferInitRequest.idUser);
-            if (res != null)
-                return new TransferInitResponseFromMarshalledMercator { ret = "ERROR:Login : " + res };
+            var msgLogin = mercatorMain.LoginForMercatorPenguinServer(transferInitRequest.idUser);
+            if (msgLogin != null)
+                return new TransferInitResponseFromMarshalledMercator { ret = "ERROR:Login : " + msgLogin };
 
             using (var transferEngine = string.IsNullOrEmpty(transferInitRequest.transferId) ? TransferEngine.InitNew(transferInitRequest.transferType) :
                 TransferEngine.InitExisting(transferInitRequest.transferType, transferInitRequest.transferId, transferInitRequest.transferPiece))
@@ -291,7 +290,7 @@ namespace MercatorPenguinServer.MultiMain
                     lotsRequired = lotsRequired,
                     serialsRequired = serialsRequired,
                     xamlChanged = xamlChanged,
-                }; ;
+                };
             }
         }
 
