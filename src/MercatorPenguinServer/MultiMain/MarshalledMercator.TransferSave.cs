@@ -55,9 +55,9 @@ namespace MercatorPenguinServer.MultiMain
                     return new TransferSaveResponseFromMarshalledMercator { ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Diese Depotverlagerung wurde während Ihrer Änderungen geändert und kann daher nicht gespeichert werden!", "This transfer between warehouses was modified during your modifications and therefore cannot be saved!", "Deze transfer tussen depots wordt tijdens uw wijzigingen gewijzigd en kan daarom niet worden opgeslagen!", "Ce transfert de dépôt a été modifié pendant vos modifications et ne peut donc être sauvegardé !") };
                 }
 
-                transformVarbinaryFromData(transferEngine.PIEDS_D.Table, transferSaveRequest.data, out string compteBanque);
-                if (!string.IsNullOrWhiteSpace(compteBanque))
-                    return new TransferSaveResponseFromMarshalledMercator { ret = "ERROR:" + compteBanque };
+                transformVarbinaryFromData(transferEngine.PIEDS_D.Table, transferSaveRequest.data, out string varbinParseError);
+                if (!string.IsNullOrWhiteSpace(varbinParseError))
+                    return new TransferSaveResponseFromMarshalledMercator { ret = "ERROR:" + varbinParseError };
 
                 PenguinServerBeforeValidateDataEventArgs penguinServerBeforeValidateDataEventArgs =
                     new PenguinServerBeforeValidateDataEventArgs(
