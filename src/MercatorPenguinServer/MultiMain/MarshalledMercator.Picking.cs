@@ -19,26 +19,26 @@ namespace MercatorPenguinServer.MultiMain
 	{
 		public PickingInitResponseFromMarshalledMercator PickingInit(PickingInitRequestForMarshalledMercator PickingInitRequest)
 		{
-			string text = null;
-			string text2 = null;
-			string text3 = null;
-			bool flag = false;
-			string text4 = "Q";
+			string xamlChanged = null;
+			string uniqueIdForExtApp = null;
+			string hash = null;
+			bool isReadOnly = false;
+			string varQ = "Q";
 			this.hostName = PickingInitRequest.hostName;
-			string text5 = this.checkDeviceId(PickingInitRequest.deviceId, true);
-			if (text5 != null)
+			string msgDevice = this.checkDeviceId(PickingInitRequest.deviceId, true);
+			if (msgDevice != null)
 			{
 				return new PickingInitResponseFromMarshalledMercator
 				{
-					ret = text5
+					ret = msgDevice
 				};
 			}
-			string text6 = this.mercatorMain.LoginForMercatorPenguinServer(PickingInitRequest.idUser);
-			if (text6 != null)
+			string msgLogin = this.mercatorMain.LoginForMercatorPenguinServer(PickingInitRequest.idUser);
+			if (msgLogin != null)
 			{
 				return new PickingInitResponseFromMarshalledMercator
 				{
-					ret = "ERROR:Login : " + text6
+					ret = "ERROR:Login : " + msgLogin
 				};
 			}
 			TypeVAEnum typeVAEnum = (TypeVAEnum)Enum.Parse(typeof(TypeVAEnum), PickingInitRequest.billingTypeVA);
@@ -78,27 +78,27 @@ namespace MercatorPenguinServer.MultiMain
 								ret = "PickingInit : BillingTargetSequence \"" + PickingInitRequest.billingTargetSequence + "\" should not be equal to source sequence!"
 							};
 						}
-						string text7 = billingEngine.Transform(PickingInitRequest.billingTargetSequence);
-						if (!string.IsNullOrEmpty(text7))
+						string transformError = billingEngine.Transform(PickingInitRequest.billingTargetSequence);
+						if (!string.IsNullOrEmpty(transformError))
 						{
-							this.log("PickingInit :" + text7);
+							this.log("PickingInit :" + transformError);
 							return new PickingInitResponseFromMarshalledMercator
 							{
-								ret = text7
+								ret = transformError
 							};
 						}
 						if (PickingInitRequest.billingDocs.Count > 1)
 						{
-							List<BillingDoc> list = new List<BillingDoc>();
-							list.AddRange(PickingInitRequest.billingDocs);
-							list.Remove(list[0]);
-							string text8 = this.transformToExistingBilling(billingEngine, PickingInitRequest.billingType, list);
-							if (!string.IsNullOrWhiteSpace(text8))
+							List<BillingDoc> otherBillingDocs = new List<BillingDoc>();
+							otherBillingDocs.AddRange(PickingInitRequest.billingDocs);
+							otherBillingDocs.Remove(otherBillingDocs[0]);
+							string mergeError = this.transformToExistingBilling(billingEngine, PickingInitRequest.billingType, otherBillingDocs);
+							if (!string.IsNullOrWhiteSpace(mergeError))
 							{
-								this.log("PickingInit :" + text8);
+								this.log("PickingInit :" + mergeError);
 								return new PickingInitResponseFromMarshalledMercator
 								{
-									ret = text8
+									ret = mergeError
 								};
 							}
 						}
@@ -106,8 +106,8 @@ namespace MercatorPenguinServer.MultiMain
 					}
 					DataSet dataSet = new DataSet();
 					dataSet.Tables.Add(billingEngine.PIEDS.Table.Copy());
-					text3 = billingEngine.Hash;
-					text4 = billingEngine.VarQ;
+					hash = billingEngine.Hash;
+					varQ = billingEngine.VarQ;
 					dataSet.Tables.Add(billingEngine.LIGNES.Copy());
 					this.prepareDataTableLignesPicking(dataSet.Tables[1], PickingInitRequest.reqSql2ExtraColumns, !string.IsNullOrEmpty(PickingInitRequest.billingTargetSequence) && billingEngine.PIEDS2 != null && Globals.Params["REF_TRAN_" + billingEngine.TypeVA.ToString()].Contains(billingEngine.PIEDS2[0]["type"].ToString()));
 					this.addLineColumnsToPied(dataSet);
@@ -116,12 +116,12 @@ namespace MercatorPenguinServer.MultiMain
 					if (billingEngine.Customizer is IXmlDocumentUpdaterWithContextInfo && this.xmlDoc != null)
 					{
 						((IXmlDocumentUpdaterWithContextInfo)billingEngine.Customizer).XmlDocumentUpdateWithContextInfo(this.xmlDoc, new MercatorUi.Engine.Gescom.Tools.BillingDocDescriptor(typeVAEnum, PickingInitRequest.billingType, billingEngine.Id, billingEngine.Journal, billingEngine.Piece, PickingInitRequest.defaultValues));
-						text = this.xmlDoc.OuterXml;
+						xamlChanged = this.xmlDoc.OuterXml;
 					}
 					billingEngine.TagString = "BillingEngineWithLines_" + PickingInitRequest.deviceId;
 					billingEngine.TagDateTime = DateTime.Now;
 					billingEngine.BeforeDisposing += new CancelEventHandler(this.BillingEngine_BeforeDisposing_if_withLines);
-					text2 = billingEngine.UniqueIdForExtApp;
+					uniqueIdForExtApp = billingEngine.UniqueIdForExtApp;
 					if (billingEngine.Tag == null)
 					{
 						billingEngine.Tag = new EngineCloser(billingEngine, PickingInitRequest.autoCloseBillingEngine, new EngineCloser.GenericDelegateVoid1String(this.log));
@@ -129,11 +129,11 @@ namespace MercatorPenguinServer.MultiMain
 					return new PickingInitResponseFromMarshalledMercator
 					{
 						ret = MercatorApi.Api.DataSetToXmlString(dataSet),
-						hash = text3,
-						isReadOnly = flag,
-						uniqueIdForExtApp = text2,
-						varQ = text4,
-						xamlChanged = text
+						hash = hash,
+						isReadOnly = isReadOnly,
+						uniqueIdForExtApp = uniqueIdForExtApp,
+						varQ = varQ,
+						xamlChanged = xamlChanged
 					};
 				}
 			}
