@@ -167,55 +167,55 @@ namespace MercatorPenguinServer.MultiMain
 
 		public PickingSaveResponseFromMarshalledMercator PickingSave(PickingSaveRequestForMarshalledMercator PickingSaveRequest)
 		{
-			string text = null;
-			string text2 = null;
+			string uniqueIdForExtApp = null;
+			string hashForSaveOnly = null;
 			this.hostName = PickingSaveRequest.hostName;
-			string text3 = this.checkDeviceId(PickingSaveRequest.deviceId, false);
-			if (text3 != null)
+			string msgDevice = this.checkDeviceId(PickingSaveRequest.deviceId, false);
+			if (msgDevice != null)
 			{
 				return new PickingSaveResponseFromMarshalledMercator
 				{
-					ret = text3
+					ret = msgDevice
 				};
 			}
-			string text4 = this.mercatorMain.LoginForMercatorPenguinServer(PickingSaveRequest.idUser);
-			if (text4 != null)
+			string msgLogin = this.mercatorMain.LoginForMercatorPenguinServer(PickingSaveRequest.idUser);
+			if (msgLogin != null)
 			{
 				return new PickingSaveResponseFromMarshalledMercator
 				{
-					ret = "ERROR:Login : " + text4
+					ret = "ERROR:Login : " + msgLogin
 				};
 			}
 			TypeVAEnum typeVAEnum = (TypeVAEnum)Enum.Parse(typeof(TypeVAEnum), PickingSaveRequest.billingTypeVA);
-			BillingEngine billingEngine = null;
+			BillingEngine billingEngineOfExtApp = null;
 			if (PickingSaveRequest.uniqueIdForExtAppIn != null)
 			{
 				IEngine engine;
 				if (Globals.EnginesUsedByExtApp.TryGetValue(PickingSaveRequest.uniqueIdForExtAppIn, out engine))
 				{
-					billingEngine = (BillingEngine)engine;
+					billingEngineOfExtApp = (BillingEngine)engine;
 				}
 			}
 			PickingSaveResponseFromMarshalledMercator result;
-			using (BillingEngine billingEngine2 = billingEngine ?? BillingEngine.InitExisting(typeVAEnum, PickingSaveRequest.billingType, PickingSaveRequest.billingDocs[0].billingId, PickingSaveRequest.billingDocs[0].billingJournal, PickingSaveRequest.billingDocs[0].billingPiece))
+			using (BillingEngine billingEngine = billingEngineOfExtApp ?? BillingEngine.InitExisting(typeVAEnum, PickingSaveRequest.billingType, PickingSaveRequest.billingDocs[0].billingId, PickingSaveRequest.billingDocs[0].billingJournal, PickingSaveRequest.billingDocs[0].billingPiece))
 			{
-				lock (billingEngine2)
+				lock (billingEngine)
 				{
-					if (billingEngine2.DataSet == null)
+					if (billingEngine.DataSet == null)
 					{
 						return new PickingSaveResponseFromMarshalledMercator
 						{
-							ret = "ERROR:Init : " + billingEngine2.LastError
+							ret = "ERROR:Init : " + billingEngine.LastError
 						};
 					}
-					if (billingEngine2.ReadOnly && !billingEngine2.ReadOnlyButTransformUpAllowed)
+					if (billingEngine.ReadOnly && !billingEngine.ReadOnlyButTransformUpAllowed)
 					{
 						return new PickingSaveResponseFromMarshalledMercator
 						{
 							ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Record currently unmodifiable!", "Record momenteel niet wijzigbaar!", "Enregistrement temporairement non modifiable !")
 						};
 					}
-					if (!string.IsNullOrEmpty(billingEngine2.Hash) && !string.IsNullOrEmpty(PickingSaveRequest.hashFromPenguin) && billingEngine2.Hash != PickingSaveRequest.hashFromPenguin)
+					if (!string.IsNullOrEmpty(billingEngine.Hash) && !string.IsNullOrEmpty(PickingSaveRequest.hashFromPenguin) && billingEngine.Hash != PickingSaveRequest.hashFromPenguin)
 					{
 						return new PickingSaveResponseFromMarshalledMercator
 						{
@@ -224,49 +224,49 @@ namespace MercatorPenguinServer.MultiMain
 					}
 					if (!string.IsNullOrEmpty(PickingSaveRequest.targetSequence))
 					{
-						string text5 = billingEngine2.Transform(PickingSaveRequest.targetSequence);
-						if (!string.IsNullOrEmpty(text5))
+						string transformError = billingEngine.Transform(PickingSaveRequest.targetSequence);
+						if (!string.IsNullOrEmpty(transformError))
 						{
-							this.log("PickingSave :" + text5);
+							this.log("PickingSave :" + transformError);
 							return new PickingSaveResponseFromMarshalledMercator
 							{
-								ret = text5
+								ret = transformError
 							};
 						}
-						if (billingEngine == null && PickingSaveRequest.billingDocs.Count > 1)
+						if (billingEngineOfExtApp == null && PickingSaveRequest.billingDocs.Count > 1)
 						{
-							string text6 = this.transformToExistingBilling(billingEngine2, PickingSaveRequest.billingType, PickingSaveRequest.billingDocs.Skip(1).ToList());
-							if (!string.IsNullOrWhiteSpace(text6))
+							string mergeError = this.transformToExistingBilling(billingEngine, PickingSaveRequest.billingType, PickingSaveRequest.billingDocs.Skip(1).ToList());
+							if (!string.IsNullOrWhiteSpace(mergeError))
 							{
-								this.log("PickingSave :" + text6);
+								this.log("PickingSave :" + mergeError);
 								return new PickingSaveResponseFromMarshalledMercator
 								{
-									ret = text6
+									ret = mergeError
 								};
 							}
 						}
 					}
-					if (PickingSaveRequest.transformInInit && !billingEngine2.IsModified)
+					if (PickingSaveRequest.transformInInit && !billingEngine.IsModified)
 					{
-						billingEngine2.PIEDS["REFERENCE"] = billingEngine2.PIEDS["REFERENCE"];
+						billingEngine.PIEDS["REFERENCE"] = billingEngine.PIEDS["REFERENCE"];
 					}
-					string text7;
-					this.transformVarbinaryFromData(billingEngine2.PIEDS.Table, PickingSaveRequest.data, out text7, null);
-					if (!string.IsNullOrWhiteSpace(text7))
+					string varbinParseError;
+					this.transformVarbinaryFromData(billingEngine.PIEDS.Table, PickingSaveRequest.data, out varbinParseError, null);
+					if (!string.IsNullOrWhiteSpace(varbinParseError))
 					{
-						billingEngine2.DataSet.RejectChanges();
+						billingEngine.DataSet.RejectChanges();
 						result = new PickingSaveResponseFromMarshalledMercator
 						{
-							ret = "ERROR:" + text7
+							ret = "ERROR:" + varbinParseError
 						};
 					}
 					else
 					{
-						BillingEngine.PenguinServerBeforeValidateDataEventArgs penguinServerBeforeValidateDataEventArgs = new BillingEngine.PenguinServerBeforeValidateDataEventArgs(billingEngine2.TypeVA, billingEngine2.Id, billingEngine2.Journal, billingEngine2.Piece, PickingSaveRequest.idUser, PickingSaveRequest.data, PickingSaveRequest.deletedLines);
-						billingEngine2.OnPenguinServerBeforeValidateData(penguinServerBeforeValidateDataEventArgs);
+						BillingEngine.PenguinServerBeforeValidateDataEventArgs penguinServerBeforeValidateDataEventArgs = new BillingEngine.PenguinServerBeforeValidateDataEventArgs(billingEngine.TypeVA, billingEngine.Id, billingEngine.Journal, billingEngine.Piece, PickingSaveRequest.idUser, PickingSaveRequest.data, PickingSaveRequest.deletedLines);
+						billingEngine.OnPenguinServerBeforeValidateData(penguinServerBeforeValidateDataEventArgs);
 						if (!string.IsNullOrWhiteSpace(penguinServerBeforeValidateDataEventArgs.BlockingMessage))
 						{
-							billingEngine2.DataSet.RejectChanges();
+							billingEngine.DataSet.RejectChanges();
 							result = new PickingSaveResponseFromMarshalledMercator
 							{
 								ret = "ERROR:" + penguinServerBeforeValidateDataEventArgs.BlockingMessage
@@ -274,55 +274,55 @@ namespace MercatorPenguinServer.MultiMain
 						}
 						else
 						{
-							string text8 = this.validateData(PickingSaveRequest.data, "." + billingEngine2.TypeVA.ToString() + billingEngine2.Journal);
-							if (text8 != null)
+							string validationError = this.validateData(PickingSaveRequest.data, "." + billingEngine.TypeVA.ToString() + billingEngine.Journal);
+							if (validationError != null)
 							{
-								billingEngine2.DataSet.RejectChanges();
+								billingEngine.DataSet.RejectChanges();
 								result = new PickingSaveResponseFromMarshalledMercator
 								{
-									ret = "ERROR:" + text8
+									ret = "ERROR:" + validationError
 								};
 							}
 							else
 							{
-								string text9 = this.PlaceValuesInPied(billingEngine2, PickingSaveRequest.data, true);
-								if (!string.IsNullOrWhiteSpace(text9))
+								string placeValuesError = this.PlaceValuesInPied(billingEngine, PickingSaveRequest.data, true);
+								if (!string.IsNullOrWhiteSpace(placeValuesError))
 								{
-									billingEngine2.DataSet.RejectChanges();
+									billingEngine.DataSet.RejectChanges();
 									result = new PickingSaveResponseFromMarshalledMercator
 									{
-										ret = text9
+										ret = placeValuesError
 									};
 								}
 								else
 								{
-									DataTable dataTable = null;
-									foreach (string text10 in PickingSaveRequest.deletedLines)
+									DataTable lignesBeforeDeletion = null;
+									foreach (string deletedLine in PickingSaveRequest.deletedLines)
 									{
-										if (dataTable == null)
+										if (lignesBeforeDeletion == null)
 										{
-											dataTable = billingEngine2.LIGNES.Copy();
+											lignesBeforeDeletion = billingEngine.LIGNES.Copy();
 										}
-										DataRow dataRow = billingEngine2.LIGNES.RowsEnumerable((DataRow dr) => dr["DL_ID"].Equals(text10)).FirstOrDefault<DataRow>();
-										if (dataRow != null)
+										DataRow deletedRow = billingEngine.LIGNES.RowsEnumerable((DataRow dr) => dr["DL_ID"].Equals(deletedLine)).FirstOrDefault<DataRow>();
+										if (deletedRow != null)
 										{
-											billingEngine2.LIGNES.Rows.Remove(dataRow);
+											billingEngine.LIGNES.Rows.Remove(deletedRow);
 										}
 									}
 									if (Globals.MercatorOptions.Contains("MPLACE"))
 									{
-										billingEngine2.Disposed += new EventHandler(this.BillingEngine_Disposed_ifMplace);
-										billingEngine2.AfterInsertItem += new BillingEngine.AfterInsertItemEventHandler(this.BillingEngine_AfterInsertItem_Mplace);
+										billingEngine.Disposed += new EventHandler(this.BillingEngine_Disposed_ifMplace);
+										billingEngine.AfterInsertItem += new BillingEngine.AfterInsertItemEventHandler(this.BillingEngine_AfterInsertItem_Mplace);
 									}
-									DataSet dataSet = MercatorApi.Api.DataSetFromXmlString(PickingSaveRequest.xmlAddedLines);
-									if (dataSet == null || dataSet.Tables.Count == 0)
+									DataSet addedLinesDataset = MercatorApi.Api.DataSetFromXmlString(PickingSaveRequest.xmlAddedLines);
+									if (addedLinesDataset == null || addedLinesDataset.Tables.Count == 0)
 									{
-										billingEngine2.DataSet.RejectChanges();
-										if (dataTable != null)
+										billingEngine.DataSet.RejectChanges();
+										if (lignesBeforeDeletion != null)
 										{
-											billingEngine2.LIGNES.Merge(dataTable);
+											billingEngine.LIGNES.Merge(lignesBeforeDeletion);
 										}
-										billingEngine2.LIGNES.AcceptChanges();
+										billingEngine.LIGNES.AcceptChanges();
 										result = new PickingSaveResponseFromMarshalledMercator
 										{
 											ret = "ERROR:Invalid added lines table!"
@@ -330,30 +330,30 @@ namespace MercatorPenguinServer.MultiMain
 									}
 									else
 									{
-										foreach (object obj in dataSet.Tables[0].Rows)
+										foreach (object obj in addedLinesDataset.Tables[0].Rows)
 										{
-											DataRow dataRow2 = (DataRow)obj;
-											int num = billingEngine2.AppendLine();
-											Api.DataRowMerge(billingEngine2.LIGNES.Rows[num], dataRow2, true, new string[]
+											DataRow drAdded = (DataRow)obj;
+											int nLigne = billingEngine.AppendLine();
+											Api.DataRowMerge(billingEngine.LIGNES.Rows[nLigne], drAdded, true, new string[]
 											{
 												"ID_ARTICLE",
-												billingEngine2.VarQ,
+												billingEngine.VarQ,
 												"DL_ID"
 											}, false, true);
-											if (dataRow2["ID_ARTICLE"].ToString() != "" && !billingEngine2.InsertItem(dataRow2["ID_ARTICLE"].ToString(), billingEngine2.LIGNES.Rows[num], Convert.ToDouble(dataRow2[billingEngine2.VarQ]), true, true, true, true, true, true))
+											if (drAdded["ID_ARTICLE"].ToString() != "" && !billingEngine.InsertItem(drAdded["ID_ARTICLE"].ToString(), billingEngine.LIGNES.Rows[nLigne], Convert.ToDouble(drAdded[billingEngine.VarQ]), true, true, true, true, true, true))
 											{
-												billingEngine2.DataSet.RejectChanges();
-												if (dataTable != null)
+												billingEngine.DataSet.RejectChanges();
+												if (lignesBeforeDeletion != null)
 												{
-													billingEngine2.LIGNES.Merge(dataTable);
+													billingEngine.LIGNES.Merge(lignesBeforeDeletion);
 												}
-												billingEngine2.LIGNES.AcceptChanges();
+												billingEngine.LIGNES.AcceptChanges();
 												return new PickingSaveResponseFromMarshalledMercator
 												{
-													ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Add Line", "Lijn Bijvoegen", "Ajouter Ligne") + " = " + dataRow2["ID_ARTICLE"].ToString() + " : " + billingEngine2.LastError
+													ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Add Line", "Lijn Bijvoegen", "Ajouter Ligne") + " = " + drAdded["ID_ARTICLE"].ToString() + " : " + billingEngine.LastError
 												};
 											}
-											Api.DataRowMerge(billingEngine2.LIGNES.Rows[num], dataRow2, true, new string[]
+											Api.DataRowMerge(billingEngine.LIGNES.Rows[nLigne], drAdded, true, new string[]
 											{
 												"ID_ARTICLE",
 												"ID_MPLACE",
@@ -362,15 +362,15 @@ namespace MercatorPenguinServer.MultiMain
 										}
 										if (PickingSaveRequest.data.ContainsKey("LOTMPLACE"))
 										{
-											DataSet dataSet2 = MercatorApi.Api.DataSetFromXmlString(PickingSaveRequest.data["LOTMPLACE"].ToString());
-											if (dataSet2 == null || dataSet2.Tables.Count == 0)
+											DataSet lotMplaceDataset = MercatorApi.Api.DataSetFromXmlString(PickingSaveRequest.data["LOTMPLACE"].ToString());
+											if (lotMplaceDataset == null || lotMplaceDataset.Tables.Count == 0)
 											{
-												billingEngine2.DataSet.RejectChanges();
-												if (dataTable != null)
+												billingEngine.DataSet.RejectChanges();
+												if (lignesBeforeDeletion != null)
 												{
-													billingEngine2.LIGNES.Merge(dataTable);
+													billingEngine.LIGNES.Merge(lignesBeforeDeletion);
 												}
-												billingEngine2.LIGNES.AcceptChanges();
+												billingEngine.LIGNES.AcceptChanges();
 												return new PickingSaveResponseFromMarshalledMercator
 												{
 													ret = "ERROR:Invalid lot-mplace lines table!"
@@ -379,80 +379,80 @@ namespace MercatorPenguinServer.MultiMain
 											else
 											{
 												List<string> dl_idUse = new List<string>();
-												List<string> list = new List<string>();
-												if (Globals.MercatorOptions.Contains("LOT") && dataSet2.Tables[0].Columns.Contains("ID_LOT"))
+												List<string> lotMplaceFilters = new List<string>();
+												if (Globals.MercatorOptions.Contains("LOT") && lotMplaceDataset.Tables[0].Columns.Contains("ID_LOT"))
 												{
-													list.Add("id_lot<>''");
+													lotMplaceFilters.Add("id_lot<>''");
 												}
-												if (Globals.MercatorOptions.Contains("MPLACE") && dataSet2.Tables[0].Columns.Contains("ID_MPLACE"))
+												if (Globals.MercatorOptions.Contains("MPLACE") && lotMplaceDataset.Tables[0].Columns.Contains("ID_MPLACE"))
 												{
-													list.Add("id_mplace<>''");
+													lotMplaceFilters.Add("id_mplace<>''");
 												}
-												if (list.Count > 0)
+												if (lotMplaceFilters.Count > 0)
 												{
-													foreach (DataRow dataRow3 in dataSet2.Tables[0].Select(string.Format("({0}) and {1}<>0", string.Join(" or ", list), billingEngine2.VarQ)))
+													foreach (DataRow drLotMplace in lotMplaceDataset.Tables[0].Select(string.Format("({0}) and {1}<>0", string.Join(" or ", lotMplaceFilters), billingEngine.VarQ)))
 													{
-														DataRow[] source = (from r in billingEngine2.LIGNES.Select(string.Format("id_article='{0}' and {1}<>0", MarshalledMercator.filterLiteral(dataRow3["id_article"]), billingEngine2.VarQ)).AsEnumerable()
+														DataRow[] candidateLines = (from r in billingEngine.LIGNES.Select(string.Format("id_article='{0}' and {1}<>0", MarshalledMercator.filterLiteral(drLotMplace["id_article"]), billingEngine.VarQ)).AsEnumerable()
 														where !dl_idUse.Contains(r["dl_id"].ToString())
 														select r).ToArray();
-														if (source.Count<DataRow>() == 0)
+														if (candidateLines.Count<DataRow>() == 0)
 														{
-															billingEngine2.DataSet.RejectChanges();
-															if (dataTable != null)
+															billingEngine.DataSet.RejectChanges();
+															if (lignesBeforeDeletion != null)
 															{
-																billingEngine2.LIGNES.Merge(dataTable);
+																billingEngine.LIGNES.Merge(lignesBeforeDeletion);
 															}
-															billingEngine2.LIGNES.AcceptChanges();
+															billingEngine.LIGNES.AcceptChanges();
 															return new PickingSaveResponseFromMarshalledMercator
 															{
 																ret = "ERROR:Invalid lot-mplace lines table, original line not found!"
 															};
 														}
-														double num2 = Convert.ToDouble(dataRow3[billingEngine2.VarQ]);
+														double qRemaining = Convert.ToDouble(drLotMplace[billingEngine.VarQ]);
 														for (;;)
 														{
-															foreach (DataRow dataRow4 in source)
+															foreach (DataRow drLigne in candidateLines)
 															{
-																if (Math.Abs(Convert.ToDouble(dataRow4[billingEngine2.VarQ])).CompareTo(Math.Abs(num2), Globals.N_DEC_Q) <= 0)
+																if (Math.Abs(Convert.ToDouble(drLigne[billingEngine.VarQ])).CompareTo(Math.Abs(qRemaining), Globals.N_DEC_Q) <= 0)
 																{
-																	num2 -= Convert.ToDouble(dataRow4[billingEngine2.VarQ]);
-																	if (Globals.MercatorOptions.Contains("LOT") && dataSet2.Tables[0].Columns.Contains("ID_LOT"))
+																	qRemaining -= Convert.ToDouble(drLigne[billingEngine.VarQ]);
+																	if (Globals.MercatorOptions.Contains("LOT") && lotMplaceDataset.Tables[0].Columns.Contains("ID_LOT"))
 																	{
-																		dataRow4["ID_LOT"] = dataRow3["ID_LOT"].ToString();
+																		drLigne["ID_LOT"] = drLotMplace["ID_LOT"].ToString();
 																	}
-																	if (Globals.MercatorOptions.Contains("MPLACE") && dataSet2.Tables[0].Columns.Contains("ID_MPLACE"))
+																	if (Globals.MercatorOptions.Contains("MPLACE") && lotMplaceDataset.Tables[0].Columns.Contains("ID_MPLACE"))
 																	{
-																		dataRow4["ID_MPLACE"] = dataRow3["ID_MPLACE"].ToString();
+																		drLigne["ID_MPLACE"] = drLotMplace["ID_MPLACE"].ToString();
 																	}
-																	dl_idUse.Add(dataRow4["dl_id"].ToString());
+																	dl_idUse.Add(drLigne["dl_id"].ToString());
 																}
-																else if (Math.Abs(Convert.ToDouble(dataRow4[billingEngine2.VarQ])).CompareTo(Math.Abs(num2), Globals.N_DEC_Q) > 0)
+																else if (Math.Abs(Convert.ToDouble(drLigne[billingEngine.VarQ])).CompareTo(Math.Abs(qRemaining), Globals.N_DEC_Q) > 0)
 																{
-																	int num3 = billingEngine2.AppendLineAt(billingEngine2.LIGNES.Rows.IndexOf(dataRow4));
-																	Api.DataRowMerge(billingEngine2.LIGNES.Rows[num3], dataRow4, false, new string[]
+																	int nLigneSplit = billingEngine.AppendLineAt(billingEngine.LIGNES.Rows.IndexOf(drLigne));
+																	Api.DataRowMerge(billingEngine.LIGNES.Rows[nLigneSplit], drLigne, false, new string[]
 																	{
 																		"DL_ID"
 																	}, false);
-																	dataRow4[billingEngine2.VarQ] = num2;
-																	billingEngine2.LIGNES.Rows[num3][billingEngine2.VarQ] = Convert.ToDouble(billingEngine2.LIGNES.Rows[num3][billingEngine2.VarQ]) - num2;
-																	billingEngine2.UpdateAmounts();
-																	num2 = 0.0;
-																	if (Globals.MercatorOptions.Contains("LOT") && dataSet2.Tables[0].Columns.Contains("ID_LOT"))
+																	drLigne[billingEngine.VarQ] = qRemaining;
+																	billingEngine.LIGNES.Rows[nLigneSplit][billingEngine.VarQ] = Convert.ToDouble(billingEngine.LIGNES.Rows[nLigneSplit][billingEngine.VarQ]) - qRemaining;
+																	billingEngine.UpdateAmounts();
+																	qRemaining = 0.0;
+																	if (Globals.MercatorOptions.Contains("LOT") && lotMplaceDataset.Tables[0].Columns.Contains("ID_LOT"))
 																	{
-																		dataRow4["ID_LOT"] = dataRow3["ID_LOT"].ToString();
+																		drLigne["ID_LOT"] = drLotMplace["ID_LOT"].ToString();
 																	}
-																	if (Globals.MercatorOptions.Contains("MPLACE") && dataSet2.Tables[0].Columns.Contains("ID_MPLACE"))
+																	if (Globals.MercatorOptions.Contains("MPLACE") && lotMplaceDataset.Tables[0].Columns.Contains("ID_MPLACE"))
 																	{
-																		dataRow4["ID_MPLACE"] = dataRow3["ID_MPLACE"].ToString();
+																		drLigne["ID_MPLACE"] = drLotMplace["ID_MPLACE"].ToString();
 																	}
-																	dl_idUse.Add(dataRow4["dl_id"].ToString());
+																	dl_idUse.Add(drLigne["dl_id"].ToString());
 																}
-																if (num2.CompareTo(0.0, Globals.N_DEC_Q) == 0)
+																if (qRemaining.CompareTo(0.0, Globals.N_DEC_Q) == 0)
 																{
 																	break;
 																}
 															}
-															if (num2.CompareTo(0.0, Globals.N_DEC_Q) == 0)
+															if (qRemaining.CompareTo(0.0, Globals.N_DEC_Q) == 0)
 															{
 																break;
 															}
@@ -461,17 +461,17 @@ namespace MercatorPenguinServer.MultiMain
 												}
 											}
 										}
-										if (billingEngine2.PIEDS.Table.Columns.Contains("SSCCPICKING") && !string.IsNullOrWhiteSpace(billingEngine2.PIEDS["SSCCPICKING"].ToString()))
+										if (billingEngine.PIEDS.Table.Columns.Contains("SSCCPICKING") && !string.IsNullOrWhiteSpace(billingEngine.PIEDS["SSCCPICKING"].ToString()))
 										{
-											DataSet dataSet3 = MercatorApi.Api.DataSetFromXmlString(billingEngine2.PIEDS["SSCCPICKING"].ToString());
-											if (dataSet3 == null || dataSet3.Tables.Count == 0)
+											DataSet ssccDataset = MercatorApi.Api.DataSetFromXmlString(billingEngine.PIEDS["SSCCPICKING"].ToString());
+											if (ssccDataset == null || ssccDataset.Tables.Count == 0)
 											{
-												billingEngine2.DataSet.RejectChanges();
-												if (dataTable != null)
+												billingEngine.DataSet.RejectChanges();
+												if (lignesBeforeDeletion != null)
 												{
-													billingEngine2.LIGNES.Merge(dataTable);
+													billingEngine.LIGNES.Merge(lignesBeforeDeletion);
 												}
-												billingEngine2.LIGNES.AcceptChanges();
+												billingEngine.LIGNES.AcceptChanges();
 												return new PickingSaveResponseFromMarshalledMercator
 												{
 													ret = "ERROR:Invalid sscc lines table!"
@@ -480,68 +480,68 @@ namespace MercatorPenguinServer.MultiMain
 											else
 											{
 												List<string> dl_idUse = new List<string>();
-												foreach (DataRow dataRow5 in dataSet3.Tables[0].Select("sscc<>'' and " + billingEngine2.VarQ + "<>0"))
+												foreach (DataRow drSscc in ssccDataset.Tables[0].Select("sscc<>'' and " + billingEngine.VarQ + "<>0"))
 												{
-													DataTable lignes = billingEngine2.LIGNES;
+													DataTable lignes = billingEngine.LIGNES;
 													string filterExpression = string.Concat(new object[]
 													{
 														"id_article='",
-														MarshalledMercator.filterLiteral(dataRow5["id_article"]),
+														MarshalledMercator.filterLiteral(drSscc["id_article"]),
 														"' and ",
-														billingEngine2.VarQ,
+														billingEngine.VarQ,
 														"<>0 and num_serie='",
-														MarshalledMercator.filterLiteral(dataRow5["num_serie"]),
+														MarshalledMercator.filterLiteral(drSscc["num_serie"]),
 														"'",
-														MercatorUi.Globals.MercatorOptions.Contains("LOT") && dataSet3.Tables[0].Columns.Contains("id_lot") ? (" and isnull(id_lot,'')='" + MarshalledMercator.filterLiteral((dataRow5["id_lot"] == DBNull.Value) ? "" : dataRow5["id_lot"]) + "'") : "",
-														MercatorUi.Globals.MercatorOptions.Contains("MPLACE") && dataSet3.Tables[0].Columns.Contains("id_mplace") ? (" and isnull(id_mplace,'')='" + MarshalledMercator.filterLiteral((dataRow5["id_mplace"] == DBNull.Value) ? "" : dataRow5["id_mplace"]) + "'") : ""
+														MercatorUi.Globals.MercatorOptions.Contains("LOT") && ssccDataset.Tables[0].Columns.Contains("id_lot") ? (" and isnull(id_lot,'')='" + MarshalledMercator.filterLiteral((drSscc["id_lot"] == DBNull.Value) ? "" : drSscc["id_lot"]) + "'") : "",
+														MercatorUi.Globals.MercatorOptions.Contains("MPLACE") && ssccDataset.Tables[0].Columns.Contains("id_mplace") ? (" and isnull(id_mplace,'')='" + MarshalledMercator.filterLiteral((drSscc["id_mplace"] == DBNull.Value) ? "" : drSscc["id_mplace"]) + "'") : ""
 													});
-													DataRow[] source = (from r in lignes.Select(filterExpression).AsEnumerable()
+													DataRow[] candidateLines = (from r in lignes.Select(filterExpression).AsEnumerable()
 													where !dl_idUse.Contains(r["dl_id"].ToString())
 													select r).ToArray();
-													if (source.Count<DataRow>() == 0)
+													if (candidateLines.Count<DataRow>() == 0)
 													{
-														billingEngine2.DataSet.RejectChanges();
-														if (dataTable != null)
+														billingEngine.DataSet.RejectChanges();
+														if (lignesBeforeDeletion != null)
 														{
-															billingEngine2.LIGNES.Merge(dataTable);
+															billingEngine.LIGNES.Merge(lignesBeforeDeletion);
 														}
-														billingEngine2.LIGNES.AcceptChanges();
+														billingEngine.LIGNES.AcceptChanges();
 														return new PickingSaveResponseFromMarshalledMercator
 														{
 															ret = "ERROR:Invalid sscc lines table, original line not found!"
 														};
 													}
-													double num4 = Convert.ToDouble(dataRow5[billingEngine2.VarQ]);
+													double qRemaining = Convert.ToDouble(drSscc[billingEngine.VarQ]);
 													for (;;)
 													{
-														foreach (DataRow dataRow6 in source)
+														foreach (DataRow drLigne in candidateLines)
 														{
-															if (Math.Abs(Convert.ToDouble(dataRow6[billingEngine2.VarQ])).CompareTo(Math.Abs(num4), Globals.N_DEC_Q) <= 0)
+															if (Math.Abs(Convert.ToDouble(drLigne[billingEngine.VarQ])).CompareTo(Math.Abs(qRemaining), Globals.N_DEC_Q) <= 0)
 															{
-																num4 -= Convert.ToDouble(dataRow6[billingEngine2.VarQ]);
-																dataRow6["SSCC"] = dataRow5["SSCC"].ToString();
-																dl_idUse.Add(dataRow6["dl_id"].ToString());
+																qRemaining -= Convert.ToDouble(drLigne[billingEngine.VarQ]);
+																drLigne["SSCC"] = drSscc["SSCC"].ToString();
+																dl_idUse.Add(drLigne["dl_id"].ToString());
 															}
-															else if (Math.Abs(Convert.ToDouble(dataRow6[billingEngine2.VarQ])).CompareTo(Math.Abs(num4), Globals.N_DEC_Q) > 0)
+															else if (Math.Abs(Convert.ToDouble(drLigne[billingEngine.VarQ])).CompareTo(Math.Abs(qRemaining), Globals.N_DEC_Q) > 0)
 															{
-																int num5 = billingEngine2.AppendLineAt(billingEngine2.LIGNES.Rows.IndexOf(dataRow6));
-																Api.DataRowMerge(billingEngine2.LIGNES.Rows[num5], dataRow6, false, new string[]
+																int nLigneSplit = billingEngine.AppendLineAt(billingEngine.LIGNES.Rows.IndexOf(drLigne));
+																Api.DataRowMerge(billingEngine.LIGNES.Rows[nLigneSplit], drLigne, false, new string[]
 																{
 																	"DL_ID"
 																}, false);
-																dataRow6[billingEngine2.VarQ] = num4;
-																billingEngine2.LIGNES.Rows[num5][billingEngine2.VarQ] = Convert.ToDouble(billingEngine2.LIGNES.Rows[num5][billingEngine2.VarQ]) - num4;
-																billingEngine2.UpdateAmounts();
-																num4 = 0.0;
-																dataRow6["SSCC"] = dataRow5["SSCC"].ToString();
-																dl_idUse.Add(dataRow6["dl_id"].ToString());
+																drLigne[billingEngine.VarQ] = qRemaining;
+																billingEngine.LIGNES.Rows[nLigneSplit][billingEngine.VarQ] = Convert.ToDouble(billingEngine.LIGNES.Rows[nLigneSplit][billingEngine.VarQ]) - qRemaining;
+																billingEngine.UpdateAmounts();
+																qRemaining = 0.0;
+																drLigne["SSCC"] = drSscc["SSCC"].ToString();
+																dl_idUse.Add(drLigne["dl_id"].ToString());
 															}
-															if (num4.CompareTo(0.0, Globals.N_DEC_Q) == 0)
+															if (qRemaining.CompareTo(0.0, Globals.N_DEC_Q) == 0)
 															{
 																break;
 															}
 														}
-														if (num4.CompareTo(0.0, Globals.N_DEC_Q) == 0)
+														if (qRemaining.CompareTo(0.0, Globals.N_DEC_Q) == 0)
 														{
 															break;
 														}
@@ -549,37 +549,37 @@ namespace MercatorPenguinServer.MultiMain
 												}
 											}
 										}
-										if (billingEngine2.PIEDS.Table.Columns.Contains("PENGUIN_PICKING_TEMP") && !string.IsNullOrWhiteSpace(billingEngine2.PIEDS["PENGUIN_PICKING_TEMP"].ToString()))
+										if (billingEngine.PIEDS.Table.Columns.Contains("PENGUIN_PICKING_TEMP") && !string.IsNullOrWhiteSpace(billingEngine.PIEDS["PENGUIN_PICKING_TEMP"].ToString()))
 										{
-											billingEngine2.PIEDS["PENGUIN_PICKING_TEMP"] = "";
+											billingEngine.PIEDS["PENGUIN_PICKING_TEMP"] = "";
 										}
-										if (billingEngine2.PIEDS.Table.Columns.Contains("PENGUIN_PICKING_TEMP") && billingEngine2.PIEDS2 != null && billingEngine2.PIEDS2.Count > 0 && !string.IsNullOrWhiteSpace(billingEngine2.PIEDS2[0]["PENGUIN_PICKING_TEMP"].ToString()))
+										if (billingEngine.PIEDS.Table.Columns.Contains("PENGUIN_PICKING_TEMP") && billingEngine.PIEDS2 != null && billingEngine.PIEDS2.Count > 0 && !string.IsNullOrWhiteSpace(billingEngine.PIEDS2[0]["PENGUIN_PICKING_TEMP"].ToString()))
 										{
-											billingEngine2.PIEDS2[0]["PENGUIN_PICKING_TEMP"] = "";
+											billingEngine.PIEDS2[0]["PENGUIN_PICKING_TEMP"] = "";
 										}
-										billingEngine2.DataSet.ExtendedProperties.AddOrUpdate("PenguinBeforeSaveAnswers", PickingSaveRequest.beforeSaveAnswers);
-										if (!billingEngine2.Save())
+										billingEngine.DataSet.ExtendedProperties.AddOrUpdate("PenguinBeforeSaveAnswers", PickingSaveRequest.beforeSaveAnswers);
+										if (!billingEngine.Save())
 										{
-											billingEngine2.DataSet.RejectChanges();
-											if (dataTable != null)
+											billingEngine.DataSet.RejectChanges();
+											if (lignesBeforeDeletion != null)
 											{
-												billingEngine2.LIGNES.Merge(dataTable);
+												billingEngine.LIGNES.Merge(lignesBeforeDeletion);
 											}
-											billingEngine2.LIGNES.AcceptChanges();
+											billingEngine.LIGNES.AcceptChanges();
 											result = new PickingSaveResponseFromMarshalledMercator
 											{
-												ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Saving", "Opslaan", "Sauvegarde") + " : " + billingEngine2.LastError
+												ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Saving", "Opslaan", "Sauvegarde") + " : " + billingEngine.LastError
 											};
 										}
 										else
 										{
 											result = new PickingSaveResponseFromMarshalledMercator
 											{
-												hashForSaveOnly = text2,
-												savedId = billingEngine2.Id,
-												savedJournal = billingEngine2.Journal,
-												savedPiece = billingEngine2.Piece,
-												uniqueIdForExtApp = text
+												hashForSaveOnly = hashForSaveOnly,
+												savedId = billingEngine.Id,
+												savedJournal = billingEngine.Journal,
+												savedPiece = billingEngine.Piece,
+												uniqueIdForExtApp = uniqueIdForExtApp
 											};
 										}
 									}
