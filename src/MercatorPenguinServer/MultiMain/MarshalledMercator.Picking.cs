@@ -303,7 +303,7 @@ namespace MercatorPenguinServer.MultiMain
 										{
 											lignesBeforeDeletion = billingEngine.LIGNES.Copy();
 										}
-										DataRow deletedRow = billingEngine.LIGNES.RowsEnumerable((DataRow dr) => dr["DL_ID"].Equals(deletedLine)).FirstOrDefault<DataRow>();
+										DataRow deletedRow = billingEngine.LIGNES.RowsEnumerable((DataRow dr) => dr["DL_ID"].Equals(deletedLine)).FirstOrDefault();
 										if (deletedRow != null)
 										{
 											billingEngine.LIGNES.Rows.Remove(deletedRow);
@@ -330,9 +330,8 @@ namespace MercatorPenguinServer.MultiMain
 									}
 									else
 									{
-										foreach (object obj in addedLinesDataset.Tables[0].Rows)
+										foreach (DataRow drAdded in addedLinesDataset.Tables[0].Rows)
 										{
-											DataRow drAdded = (DataRow)obj;
 											int nLigne = billingEngine.AppendLine();
 											Api.DataRowMerge(billingEngine.LIGNES.Rows[nLigne], drAdded, true, new string[]
 											{
@@ -395,7 +394,7 @@ namespace MercatorPenguinServer.MultiMain
 														DataRow[] candidateLines = (from r in billingEngine.LIGNES.Select(string.Format("id_article='{0}' and {1}<>0", MarshalledMercator.filterLiteral(drLotMplace["id_article"]), billingEngine.VarQ)).AsEnumerable()
 														where !dl_idUse.Contains(r["dl_id"].ToString())
 														select r).ToArray();
-														if (candidateLines.Count<DataRow>() == 0)
+														if (candidateLines.Count() == 0)
 														{
 															billingEngine.DataSet.RejectChanges();
 															if (lignesBeforeDeletion != null)
@@ -498,7 +497,7 @@ namespace MercatorPenguinServer.MultiMain
 													DataRow[] candidateLines = (from r in lignes.Select(filterExpression).AsEnumerable()
 													where !dl_idUse.Contains(r["dl_id"].ToString())
 													select r).ToArray();
-													if (candidateLines.Count<DataRow>() == 0)
+													if (candidateLines.Count() == 0)
 													{
 														billingEngine.DataSet.RejectChanges();
 														if (lignesBeforeDeletion != null)
@@ -598,8 +597,7 @@ namespace MercatorPenguinServer.MultiMain
 			{
 				dt_lignes.Rows.RemoveAt(0);
 			}
-			(from c in dt_lignes.ColumnsEnumerable()
-			select c).ToList<DataColumn>().ForEach(delegate(DataColumn c)
+			dt_lignes.ColumnsEnumerable().ToList().ForEach(delegate(DataColumn c)
 			{
 				c.ReadOnly = false;
 			});
@@ -618,8 +616,8 @@ namespace MercatorPenguinServer.MultiMain
 			{
 				dt_lignes.Columns.Remove("LIAISON");
 			}
-			bool? flag = ((dt_lignes.DataSet != null) ? dt_lignes.DataSet.Tables[0].Columns.Contains("COMPICKING") : null);
-			if (flag.GetValueOrDefault())
+			bool? piedHasComPicking = ((dt_lignes.DataSet != null) ? dt_lignes.DataSet.Tables[0].Columns.Contains("COMPICKING") : null);
+			if (piedHasComPicking.GetValueOrDefault())
 			{
 				dt_lignes.Columns.Add("COMPICKING");
 			}
