@@ -30,8 +30,8 @@ namespace PenguinServerMercatorInstance
             Divers.dossier = (args[4] == "no_dossier" ? null : args[4]);
             Divers.PopulateAllMethodsOfMarshalledMercatorWith1Parameter();
 
-            string tenantId = args[5];
-            string refreshToken = args[6];
+            string mercatorUser = args[5];
+            string mercatorPassword = args[6];
 
             //Start
             bool instanceInitOk = false;
@@ -43,7 +43,7 @@ namespace PenguinServerMercatorInstance
 
                 //Create instance
                 Divers.mercatorInstance = new MarshalledMercator(Divers.mainDir);
-                if (!Divers.mercatorInstance.Init(tenantId, refreshToken, Divers.dossier))
+                if (!Divers.mercatorInstance.Init(mercatorUser, mercatorPassword, Divers.dossier))
                     throw new ApplicationException("Init returned false!");
 
                 instanceInitOk = true;
@@ -140,14 +140,14 @@ namespace PenguinServerMercatorInstance
             {
                 if (inInfo.StartsWith("BillingClose|"))
                 {
-                    string responseId = inInfo.Substring(13);
-                    ci.Send(Divers.mercatorInstance!.BillingClose(responseId));
+                    string uniqueIdForExtApp = inInfo.Substring(13);
+                    ci.Send(Divers.mercatorInstance!.BillingClose(uniqueIdForExtApp));
                 }
                 else if (inInfo.StartsWith("BillingCloseAllEnginesOpenOnThisDevice|"))
                 {
-                    string responseId = inInfo.Substring(39);
+                    string deviceId = inInfo.Substring(39);
 
-                    Divers.mercatorInstance!.BillingCloseAllEnginesOpenOnThisDevice(responseId);
+                    Divers.mercatorInstance!.BillingCloseAllEnginesOpenOnThisDevice(deviceId);
 
                     ci.Send("OK");
                 }
