@@ -155,7 +155,7 @@ namespace PenguinServerMercatorInstance
                     ci.Send("ERROR=" + "Received message does not contains a pipe !");
                 else
                 {
-                    string mmfName = inInfo.Split('|')[0], billingMessageTypeName = inInfo.Split('|')[1];
+                    string mmfName = inInfo.Split('|')[0], requestTypeName = inInfo.Split('|')[1];
                     try
                     {
                         //Get inObjectJson from memory
@@ -169,13 +169,13 @@ namespace PenguinServerMercatorInstance
                         }
 
                         //Method infos
-                        if (!Divers.allMethodsOfMarshalledMercatorWith1Parameter.ContainsKey(billingMessageTypeName))
+                        if (!Divers.allMethodsOfMarshalledMercatorWith1Parameter.ContainsKey(requestTypeName))
                         {
-                            ci.Send("ERROR=" + "Method not found in MarshalledMercator for type \"" + billingMessageTypeName + @""" !");
+                            ci.Send("ERROR=" + "Method not found in MarshalledMercator for type \"" + requestTypeName + @""" !");
                             return;
                         }
 
-                        MethodInfo mi = Divers.allMethodsOfMarshalledMercatorWith1Parameter[billingMessageTypeName];
+                        MethodInfo mi = Divers.allMethodsOfMarshalledMercatorWith1Parameter[requestTypeName];
 
                         //Invoke command
                         object inObject = MercatorApi.Api.JsonConvertDeserializeObject(inObjectJson, mi.GetParameters().Select(p => p.ParameterType).First())!;
