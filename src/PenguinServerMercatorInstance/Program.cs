@@ -23,9 +23,9 @@ class Program
         Log($"AssemblyResolve {e.Name}");
         if (e.Name.Contains(".resources"))
           return null;
-        Assembly editor = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.FullName == e.Name);
-        if (editor is object)
-          return editor;
+        Assembly loadedAssembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.FullName == e.Name);
+        if (loadedAssembly is object)
+          return loadedAssembly;
         string path = Path.Combine(mainDir, e.Name.Split(',') [0] + ".dll");
         try
         {
