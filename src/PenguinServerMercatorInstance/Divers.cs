@@ -62,20 +62,20 @@ namespace PenguinServerMercatorInstance
 		
 		internal static void PopulateAllMethodsOfMarshalledMercatorWith1Parameter()
 		{
-			string s = "";
+			string methodName = "";
 			try
 			{
 				allMethodsOfMarshalledMercatorWith1Parameter = new Dictionary<string, MethodInfo>();
 				foreach (MethodInfo methodInfo in typeof(MarshalledMercator).GetMethods().Where(mi => mi.Name != "Equals" && mi.Name != "BillingClose" && mi.GetParameters().Count() == 1))
 				{
-					s = methodInfo.Name;
+					methodName = methodInfo.Name;
 					allMethodsOfMarshalledMercatorWith1Parameter.Add(methodInfo.GetParameters().First().ParameterType.ToString(), methodInfo);
 				}
 
 			}
 			catch (Exception ex)
 			{
-				PenguinServerMercatorInstance.Divers.WebLog("Registering method " + s + " : " + ex.ToString());
+				PenguinServerMercatorInstance.Divers.WebLog("Registering method " + methodName + " : " + ex.ToString());
 			}
 
 		}
