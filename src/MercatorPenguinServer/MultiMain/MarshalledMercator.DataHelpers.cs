@@ -100,38 +100,38 @@ namespace MercatorPenguinServer.MultiMain
 			else
 				transformDirection = MercatorUi.Engine.Gescom.BillingEngine.TransformDirection.TransformDown;
 
-			List<MercatorUi.Engine.Gescom.BillingEngine> l = new List<MercatorUi.Engine.Gescom.BillingEngine>();
+			List<MercatorUi.Engine.Gescom.BillingEngine> previousEngines = new List<MercatorUi.Engine.Gescom.BillingEngine>();
 
 			for (var i = 0; i < billingDocs.Count; i++)
 			{
-				var tbe = MercatorUi.Engine.Gescom.BillingEngine.InitExisting(billingEngine.TypeVA, previousType, billingDocs[i].billingId, billingDocs[i].billingJournal, billingDocs[i].billingPiece);
-				l.Add(tbe);
+				var previousEngine = MercatorUi.Engine.Gescom.BillingEngine.InitExisting(billingEngine.TypeVA, previousType, billingDocs[i].billingId, billingDocs[i].billingJournal, billingDocs[i].billingPiece);
+				previousEngines.Add(previousEngine);
 
-				if (tbe.DataSet == null)
+				if (previousEngine.DataSet == null)
 				{
-					var m = "ERROR:Init from transform to existing billing : " + tbe.LastError;
-					l.ForEach(be => be.Dispose());
-					return m;
+					var error = "ERROR:Init from transform to existing billing : " + previousEngine.LastError;
+					previousEngines.ForEach(be => be.Dispose());
+					return error;
 				}
-				if (tbe.ReadOnly && !tbe.ReadOnlyButTransformUpAllowed)
+				if (previousEngine.ReadOnly && !previousEngine.ReadOnlyButTransformUpAllowed)
 				{
-					l.ForEach(be => be.Dispose());
+					previousEngines.ForEach(be => be.Dispose());
 					return "ERROR:Transform to existing billing:" + _Divers.Iif_langue(Globals.Langue,
 									"Record currently unmodifiable!",
 									"Record momenteel niet wijzigbaar!",
 									"Enregistrement temporairement non modifiable !");
 				}
 
-				if (!tbe.TransformToBillingEngine(billingEngine, transformDirection))
+				if (!previousEngine.TransformToBillingEngine(billingEngine, transformDirection))
 				{
-					var m = $"ERROR:Transform to existing billing:{Api.Iif_langue(Globals.Langue, "Sequenz", "Sequence", "Sequentie", "Séquence")} : \"{billingEngine.Journal}\" : {tbe.LastError}";
-					l.ForEach(be => be.Dispose());
-					return m;
+					var error = $"ERROR:Transform to existing billing:{Api.Iif_langue(Globals.Langue, "Sequenz", "Sequence", "Sequentie", "Séquence")} : \"{billingEngine.Journal}\" : {previousEngine.LastError}";
+					previousEngines.ForEach(be => be.Dispose());
+					return error;
 				}
 			}
 
-			l?.ForEach(be => be.Dispose());
-			l = null;
+			previousEngines?.ForEach(be => be.Dispose());
+			previousEngines = null;
 
 			return null;
 		}
