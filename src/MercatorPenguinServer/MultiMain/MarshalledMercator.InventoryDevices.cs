@@ -160,8 +160,8 @@ namespace MercatorPenguinServer.MultiMain {
 					}
 				}
 
-				foreach(var l in inventorySaveRequest.deletedLines) {
-					var lineToDelete = inventoryEngine.LIGNES_D.RowsEnumerable().FirstOrDefault(dr => dr["ID"].Equals(l));
+				foreach(var deletedLineId in inventorySaveRequest.deletedLines) {
+					var lineToDelete = inventoryEngine.LIGNES_D.RowsEnumerable().FirstOrDefault(dr => dr["ID"].Equals(deletedLineId));
 					if(lineToDelete != null)
 						inventoryEngine.LIGNES_D.Rows.Remove(lineToDelete);
 				}
