@@ -167,7 +167,7 @@ namespace MercatorPenguinServer.MultiMain {
 				}
 
 				if(Globals.MercatorOptions.Contains("MPLACE")) {
-					inventoryEngine.Disposed += InventoryEngine_Disposed_ifMplace; ;
+					inventoryEngine.Disposed += InventoryEngine_Disposed_ifMplace;
 					inventoryEngine.AfterInsertItem += InventoryEngine_AfterInsertItem_Mplace;
 				}
 
