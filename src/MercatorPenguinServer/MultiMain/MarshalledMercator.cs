@@ -318,22 +318,22 @@ namespace MercatorPenguinServer.MultiMain
 
         private void initReporting()
         {
-            string s = MercatorUi.Globals.MainDir + "MercatorReporting.dll";
-            if (!File.Exists(s))
+            string reportingDll = MercatorUi.Globals.MainDir + "MercatorReporting.dll";
+            if (!File.Exists(reportingDll))
             {
-                log("Error during instanciation of " + s + " : file not found !");
+                log("Error during instanciation of " + reportingDll + " : file not found !");
                 return;
             }
             try
             {
-                MercatorUi.Globals.Main.InitReporting(s);
+                MercatorUi.Globals.Main.InitReporting(reportingDll);
             }
             catch (Exception e)
             {
-                log("Exception during instanciation of " + s + " : \r\n" + e.ToString());
+                log("Exception during instanciation of " + reportingDll + " : \r\n" + e.ToString());
                 return;
             }
-            log(s + " instanciated.");
+            log(reportingDll + " instanciated.");
         }
 
         private string mercatorPath;
