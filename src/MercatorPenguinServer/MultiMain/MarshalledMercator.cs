@@ -226,9 +226,9 @@ namespace MercatorPenguinServer.MultiMain
                 {
                     if (!Convert.ToBoolean(res.Tables[0].Rows[0][unSig.Module.ToString() + "_exists"]))
                     {
-                        string s;
+                        string createFunctionSql;
                         if (unSig.Module == MercatorUi.Sig._SigEnum.STOCK)
-                            s = @"
+                            createFunctionSql = @"
                             CREATE FUNCTION dbo.LIBTARGETSIG_STOCK
                             (@id char(10), @langue char(1)) 
                             RETURNS varchar(254) 
@@ -245,7 +245,7 @@ namespace MercatorPenguinServer.MultiMain
 	                            return cast('?' as varchar(254))
                             end    ".UnIndent(7);
                         else if (unSig.Module == MercatorUi.Sig._SigEnum.CLI)
-                            s = @"
+                            createFunctionSql = @"
                             CREATE FUNCTION dbo.LIBTARGETSIG_CLI
                             (@id char(10), @langue char(1)) 
                             RETURNS varchar(254) 
@@ -257,7 +257,7 @@ namespace MercatorPenguinServer.MultiMain
 	                             return rtrim(isNull(@ret,''))
                             end    ".UnIndent(7);
                         else if (unSig.Module == MercatorUi.Sig._SigEnum.FOU)
-                            s = @"
+                            createFunctionSql = @"
                             CREATE FUNCTION dbo.LIBTARGETSIG_FOU
                             (@id char(10), @langue char(1)) 
                             RETURNS varchar(254) 
@@ -269,7 +269,7 @@ namespace MercatorPenguinServer.MultiMain
 	                             return rtrim(isNull(@ret,''))
                             end    ".UnIndent(7);
                         else
-                            s = @"
+                            createFunctionSql = @"
                             CREATE FUNCTION dbo.LIBTARGETSIG_XXX
                             (@id char(10), @langue char(1)) 
                             RETURNS varchar(254) 
@@ -280,7 +280,7 @@ namespace MercatorPenguinServer.MultiMain
 	                                return rtrim(isNull(@ret,''))
                             end    ".UnIndent(7).Replace("XXX", unSig.Module.ToString()).Replace("x_", unSig.Letter1.ToLower()+"_");
 
-                        using (var cmd= new Microsoft.Data.SqlClient.SqlCommand(s))
+                        using (var cmd= new Microsoft.Data.SqlClient.SqlCommand(createFunctionSql))
                         { 
                             if (!Api.SqlExec(MercatorUi.Globals.RepData, cmd))
                                 log.Add($"Creating dbo.LIBTARGETSIG_{unSig.Module} : " + Api.GetLastError());
