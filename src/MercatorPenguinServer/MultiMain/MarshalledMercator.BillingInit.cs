@@ -36,12 +36,12 @@ public partial class MarshalledMercator : IDisposable
 				};
 			}
 		}
-		string text = this.mercatorMain.LoginForMercatorPenguinServer(billingInitRequest.idUser);
-		if (text != null)
+		string errorLogin = this.mercatorMain.LoginForMercatorPenguinServer(billingInitRequest.idUser);
+		if (errorLogin != null)
 		{
 			return new BillingInitResponseFromMarshalledMercator
 			{
-				ret = "ERROR:Login : " + text
+				ret = "ERROR:Login : " + errorLogin
 			};
 		}
 		TypeVAEnum typeVA = (TypeVAEnum)Enum.Parse(typeof(TypeVAEnum), billingInitRequest.billingTypeVA);
@@ -62,13 +62,13 @@ public partial class MarshalledMercator : IDisposable
 			isReadOnly = billingEngine.ReadOnly;
 			if (!string.IsNullOrEmpty(billingInitRequest.billingTargetSequence))
 			{
-				string text2 = billingEngine.Transform(billingInitRequest.billingTargetSequence);
-				if (!string.IsNullOrEmpty(text2))
+				string errorTargetSequence = billingEngine.Transform(billingInitRequest.billingTargetSequence);
+				if (!string.IsNullOrEmpty(errorTargetSequence))
 				{
-					this.log("BillingInit :" + text2);
+					this.log("BillingInit :" + errorTargetSequence);
 					return new BillingInitResponseFromMarshalledMercator
 					{
-						ret = text2
+						ret = errorTargetSequence
 					};
 				}
 			}
@@ -86,8 +86,7 @@ public partial class MarshalledMercator : IDisposable
 			this.addLibTargetSig(dataSet.Tables[0], billingInitRequest.targetSigs);
 			if (billingEngine.Customizer is IXmlDocumentUpdaterWithContextInfo && xmlDoc != null)
 			{
-				IXmlDocumentUpdaterWithContextInfo xmlDocumentUpdaterWithContextInfo = (IXmlDocumentUpdaterWithContextInfo)billingEngine.Customizer;
-				xmlDocumentUpdaterWithContextInfo.XmlDocumentUpdateWithContextInfo(xmlDoc, new BillingDocDescriptor(typeVA, billingInitRequest.billingType, billingInitRequest.billingId, billingInitRequest.billingJournal, billingInitRequest.billingPiece, billingInitRequest.defaultValues));
+				((IXmlDocumentUpdaterWithContextInfo)billingEngine.Customizer).XmlDocumentUpdateWithContextInfo(xmlDoc, new BillingDocDescriptor(typeVA, billingInitRequest.billingType, billingInitRequest.billingId, billingInitRequest.billingJournal, billingInitRequest.billingPiece, billingInitRequest.defaultValues));
 				xamlChanged = xmlDoc.OuterXml;
 			}
 			if (xmlDoc != null && billingEngine.TypeVA == TypeVAEnum.V && billingEngine.Type == 5 && billingEngine.PIEDS.Table.Columns.Contains("recu_dv") && billingEngine.PIEDS.Table.Columns.Contains("recu_fb") && this.placePickerPieceLiee(billingEngine))
