@@ -233,19 +233,19 @@ public partial class MarshalledMercator : IDisposable
 
 	private bool placePickerPieceLiee(BillingEngine billingEngine)
 	{
-		IEnumerable<XmlNode> enumerable = xmlDoc.FindNodesRecursive((XmlNode n) => n.Name == "m:EditLinkToOrderPicker");
-		if (!enumerable.Any())
+		IEnumerable<XmlNode> pickerNodes = xmlDoc.FindNodesRecursive((XmlNode n) => n.Name == "m:EditLinkToOrderPicker");
+		if (!pickerNodes.Any())
 		{
 			return false;
 		}
-		DataTable dataTable = null;
-		string text = "select top 25 pieds_v.id,pieds_v.journal,piece,pieds_v.type,pieds_v.date,pieds_v.reference from pieds_v (NOLOCK) inner join devises (NOLOCK) on (pieds_v.id_dev=devises.id) inner join sequenc (NOLOCK) on (pieds_v.journal=sequenc.journal) where (pieds_v.type=3) and (id_cli=@id_cli) and (niveau_bo=0)" + ((Globals.CurrentUser["id_depots"].ToString() != "") ? " and (charindex(pieds_v.id_depot,@id_depots)>0)" : "") + ((Globals.Params["FILTR_SEQA"] != "") ? (" and (" + Globals.Params["FILTR_SEQA"] + ")") : "");
+		DataTable dt_source_picker = null;
+		string sql = "select top 25 pieds_v.id,pieds_v.journal,piece,pieds_v.type,pieds_v.date,pieds_v.reference from pieds_v (NOLOCK) inner join devises (NOLOCK) on (pieds_v.id_dev=devises.id) inner join sequenc (NOLOCK) on (pieds_v.journal=sequenc.journal) where (pieds_v.type=3) and (id_cli=@id_cli) and (niveau_bo=0)" + ((Globals.CurrentUser["id_depots"].ToString() != "") ? " and (charindex(pieds_v.id_depot,@id_depots)>0)" : "") + ((Globals.Params["FILTR_SEQA"] != "") ? (" and (" + Globals.Params["FILTR_SEQA"] + ")") : "");
 		if (billingEngine.AutoInstallmentAvaible)
 		{
-			text += " and (((case when sequenc.jou_fac_ac<>'' then 1 else 0 end)=pieds_v.ac_fact) or (round(pieds_v.net_dv,5)=0))";
+			sql += " and (((case when sequenc.jou_fac_ac<>'' then 1 else 0 end)=pieds_v.ac_fact) or (round(pieds_v.net_dv,5)=0))";
 		}
-		text += " order by sequenc.journal,pieds_v.piece";
-		DataSet dataSet = Api.Zselect(Globals.RepData, text, new MercatorSqlParam("@id_cli", billingEngine.PIEDS["id_cli"].ToString(), SqlDbType.Char), new MercatorSqlParam("@id_depots", Globals.CurrentUser["id_depots"].ToString(), SqlDbType.VarChar));
+		sql += " order by sequenc.journal,pieds_v.piece";
+		DataSet dataSet = Api.Zselect(Globals.RepData, sql, new MercatorSqlParam("@id_cli", billingEngine.PIEDS["id_cli"].ToString(), SqlDbType.Char), new MercatorSqlParam("@id_depots", Globals.CurrentUser["id_depots"].ToString(), SqlDbType.VarChar));
 		if (dataSet == null)
 		{
 			log("SQL error in PlacePickerPieceLiee : " + Api.LastError);
@@ -254,91 +254,91 @@ public partial class MarshalledMercator : IDisposable
 		{
 			if (!billingEngine.IsNew)
 			{
-				string text2 = billingEngine.PIEDS["piece_liee"].ToString();
-				if (text2.Length >= 16)
+				string pieceLiee = billingEngine.PIEDS["piece_liee"].ToString();
+				if (pieceLiee.Length >= 16)
 				{
-					string text3 = text2.Substring(0, 1);
-					string text4 = text2.Substring(1, 5);
-					string text5 = text2.Substring(6, 10);
-					DataRow[] array = dataSet.Tables[0].Select($"(type={text3}) and (journal='{Api.UnquoteSql(text4)}') and (piece={text5})");
-					if (array.Length == 0)
+					string typeLink = pieceLiee.Substring(0, 1);
+					string journalLink = pieceLiee.Substring(1, 5);
+					string pieceLink = pieceLiee.Substring(6, 10);
+					DataRow[] linkedRows = dataSet.Tables[0].Select($"(type={typeLink}) and (journal='{Api.UnquoteSql(journalLink)}') and (piece={pieceLink})");
+					if (linkedRows.Length == 0)
 					{
-						dataTable = dataSet.Tables[0].Clone();
-						dataTable.Rows.Add("", text4, text5, text3, DateTime.MinValue, "");
+						dt_source_picker = dataSet.Tables[0].Clone();
+						dt_source_picker.Rows.Add("", journalLink, pieceLink, typeLink, DateTime.MinValue, "");
 					}
 				}
 			}
-			if (dataTable == null)
+			if (dt_source_picker == null)
 			{
-				dataTable = dataSet.Tables[0];
-				DataRow value = dataTable.NewRow();
-				if (dataTable.Rows.Count == 0)
+				dt_source_picker = dataSet.Tables[0];
+				DataRow emptyRow = dt_source_picker.NewRow();
+				if (dt_source_picker.Rows.Count == 0)
 				{
-					dataTable.Rows.Add(value);
+					dt_source_picker.Rows.Add(emptyRow);
 				}
 				else
 				{
-					dataTable.Rows.InsertAt(value, 0);
+					dt_source_picker.Rows.InsertAt(emptyRow, 0);
 				}
 			}
 		}
-		if (dataTable == null)
+		if (dt_source_picker == null)
 		{
 			log("PlacePickerPieceLiee : dt_source_picker is null !");
 			return false;
 		}
-		string str = billingEngine.PIEDS["piece_liee"].ToString();
-		foreach (XmlNode item in enumerable)
+		string currentPieceLiee = billingEngine.PIEDS["piece_liee"].ToString();
+		foreach (XmlNode pickerNode in pickerNodes)
 		{
-			XmlNode xmlNode = xmlDoc.CreateNode(XmlNodeType.Element, "Picker.ItemsSource", null);
-			item.AppendChild(xmlNode);
-			XmlNode xmlNode2 = xmlDoc.CreateNode(XmlNodeType.Element, "x", "Array", "http://schemas.microsoft.com/winfx/2009/xaml");
-			XmlAttribute xmlAttribute = xmlDoc.CreateAttribute("Type");
-			xmlAttribute.Value = "{x:Type m:ItemString}";
-			xmlNode2.Attributes.SetNamedItem(xmlAttribute);
-			xmlNode.AppendChild(xmlNode2);
-			int num = 0;
-			int num2 = 0;
-			foreach (DataRow row in dataTable.Rows)
+			XmlNode itemsSourceNode = xmlDoc.CreateNode(XmlNodeType.Element, "Picker.ItemsSource", null);
+			pickerNode.AppendChild(itemsSourceNode);
+			XmlNode arrayNode = xmlDoc.CreateNode(XmlNodeType.Element, "x", "Array", "http://schemas.microsoft.com/winfx/2009/xaml");
+			XmlAttribute typeAttribute = xmlDoc.CreateAttribute("Type");
+			typeAttribute.Value = "{x:Type m:ItemString}";
+			arrayNode.Attributes.SetNamedItem(typeAttribute);
+			itemsSourceNode.AppendChild(arrayNode);
+			int selectedIndex = 0;
+			int rowIndex = 0;
+			foreach (DataRow row in dt_source_picker.Rows)
 			{
-				string value2;
-				if (row["id"] == DBNull.Value && dataTable.Rows.Count == 1 && billingEngine.IsNew)
+				string lib;
+				if (row["id"] == DBNull.Value && dt_source_picker.Rows.Count == 1 && billingEngine.IsNew)
 				{
-					value2 = Api.Iif_langue(Globals.Langue, "Link zum Bestellen: Quittung nicht gespeichert", "Link to order: receipt not saved", "Verbinding bestelling: ontvangst niet bewaard", "Liaison commande : reçu non sauvegardé");
+					lib = Api.Iif_langue(Globals.Langue, "Link zum Bestellen: Quittung nicht gespeichert", "Link to order: receipt not saved", "Verbinding bestelling: ontvangst niet bewaard", "Liaison commande : reçu non sauvegardé");
 				}
-				else if (row["id"] == DBNull.Value && dataTable.Rows.Count == 1 && !billingEngine.IsNew)
+				else if (row["id"] == DBNull.Value && dt_source_picker.Rows.Count == 1 && !billingEngine.IsNew)
 				{
-					value2 = Api.Iif_langue(Globals.Langue, "Keine Bestellung zu binden", "No order to link", "Geen bestelling te verbinden", "Aucune commande à lier");
+					lib = Api.Iif_langue(Globals.Langue, "Keine Bestellung zu binden", "No order to link", "Geen bestelling te verbinden", "Aucune commande à lier");
 				}
-				else if (row["id"] == DBNull.Value && dataTable.Rows.Count > 1)
+				else if (row["id"] == DBNull.Value && dt_source_picker.Rows.Count > 1)
 				{
-					value2 = Api.Iif_langue(Globals.Langue, "Link zur Bestellung", "Link to order", "Bestelling verbinden", "Lier commande");
+					lib = Api.Iif_langue(Globals.Langue, "Link zur Bestellung", "Link to order", "Bestelling verbinden", "Lier commande");
 				}
 				else if (row["id"].ToString() == "")
 				{
-					value2 = row["journal"].ToString().TrimEnd() + " " + row["piece"].ToString() + " : " + Api.Iif_langue(Globals.Langue, "nicht aktualisierbar", "not updatable", "niet wijzigbaar", "non modifiable");
+					lib = row["journal"].ToString().TrimEnd() + " " + row["piece"].ToString() + " : " + Api.Iif_langue(Globals.Langue, "nicht aktualisierbar", "not updatable", "niet wijzigbaar", "non modifiable");
 				}
 				else
 				{
-					value2 = row["journal"].ToString().TrimEnd() + " " + row["piece"].ToString() + " " + Convert.ToDateTime(row["date"]).ToShortDateString() + " " + row["reference"].ToString().TrimEnd();
+					lib = row["journal"].ToString().TrimEnd() + " " + row["piece"].ToString() + " " + Convert.ToDateTime(row["date"]).ToShortDateString() + " " + row["reference"].ToString().TrimEnd();
 				}
-				XmlNode xmlNode3 = xmlDoc.CreateNode(XmlNodeType.Element, "m", "ItemString", "clr-namespace:MercatorPenguin.Controls.Edit;assembly=MercatorPenguin.dll");
-				XmlAttribute xmlAttribute2 = xmlDoc.CreateAttribute("Id");
-				xmlAttribute2.Value = ((row["id"] == DBNull.Value) ? "" : row["type"].ToString() + row["journal"].ToString() + row["piece"].ToString().PadLeft(10) + "/");
-				xmlNode3.Attributes.SetNamedItem(xmlAttribute2);
-				XmlAttribute xmlAttribute3 = xmlDoc.CreateAttribute("Lib");
-				xmlAttribute3.Value = value2;
-				xmlNode3.Attributes.SetNamedItem(xmlAttribute3);
-				xmlNode2.AppendChild(xmlNode3);
-				if (row["id"] != DBNull.Value && str == row["type"].ToString() + row["journal"].ToString() + row["piece"].ToString().PadLeft(10) + "/")
+				XmlNode itemNode = xmlDoc.CreateNode(XmlNodeType.Element, "m", "ItemString", "clr-namespace:MercatorPenguin.Controls.Edit;assembly=MercatorPenguin.dll");
+				XmlAttribute idAttribute = xmlDoc.CreateAttribute("Id");
+				idAttribute.Value = ((row["id"] == DBNull.Value) ? "" : row["type"].ToString() + row["journal"].ToString() + row["piece"].ToString().PadLeft(10) + "/");
+				itemNode.Attributes.SetNamedItem(idAttribute);
+				XmlAttribute libAttribute = xmlDoc.CreateAttribute("Lib");
+				libAttribute.Value = lib;
+				itemNode.Attributes.SetNamedItem(libAttribute);
+				arrayNode.AppendChild(itemNode);
+				if (row["id"] != DBNull.Value && currentPieceLiee == row["type"].ToString() + row["journal"].ToString() + row["piece"].ToString().PadLeft(10) + "/")
 				{
-					num = num2;
+					selectedIndex = rowIndex;
 				}
-				num2++;
+				rowIndex++;
 			}
-			XmlAttribute xmlAttribute4 = xmlDoc.CreateAttribute("DesiredSelectedIndex");
-			xmlAttribute4.Value = num.ToString();
-			item.Attributes.SetNamedItem(xmlAttribute4);
+			XmlAttribute selectedIndexAttribute = xmlDoc.CreateAttribute("DesiredSelectedIndex");
+			selectedIndexAttribute.Value = selectedIndex.ToString();
+			pickerNode.Attributes.SetNamedItem(selectedIndexAttribute);
 		}
 		return true;
 	}
