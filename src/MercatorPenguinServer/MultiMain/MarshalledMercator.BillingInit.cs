@@ -168,14 +168,14 @@ public partial class MarshalledMercator : IDisposable
 			return;
 		}
 		string sql = string.Join(" or ", dt_lignes.RowsEnumerable(dr => !string.IsNullOrEmpty(dr["id_lot"].ToString())).Select(dr => "id_lot='" + Api.UnquoteSql(dr["id_lot"].ToString()) + "'"));
-		List<ArtLotDescriptor> list = Api.Zselect<ArtLotDescriptor>(Globals.RepData, "select id_lot,dbo.LIBARTLOT(id_lot) as lib_lot from ARTLOT (NOLOCK) where " + sql);
-		if (list == null)
+		List<ArtLotDescriptor> artLots = Api.Zselect<ArtLotDescriptor>(Globals.RepData, "select id_lot,dbo.LIBARTLOT(id_lot) as lib_lot from ARTLOT (NOLOCK) where " + sql);
+		if (artLots == null)
 		{
 			return;
 		}
 		foreach (DataRow dr_ligne in dt_lignes.RowsEnumerable(dr => !string.IsNullOrEmpty(dr["id_lot"].ToString())))
 		{
-			ArtLotDescriptor artLotDescriptor = list.FirstOrDefault(p => p.id_lot.Equals(dr_ligne["id_lot"]));
+			ArtLotDescriptor artLotDescriptor = artLots.FirstOrDefault(p => p.id_lot.Equals(dr_ligne["id_lot"]));
 			if (artLotDescriptor != null)
 			{
 				dr_ligne["lib_lot"] = artLotDescriptor.lib_lot;
@@ -194,18 +194,18 @@ public partial class MarshalledMercator : IDisposable
 		{
 			return;
 		}
-		string[] collection = (from dr in dt_lignes.RowsEnumerable(dr => !string.IsNullOrEmpty(dr["s_id"].ToString()) && !dr[id_art_col].ToString().Equals(Api.Iif_langue(Globals.Langue, "MATIERE PREMIERE", "FUTURE STOCK", "TOEKOMSTIG STOCK", " STOCK FUTUR")))
+		string[] stockIds = (from dr in dt_lignes.RowsEnumerable(dr => !string.IsNullOrEmpty(dr["s_id"].ToString()) && !dr[id_art_col].ToString().Equals(Api.Iif_langue(Globals.Langue, "MATIERE PREMIERE", "FUTURE STOCK", "TOEKOMSTIG STOCK", " STOCK FUTUR")))
 																group dr by dr["s_id"].ToString() into grp
 																select grp.Key).ToArray();
-		string sql = "select s_id," + string.Join(",", reqSql2ExtraColumns.Split(',').Select((string c) => string.Join(".", c.Trim().Split('.').Select((string p) => "[" + p.Replace("]", "]]") + "]")))) + " from STOCK (NOLOCK) where " + ((collection.Length != 0) ? string.Join(" or ", collection.Select((string s) => "s_id='" + Api.UnquoteSql(s) + "'")) : "1=0");
+		string sql = "select s_id," + string.Join(",", reqSql2ExtraColumns.Split(',').Select((string c) => string.Join(".", c.Trim().Split('.').Select((string p) => "[" + p.Replace("]", "]]") + "]")))) + " from STOCK (NOLOCK) where " + ((stockIds.Length != 0) ? string.Join(" or ", stockIds.Select((string s) => "s_id='" + Api.UnquoteSql(s) + "'")) : "1=0");
 		DataSet dataSet = Api.Zselect(Globals.RepData, sql);
 		if (dataSet == null)
 		{
 			log("addSavedAndReqSql2ExtraColumns : " + Api.LastError);
 			return;
 		}
-		DataColumn[] array = dataSet.Tables[0].ColumnsEnumerable(dc => !dc.ColumnName.Equals("s_id", StringComparison.InvariantCultureIgnoreCase)).ToArray();
-		foreach (DataColumn dataColumn in array)
+		DataColumn[] extraColumns = dataSet.Tables[0].ColumnsEnumerable(dc => !dc.ColumnName.Equals("s_id", StringComparison.InvariantCultureIgnoreCase)).ToArray();
+		foreach (DataColumn dataColumn in extraColumns)
 		{
 			if (dt_lignes.Columns.Contains(dataColumn.ColumnName))
 			{
@@ -221,12 +221,12 @@ public partial class MarshalledMercator : IDisposable
 			return;
 		}
 		Api.TrimEndDataTable(dataSet.Tables[0]);
-		foreach (DataRow item in dt_lignes.RowsEnumerable(dr => !string.IsNullOrEmpty(dr["s_id"].ToString()) && !dr[id_art_col].ToString().Equals(Api.Iif_langue(Globals.Langue, "MATIERE PREMIERE", "FUTURE STOCK", "TOEKOMSTIG STOCK", " STOCK FUTUR"))))
+		foreach (DataRow dr_ligne in dt_lignes.RowsEnumerable(dr => !string.IsNullOrEmpty(dr["s_id"].ToString()) && !dr[id_art_col].ToString().Equals(Api.Iif_langue(Globals.Langue, "MATIERE PREMIERE", "FUTURE STOCK", "TOEKOMSTIG STOCK", " STOCK FUTUR"))))
 		{
-			DataRow dataRow = dataSet.Tables[0].RowsEnumerable().FirstOrDefault((DataRow dr) => dr["s_id"].Equals(item["s_id"]));
-			if (dataRow != null)
+			DataRow dr_stock = dataSet.Tables[0].RowsEnumerable().FirstOrDefault((DataRow dr) => dr["s_id"].Equals(dr_ligne["s_id"]));
+			if (dr_stock != null)
 			{
-				Api.DataRowMerge(item, dataRow, mergeSchema: true, "s_id");
+				Api.DataRowMerge(dr_ligne, dr_stock, mergeSchema: true, "s_id");
 			}
 		}
 	}
@@ -345,48 +345,48 @@ public partial class MarshalledMercator : IDisposable
 
 	private void addLineColumnsToPied(DataSet ds)
 	{
-		foreach (DataColumn item in ds.Tables[1].ColumnsEnumerable(dc => dc.DataType != typeof(byte[]) && !dc.ColumnName.Equals("DL_ID", StringComparison.InvariantCultureIgnoreCase)))
+		foreach (DataColumn lineColumn in ds.Tables[1].ColumnsEnumerable(dc => dc.DataType != typeof(byte[]) && !dc.ColumnName.Equals("DL_ID", StringComparison.InvariantCultureIgnoreCase)))
 		{
-			string value = "LINE|" + item.ColumnName;
-			ds.Tables[0].Columns.Add(value, item.DataType);
-			if (item.DataType == typeof(string))
+			string piedColumnName = "LINE|" + lineColumn.ColumnName;
+			ds.Tables[0].Columns.Add(piedColumnName, lineColumn.DataType);
+			if (lineColumn.DataType == typeof(string))
 			{
-				ds.Tables[0].Rows[0][value] = "";
+				ds.Tables[0].Rows[0][piedColumnName] = "";
 			}
-			else if (item.DataType == typeof(byte) || item.DataType == typeof(short) || item.DataType == typeof(int) || item.DataType == typeof(long) || item.DataType == typeof(double) || item.DataType == typeof(float) || item.DataType == typeof(decimal))
+			else if (lineColumn.DataType == typeof(byte) || lineColumn.DataType == typeof(short) || lineColumn.DataType == typeof(int) || lineColumn.DataType == typeof(long) || lineColumn.DataType == typeof(double) || lineColumn.DataType == typeof(float) || lineColumn.DataType == typeof(decimal))
 			{
-				ds.Tables[0].Rows[0][value] = 0;
+				ds.Tables[0].Rows[0][piedColumnName] = 0;
 			}
-			else if (item.DataType == typeof(bool))
+			else if (lineColumn.DataType == typeof(bool))
 			{
-				ds.Tables[0].Rows[0][value] = false;
+				ds.Tables[0].Rows[0][piedColumnName] = false;
 			}
-			else if (item.DataType == typeof(DateTime))
+			else if (lineColumn.DataType == typeof(DateTime))
 			{
-				ds.Tables[0].Rows[0][value] = new DateTime(1900, 1, 1);
+				ds.Tables[0].Rows[0][piedColumnName] = new DateTime(1900, 1, 1);
 			}
 		}
 	}
 
 	public string PlaceValuesInPied(BillingEngine billingEngine, Dictionary<string, object> data, bool withLines = false)
 	{
-		List<string> list = new List<string>
+		List<string> skippedColumns = new List<string>
 		{
 			"ID_TIERS", "ID_MPLACE", "ID", "JOURNAL", "PIECE", "TYPE", "ID_CLI", "ID_FOU", "ID_DEV", "TOT_BAS_FB",
 			"TOT_TVA_FB", "TOT_TTC_FB", "TOT_BAS_DV", "TOT_TVA_DV", "TOT_TTC_DV", "MAESTRIA", "CENTRALISE", "PIECE_LIEE", "PIECE_LIE2", "DOC_LIES",
 			"N_LIEES", "TOT_Q", "IMPRIME", "RED_GEN_FB", "RED_GEN_DV", "ESCPTE_FB", "ESCPTE_DV", "CONVERSION", "NET_FB", "NET_DV",
 			"ACOMPTE_FB", "ACOMPTE_DV", "N_DEC", "N_DEC_PU", "NIVEAU_BO", "TOT_TAX_FB", "TOT_TAX_DV", "RECU_FB", "RECU_DV"
 		};
-		StringBuilder stringBuilder = new StringBuilder();
+		StringBuilder errors = new StringBuilder();
 		if (!withLines || billingEngine.LIGNES.Select("id_article <> ''").Length != 0)
 		{
-			list.Add("ID_DEPOT");
-			list.Add("TARIF");
-			list.Add("REGIME");
+			skippedColumns.Add("ID_DEPOT");
+			skippedColumns.Add("TARIF");
+			skippedColumns.Add("REGIME");
 		}
 		foreach (KeyValuePair<string, object> datum in data)
 		{
-			if (!datum.Key.StartsWith("LINE|") && !datum.Key.StartsWith("TAUX_TVA") && !datum.Key.StartsWith("BASE_TVA") && !datum.Key.StartsWith("TOT_TVA") && !datum.Key.StartsWith("TOT_EUR") && !datum.Key.StartsWith("DEV_PAIEM") && !datum.Key.StartsWith("CRS_PAIEM") && !list.Contains(datum.Key) && billingEngine.PIEDS.Table.Columns.Contains(datum.Key))
+			if (!datum.Key.StartsWith("LINE|") && !datum.Key.StartsWith("TAUX_TVA") && !datum.Key.StartsWith("BASE_TVA") && !datum.Key.StartsWith("TOT_TVA") && !datum.Key.StartsWith("TOT_EUR") && !datum.Key.StartsWith("DEV_PAIEM") && !datum.Key.StartsWith("CRS_PAIEM") && !skippedColumns.Contains(datum.Key) && billingEngine.PIEDS.Table.Columns.Contains(datum.Key))
 			{
 				try
 				{
@@ -394,14 +394,14 @@ public partial class MarshalledMercator : IDisposable
 				}
 				catch (Exception ex)
 				{
-					stringBuilder.AppendLine(datum.Key + " " + ex.Message);
+					errors.AppendLine(datum.Key + " " + ex.Message);
 				}
 			}
 		}
-		if (stringBuilder.Length <= 0)
+		if (errors.Length <= 0)
 		{
 			return null;
 		}
-		return "ERROR:" + stringBuilder.ToString();
+		return "ERROR:" + errors.ToString();
 	}
 }
