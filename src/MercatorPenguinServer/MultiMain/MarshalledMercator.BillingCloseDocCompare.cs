@@ -382,7 +382,7 @@ public partial class MarshalledMercator : IDisposable
                     }
                 }
 
-                ((BillingEngine)billingEngine).DataSet.AcceptChanges();
+                billingEngine.DataSet.AcceptChanges();
             }
 
             // cache the opened BillingEngine used for print
@@ -399,121 +399,121 @@ public partial class MarshalledMercator : IDisposable
             var ret4 = PlaceValuesInPied(billingEngine, billingCompareRequest.data, true);
             if (!string.IsNullOrWhiteSpace(ret4))
             {
-                ((BillingEngine)billingEngine).DataSet.RejectChanges();
+                billingEngine.DataSet.RejectChanges();
                 return new BillingCompareResponseFromMarshalledMercator { ret = ret4};
             }
 
-            if (((BillingEngine)billingEngine).DataSet.Tables.Contains(((BillingEngine)billingEngine).PIEDS.Table.TableName + "_COMPARE"))
-                ((BillingEngine)billingEngine).DataSet.Tables.Remove(((BillingEngine)billingEngine).PIEDS.Table.TableName + "_COMPARE");
-            var dt = ((BillingEngine)billingEngine).PIEDS.Table.Copy();
-            dt.TableName = ((BillingEngine)billingEngine).PIEDS.Table.TableName + "_COMPARE";
-            ((BillingEngine)billingEngine).DataSet.Tables.Add(dt);
+            if (billingEngine.DataSet.Tables.Contains(billingEngine.PIEDS.Table.TableName + "_COMPARE"))
+                billingEngine.DataSet.Tables.Remove(billingEngine.PIEDS.Table.TableName + "_COMPARE");
+            var dt = billingEngine.PIEDS.Table.Copy();
+            dt.TableName = billingEngine.PIEDS.Table.TableName + "_COMPARE";
+            billingEngine.DataSet.Tables.Add(dt);
 
-            ((BillingEngine)billingEngine).CompareIgnorer = new BillingEngine.CompareIgnorerDescriptor(
+            billingEngine.CompareIgnorer = new BillingEngine.CompareIgnorerDescriptor(
                                                                 billingCompareRequest.ignoreLot,
                                                                 billingCompareRequest.ignoreMplace);
-            var ldt2save = ((BillingEngine)billingEngine).LIGNES.Copy();
-            ((BillingEngine)billingEngine).LIGNES.Clear();
+            var ldt2save = billingEngine.LIGNES.Copy();
+            billingEngine.LIGNES.Clear();
             if (Globals.MercatorOptions.Contains("MPLACE"))
             {
-                ((BillingEngine)billingEngine).Disposed += BillingEngine_Disposed_ifMplace;
-                ((BillingEngine)billingEngine).AfterInsertItem += BillingEngine_AfterInsertItem_Mplace;
+                billingEngine.Disposed += BillingEngine_Disposed_ifMplace;
+                billingEngine.AfterInsertItem += BillingEngine_AfterInsertItem_Mplace;
             }
             foreach (var (lio, isCompare) in new[] { (billingCompareRequest.xmlLinesCompare, true), (billingCompareRequest.xmlLinesBase, false) }) // IMPORTANT : BEFORE smallketch ORDER !
             {
                 var dsli = Api.DataSetFromXmlString(lio);
                 if (dsli == null || dsli.Tables.Count == 0)
                 {
-                    ((BillingEngine)billingEngine).DataSet.RejectChanges();
+                    billingEngine.DataSet.RejectChanges();
                     if (ldt2save != null)
-                        ((BillingEngine)billingEngine).LIGNES.Merge(ldt2save);
-                    ((BillingEngine)billingEngine).LIGNES.AcceptChanges();
+                        billingEngine.LIGNES.Merge(ldt2save);
+                    billingEngine.LIGNES.AcceptChanges();
                     return new BillingCompareResponseFromMarshalledMercator
                         { ret = "ERROR:Invalid added lines table!" };
                 }
 
                 foreach (DataRow dr2 in dsli.Tables[0].Rows)
                 {
-                    int newIx = ((BillingEngine)billingEngine).AppendLine();
-                    Api.DataRowMerge(((BillingEngine)billingEngine).LIGNES.Rows[newIx], dr2,
-                        true, new[] { "ID_ARTICLE", ((BillingEngine)billingEngine).VarQ },
+                    int newIx = billingEngine.AppendLine();
+                    Api.DataRowMerge(billingEngine.LIGNES.Rows[newIx], dr2,
+                        true, new[] { "ID_ARTICLE", billingEngine.VarQ },
                         false, true);
                     if (dr2["ID_ARTICLE"].ToString() != "")
                     {
-                        var drsl = ((BillingEngine)billingEngine).LIGNES.Select("ID_ARTICLE = '" + dr2["ID_ARTICLE"].ToString()!.Replace("'", "''") + "'");
+                        var drsl = billingEngine.LIGNES.Select("ID_ARTICLE = '" + dr2["ID_ARTICLE"].ToString()!.Replace("'", "''") + "'");
                         if (drsl.Length > 0)
                         {
-                            if (!((BillingEngine)billingEngine).InsertItem(drsl[0],
-                                ((BillingEngine)billingEngine).LIGNES.Rows[newIx], 
-                                Convert.ToDouble(dr2[((BillingEngine)billingEngine).VarQ]),
+                            if (!billingEngine.InsertItem(drsl[0],
+                                billingEngine.LIGNES.Rows[newIx], 
+                                Convert.ToDouble(dr2[billingEngine.VarQ]),
                                 true, true, true, true, true, true))
                             {
-                                ((BillingEngine)billingEngine).DataSet.RejectChanges();
+                                billingEngine.DataSet.RejectChanges();
                                 if (ldt2save != null)
-                                    ((BillingEngine)billingEngine).LIGNES.Merge(ldt2save);
-                                ((BillingEngine)billingEngine).LIGNES.AcceptChanges();
+                                    billingEngine.LIGNES.Merge(ldt2save);
+                                billingEngine.LIGNES.AcceptChanges();
                                 return new BillingCompareResponseFromMarshalledMercator
                                     { ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Add Line", "Lijn Bijvoegen", "Ajouter Ligne") + " = " + dr2["ID_ARTICLE"].ToString()
-                                                                    + " : " + ((BillingEngine)billingEngine).LastError };
+                                                                    + " : " + billingEngine.LastError };
                             }
                         }
                         else
                         {
-                            if (!((BillingEngine)billingEngine).InsertItem(dr2["ID_ARTICLE"].ToString(),
-                                ((BillingEngine)billingEngine).LIGNES.Rows[newIx], Convert.ToDouble(dr2[((BillingEngine)billingEngine).VarQ]),
+                            if (!billingEngine.InsertItem(dr2["ID_ARTICLE"].ToString(),
+                                billingEngine.LIGNES.Rows[newIx], Convert.ToDouble(dr2[billingEngine.VarQ]),
                                 true, true, true, true, true, true))
                             {
-                                ((BillingEngine)billingEngine).DataSet.RejectChanges();
+                                billingEngine.DataSet.RejectChanges();
                                 if (ldt2save != null)
-                                    ((BillingEngine)billingEngine).LIGNES.Merge(ldt2save);
-                                ((BillingEngine)billingEngine).LIGNES.AcceptChanges();
+                                    billingEngine.LIGNES.Merge(ldt2save);
+                                billingEngine.LIGNES.AcceptChanges();
                                 return new BillingCompareResponseFromMarshalledMercator
                                     { ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Add Line", "Lijn Bijvoegen", "Ajouter Ligne") + " = " + dr2["ID_ARTICLE"].ToString()
-                                                                    + " : " + ((BillingEngine)billingEngine).LastError };
+                                                                    + " : " + billingEngine.LastError };
                             }
                         }
                     }
-                    Api.DataRowMerge(((BillingEngine)billingEngine).LIGNES.Rows[newIx], dr2, true, new[] { "ID_ARTICLE" },
+                    Api.DataRowMerge(billingEngine.LIGNES.Rows[newIx], dr2, true, new[] { "ID_ARTICLE" },
                         false, true);
                 }
-                if (((BillingEngine)billingEngine).LIGNES.Columns.Contains("liaison")
-                    && !((BillingEngine)billingEngine).LIGNES.Columns.Contains("dl_id_lie2"))
+                if (billingEngine.LIGNES.Columns.Contains("liaison")
+                    && !billingEngine.LIGNES.Columns.Contains("dl_id_lie2"))
                 {
-                    foreach (DataRow dr in ((BillingEngine)billingEngine).LIGNES.Rows)
-                        dr["liaison"] = ((BillingEngine)billingEngine).LIGNES.RowsEnumerable()
+                    foreach (DataRow dr in billingEngine.LIGNES.Rows)
+                        dr["liaison"] = billingEngine.LIGNES.RowsEnumerable()
                             .Any(p => p["dl_id_lien"].Equals(dr["dl_id"]));
                 }
-                else if (((BillingEngine)billingEngine).LIGNES.Columns.Contains("liaison")
-                    &&       ((BillingEngine)billingEngine).LIGNES.Columns.Contains("dl_id_lie2"))
+                else if (billingEngine.LIGNES.Columns.Contains("liaison")
+                    &&       billingEngine.LIGNES.Columns.Contains("dl_id_lie2"))
                 {
-                    foreach (DataRow dr in ((BillingEngine)billingEngine).LIGNES.Rows)
-                        dr["liaison"] = ((BillingEngine)billingEngine).LIGNES.RowsEnumerable()
+                    foreach (DataRow dr in billingEngine.LIGNES.Rows)
+                        dr["liaison"] = billingEngine.LIGNES.RowsEnumerable()
                             .Any(p => p["dl_id_lien"].Equals(dr["dl_id"]) || p["dl_id_lie2"].Equals(dr["dl_id"]));
                 }
 
                 if (isCompare)
                 {
-                    if (((BillingEngine)billingEngine).DataSet.Tables.Contains(((BillingEngine)billingEngine).LIGNES.TableName + "_COMPARE"))
-                        ((BillingEngine)billingEngine).DataSet.Tables.Remove(((BillingEngine)billingEngine).LIGNES.TableName + "_COMPARE");
-                    var dtLIGNES = ((BillingEngine)billingEngine).LIGNES.Clone();
-                    ((BillingEngine)billingEngine).LIGNES.TableName += "_COMPARE";
-                    ((BillingEngine)billingEngine).DataSet.Tables.Add(dtLIGNES);
+                    if (billingEngine.DataSet.Tables.Contains(billingEngine.LIGNES.TableName + "_COMPARE"))
+                        billingEngine.DataSet.Tables.Remove(billingEngine.LIGNES.TableName + "_COMPARE");
+                    var dtLIGNES = billingEngine.LIGNES.Clone();
+                    billingEngine.LIGNES.TableName += "_COMPARE";
+                    billingEngine.DataSet.Tables.Add(dtLIGNES);
                 }
             }
 
-            if (!((BillingEngine)billingEngine).Compare(out List<MercatorPenguin.BillingCompareDescriptor> bcd))
+            if (!billingEngine.Compare(out List<MercatorPenguin.BillingCompareDescriptor> bcd))
             {
-                ((BillingEngine)billingEngine).DataSet.RejectChanges();
+                billingEngine.DataSet.RejectChanges();
                 if (ldt2save != null)
-                    ((BillingEngine)billingEngine).LIGNES.Merge(ldt2save);
-                ((BillingEngine)billingEngine).LIGNES.AcceptChanges();
+                    billingEngine.LIGNES.Merge(ldt2save);
+                billingEngine.LIGNES.AcceptChanges();
                 return new BillingCompareResponseFromMarshalledMercator
-                    { ret = "ERROR:" + ((BillingEngine)billingEngine).LastError };
+                    { ret = "ERROR:" + billingEngine.LastError };
             }
-            ((BillingEngine)billingEngine).DataSet.RejectChanges();
+            billingEngine.DataSet.RejectChanges();
             if (ldt2save != null)
-                ((BillingEngine)billingEngine).LIGNES.Merge(ldt2save);
-            ((BillingEngine)billingEngine).LIGNES.AcceptChanges();
+                billingEngine.LIGNES.Merge(ldt2save);
+            billingEngine.LIGNES.AcceptChanges();
             billingCompareDescriptors = bcd;
         }                    
         return new BillingCompareResponseFromMarshalledMercator {
