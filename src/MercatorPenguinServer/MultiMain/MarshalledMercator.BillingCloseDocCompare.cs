@@ -300,24 +300,24 @@ public partial class MarshalledMercator : IDisposable
         if (ret != null)
             return new BillingCompareResponseFromMarshalledMercator { ret = ret };
 
-        string? login = mercatorMain.LoginForMercatorPenguinServer(billingCompareRequest.idUser);
-        if (login != null)
-            return new BillingCompareResponseFromMarshalledMercator { ret = "ERROR:Login : " + login };
+        string? errorLogin = mercatorMain.LoginForMercatorPenguinServer(billingCompareRequest.idUser);
+        if (errorLogin != null)
+            return new BillingCompareResponseFromMarshalledMercator { ret = "ERROR:Login : " + errorLogin };
 
         var billingTypeVA = (TypeVAEnum)Enum.Parse(typeof(TypeVAEnum), billingCompareRequest.billingTypeVA);
         bool cached = false;
-        BillingEngine? billingEngine1 = null;
+        BillingEngine? cachedOrFirstDocEngine = null;
         if (billingCompareRequest.uniqueIdForExtAppIn is not null
             && Globals.EnginesUsedByExtApp.TryGetValue(billingCompareRequest.uniqueIdForExtAppIn, out IEngine? iEngine))
         {
-            billingEngine1 = (BillingEngine?) iEngine;
+            cachedOrFirstDocEngine = (BillingEngine?) iEngine;
             cached = true;
         }
-        if (billingEngine1 == null && billingCompareRequest.billingDocs?.Count > 0)
-            billingEngine1 = BillingEngine.InitExisting(billingTypeVA, billingCompareRequest.billingType,
+        if (cachedOrFirstDocEngine == null && billingCompareRequest.billingDocs?.Count > 0)
+            cachedOrFirstDocEngine = BillingEngine.InitExisting(billingTypeVA, billingCompareRequest.billingType,
                 billingCompareRequest.billingDocs[0].billingId!,
                 billingCompareRequest.billingDocs[0].billingJournal!, billingCompareRequest.billingDocs[0].billingPiece);
-        using BillingEngine? billingEngineClone = billingEngine1 ??
+        using BillingEngine? billingEngine = cachedOrFirstDocEngine ??
                                                   (string.IsNullOrEmpty(billingCompareRequest.billingId)
                                                       ? BillingEngine.InitNew(billingTypeVA,
                                                           billingCompareRequest.billingType,
@@ -327,8 +327,6 @@ public partial class MarshalledMercator : IDisposable
                                                           billingCompareRequest.billingId,
                                                           billingCompareRequest.billingJournal,
                                                           billingCompareRequest.billingPiece));
-
-        BillingEngine? billingEngine = billingEngineClone;
 
         lock (billingEngine)
         {
@@ -350,17 +348,17 @@ public partial class MarshalledMercator : IDisposable
                 if (Globals.MercatorOptions.Contains("PROD") && billingEngine.TypeVAP == TypeVAPEnum.BonLivraison_Prod)
                     query += " and (prod=1)";
                 Api.LastError = "";
-                object? ret2 = Api.ZselectDirect(Globals.RepData, query,
+                object? targetTypeValue = Api.ZselectDirect(Globals.RepData, query,
                                                     new MercatorSqlParam("@journal", billingCompareRequest.billingTargetSequence,SqlDbType.Char),
                                                     new MercatorSqlParam("@module", billingEngine.TypeVA == TypeVAEnum.V ? 1 : 2));
-                if (ret2 == null && !string.IsNullOrEmpty(Api.LastError))
+                if (targetTypeValue == null && !string.IsNullOrEmpty(Api.LastError))
                     return new BillingCompareResponseFromMarshalledMercator { ret = "ERROR:Select TargetSequence : " + Api.LastError };
-                if (ret2 == null)
+                if (targetTypeValue == null)
                     return new BillingCompareResponseFromMarshalledMercator
                                 { ret = "ERROR:" + Api.Iif_langue(Globals.Langue,
                                     "Sequenz", "Sequence", "Sequentie", "Séquence") + " : \"" + billingCompareRequest.billingTargetSequence + "\" : "
                                     + Api.Iif_langue(Globals.Langue, IifLangueEnum.WontFindKey)};
-                int targetType = Convert.ToInt32(ret2);
+                int targetType = Convert.ToInt32(targetTypeValue);
                 if (targetType < billingCompareRequest.billingType && !billingEngine.TransformUp(billingCompareRequest.billingTargetSequence)
                     || targetType == billingCompareRequest.billingType && !billingEngine.TransformEqual(billingCompareRequest.billingTargetSequence)
                     || targetType > billingCompareRequest.billingType && !billingEngine.TransformDown(billingCompareRequest.billingTargetSequence))
@@ -374,11 +372,11 @@ public partial class MarshalledMercator : IDisposable
                     List<BillingDoc> toCheck = new List<BillingDoc>();
                     toCheck.AddRange(billingCompareRequest.billingDocs);
                     toCheck.Remove(toCheck[0]); // document to be compared to status : not used (for compare request)
-                    var ret3 = transformToExistingBilling(billingEngine, billingCompareRequest.billingType, toCheck);
-                    if (!string.IsNullOrWhiteSpace(ret3))
+                    var errorTargetSig = transformToExistingBilling(billingEngine, billingCompareRequest.billingType, toCheck);
+                    if (!string.IsNullOrWhiteSpace(errorTargetSig))
                     {
-                        log("TargetSigSearch : " + ret3);
-                        return new BillingCompareResponseFromMarshalledMercator { ret = "ERROR:" + ret3 };
+                        log("TargetSigSearch : " + errorTargetSig);
+                        return new BillingCompareResponseFromMarshalledMercator { ret = "ERROR:" + errorTargetSig };
                     }
                 }
 
@@ -396,11 +394,11 @@ public partial class MarshalledMercator : IDisposable
             // ok ....
 
 
-            var ret4 = PlaceValuesInPied(billingEngine, billingCompareRequest.data, true);
-            if (!string.IsNullOrWhiteSpace(ret4))
+            var errorPlaceValues = PlaceValuesInPied(billingEngine, billingCompareRequest.data, true);
+            if (!string.IsNullOrWhiteSpace(errorPlaceValues))
             {
                 billingEngine.DataSet.RejectChanges();
-                return new BillingCompareResponseFromMarshalledMercator { ret = ret4};
+                return new BillingCompareResponseFromMarshalledMercator { ret = errorPlaceValues};
             }
 
             if (billingEngine.DataSet.Tables.Contains(billingEngine.PIEDS.Table.TableName + "_COMPARE"))
@@ -412,68 +410,68 @@ public partial class MarshalledMercator : IDisposable
             billingEngine.CompareIgnorer = new BillingEngine.CompareIgnorerDescriptor(
                                                                 billingCompareRequest.ignoreLot,
                                                                 billingCompareRequest.ignoreMplace);
-            var ldt2save = billingEngine.LIGNES.Copy();
+            var initialTableLignes = billingEngine.LIGNES.Copy();
             billingEngine.LIGNES.Clear();
             if (Globals.MercatorOptions.Contains("MPLACE"))
             {
                 billingEngine.Disposed += BillingEngine_Disposed_ifMplace;
                 billingEngine.AfterInsertItem += BillingEngine_AfterInsertItem_Mplace;
             }
-            foreach (var (lio, isCompare) in new[] { (billingCompareRequest.xmlLinesCompare, true), (billingCompareRequest.xmlLinesBase, false) }) // IMPORTANT : BEFORE smallketch ORDER !
+            foreach (var (xmlLines, isCompare) in new[] { (billingCompareRequest.xmlLinesCompare, true), (billingCompareRequest.xmlLinesBase, false) }) // IMPORTANT : BEFORE smallketch ORDER !
             {
-                var dsli = Api.DataSetFromXmlString(lio);
-                if (dsli == null || dsli.Tables.Count == 0)
+                var dataSetLines = Api.DataSetFromXmlString(xmlLines);
+                if (dataSetLines == null || dataSetLines.Tables.Count == 0)
                 {
                     billingEngine.DataSet.RejectChanges();
-                    if (ldt2save != null)
-                        billingEngine.LIGNES.Merge(ldt2save);
+                    if (initialTableLignes != null)
+                        billingEngine.LIGNES.Merge(initialTableLignes);
                     billingEngine.LIGNES.AcceptChanges();
                     return new BillingCompareResponseFromMarshalledMercator
                         { ret = "ERROR:Invalid added lines table!" };
                 }
 
-                foreach (DataRow dr2 in dsli.Tables[0].Rows)
+                foreach (DataRow addedRow in dataSetLines.Tables[0].Rows)
                 {
                     int newIx = billingEngine.AppendLine();
-                    Api.DataRowMerge(billingEngine.LIGNES.Rows[newIx], dr2,
+                    Api.DataRowMerge(billingEngine.LIGNES.Rows[newIx], addedRow,
                         true, new[] { "ID_ARTICLE", billingEngine.VarQ },
                         false, true);
-                    if (dr2["ID_ARTICLE"].ToString() != "")
+                    if (addedRow["ID_ARTICLE"].ToString() != "")
                     {
-                        var drsl = billingEngine.LIGNES.Select("ID_ARTICLE = '" + dr2["ID_ARTICLE"].ToString()!.Replace("'", "''") + "'");
-                        if (drsl.Length > 0)
+                        var sameArticleRows = billingEngine.LIGNES.Select("ID_ARTICLE = '" + addedRow["ID_ARTICLE"].ToString()!.Replace("'", "''") + "'");
+                        if (sameArticleRows.Length > 0)
                         {
-                            if (!billingEngine.InsertItem(drsl[0],
+                            if (!billingEngine.InsertItem(sameArticleRows[0],
                                 billingEngine.LIGNES.Rows[newIx], 
-                                Convert.ToDouble(dr2[billingEngine.VarQ]),
+                                Convert.ToDouble(addedRow[billingEngine.VarQ]),
                                 true, true, true, true, true, true))
                             {
                                 billingEngine.DataSet.RejectChanges();
-                                if (ldt2save != null)
-                                    billingEngine.LIGNES.Merge(ldt2save);
+                                if (initialTableLignes != null)
+                                    billingEngine.LIGNES.Merge(initialTableLignes);
                                 billingEngine.LIGNES.AcceptChanges();
                                 return new BillingCompareResponseFromMarshalledMercator
-                                    { ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Add Line", "Lijn Bijvoegen", "Ajouter Ligne") + " = " + dr2["ID_ARTICLE"].ToString()
+                                    { ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Add Line", "Lijn Bijvoegen", "Ajouter Ligne") + " = " + addedRow["ID_ARTICLE"].ToString()
                                                                     + " : " + billingEngine.LastError };
                             }
                         }
                         else
                         {
-                            if (!billingEngine.InsertItem(dr2["ID_ARTICLE"].ToString(),
-                                billingEngine.LIGNES.Rows[newIx], Convert.ToDouble(dr2[billingEngine.VarQ]),
+                            if (!billingEngine.InsertItem(addedRow["ID_ARTICLE"].ToString(),
+                                billingEngine.LIGNES.Rows[newIx], Convert.ToDouble(addedRow[billingEngine.VarQ]),
                                 true, true, true, true, true, true))
                             {
                                 billingEngine.DataSet.RejectChanges();
-                                if (ldt2save != null)
-                                    billingEngine.LIGNES.Merge(ldt2save);
+                                if (initialTableLignes != null)
+                                    billingEngine.LIGNES.Merge(initialTableLignes);
                                 billingEngine.LIGNES.AcceptChanges();
                                 return new BillingCompareResponseFromMarshalledMercator
-                                    { ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Add Line", "Lijn Bijvoegen", "Ajouter Ligne") + " = " + dr2["ID_ARTICLE"].ToString()
+                                    { ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Add Line", "Lijn Bijvoegen", "Ajouter Ligne") + " = " + addedRow["ID_ARTICLE"].ToString()
                                                                     + " : " + billingEngine.LastError };
                             }
                         }
                     }
-                    Api.DataRowMerge(billingEngine.LIGNES.Rows[newIx], dr2, true, new[] { "ID_ARTICLE" },
+                    Api.DataRowMerge(billingEngine.LIGNES.Rows[newIx], addedRow, true, new[] { "ID_ARTICLE" },
                         false, true);
                 }
                 if (billingEngine.LIGNES.Columns.Contains("liaison")
@@ -501,20 +499,20 @@ public partial class MarshalledMercator : IDisposable
                 }
             }
 
-            if (!billingEngine.Compare(out List<MercatorPenguin.BillingCompareDescriptor> bcd))
+            if (!billingEngine.Compare(out List<MercatorPenguin.BillingCompareDescriptor> descriptors))
             {
                 billingEngine.DataSet.RejectChanges();
-                if (ldt2save != null)
-                    billingEngine.LIGNES.Merge(ldt2save);
+                if (initialTableLignes != null)
+                    billingEngine.LIGNES.Merge(initialTableLignes);
                 billingEngine.LIGNES.AcceptChanges();
                 return new BillingCompareResponseFromMarshalledMercator
                     { ret = "ERROR:" + billingEngine.LastError };
             }
             billingEngine.DataSet.RejectChanges();
-            if (ldt2save != null)
-                billingEngine.LIGNES.Merge(ldt2save);
+            if (initialTableLignes != null)
+                billingEngine.LIGNES.Merge(initialTableLignes);
             billingEngine.LIGNES.AcceptChanges();
-            billingCompareDescriptors = bcd;
+            billingCompareDescriptors = descriptors;
         }                    
         return new BillingCompareResponseFromMarshalledMercator {
             compareDescriptors = billingCompareDescriptors, 
