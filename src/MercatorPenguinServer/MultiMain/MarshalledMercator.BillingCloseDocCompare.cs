@@ -170,24 +170,24 @@ public partial class MarshalledMercator : IDisposable
         else
         {
             var typeVA = (TypeVAEnum)Enum.Parse(typeof(TypeVAEnum), billingDocRequest.billingTypeVA);
-            var billingEngine1 = string.IsNullOrEmpty(billingDocRequest.billingId)
+            var openedBillingEngine = string.IsNullOrEmpty(billingDocRequest.billingId)
                 ? BillingEngine.InitNew(typeVA, billingDocRequest.billingType, billingDocRequest.billingJournal)
                 : BillingEngine.InitExisting(typeVA, billingDocRequest.billingType, billingDocRequest.billingId,
                     billingDocRequest.billingJournal, billingDocRequest.billingPiece);
 
-            if (billingEngine1.DataSet == null)
+            if (openedBillingEngine.DataSet == null)
             {
                 log($"BillingDoc : BillingEngine {billingDocRequest.billingJournal} {billingDocRequest.billingPiece} cannot be open : " +
-                    billingEngine1.LastError);
+                    openedBillingEngine.LastError);
                 error = Api.Iif_langue(Globals.Langue,
                     "Dieses Dokument wird nicht mehr bearbeitet!",
                     "This document is no longer being edited!",
                     "Dit document wordt niet meer bewerkt!",
                     "Ce document n'est plus en cours d'édition !");
-                billingEngine1.Dispose();
+                openedBillingEngine.Dispose();
                 return new BillingDocResponseFromMarshalledMercator { error = error };
             }
-            if (billingEngine1.ReadOnly)
+            if (openedBillingEngine.ReadOnly)
             {
                 log(
                     $"BillingDoc : BillingEngine {billingDocRequest.billingJournal} {billingDocRequest.billingPiece} cannot be open : readonly");
@@ -196,10 +196,10 @@ public partial class MarshalledMercator : IDisposable
                     "This document is no longer being edited!",
                     "Dit document wordt niet meer bewerkt!",
                     "Ce document n'est plus en cours d'édition !");
-                billingEngine1.Dispose();
+                openedBillingEngine.Dispose();
                 return new BillingDocResponseFromMarshalledMercator { error = error };
             }
-            billingEngineCached = billingEngine1;
+            billingEngineCached = openedBillingEngine;
             cached = true;
         }
         var billingEngine = billingEngineCached!;
@@ -217,12 +217,12 @@ public partial class MarshalledMercator : IDisposable
 
             if (!string.IsNullOrEmpty(billingDocRequest.billingTargetSequence))
             {
-                var er = billingEngine.Transform(billingDocRequest.billingTargetSequence);
-                if (!string.IsNullOrEmpty(er))
+                var errorTargetSequence = billingEngine.Transform(billingDocRequest.billingTargetSequence);
+                if (!string.IsNullOrEmpty(errorTargetSequence))
                 {
-                    log("BillingDoc :" + er);
+                    log("BillingDoc :" + errorTargetSequence);
                     billingEngine.Dispose();
-                    return new BillingDocResponseFromMarshalledMercator { error = er };
+                    return new BillingDocResponseFromMarshalledMercator { error = errorTargetSequence };
                 }
             }
 
