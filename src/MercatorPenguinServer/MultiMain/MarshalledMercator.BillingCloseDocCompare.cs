@@ -73,15 +73,15 @@ public partial class MarshalledMercator : IDisposable
                            "    select cast(1 as bit) \r\n" +
                            "else \r\n" +
                            "    select cast(0 as bit)";
-                var tst = Api.ZselectDirect(Globals.RepData, sqlq,
+                var linkedOrderFound = Api.ZselectDirect(Globals.RepData, sqlq,
                     new MercatorSqlParam("@id_cli", billingEngine.PIEDS["id_cli"], SqlDbType.Char),
                     new MercatorSqlParam("@journal", journalLink, SqlDbType.Char),
                     new MercatorSqlParam("@piece", Api.ValSafeInt64(pieceLink)));
 
-                if (tst is null) 
+                if (linkedOrderFound is null) 
                     return "Checking link to order : " + Api.LastError;
 
-                if (!Convert.ToBoolean(tst))
+                if (!Convert.ToBoolean(linkedOrderFound))
                     return Api.Iif_langue(Globals.Langue, "The currently linked order is not found!", 
                         "De huidige verbonden bestelling niet gevonden!", 
                         "Impossible de trouver la commande actuellement liée !");
