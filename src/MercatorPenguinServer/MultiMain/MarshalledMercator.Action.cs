@@ -24,7 +24,7 @@ namespace MercatorPenguinServer.MultiMain
 {
 	public partial class MarshalledMercator
 	{
-		#region IPenguinService
+		#region Actions
 
 		public ActionInitResponseFromMarshalledMercator ActionInit(ActionInitRequestForMarshalledMercator actionInitRequest)
 		{

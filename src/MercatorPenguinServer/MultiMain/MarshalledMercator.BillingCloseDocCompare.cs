@@ -417,7 +417,7 @@ public partial class MarshalledMercator : IDisposable
                 billingEngine.Disposed += BillingEngine_Disposed_ifMplace;
                 billingEngine.AfterInsertItem += BillingEngine_AfterInsertItem_Mplace;
             }
-            foreach (var (xmlLines, isCompare) in new[] { (billingCompareRequest.xmlLinesCompare, true), (billingCompareRequest.xmlLinesBase, false) }) // IMPORTANT : BEFORE smallketch ORDER !
+            foreach (var (xmlLines, isCompare) in new[] { (billingCompareRequest.xmlLinesCompare, true), (billingCompareRequest.xmlLinesBase, false) }) // IMPORTANT : KEEP THIS ORDER !
             {
                 var dataSetLines = Api.DataSetFromXmlString(xmlLines);
                 if (dataSetLines == null || dataSetLines.Tables.Count == 0)

@@ -12,7 +12,7 @@ using MercatorUi;
 namespace MercatorPenguinServer.MultiMain {
 	public partial class MarshalledMercator : IDisposable {
 
-		#region BulkInstance
+		#region InventoryAndDevices
 
 		#region Inventory
 		public InventoryInitResponseFromMarshalledMercator InventoryInit(InventoryInitRequestForMarshalledMercator inventoryInitRequest) {

@@ -15,9 +15,9 @@ namespace MercatorPenguinServer
     {
         public partial class MarshalledMercator : IDisposable
         {
-            #region TOOLS
+            #region Signaletics
 
-            #region System
+            #region SigSave
 
             public SigSaveResponseFromMarshalledMercator SigSave(SigSaveRequestForMarshalledMercator sigSaveRequest)
             {

@@ -191,7 +191,7 @@ namespace MercatorPenguinServer.MultiMain
 		}
 #endregion
 
-        #region webcatalog
+        #region Descriptors
 
 
         public class ArtLotDescriptor
