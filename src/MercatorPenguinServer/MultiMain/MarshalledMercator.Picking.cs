@@ -187,35 +187,35 @@ namespace MercatorPenguinServer.MultiMain
 				};
 			}
 			TypeVAEnum typeVAEnum = (TypeVAEnum)Enum.Parse(typeof(TypeVAEnum), PickingSaveRequest.billingTypeVA);
-			BillingEngine billingEngineOfExtApp = null;
+			BillingEngine billingEngine = null;
 			if (PickingSaveRequest.uniqueIdForExtAppIn != null)
 			{
 				IEngine engine;
 				if (Globals.EnginesUsedByExtApp.TryGetValue(PickingSaveRequest.uniqueIdForExtAppIn, out engine))
 				{
-					billingEngineOfExtApp = (BillingEngine)engine;
+					billingEngine = (BillingEngine)engine;
 				}
 			}
 			PickingSaveResponseFromMarshalledMercator result;
-			using (BillingEngine billingEngine = billingEngineOfExtApp ?? BillingEngine.InitExisting(typeVAEnum, PickingSaveRequest.billingType, PickingSaveRequest.billingDocs[0].billingId, PickingSaveRequest.billingDocs[0].billingJournal, PickingSaveRequest.billingDocs[0].billingPiece))
+			using (BillingEngine billingEngine2 = billingEngine ?? BillingEngine.InitExisting(typeVAEnum, PickingSaveRequest.billingType, PickingSaveRequest.billingDocs[0].billingId, PickingSaveRequest.billingDocs[0].billingJournal, PickingSaveRequest.billingDocs[0].billingPiece))
 			{
-				lock (billingEngine)
+				lock (billingEngine2)
 				{
-					if (billingEngine.DataSet == null)
+					if (billingEngine2.DataSet == null)
 					{
 						return new PickingSaveResponseFromMarshalledMercator
 						{
-							ret = "ERROR:Init : " + billingEngine.LastError
+							ret = "ERROR:Init : " + billingEngine2.LastError
 						};
 					}
-					if (billingEngine.ReadOnly && !billingEngine.ReadOnlyButTransformUpAllowed)
+					if (billingEngine2.ReadOnly && !billingEngine2.ReadOnlyButTransformUpAllowed)
 					{
 						return new PickingSaveResponseFromMarshalledMercator
 						{
 							ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Record currently unmodifiable!", "Record momenteel niet wijzigbaar!", "Enregistrement temporairement non modifiable !")
 						};
 					}
-					if (!string.IsNullOrEmpty(billingEngine.Hash) && !string.IsNullOrEmpty(PickingSaveRequest.hashFromPenguin) && billingEngine.Hash != PickingSaveRequest.hashFromPenguin)
+					if (!string.IsNullOrEmpty(billingEngine2.Hash) && !string.IsNullOrEmpty(PickingSaveRequest.hashFromPenguin) && billingEngine2.Hash != PickingSaveRequest.hashFromPenguin)
 					{
 						return new PickingSaveResponseFromMarshalledMercator
 						{
@@ -224,7 +224,7 @@ namespace MercatorPenguinServer.MultiMain
 					}
 					if (!string.IsNullOrEmpty(PickingSaveRequest.targetSequence))
 					{
-						string transformError = billingEngine.Transform(PickingSaveRequest.targetSequence);
+						string transformError = billingEngine2.Transform(PickingSaveRequest.targetSequence);
 						if (!string.IsNullOrEmpty(transformError))
 						{
 							this.log("PickingSave :" + transformError);
@@ -233,9 +233,9 @@ namespace MercatorPenguinServer.MultiMain
 								ret = transformError
 							};
 						}
-						if (billingEngineOfExtApp == null && PickingSaveRequest.billingDocs.Count > 1)
+						if (billingEngine == null && PickingSaveRequest.billingDocs.Count > 1)
 						{
-							string mergeError = this.transformToExistingBilling(billingEngine, PickingSaveRequest.billingType, PickingSaveRequest.billingDocs.Skip(1).ToList());
+							string mergeError = this.transformToExistingBilling(billingEngine2, PickingSaveRequest.billingType, PickingSaveRequest.billingDocs.Skip(1).ToList());
 							if (!string.IsNullOrWhiteSpace(mergeError))
 							{
 								this.log("PickingSave :" + mergeError);
@@ -246,15 +246,15 @@ namespace MercatorPenguinServer.MultiMain
 							}
 						}
 					}
-					if (PickingSaveRequest.transformInInit && !billingEngine.IsModified)
+					if (PickingSaveRequest.transformInInit && !billingEngine2.IsModified)
 					{
-						billingEngine.PIEDS["REFERENCE"] = billingEngine.PIEDS["REFERENCE"];
+						billingEngine2.PIEDS["REFERENCE"] = billingEngine2.PIEDS["REFERENCE"];
 					}
 					string varbinParseError;
-					this.transformVarbinaryFromData(billingEngine.PIEDS.Table, PickingSaveRequest.data, out varbinParseError, null);
+					this.transformVarbinaryFromData(billingEngine2.PIEDS.Table, PickingSaveRequest.data, out varbinParseError, null);
 					if (!string.IsNullOrWhiteSpace(varbinParseError))
 					{
-						billingEngine.DataSet.RejectChanges();
+						billingEngine2.DataSet.RejectChanges();
 						result = new PickingSaveResponseFromMarshalledMercator
 						{
 							ret = "ERROR:" + varbinParseError
@@ -262,11 +262,11 @@ namespace MercatorPenguinServer.MultiMain
 					}
 					else
 					{
-						BillingEngine.PenguinServerBeforeValidateDataEventArgs penguinServerBeforeValidateDataEventArgs = new BillingEngine.PenguinServerBeforeValidateDataEventArgs(billingEngine.TypeVA, billingEngine.Id, billingEngine.Journal, billingEngine.Piece, PickingSaveRequest.idUser, PickingSaveRequest.data, PickingSaveRequest.deletedLines);
-						billingEngine.OnPenguinServerBeforeValidateData(penguinServerBeforeValidateDataEventArgs);
+						BillingEngine.PenguinServerBeforeValidateDataEventArgs penguinServerBeforeValidateDataEventArgs = new BillingEngine.PenguinServerBeforeValidateDataEventArgs(billingEngine2.TypeVA, billingEngine2.Id, billingEngine2.Journal, billingEngine2.Piece, PickingSaveRequest.idUser, PickingSaveRequest.data, PickingSaveRequest.deletedLines);
+						billingEngine2.OnPenguinServerBeforeValidateData(penguinServerBeforeValidateDataEventArgs);
 						if (!string.IsNullOrWhiteSpace(penguinServerBeforeValidateDataEventArgs.BlockingMessage))
 						{
-							billingEngine.DataSet.RejectChanges();
+							billingEngine2.DataSet.RejectChanges();
 							result = new PickingSaveResponseFromMarshalledMercator
 							{
 								ret = "ERROR:" + penguinServerBeforeValidateDataEventArgs.BlockingMessage
@@ -274,10 +274,10 @@ namespace MercatorPenguinServer.MultiMain
 						}
 						else
 						{
-							string validationError = this.validateData(PickingSaveRequest.data, "." + billingEngine.TypeVA.ToString() + billingEngine.Journal);
+							string validationError = this.validateData(PickingSaveRequest.data, "." + billingEngine2.TypeVA.ToString() + billingEngine2.Journal);
 							if (validationError != null)
 							{
-								billingEngine.DataSet.RejectChanges();
+								billingEngine2.DataSet.RejectChanges();
 								result = new PickingSaveResponseFromMarshalledMercator
 								{
 									ret = "ERROR:" + validationError
@@ -285,10 +285,10 @@ namespace MercatorPenguinServer.MultiMain
 							}
 							else
 							{
-								string placeValuesError = this.PlaceValuesInPied(billingEngine, PickingSaveRequest.data, true);
+								string placeValuesError = this.PlaceValuesInPied(billingEngine2, PickingSaveRequest.data, true);
 								if (!string.IsNullOrWhiteSpace(placeValuesError))
 								{
-									billingEngine.DataSet.RejectChanges();
+									billingEngine2.DataSet.RejectChanges();
 									result = new PickingSaveResponseFromMarshalledMercator
 									{
 										ret = placeValuesError
@@ -301,28 +301,28 @@ namespace MercatorPenguinServer.MultiMain
 									{
 										if (lignesBeforeDeletion == null)
 										{
-											lignesBeforeDeletion = billingEngine.LIGNES.Copy();
+											lignesBeforeDeletion = billingEngine2.LIGNES.Copy();
 										}
-										DataRow deletedRow = billingEngine.LIGNES.RowsEnumerable((DataRow dr) => dr["DL_ID"].Equals(deletedLine)).FirstOrDefault();
+										DataRow deletedRow = billingEngine2.LIGNES.RowsEnumerable((DataRow dr) => dr["DL_ID"].Equals(deletedLine)).FirstOrDefault();
 										if (deletedRow != null)
 										{
-											billingEngine.LIGNES.Rows.Remove(deletedRow);
+											billingEngine2.LIGNES.Rows.Remove(deletedRow);
 										}
 									}
 									if (Globals.MercatorOptions.Contains("MPLACE"))
 									{
-										billingEngine.Disposed += new EventHandler(this.BillingEngine_Disposed_ifMplace);
-										billingEngine.AfterInsertItem += new BillingEngine.AfterInsertItemEventHandler(this.BillingEngine_AfterInsertItem_Mplace);
+										billingEngine2.Disposed += new EventHandler(this.BillingEngine_Disposed_ifMplace);
+										billingEngine2.AfterInsertItem += new BillingEngine.AfterInsertItemEventHandler(this.BillingEngine_AfterInsertItem_Mplace);
 									}
 									DataSet addedLinesDataset = MercatorApi.Api.DataSetFromXmlString(PickingSaveRequest.xmlAddedLines);
 									if (addedLinesDataset == null || addedLinesDataset.Tables.Count == 0)
 									{
-										billingEngine.DataSet.RejectChanges();
+										billingEngine2.DataSet.RejectChanges();
 										if (lignesBeforeDeletion != null)
 										{
-											billingEngine.LIGNES.Merge(lignesBeforeDeletion);
+											billingEngine2.LIGNES.Merge(lignesBeforeDeletion);
 										}
-										billingEngine.LIGNES.AcceptChanges();
+										billingEngine2.LIGNES.AcceptChanges();
 										result = new PickingSaveResponseFromMarshalledMercator
 										{
 											ret = "ERROR:Invalid added lines table!"
@@ -332,27 +332,27 @@ namespace MercatorPenguinServer.MultiMain
 									{
 										foreach (DataRow drAdded in addedLinesDataset.Tables[0].Rows)
 										{
-											int nLigne = billingEngine.AppendLine();
-											Api.DataRowMerge(billingEngine.LIGNES.Rows[nLigne], drAdded, true, new string[]
+											int nLigne = billingEngine2.AppendLine();
+											Api.DataRowMerge(billingEngine2.LIGNES.Rows[nLigne], drAdded, true, new string[]
 											{
 												"ID_ARTICLE",
-												billingEngine.VarQ,
+												billingEngine2.VarQ,
 												"DL_ID"
 											}, false, true);
-											if (drAdded["ID_ARTICLE"].ToString() != "" && !billingEngine.InsertItem(drAdded["ID_ARTICLE"].ToString(), billingEngine.LIGNES.Rows[nLigne], Convert.ToDouble(drAdded[billingEngine.VarQ]), true, true, true, true, true, true))
+											if (drAdded["ID_ARTICLE"].ToString() != "" && !billingEngine2.InsertItem(drAdded["ID_ARTICLE"].ToString(), billingEngine2.LIGNES.Rows[nLigne], Convert.ToDouble(drAdded[billingEngine2.VarQ]), true, true, true, true, true, true))
 											{
-												billingEngine.DataSet.RejectChanges();
+												billingEngine2.DataSet.RejectChanges();
 												if (lignesBeforeDeletion != null)
 												{
-													billingEngine.LIGNES.Merge(lignesBeforeDeletion);
+													billingEngine2.LIGNES.Merge(lignesBeforeDeletion);
 												}
-												billingEngine.LIGNES.AcceptChanges();
+												billingEngine2.LIGNES.AcceptChanges();
 												return new PickingSaveResponseFromMarshalledMercator
 												{
-													ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Add Line", "Lijn Bijvoegen", "Ajouter Ligne") + " = " + drAdded["ID_ARTICLE"].ToString() + " : " + billingEngine.LastError
+													ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Add Line", "Lijn Bijvoegen", "Ajouter Ligne") + " = " + drAdded["ID_ARTICLE"].ToString() + " : " + billingEngine2.LastError
 												};
 											}
-											Api.DataRowMerge(billingEngine.LIGNES.Rows[nLigne], drAdded, true, new string[]
+											Api.DataRowMerge(billingEngine2.LIGNES.Rows[nLigne], drAdded, true, new string[]
 											{
 												"ID_ARTICLE",
 												"ID_MPLACE",
@@ -364,12 +364,12 @@ namespace MercatorPenguinServer.MultiMain
 											DataSet lotMplaceDataset = MercatorApi.Api.DataSetFromXmlString(PickingSaveRequest.data["LOTMPLACE"].ToString());
 											if (lotMplaceDataset == null || lotMplaceDataset.Tables.Count == 0)
 											{
-												billingEngine.DataSet.RejectChanges();
+												billingEngine2.DataSet.RejectChanges();
 												if (lignesBeforeDeletion != null)
 												{
-													billingEngine.LIGNES.Merge(lignesBeforeDeletion);
+													billingEngine2.LIGNES.Merge(lignesBeforeDeletion);
 												}
-												billingEngine.LIGNES.AcceptChanges();
+												billingEngine2.LIGNES.AcceptChanges();
 												return new PickingSaveResponseFromMarshalledMercator
 												{
 													ret = "ERROR:Invalid lot-mplace lines table!"
@@ -389,32 +389,32 @@ namespace MercatorPenguinServer.MultiMain
 												}
 												if (lotMplaceFilters.Count > 0)
 												{
-													foreach (DataRow drLotMplace in lotMplaceDataset.Tables[0].Select(string.Format("({0}) and {1}<>0", string.Join(" or ", lotMplaceFilters), billingEngine.VarQ)))
+													foreach (DataRow drLotMplace in lotMplaceDataset.Tables[0].Select(string.Format("({0}) and {1}<>0", string.Join(" or ", lotMplaceFilters), billingEngine2.VarQ)))
 													{
-														DataRow[] candidateLines = (from r in billingEngine.LIGNES.Select(string.Format("id_article='{0}' and {1}<>0", MarshalledMercator.filterLiteral(drLotMplace["id_article"]), billingEngine.VarQ)).AsEnumerable()
+														DataRow[] candidateLines = (from r in billingEngine2.LIGNES.Select(string.Format("id_article='{0}' and {1}<>0", MarshalledMercator.filterLiteral(drLotMplace["id_article"]), billingEngine2.VarQ)).AsEnumerable()
 														where !dl_idUse.Contains(r["dl_id"].ToString())
 														select r).ToArray();
 														if (candidateLines.Count() == 0)
 														{
-															billingEngine.DataSet.RejectChanges();
+															billingEngine2.DataSet.RejectChanges();
 															if (lignesBeforeDeletion != null)
 															{
-																billingEngine.LIGNES.Merge(lignesBeforeDeletion);
+																billingEngine2.LIGNES.Merge(lignesBeforeDeletion);
 															}
-															billingEngine.LIGNES.AcceptChanges();
+															billingEngine2.LIGNES.AcceptChanges();
 															return new PickingSaveResponseFromMarshalledMercator
 															{
 																ret = "ERROR:Invalid lot-mplace lines table, original line not found!"
 															};
 														}
-														double qRemaining = Convert.ToDouble(drLotMplace[billingEngine.VarQ]);
+														double qRemaining = Convert.ToDouble(drLotMplace[billingEngine2.VarQ]);
 														for (;;)
 														{
 															foreach (DataRow drLigne in candidateLines)
 															{
-																if (Math.Abs(Convert.ToDouble(drLigne[billingEngine.VarQ])).CompareTo(Math.Abs(qRemaining), Globals.N_DEC_Q) <= 0)
+																if (Math.Abs(Convert.ToDouble(drLigne[billingEngine2.VarQ])).CompareTo(Math.Abs(qRemaining), Globals.N_DEC_Q) <= 0)
 																{
-																	qRemaining -= Convert.ToDouble(drLigne[billingEngine.VarQ]);
+																	qRemaining -= Convert.ToDouble(drLigne[billingEngine2.VarQ]);
 																	if (Globals.MercatorOptions.Contains("LOT") && lotMplaceDataset.Tables[0].Columns.Contains("ID_LOT"))
 																	{
 																		drLigne["ID_LOT"] = drLotMplace["ID_LOT"].ToString();
@@ -425,16 +425,16 @@ namespace MercatorPenguinServer.MultiMain
 																	}
 																	dl_idUse.Add(drLigne["dl_id"].ToString());
 																}
-																else if (Math.Abs(Convert.ToDouble(drLigne[billingEngine.VarQ])).CompareTo(Math.Abs(qRemaining), Globals.N_DEC_Q) > 0)
+																else if (Math.Abs(Convert.ToDouble(drLigne[billingEngine2.VarQ])).CompareTo(Math.Abs(qRemaining), Globals.N_DEC_Q) > 0)
 																{
-																	int nLigneSplit = billingEngine.AppendLineAt(billingEngine.LIGNES.Rows.IndexOf(drLigne));
-																	Api.DataRowMerge(billingEngine.LIGNES.Rows[nLigneSplit], drLigne, false, new string[]
+																	int nLigneSplit = billingEngine2.AppendLineAt(billingEngine2.LIGNES.Rows.IndexOf(drLigne));
+																	Api.DataRowMerge(billingEngine2.LIGNES.Rows[nLigneSplit], drLigne, false, new string[]
 																	{
 																		"DL_ID"
 																	}, false);
-																	drLigne[billingEngine.VarQ] = qRemaining;
-																	billingEngine.LIGNES.Rows[nLigneSplit][billingEngine.VarQ] = Convert.ToDouble(billingEngine.LIGNES.Rows[nLigneSplit][billingEngine.VarQ]) - qRemaining;
-																	billingEngine.UpdateAmounts();
+																	drLigne[billingEngine2.VarQ] = qRemaining;
+																	billingEngine2.LIGNES.Rows[nLigneSplit][billingEngine2.VarQ] = Convert.ToDouble(billingEngine2.LIGNES.Rows[nLigneSplit][billingEngine2.VarQ]) - qRemaining;
+																	billingEngine2.UpdateAmounts();
 																	qRemaining = 0.0;
 																	if (Globals.MercatorOptions.Contains("LOT") && lotMplaceDataset.Tables[0].Columns.Contains("ID_LOT"))
 																	{
@@ -460,17 +460,17 @@ namespace MercatorPenguinServer.MultiMain
 												}
 											}
 										}
-										if (billingEngine.PIEDS.Table.Columns.Contains("SSCCPICKING") && !string.IsNullOrWhiteSpace(billingEngine.PIEDS["SSCCPICKING"].ToString()))
+										if (billingEngine2.PIEDS.Table.Columns.Contains("SSCCPICKING") && !string.IsNullOrWhiteSpace(billingEngine2.PIEDS["SSCCPICKING"].ToString()))
 										{
-											DataSet ssccDataset = MercatorApi.Api.DataSetFromXmlString(billingEngine.PIEDS["SSCCPICKING"].ToString());
+											DataSet ssccDataset = MercatorApi.Api.DataSetFromXmlString(billingEngine2.PIEDS["SSCCPICKING"].ToString());
 											if (ssccDataset == null || ssccDataset.Tables.Count == 0)
 											{
-												billingEngine.DataSet.RejectChanges();
+												billingEngine2.DataSet.RejectChanges();
 												if (lignesBeforeDeletion != null)
 												{
-													billingEngine.LIGNES.Merge(lignesBeforeDeletion);
+													billingEngine2.LIGNES.Merge(lignesBeforeDeletion);
 												}
-												billingEngine.LIGNES.AcceptChanges();
+												billingEngine2.LIGNES.AcceptChanges();
 												return new PickingSaveResponseFromMarshalledMercator
 												{
 													ret = "ERROR:Invalid sscc lines table!"
@@ -479,15 +479,15 @@ namespace MercatorPenguinServer.MultiMain
 											else
 											{
 												List<string> dl_idUse = new List<string>();
-												foreach (DataRow drSscc in ssccDataset.Tables[0].Select("sscc<>'' and " + billingEngine.VarQ + "<>0"))
+												foreach (DataRow drSscc in ssccDataset.Tables[0].Select("sscc<>'' and " + billingEngine2.VarQ + "<>0"))
 												{
-													DataTable lignes = billingEngine.LIGNES;
+													DataTable lignes = billingEngine2.LIGNES;
 													string filterExpression = string.Concat(new object[]
 													{
 														"id_article='",
 														MarshalledMercator.filterLiteral(drSscc["id_article"]),
 														"' and ",
-														billingEngine.VarQ,
+														billingEngine2.VarQ,
 														"<>0 and num_serie='",
 														MarshalledMercator.filterLiteral(drSscc["num_serie"]),
 														"'",
@@ -499,38 +499,38 @@ namespace MercatorPenguinServer.MultiMain
 													select r).ToArray();
 													if (candidateLines.Count() == 0)
 													{
-														billingEngine.DataSet.RejectChanges();
+														billingEngine2.DataSet.RejectChanges();
 														if (lignesBeforeDeletion != null)
 														{
-															billingEngine.LIGNES.Merge(lignesBeforeDeletion);
+															billingEngine2.LIGNES.Merge(lignesBeforeDeletion);
 														}
-														billingEngine.LIGNES.AcceptChanges();
+														billingEngine2.LIGNES.AcceptChanges();
 														return new PickingSaveResponseFromMarshalledMercator
 														{
 															ret = "ERROR:Invalid sscc lines table, original line not found!"
 														};
 													}
-													double qRemaining = Convert.ToDouble(drSscc[billingEngine.VarQ]);
+													double qRemaining = Convert.ToDouble(drSscc[billingEngine2.VarQ]);
 													for (;;)
 													{
 														foreach (DataRow drLigne in candidateLines)
 														{
-															if (Math.Abs(Convert.ToDouble(drLigne[billingEngine.VarQ])).CompareTo(Math.Abs(qRemaining), Globals.N_DEC_Q) <= 0)
+															if (Math.Abs(Convert.ToDouble(drLigne[billingEngine2.VarQ])).CompareTo(Math.Abs(qRemaining), Globals.N_DEC_Q) <= 0)
 															{
-																qRemaining -= Convert.ToDouble(drLigne[billingEngine.VarQ]);
+																qRemaining -= Convert.ToDouble(drLigne[billingEngine2.VarQ]);
 																drLigne["SSCC"] = drSscc["SSCC"].ToString();
 																dl_idUse.Add(drLigne["dl_id"].ToString());
 															}
-															else if (Math.Abs(Convert.ToDouble(drLigne[billingEngine.VarQ])).CompareTo(Math.Abs(qRemaining), Globals.N_DEC_Q) > 0)
+															else if (Math.Abs(Convert.ToDouble(drLigne[billingEngine2.VarQ])).CompareTo(Math.Abs(qRemaining), Globals.N_DEC_Q) > 0)
 															{
-																int nLigneSplit = billingEngine.AppendLineAt(billingEngine.LIGNES.Rows.IndexOf(drLigne));
-																Api.DataRowMerge(billingEngine.LIGNES.Rows[nLigneSplit], drLigne, false, new string[]
+																int nLigneSplit = billingEngine2.AppendLineAt(billingEngine2.LIGNES.Rows.IndexOf(drLigne));
+																Api.DataRowMerge(billingEngine2.LIGNES.Rows[nLigneSplit], drLigne, false, new string[]
 																{
 																	"DL_ID"
 																}, false);
-																drLigne[billingEngine.VarQ] = qRemaining;
-																billingEngine.LIGNES.Rows[nLigneSplit][billingEngine.VarQ] = Convert.ToDouble(billingEngine.LIGNES.Rows[nLigneSplit][billingEngine.VarQ]) - qRemaining;
-																billingEngine.UpdateAmounts();
+																drLigne[billingEngine2.VarQ] = qRemaining;
+																billingEngine2.LIGNES.Rows[nLigneSplit][billingEngine2.VarQ] = Convert.ToDouble(billingEngine2.LIGNES.Rows[nLigneSplit][billingEngine2.VarQ]) - qRemaining;
+																billingEngine2.UpdateAmounts();
 																qRemaining = 0.0;
 																drLigne["SSCC"] = drSscc["SSCC"].ToString();
 																dl_idUse.Add(drLigne["dl_id"].ToString());
@@ -548,26 +548,26 @@ namespace MercatorPenguinServer.MultiMain
 												}
 											}
 										}
-										if (billingEngine.PIEDS.Table.Columns.Contains("PENGUIN_PICKING_TEMP") && !string.IsNullOrWhiteSpace(billingEngine.PIEDS["PENGUIN_PICKING_TEMP"].ToString()))
+										if (billingEngine2.PIEDS.Table.Columns.Contains("PENGUIN_PICKING_TEMP") && !string.IsNullOrWhiteSpace(billingEngine2.PIEDS["PENGUIN_PICKING_TEMP"].ToString()))
 										{
-											billingEngine.PIEDS["PENGUIN_PICKING_TEMP"] = "";
+											billingEngine2.PIEDS["PENGUIN_PICKING_TEMP"] = "";
 										}
-										if (billingEngine.PIEDS.Table.Columns.Contains("PENGUIN_PICKING_TEMP") && billingEngine.PIEDS2 != null && billingEngine.PIEDS2.Count > 0 && !string.IsNullOrWhiteSpace(billingEngine.PIEDS2[0]["PENGUIN_PICKING_TEMP"].ToString()))
+										if (billingEngine2.PIEDS.Table.Columns.Contains("PENGUIN_PICKING_TEMP") && billingEngine2.PIEDS2 != null && billingEngine2.PIEDS2.Count > 0 && !string.IsNullOrWhiteSpace(billingEngine2.PIEDS2[0]["PENGUIN_PICKING_TEMP"].ToString()))
 										{
-											billingEngine.PIEDS2[0]["PENGUIN_PICKING_TEMP"] = "";
+											billingEngine2.PIEDS2[0]["PENGUIN_PICKING_TEMP"] = "";
 										}
-										billingEngine.DataSet.ExtendedProperties.AddOrUpdate("PenguinBeforeSaveAnswers", PickingSaveRequest.beforeSaveAnswers);
-										if (!billingEngine.Save())
+										billingEngine2.DataSet.ExtendedProperties.AddOrUpdate("PenguinBeforeSaveAnswers", PickingSaveRequest.beforeSaveAnswers);
+										if (!billingEngine2.Save())
 										{
-											billingEngine.DataSet.RejectChanges();
+											billingEngine2.DataSet.RejectChanges();
 											if (lignesBeforeDeletion != null)
 											{
-												billingEngine.LIGNES.Merge(lignesBeforeDeletion);
+												billingEngine2.LIGNES.Merge(lignesBeforeDeletion);
 											}
-											billingEngine.LIGNES.AcceptChanges();
+											billingEngine2.LIGNES.AcceptChanges();
 											result = new PickingSaveResponseFromMarshalledMercator
 											{
-												ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Saving", "Opslaan", "Sauvegarde") + " : " + billingEngine.LastError
+												ret = "ERROR:" + _Divers.Iif_langue(Globals.Langue, "Saving", "Opslaan", "Sauvegarde") + " : " + billingEngine2.LastError
 											};
 										}
 										else
@@ -575,9 +575,9 @@ namespace MercatorPenguinServer.MultiMain
 											result = new PickingSaveResponseFromMarshalledMercator
 											{
 												hashForSaveOnly = hashForSaveOnly,
-												savedId = billingEngine.Id,
-												savedJournal = billingEngine.Journal,
-												savedPiece = billingEngine.Piece,
+												savedId = billingEngine2.Id,
+												savedJournal = billingEngine2.Journal,
+												savedPiece = billingEngine2.Piece,
 												uniqueIdForExtApp = uniqueIdForExtApp
 											};
 										}

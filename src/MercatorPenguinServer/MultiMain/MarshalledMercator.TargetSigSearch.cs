@@ -244,31 +244,31 @@ namespace MercatorPenguinServer.MultiMain
                     // numéro de série directement choisi dans la recherche
                     if (Globals.Params["CHECK_SER"] == "3" && be.SerialsRequired && Globals.Params["SEARCH_SER"] == "OUI" && targetSigSearchRequest.key != "")
                     {
-                        string lookupSql;
+                        string q2;
                         if (!Globals.MercatorOptions.Contains("MPLACE"))
-                            lookupSql = $"select top 1 id_art,num_serie from numseries where (num_serie=@lib) and (id_depot=@depot) and (dl_id_out='')";
+                            q2 = $"select top 1 id_art,num_serie from numseries where (num_serie=@lib) and (id_depot=@depot) and (dl_id_out='')";
                         else
-                            lookupSql = "select top 1 numseries.id_art,numseries.num_serie,numseries.id_mplace from numseries left join mplace on (numseries.id_mplace=mplace.m_id) where (numseries.num_serie=@lib) and (numseries.id_depot=@depot) and (dl_id_out='')" +
+                            q2 = "select top 1 numseries.id_art,numseries.num_serie,numseries.id_mplace from numseries left join mplace on (numseries.id_mplace=mplace.m_id) where (numseries.num_serie=@lib) and (numseries.id_depot=@depot) and (dl_id_out='')" +
                                         (!string.IsNullOrEmpty(idMPlace) ? $" and (numseries.id_mplace='{Api.UnquoteSql(idMPlace)}')" : "");
 
-                        var dsLookup = Api.Zselect(Globals.RepData, lookupSql,
+                        var dsl2 = Api.Zselect(Globals.RepData, q2,
                             new MercatorApi.MercatorSqlParam("@depot", be.PIEDS["id_depot"], SqlDbType.Char),
                             new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char));
-                        if (dsLookup?.Tables[0].Rows.Count > 0)
+                        if (dsl2?.Tables[0].Rows.Count > 0)
                         {
-                            plusValues.Add("NUM_SERIE", dsLookup.Tables[0].Rows[0]["num_serie"].ToString().TrimEnd());
+                            plusValues.Add("NUM_SERIE", dsl2.Tables[0].Rows[0]["num_serie"].ToString().TrimEnd());
 
-                            if (Globals.MercatorOptions.Contains("MPLACE") && dsLookup.Tables[0].Rows[0]["id_mplace"] != DBNull.Value &&
-                                !string.IsNullOrWhiteSpace(dsLookup.Tables[0].Rows[0]["id_mplace"].ToString()))
+                            if (Globals.MercatorOptions.Contains("MPLACE") && dsl2.Tables[0].Rows[0]["id_mplace"] != DBNull.Value &&
+                                !string.IsNullOrWhiteSpace(dsl2.Tables[0].Rows[0]["id_mplace"].ToString()))
                             {
-                                plusValues.Add("ID_MPLACE", dsLookup.Tables[0].Rows[0]["id_mplace"].ToString().TrimEnd());
+                                plusValues.Add("ID_MPLACE", dsl2.Tables[0].Rows[0]["id_mplace"].ToString().TrimEnd());
                             }
 
                             if (string.IsNullOrEmpty(targetSigSearchRequest.complWhere))
-                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             else
                                 targetSigSearchRequest.complWhere = "(" + targetSigSearchRequest.complWhere + ") and " +
-                                                                    $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                                                    $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             targetSigSearchRequest.key = "";
                         }
                     }
@@ -276,36 +276,36 @@ namespace MercatorPenguinServer.MultiMain
                     // numero de lot directement choisi dans la recherche
                     if (be.LotsRequired && Globals.Params["SEARCH_LOT"] == "OUI" && targetSigSearchRequest.key != "")
                     {
-                        string lookupSql;
+                        string q2;
                         if (!Globals.MercatorOptions.Contains("MPLACE"))
-                            lookupSql = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot from artlot (NOLOCK) WHERE (lib=@lib) and (id_depot=@depot)";
+                            q2 = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot from artlot (NOLOCK) WHERE (lib=@lib) and (id_depot=@depot)";
                         else
-                            lookupSql = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot,id_mplace from artlot (NOLOCK) WHERE (lib=@lib) and (id_depot=@depot)" +
+                            q2 = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot,id_mplace from artlot (NOLOCK) WHERE (lib=@lib) and (id_depot=@depot)" +
                                             (!string.IsNullOrEmpty(idMPlace) ? $" and (id_mplace='{Api.UnquoteSql(idMPlace)}')" : "");
 
 
                         var lotCriteria = be.LotSubEngine.OnAskingLot(LotSubEngine.AskingLotMode.ApplyCritereOnlyIfFirstCritere);
-                        if (!string.IsNullOrWhiteSpace(lotCriteria)) lookupSql = lookupSql + " and (" + lotCriteria + ")";
+                        if (!string.IsNullOrWhiteSpace(lotCriteria)) q2 = q2 + " and (" + lotCriteria + ")";
 
-                        var dsLookup = Api.Zselect(Globals.RepData, lookupSql,
+                        var dsl2 = Api.Zselect(Globals.RepData, q2,
                             new MercatorApi.MercatorSqlParam("@depot", be.PIEDS["id_depot"], SqlDbType.Char),
                             new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char));
-                        if (dsLookup?.Tables[0].Rows.Count > 0)
+                        if (dsl2?.Tables[0].Rows.Count > 0)
                         {
-                            plusValues.Add("ID_LOT", dsLookup.Tables[0].Rows[0]["id_lot"].ToString().TrimEnd());
-                            plusValues.Add("LIB_LOT", dsLookup.Tables[0].Rows[0]["lib_lot"].ToString().TrimEnd());
+                            plusValues.Add("ID_LOT", dsl2.Tables[0].Rows[0]["id_lot"].ToString().TrimEnd());
+                            plusValues.Add("LIB_LOT", dsl2.Tables[0].Rows[0]["lib_lot"].ToString().TrimEnd());
 
-                            if (Globals.MercatorOptions.Contains("MPLACE") && dsLookup.Tables[0].Rows[0]["id_mplace"] != DBNull.Value &&
-                                !string.IsNullOrWhiteSpace(dsLookup.Tables[0].Rows[0]["id_mplace"].ToString()))
+                            if (Globals.MercatorOptions.Contains("MPLACE") && dsl2.Tables[0].Rows[0]["id_mplace"] != DBNull.Value &&
+                                !string.IsNullOrWhiteSpace(dsl2.Tables[0].Rows[0]["id_mplace"].ToString()))
                             {
-                                plusValues.Add("ID_MPLACE", dsLookup.Tables[0].Rows[0]["id_mplace"].ToString().TrimEnd());
+                                plusValues.Add("ID_MPLACE", dsl2.Tables[0].Rows[0]["id_mplace"].ToString().TrimEnd());
                             }
 
                             if (string.IsNullOrEmpty(targetSigSearchRequest.complWhere))
-                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             else
                                 targetSigSearchRequest.complWhere = "(" + targetSigSearchRequest.complWhere + ") and " +
-                                                                    $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                                                    $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             targetSigSearchRequest.key = "";
                         }
                     }
@@ -353,16 +353,16 @@ else
                         Convert.ToBoolean(targetSigSearchRequest.params2["SerialsRequired"]) &&
                         Globals.Params["SEARCH_SER"] == "OUI" && targetSigSearchRequest.key != "")
                     {
-                        var lookupSql = $"select top 1 id_art,num_serie from numseries where (num_serie=@lib) and (dl_id_out='')";
-                        var dsLookup = Api.Zselect(Globals.RepData, lookupSql, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char));
-                        if (dsLookup?.Tables[0].Rows.Count > 0)
+                        var q2 = $"select top 1 id_art,num_serie from numseries where (num_serie=@lib) and (dl_id_out='')";
+                        var dsl2 = Api.Zselect(Globals.RepData, q2, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char));
+                        if (dsl2?.Tables[0].Rows.Count > 0)
                         {
-                            plusValues.Add("NUM_SERIE", dsLookup.Tables[0].Rows[0]["num_serie"].ToString().TrimEnd());
+                            plusValues.Add("NUM_SERIE", dsl2.Tables[0].Rows[0]["num_serie"].ToString().TrimEnd());
                             if (string.IsNullOrEmpty(targetSigSearchRequest.complWhere))
-                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             else
                                 targetSigSearchRequest.complWhere = "(" + targetSigSearchRequest.complWhere + ") and " +
-                                                                    $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                                                    $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             targetSigSearchRequest.key = "";
                         }
                     }
@@ -371,18 +371,18 @@ else
                     if (Convert.ToBoolean(targetSigSearchRequest.params2["LotsRequired"]) &&
                         Globals.Params["SEARCH_LOT"] == "OUI" && targetSigSearchRequest.key != "")
                     {
-                        var lookupSql = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot from artlot (NOLOCK) where (lib=@lib)";
-                        var dsLookup = Api.Zselect(Globals.RepData, lookupSql, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char));
-                        if (dsLookup?.Tables[0].Rows.Count > 0)
+                        var q2 = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot from artlot (NOLOCK) where (lib=@lib)";
+                        var dsl2 = Api.Zselect(Globals.RepData, q2, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char));
+                        if (dsl2?.Tables[0].Rows.Count > 0)
                         {
-                            plusValues.Add("ID_LOT", dsLookup.Tables[0].Rows[0]["id_lot"].ToString().TrimEnd());
-                            plusValues.Add("LIB_LOT", dsLookup.Tables[0].Rows[0]["lib_lot"].ToString().TrimEnd());
+                            plusValues.Add("ID_LOT", dsl2.Tables[0].Rows[0]["id_lot"].ToString().TrimEnd());
+                            plusValues.Add("LIB_LOT", dsl2.Tables[0].Rows[0]["lib_lot"].ToString().TrimEnd());
 
                             if (string.IsNullOrEmpty(targetSigSearchRequest.complWhere))
-                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             else
                                 targetSigSearchRequest.complWhere = "(" + targetSigSearchRequest.complWhere + ") and " +
-                                                                    $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                                                    $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             targetSigSearchRequest.key = "";
                         }
                     }
@@ -397,17 +397,17 @@ else
                     // numéro de série directement choisi dans la recherche
                     if (serialsRequired && Globals.Params["SEARCH_SER"] == "OUI" && targetSigSearchRequest.key != "")
                     {
-                        var lookupSql = $"select top 1 id_art,num_serie from numseries where (num_serie=@lib) and (id_depot=@depot) and (dl_id_out='')";
-                        var dsLookup = Api.Zselect(Globals.RepData, lookupSql, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char),
+                        var q2 = $"select top 1 id_art,num_serie from numseries where (num_serie=@lib) and (id_depot=@depot) and (dl_id_out='')";
+                        var dsl2 = Api.Zselect(Globals.RepData, q2, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char),
                             new MercatorApi.MercatorSqlParam("@depot", targetSigSearchRequest.params2["@id_depot"], SqlDbType.Char));
-                        if (dsLookup?.Tables[0].Rows.Count > 0)
+                        if (dsl2?.Tables[0].Rows.Count > 0)
                         {
-                            plusValues.Add("NUM_SERIE", dsLookup.Tables[0].Rows[0]["num_serie"].ToString().TrimEnd());
+                            plusValues.Add("NUM_SERIE", dsl2.Tables[0].Rows[0]["num_serie"].ToString().TrimEnd());
                             if (string.IsNullOrEmpty(targetSigSearchRequest.complWhere))
-                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             else
                                 targetSigSearchRequest.complWhere = "(" + targetSigSearchRequest.complWhere + ") and " +
-                                                                    $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                                                    $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             targetSigSearchRequest.key = "";
                         }
                     }
@@ -421,26 +421,26 @@ else
                     // numero de lot directement choisi dans la recherche
                     if (lotsRequired && Globals.Params["SEARCH_LOT"] == "OUI" && targetSigSearchRequest.key != "")
                     {
-                        string lookupSql;
+                        string q2;
                         if (!Globals.MercatorOptions.Contains("MPLACE"))
-                            lookupSql = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot from artlot (NOLOCK) WHERE (lib=@lib) and (id_depot=@depot)";
+                            q2 = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot from artlot (NOLOCK) WHERE (lib=@lib) and (id_depot=@depot)";
                         else
-                            lookupSql = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot,id_mplace from artlot (NOLOCK) WHERE (lib=@lib) and (id_depot=@depot)" +
+                            q2 = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot,id_mplace from artlot (NOLOCK) WHERE (lib=@lib) and (id_depot=@depot)" +
                                             (!string.IsNullOrEmpty(idMPlace) ? $" and (id_mplace='{Api.UnquoteSql(idMPlace)}')" : "");
 
 
-                        var dsLookup = Api.Zselect(Globals.RepData, lookupSql, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char),
+                        var dsl2 = Api.Zselect(Globals.RepData, q2, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char),
                            new MercatorApi.MercatorSqlParam("@depot", targetSigSearchRequest.params2["@id_depot"], SqlDbType.Char));
-                        if (dsLookup?.Tables[0].Rows.Count > 0)
+                        if (dsl2?.Tables[0].Rows.Count > 0)
                         {
-                            plusValues.Add("ID_LOT", dsLookup.Tables[0].Rows[0]["id_lot"].ToString().TrimEnd());
-                            plusValues.Add("LIB_LOT", dsLookup.Tables[0].Rows[0]["lib_lot"].ToString().TrimEnd());
+                            plusValues.Add("ID_LOT", dsl2.Tables[0].Rows[0]["id_lot"].ToString().TrimEnd());
+                            plusValues.Add("LIB_LOT", dsl2.Tables[0].Rows[0]["lib_lot"].ToString().TrimEnd());
 
                             if (string.IsNullOrEmpty(targetSigSearchRequest.complWhere))
-                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             else
                                 targetSigSearchRequest.complWhere = "(" + targetSigSearchRequest.complWhere + ") and " +
-                                                                    $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                                                    $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             targetSigSearchRequest.key = "";
                         }
                     }
@@ -452,16 +452,16 @@ else
                     // numéro de série directement choisi dans la recherche
                     if (Globals.Params["CHECK_SER"] == "3" && Globals.Params["SEARCH_SER"] == "OUI" && targetSigSearchRequest.key != "")
                     {
-                        var lookupSql = $"select top 1 id_art,num_serie from numseries where (num_serie=@lib) and (dl_id_out='')";
-                        var dsLookup = Api.Zselect(Globals.RepData, lookupSql, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char));
-                        if (dsLookup?.Tables[0].Rows.Count > 0)
+                        var q2 = $"select top 1 id_art,num_serie from numseries where (num_serie=@lib) and (dl_id_out='')";
+                        var dsl2 = Api.Zselect(Globals.RepData, q2, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char));
+                        if (dsl2?.Tables[0].Rows.Count > 0)
                         {
-                            plusValues.Add("NUM_SERIE", dsLookup.Tables[0].Rows[0]["num_serie"].ToString().TrimEnd());
+                            plusValues.Add("NUM_SERIE", dsl2.Tables[0].Rows[0]["num_serie"].ToString().TrimEnd());
                             if (string.IsNullOrEmpty(targetSigSearchRequest.complWhere))
-                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             else
                                 targetSigSearchRequest.complWhere = "(" + targetSigSearchRequest.complWhere + ") and " +
-                                                                    $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                                                    $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             targetSigSearchRequest.key = "";
                         }
                     }
@@ -469,18 +469,18 @@ else
                     if (Globals.MercatorOptions.Contains("LOT") &&
                         Globals.Params["SEARCH_LOT"] == "OUI" && targetSigSearchRequest.key != "")
                     {
-                        var lookupSql = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot from artlot (NOLOCK) where (lib=@lib)";
-                        var dsLookup = Api.Zselect(Globals.RepData, lookupSql, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char));
-                        if (dsLookup?.Tables[0].Rows.Count > 0)
+                        var q2 = "select top 1 id_art,id_lot,dbo.LIBARTLOT(id_lot) as lib_lot from artlot (NOLOCK) where (lib=@lib)";
+                        var dsl2 = Api.Zselect(Globals.RepData, q2, new MercatorApi.MercatorSqlParam("@lib", targetSigSearchRequest.key, SqlDbType.Char));
+                        if (dsl2?.Tables[0].Rows.Count > 0)
                         {
-                            plusValues.Add("ID_LOT", dsLookup.Tables[0].Rows[0]["id_lot"].ToString().TrimEnd());
-                            plusValues.Add("LIB_LOT", dsLookup.Tables[0].Rows[0]["lib_lot"].ToString().TrimEnd());
+                            plusValues.Add("ID_LOT", dsl2.Tables[0].Rows[0]["id_lot"].ToString().TrimEnd());
+                            plusValues.Add("LIB_LOT", dsl2.Tables[0].Rows[0]["lib_lot"].ToString().TrimEnd());
 
                             if (string.IsNullOrEmpty(targetSigSearchRequest.complWhere))
-                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                targetSigSearchRequest.complWhere = $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             else
                                 targetSigSearchRequest.complWhere = "(" + targetSigSearchRequest.complWhere + ") and " +
-                                                                    $"(s_id='{Api.UnquoteSql(dsLookup.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
+                                                                    $"(s_id='{Api.UnquoteSql(dsl2.Tables[0].Rows[0]["id_art"].ToString().TrimEnd())}')";
                             targetSigSearchRequest.key = "";
                         }
                     }
