@@ -213,17 +213,28 @@ public class BillingTests : IClassFixture<BillingFixture>
     [Fact]
     public void TargetSigSearchInABillingContextGivesTheItemsStockAndLinksAndBillingInitTheLabelsOfTargetSigs()
     {
+        instance.Exec("update STOCK set S_MODIF='2026-12-01' where S_ID='P2'");
         var found = instance.Request<TargetSigSearchResponseFromMarshalledMercator>(new TargetSigSearchRequestForMarshalledMercator
         {
-            smodule = "STOCK", key = "P", idUser = "ADM", maxRows = 10, uniqueIdForExtAppIn = "", billingTypeVA = "V", billingJournal = "OFF",
-            paramsForBillingEngine = new() { ["ID_DEPOT"] = "D1" }
+            smodule = "STOCK", key = "P", idUser = "ADM", maxRows = 10, uniqueIdForExtAppIn = "", billingTypeVA = "V", billingJournal = "OFF", reqSql2 = "S_MODIF as MODIF", autoCloseBillingEngine = 15,
+            paramsForBillingEngine = new() { ["ID_DEPOT"] = "D1", ["ID_TIERS"] = "C1", ["NOM"] = "Dupont & fils" }
         });
         Assert.Null(found.error);
         Assert.Equal(new[] { "P1|Pen", "P2|Pencil" }, found.ds.Tables[0].Rows.Cast<DataRow>().Select(r => r["id"] + "|" + r["lib"]));
         // the stock in the document's warehouse, less what is reserved; none known without a DISPO row
         Assert.Equal(new[] { 3.0, 9999999999.0 }, found.ds.Tables["InfosLignes"]!.Rows.Cast<DataRow>().Select(r => Convert.ToDouble(r["dispo__"])));
+        // an extra column of reqSql2, empty on the first item
+        Assert.Equal(new[] { "", "12/01/2026 00:00:00" }, found.ds.Tables["InfosLignes"]!.Rows.Cast<DataRow>().Select(r => r["MODIF"].ToString()));
         Assert.Empty(found.ds.Tables["ARTLIENS"]!.Rows);
-        Assert.Equal("OK", instance.Send("BillingClose|" + found.uniqueIdForExtApp));
+        // the same customer again leaves the document's header as it was edited
+        Assert.Null(instance.Request<TargetSigSearchResponseFromMarshalledMercator>(new TargetSigSearchRequestForMarshalledMercator
+        {
+            smodule = "STOCK", key = "P", idUser = "ADM", maxRows = 10, uniqueIdForExtAppIn = found.uniqueIdForExtApp, billingTypeVA = "V", billingJournal = "OFF",
+            paramsForBillingEngine = new() { ["ID_TIERS"] = "C1" }
+        }).error);
+        var save = SaveRequest("OFF", new() { ["REFERENCE"] = "8" });
+        save.uniqueIdForExtAppIn = found.uniqueIdForExtApp;
+        Assert.Equal("Dupont & fils", instance.Scalar($"select trim(NOM) from PIEDS_V where ID='{instance.Request<BillingSaveResponseFromMarshalledMercator>(save).savedId}'"));
 
         var request = InitRequest("OFF", Saved("OFF", "7"));
         instance.Exec($"update PIEDS_V set ID_CLI='C1' where ID='{request.billingId}'");

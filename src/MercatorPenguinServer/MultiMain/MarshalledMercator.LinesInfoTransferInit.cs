@@ -144,7 +144,7 @@ namespace MercatorPenguinServer.MultiMain
                     dt_lignes.Rows[dt_lignes.Rows.Count - 1]["serie__"] = dicExtraLigneInfos[kvp.Key].Serie;
                     foreach (var extraColumn in dicExtraLigneInfos[kvp.Key].ReqSql2ExtraColumnsValues)
                     {
-                        if (!dt_lignes.Columns.Contains(extraColumn.Key)) dt_lignes.Columns.Add(extraColumn.Key, extraColumn.Value.GetType());
+                        if (!dt_lignes.Columns.Contains(extraColumn.Key)) dt_lignes.Columns.Add(extraColumn.Key, reqSql2ExtraColumns.First(dc => dc.ColumnName == extraColumn.Key).DataType);
                         dt_lignes.Rows[dt_lignes.Rows.Count - 1][extraColumn.Key] = dicExtraLigneInfos[kvp.Key].ReqSql2ExtraColumnsValues[extraColumn.Key];
                     }
                 }
@@ -158,7 +158,7 @@ namespace MercatorPenguinServer.MultiMain
                     dt_lignes.Rows[dt_lignes.Rows.Count - 1]["serie__"] = dicExtraLigneInfos[kvp.Key].Serie;
                     foreach (var extraColumn in dicExtraLigneInfos[kvp.Key].ReqSql2ExtraColumnsValues)
                     {
-                        if (!dt_lignes.Columns.Contains(extraColumn.Key)) dt_lignes.Columns.Add(extraColumn.Key, extraColumn.Value.GetType());
+                        if (!dt_lignes.Columns.Contains(extraColumn.Key)) dt_lignes.Columns.Add(extraColumn.Key, reqSql2ExtraColumns.First(dc => dc.ColumnName == extraColumn.Key).DataType);
                         dt_lignes.Rows[dt_lignes.Rows.Count - 1][extraColumn.Key] = dicExtraLigneInfos[kvp.Key].ReqSql2ExtraColumnsValues[extraColumn.Key];
                     }
                 }

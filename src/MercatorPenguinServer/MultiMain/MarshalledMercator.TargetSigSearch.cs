@@ -233,8 +233,8 @@ namespace MercatorPenguinServer.MultiMain
                         idMPlace = targetSigSearchRequest.paramsForBillingEngine["ID_MPLACE"].ToString();
 
                     if ((targetSigSearchRequest.paramsForBillingEngine?.ContainsKey("ID_TIERS") == true) &&
-                        (targetSigSearchRequest.paramsForBillingEngine["ID_TIERS"] != be.PIEDS[
-                            be.TypeVA == Billing.TypeVAEnum.V ? "ID_CLI" : "ID_FOU"]))
+                        (targetSigSearchRequest.paramsForBillingEngine["ID_TIERS"].ToString().TrimEnd() != be.PIEDS[
+                            be.TypeVA == Billing.TypeVAEnum.V ? "ID_CLI" : "ID_FOU"].ToString().TrimEnd()))
                     {
                         be.ApplyCustomerSupplier(targetSigSearchRequest.paramsForBillingEngine["ID_TIERS"].ToString());
                     }
