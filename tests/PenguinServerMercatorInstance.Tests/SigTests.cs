@@ -67,6 +67,9 @@ public class SigTests : IClassFixture<SigFixture>
         Assert.Equal("IDSIG:DUPUIS", Save(new() { ["C_VILLE"] = "Liege" }, idSig: "DUPUIS"));
         Assert.Equal("Dupuis|Liege", instance.Scalar("select C_NOM||'|'||C_VILLE from CLI where C_ID='DUPUIS'"));
         Assert.Equal("ERROR:This object does not exist!", Save(new() { ["C_VILLE"] = "Liege" }, idSig: "NOBODY"));
+        // edited file views that cannot be read fail the save, which stores nothing
+        Assert.StartsWith("ERROR=", instance.Answer(new SigSaveRequestForMarshalledMercator { smodule = "CLI", idSig = "", idUser = "ADM", data = new() { ["C_NOM"] = "Martin", ["EditFileViews__"] = "[{" } }));
+        Assert.Equal(0L, instance.Scalar("select count(*) from CLI where C_NOM='Martin'"));
         // STOCK takes its id from S_MODELE, FOU from its name
         Assert.Equal("IDSIG:TABLE", Save(new() { ["S_MODELE"] = "Table", ["S_PRIX"] = 12.5 }, smodule: "STOCK"));
         Assert.Equal(12.5, instance.Scalar("select S_PRIX from STOCK where S_ID='TABLE'"));

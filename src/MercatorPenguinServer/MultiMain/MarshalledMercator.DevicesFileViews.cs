@@ -172,6 +172,7 @@ namespace MercatorPenguinServer.MultiMain
 				catch (Exception ex)
 				{
 					log("EditFileViews Json Deserialize : " + ex.Message);
+					throw;
 				}
 
 				data.Remove("EditFileViews__");
