@@ -47,13 +47,19 @@ namespace PenguinServerMercatorInstance
             catch
             {
             }
-            System.IO.File.AppendAllText(logfilename, DateTime.Now.ToString("HH:mm:ss.fff", System.Globalization.DateTimeFormatInfo.InvariantInfo) + " \t" + name + $" PID={Environment.ProcessId} " + message + "\r\n");
             try
             {
-                logger?.ReleaseMutex();
+                System.IO.File.AppendAllText(logfilename, DateTime.Now.ToString("HH:mm:ss.fff", System.Globalization.DateTimeFormatInfo.InvariantInfo) + " \t" + name + $" PID={Environment.ProcessId} " + message + "\r\n");
             }
-            catch
+            finally
             {
+                try
+                {
+                    logger?.ReleaseMutex();
+                }
+                catch
+                {
+                }
             }
 
         }
